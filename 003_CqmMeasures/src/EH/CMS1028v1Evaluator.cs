@@ -1,0 +1,19 @@
+using Cqm.Measures.Result;
+
+namespace Cqm.Measures.EH
+{
+    /// <summary>
+    /// Registers a population-subject cohort measure with a single logic evaluator. It produces the
+    /// patient population, the exclusion and the numerator counts per stay.
+    /// </summary>
+    public class CMS1028v1Evaluator : MeasureEvaluator
+    {
+        public CMS1028v1Evaluator()
+        {
+            MeasureId = "CMS1028v1";
+            Scoring = Cqm.Models.Core.MeasureScoring.COHORT;
+            Subject = Cqm.Models.Core.MeasureSubject.POPULATION;
+            AddLogic(new CMS1028v1Population1Evaluator());
+        }
+    }
+}

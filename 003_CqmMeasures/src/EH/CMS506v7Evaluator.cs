@@ -1,0 +1,22 @@
+using Cqm.Models.Core;
+using Cqm.Models.Qrda;
+using Cqm.Measures.Utils;
+
+namespace Cqm.Measures.EH
+{
+    /// <summary>
+    /// Continuous variable measure for hospital encounters, evaluated by a single population
+    /// evaluator.
+    /// </summary>
+    public class CMS506v7Evaluator : MeasureEvaluator
+    {
+        public CMS506v7Evaluator()
+        {
+            MeasureId = "CMS506v7";
+            Scoring = MeasureScoring.CV;
+            Subject = MeasureSubject.EH;
+
+            AddLogic(new CMS506v7Population1Evaluator());
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using Cqm.Models.Core;
+using Cqm.Models.Subject;
+using Cqm.Measures;
+using System.Linq;
+using Cqm.Models.Qrda;
+using Cqm.Measures.Utils;
+
+namespace Cqm.Measures.EH;
+
+/// <summary>
+/// Supplies the shared encounter population and the nutrition assessment observation.
+/// </summary>
+public class CMS986v2Population2Evaluator : LogicEvaluator
+{
+
+    const string EncounterPerformed_EncounterInpatient = "2.16.840.1.113883.3.666.5.307";
+    const string EncounterPerformed_EmergencyDepartmentVisit = "2.16.840.1.113883.3.117.1.7.1.292";
+    const string EncounterPerformed_ObservationServices = "2.16.840.1.113762.1.4.1111.143";
+    const string Diagnosis_MalnutritionDiagnosis = "2.16.840.1.113762.1.4.1095.55";
+    const string AssessmentPerformed_MalnutritionRiskScreening = "2.16.840.1.113762.1.4.1095.92";
+    const string AssessmentPerformed_NutritionAssessment = "2.16.840.1.113762.1.4.1095.21";
+    const string Status_NutritionAssessment_ModeratelyMalnourished = "2.16.840.1.113762.1.4.1095.44";
+    const string Status_NutritionAssessment_NotMildlyMalnourished = "2.16.840.1.113762.1.4.1095.48";
+    const string Status_NutritionAssessment_SeverelyMalnourished = "2.16.840.1.113762.1.4.1095.42";
+    const string InterventionOrder_HospitalDietitianReferral = "2.16.840.1.113762.1.4.1095.91";
+    const string InterventionPerformed_NutritionCarePlan = "2.16.840.1.113762.1.4.1095.93";
+    const string Result_MalnutritionScreeningAtRisk = "2.16.840.1.113762.1.4.1095.38";
+    const string Result_MalnutritionScreeningNotAtRisk = "2.16.840.1.113762.1.4.1095.34";
+    const string GlobalMalnutritionEncounter = "Global Malnutrition Encounter";
+
+    public CMS986v2Population2Evaluator() {
+        Name = "Population2";
+        Operator = MeasureObservationOp.Sum;
+    }
+
+    /// <summary>
+    /// Same stay selection as Population1; the stored list is what MeasureObservation2 reads.
+    /// </summary>
+    public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result) {
+        var set = from enc in patient.EncountersPerformed
+		where enc.During(period)
+		&& enc.LengthOfStay(1, TemporalBound.High, true)
+		&& enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient)
+		&& patient.Birth.StartsBeforeStart(enc,TemporalUnit.Year,TemporalBound.Low,65,true)
+        select enc;
+        // With no match the key is absent and the observation lookup would fail.
+        if (set.Count() > 0) {
+            // Add throws on a repeated key, so each result must be fresh.
+            result.Encounters.Add(GlobalMalnutritionEncounter, set.ToList());
+            result.SetPatientPopulation((uint)set.Count());
+            result.SetMeasurePopulation((uint)set.Count());
+        }
+    }
+
+    /// <summary>
+    /// One 0 or 1 value per patient from MeasureObservation2.
+    /// </summary>
+    public override void MeasureObservation(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result) {
+        result.SetMeasureObservationResult(new List<float>(){  CMS986v2Logic.MeasureObservation2(subject,patient,period,result) });
+    }
+}

@@ -1,0 +1,26 @@
+using Cqm.Models;
+using Cqm.Models.Core;
+
+namespace Cqm.Measures.EP
+{
+    /// <summary>
+    /// Evaluator for CMS154v13.
+    /// </summary>
+    public class CMS154v13Evaluator : MeasureEvaluator
+    {
+        /// <summary>
+        /// Initializes a new instance of <see cref="CMS154v13Evaluator" />.
+        /// </summary>
+        public CMS154v13Evaluator()
+        {
+            this.MeasureId = "CMS154v13";
+            // Each encounter is counted as its own subject, so one patient with several encounters
+            // can add more than one result.
+            this.Subject = MeasureSubject.Encounter;
+            // Cohort scoring works with a single counting rule and no denominator, which is why
+            // only one logic evaluator is added.
+            this.Scoring = MeasureScoring.CohortScoring;
+            this.AddLogic(new CMS154v13Numerator1Evaluator());
+        }
+    }
+}

@@ -1,0 +1,157 @@
+namespace Cqm.Measures.EP
+{
+   using Cqm.Models.Core;
+   using Cqm.Measures;
+   using Cqm.Measures.Utils;
+   using System;
+   using System.Linq;
+
+   /// <summary>
+   /// Evaluates population 1: patients at least 67 with a qualifying encounter in the period,
+   /// excluded for hospice or palliative care, counted in the numerator when the shared rule set
+   /// marks them. The value-set and code constants here are duplicated verbatim in the two sibling
+   /// evaluators, so a change to one list must be made in all three.
+   /// </summary>
+   public class CMS156v11Numerator1Evaluator : LogicEvaluator
+   {
+      /// <summary>
+      /// Encounter value-set identifiers; an encounter qualifies when its activity code belongs to
+      /// any of them, matched as exact strings against ActivityCode.ValueSets.
+      /// </summary>
+      private const string EncounterPerformed_DischargeServicesNursingFacility = "2.16.840.1.113883.3.464.1003.101.12.1013";
+
+      private const string EncounterPerformed_NursingFacilityVisit = "2.16.840.1.113883.3.464.1003.101.12.1012";
+
+      private const string EncounterPerformed_CareServicesinLongTermResidentialFacility = "2.16.840.1.113883.3.464.1003.101.12.1014";
+
+      private const string EncounterPerformed_OfficeVisit = "2.16.840.1.113883.3.464.1003.101.12.1001";
+
+      private const string EnccounterPerformed_PreventiveCareServicesEstablishedOfficeVisit18andUp = "2.16.840.1.113883.3.464.1003.101.12.1025";
+
+      private const string EnccounterPerformed_PreventiveCareServicesInitialOfficeVisit18andUp = "2.16.840.1.113883.3.464.1003.101.12.1023";
+
+      private const string EnccounterPerformed_HomeHealthcareServices = "2.16.840.1.113883.3.464.1003.101.12.1016";
+
+      private const string EnccounterPerformed_AnnualWellnessVisit = "2.16.840.1.113883.3.526.3.1240";
+
+      private const string EnccounterPerformed_OphthalmologicOutpatientVisit = "2.16.840.1.113883.3.464.1003.101.11.1206";
+
+      private const string EncounterPerformed_OnlineAssessments = "2.16.840.1.113883.3.464.1003.101.12.1089";
+
+      private const string EncounterPerformed_TelephoneVisits = "2.16.840.1.113883.3.464.1003.101.12.1080";
+
+      /// <summary>
+      /// A single code rather than a value set, so it is compared against ActivityCode.Code, not
+      /// the value-set list.
+      /// </summary>
+      private const string EncounterPerformed_Officeorotheroutpatientvisitfortheevaluationandmanagementofanestablishedpatient_Code = "99211";
+
+      /// <summary>
+      /// Medication and diagnosis identifiers are protected but not used in this class; the
+      /// numerator tests go through CMS156NumeratorLogic instead.
+      /// </summary>
+      protected const string MedicationOrder_Benzodiazepine = "2.16.840.1.113883.3.464.1003.196.12.1522";
+
+      protected const string MedicationOrder_AntiInfectivesOther = "2.16.840.1.113883.3.464.1003.196.12.1481";
+
+      protected const string MedicationOrder_Antipsychotic = "2.16.840.1.113883.3.464.1003.196.12.1523";
+
+      protected const string MedicationOrder_AnticholinergicsAntiParkinsonAgents = "2.16.840.1.113883.3.464.1003.1049";
+
+      protected const string MedicationOrder_AnticholinergicsFirstGenerationAntihistamines = "2.16.840.1.113883.3.464.1003.1043";
+
+      protected const string MedicationOrder_Antispasmodics = "2.16.840.1.113883.3.464.1003.1050";
+
+      protected const string MedicationOrder_Antithrombotic = "2.16.840.1.113883.3.464.1003.1051";
+
+      protected const string MedicationOrder_CardiovascularAlphaAgonistsCentral = "2.16.840.1.113883.3.464.1003.1052";
+
+      protected const string MedicationOrder_CardiovascularOther = "2.16.840.1.113883.3.464.1003.1053";
+
+      protected const string MedicationOrder_CentralNervousSystemAntidepressants = "2.16.840.1.113883.3.464.1003.1054";
+
+      protected const string MedicationOrder_CentralNervousSystemBarbiturates = "2.16.840.1.113883.3.464.1003.1055";
+
+      protected const string MedicationOrder_CentralNervousSystemOther = "2.16.840.1.113883.3.464.1003.1057";
+
+      protected const string MedicationOrder_CentralNervousSystemVasodilators = "2.16.840.1.113883.3.464.1003.1056";
+
+      protected const string MedicationOrder_Digoxin = "2.16.840.1.113883.3.464.1003.1065";
+
+      protected const string MedicationOrder_Doxepin = "2.16.840.1.113883.3.464.1003.1067";
+
+      protected const string MedicationOrder_EndocrineSystemEstrogensProgestins = "2.16.840.1.113883.3.464.1003.1058";
+
+      protected const string MedicationOrder_EndocrineSystemOther = "2.16.840.1.113883.3.464.1003.1060";
+
+      protected const string MedicationOrder_EndocrineSystemSulfonylureaslongDration = "2.16.840.1.113883.3.464.1003.1059";
+
+      protected const string MedicationOrder_NonbenzodiazepineHypnotics = "2.16.840.1.113883.3.464.1003.196.12.1480";
+
+      protected const string MedicationOrder_PainMedicationsOther = "2.16.840.1.113883.3.464.1003.1063";
+
+      protected const string MedicationOrder_PainMedicationsSkeletalMuscleRelaxants = "2.16.840.1.113883.3.464.1003.1062";
+
+      protected const string MedicationOrder_Reserpine = "2.16.840.1.113883.3.464.1003.1044";
+
+      protected const string Diagnosis_AlcoholWithdrawal = "2.16.840.1.113883.3.464.1003.105.12.1209";
+
+      protected const string Diagnosis_BenzodiazepineWithdrawal = "2.16.840.1.113883.3.464.1003.105.12.1208";
+
+      protected const string Diagnosis_BipolarDisorder = "2.16.840.1.113883.3.464.1003.105.12.1157";
+
+      protected const string Diagnosis_GeneralizedAnxietyDisorder = "2.16.840.1.113883.3.464.1003.105.12.1210";
+
+      protected const string Diagnosis_OtherBipolarDisorder = "2.16.840.1.113883.3.464.1003.105.12.1204";
+
+      protected const string Diagnosis_REMSleepBehaviorDisorder = "2.16.840.1.113883.3.464.1003.105.12.1207";
+
+      protected const string Diagnosis_Schizophrenia = "2.16.840.1.113883.3.464.1003.105.12.1205";
+
+      protected const string Diagnosis_SeizureDisorder = "2.16.840.1.113883.3.464.1003.105.12.1206";
+
+      public CMS156v11Numerator1Evaluator() : base()
+      {
+         // The name is the key that distinguishes this population's result from the other two
+         // evaluators.
+         Name = "Population1";
+      }
+
+      public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result)
+      {
+         // True when the patient reaches 67 years of age, counted from birth, by the period end;
+         // for a period ending in 2023 this covers births in 1956 or earlier, with the final true
+         // allowing exactly 67.
+         bool result1 = TemporalOps.StartsBeforeEnd(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 67, true);
+         // Any one encounter during the period with a listed value set or the single code
+         // qualifies; a patient with no encounters yields false, so an empty list keeps them out
+         // of the population.
+         bool result2 = patient.EncountersPerformed.Any(e => TemporalOps.During(e, period) && (e.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit) || e.ActivityCode.ValueSets.Contains(EncounterPerformed_DischargeServicesNursingFacility) || e.ActivityCode.ValueSets.Contains(EncounterPerformed_NursingFacilityVisit) || e.ActivityCode.ValueSets.Contains(EncounterPerformed_CareServicesinLongTermResidentialFacility) || e.ActivityCode.ValueSets.Contains(EnccounterPerformed_OphthalmologicOutpatientVisit) || e.ActivityCode.ValueSets.Contains(EnccounterPerformed_HomeHealthcareServices) || e.ActivityCode.ValueSets.Contains(EnccounterPerformed_AnnualWellnessVisit) || e.ActivityCode.ValueSets.Contains(EnccounterPerformed_PreventiveCareServicesEstablishedOfficeVisit18andUp) || e.ActivityCode.ValueSets.Contains(EnccounterPerformed_PreventiveCareServicesInitialOfficeVisit18andUp) || e.ActivityCode.ValueSets.Contains(EncounterPerformed_OnlineAssessments) || e.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits) || e.ActivityCode.Code == EncounterPerformed_Officeorotheroutpatientvisitfortheevaluationandmanagementofanestablishedpatient_Code));
+         // The non-short-circuit & evaluates both sides; both must hold for population entry.
+         if (result1 & result2)
+         {
+            result.SetPatientPopulation(1);
+         }
+      }
+
+      public override void DenominatorExclusion(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
+      {
+         // Either hospice or palliative care in the period removes the patient from the
+         // denominator.
+         if (patient.HasHospice(period) || patient.PalliativeCareInPeriod(period))
+         {
+            result.SetDenominatorExclusion(1);
+         }
+      }
+
+      public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
+      {
+         // Numerator membership is decided entirely by the shared rule, so populations 1 and 3
+         // stay consistent with it.
+         if (CMS156NumeratorLogic.Numerator1(patient, period))
+         {
+            result.SetNumerator(1);
+         }
+      }
+   }
+}

@@ -1,0 +1,23 @@
+using Cqm.Models.Cql;
+using Cqm.Models.Core;
+using Cqm.Models.Qrda;
+using Cqm.Measures.Utils;
+
+namespace Cqm.Measures.EP
+{
+    /// <summary>
+    /// CMS177v13Evaluator evaluates CMS177v13.
+    /// </summary>
+    public class CMS177v13Evaluator : MeasureEvaluator
+    {
+        public CMS177v13Evaluator()
+        {
+            // This id identifies the measure; it is a patient-based proportion measure with a
+            // single population.
+            MeasureId = "CMS177v13";
+            Subject = MeasureSubject.Patient;
+            Scoring = MeasureScoring.Proportion;
+            AddLogic(new CMS177v13Population1Evaluator());
+        }
+    }
+}

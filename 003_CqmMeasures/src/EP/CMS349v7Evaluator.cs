@@ -1,0 +1,20 @@
+using Cqm.Models.Core;
+
+namespace Cqm.Measures.EP
+{
+    /// <summary>
+    /// Registers the single population for this measure, scored as a patient cohort.
+    /// </summary>
+    public class CMS349v7Evaluator : MeasureEvaluator
+    {
+        public CMS349v7Evaluator()
+        {
+            MeasureId = "CMS349v7";
+            Subject = MeasureSubject.Individual;
+            Scoring = MeasureScoring.CohortPCA;
+
+            // The only population for this measure.
+            AddLogic(new CMS349v7Population1Evaluator());
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using Cqm.Measures.Utils;
+using Cqm.Models.Core;
+using Cqm.Models.Qrda;
+using Cqm.Models.Shared;
+using Cqm.Models.Utils;
+
+namespace Cqm.Measures.EP
+{
+    public class CMS871v2Evaluator : MeasureEvaluator
+    {
+        public CMS871v2Evaluator() : base()
+        {
+            // Continuous-variable measure whose observations are summed across patients.
+            MeasureId = "CMS871v2";
+            Subject = MeasureSubject.Patient;
+            Scoring = MeasureScoring.Cv;
+            Operator = MeasureObservationOp.Sum;
+
+            AddLogic(new CMS871v2Population1Evaluator());
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace Extractor.Core.Domain;
+
+/// <summary>
+/// Carries one SNOMED code and links back to its visit.
+/// </summary>
+public class VisitWhereSeen : Entity<string>
+{
+    public VisitWhereSeen()
+    {
+        Snomed = string.Empty;
+    }
+
+    public string Snomed { get; set; }
+    public Visit Visit { get; set; }
+
+    public override string ToString()
+    {
+        return "Snomed:" + Snomed;
+    }
+}
