@@ -31,6 +31,6 @@ namespace Cqm.Shared.Validations
         public const string TIN = $"The ({nameof(Institution.TIN)}) must be in the format {RegularExpressions.TIN}.";
         public const string Zip = $"The ({nameof(Institution.Zip)}) must be in the format {RegularExpressions.Zip}.";
         public const string NPI = $"The ({nameof(Institution.NPI)}) must be in the format {RegularExpressions.NPI}. ";
-        public const string Phone = $"The ({nameof(Institution.PhoneNumber)}) must be in the format {RegularExpressions.Phone}.";
+        public const string Phone = $"The ({nameof(Institution.Phone)}) must be in the format {RegularExpressions.Phone}.";
     }
 }

@@ -1,0 +1,3 @@
+using Extractor.Host;
+
+HostConfiguration.Build(args).Run();
