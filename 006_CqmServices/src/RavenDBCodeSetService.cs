@@ -56,6 +56,14 @@ public RavenDBCodeSetService(ILogger<RavenDBCodeSetService> logger, IDocumentSto
         }
 
         /// <summary>
+        /// Batch form: each code is looked up as in the single-code form, through the same cache.
+        /// </summary>
+        public IEnumerable<CodeRootRef> GetCodeSetByCode(IEnumerable<string> codes, params string[] codeSystems)
+        {
+            return codes.Select(code => GetCodeSetByCode(code, codeSystems)).ToList();
+        }
+
+        /// <summary>
         /// The key is the bare code when there is no code system, otherwise code and system joined
         /// with "||". For example, code "A1" and system "S" give "A1||S".
         /// </summary>

@@ -1,5 +1,4 @@
 using System.Linq;
-using Cqm.Models.Adapters;
 using Raven.Client.Documents.Indexes;
 
 namespace Cqm.Indices.Core;
