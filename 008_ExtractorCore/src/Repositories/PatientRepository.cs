@@ -245,7 +245,7 @@ namespace Extractor.Core.Repositories
         /// This lists distinct patients with a qualifying visit or a hospital discharge inside the
         /// range, both ends inclusive.
         /// </summary>
-        public async Task<IEnumerable<(long Id, string Name)>> GetPatientListByVisitDate(Tenant tenant, DateTime startDate, DateTime endDate)
+        public async Task<IEnumerable<(long, string)>> GetPatientListByVisitDate(Tenant tenant, DateTime startDate, DateTime endDate)
         {
             using (var connection = sessionFactoryBuilder.GetDbConnection(tenant.Server))
             {

@@ -1,7 +1,7 @@
 using Cqm.Models.Qrda;
 using Cqm.Models.Vsac;
 using Extractor.Core.Domain;
-using ValueSet = Extractor.Core.Services.ValueSet;
+using ValueSet = Cqm.Models.Vsac.CodeRef;
 
 namespace Extractor.Core.Transforms;
 
@@ -41,7 +41,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a CodeSetRef from Cqm.Models.Vsac.CodeRootRef
     /// </summary>
-    public static CodeSetRef CreateCodeSetRef(CodeRootRef codeSet)
+    public static CodeSetRef CreateCodeSetRef(this CodeRootRef codeSet)
     {
         // Copies the value set list so later changes to the ref do not alter the source
         // CodeRootRef's list. A null ValueSets on the source throws here.
@@ -276,7 +276,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a DiagnosisRef from a health event and code
     /// </summary>
-    public static DiagnosisRef CreateDiagnosisRef(IHealthEvent @event, CodeRootRef code)
+    public static DiagnosisRef CreateDiagnosisRef(this IHealthEvent @event, CodeRootRef code)
     {
         DiagnosisRef result = new()
         {
@@ -333,7 +333,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a ResultRef from a code and result type
     /// </summary>
-    public static ResultRef CreateResultRef(CodeRootRef code, string resultType)
+    public static ResultRef CreateResultRef(this CodeRootRef code, string resultType)
     {
         // Copies the value set list; CodeSystemName is not carried into the result code.
         return new ResultRef
@@ -365,7 +365,7 @@ public static class CodeSetHelpers
       };
   }
 
-  public static ParticipantRef CreateParticipantRef(IHealthEvent @event, CodeRootRef code, string locationType)
+  public static ParticipantRef CreateParticipantRef(this IHealthEvent @event, CodeRootRef code, string locationType)
   {
     // The source id is a fresh GUID, so repeated calls for one event never produce matching ids.
     return new ParticipantRef
@@ -382,7 +382,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an intervention performed ref
     /// </summary>
-    public static ResultActivityRef CreateInterventionPerformed(IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
+    public static ResultActivityRef CreateInterventionPerformed(this IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
     {
         // The text is reset to the same value the private builder already gave it. The source id
         // is computed after the template is set, since the template is part of the id.
@@ -398,7 +398,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an intervention performed ref with reason
     /// </summary>
-    public static ResultActivityRef CreateInterventionPerformed(IHealthEvent @event, CodeRootRef code, ReasonRef reason, ProviderRef? provider = null)
+    public static ResultActivityRef CreateInterventionPerformed(this IHealthEvent @event, CodeRootRef code, ReasonRef reason, ProviderRef? provider = null)
     {
         InterventionPerformedRef result = CreateInterventionPerformedRef(@event, code);
         result.AuthorDate = @event.Low;
@@ -413,7 +413,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an intervention performed ref with a coded result attribute
     /// </summary>
-    public static ResultActivityRef CreateInterventionPerformed(IHealthEvent @event, CodeRootRef code, CodeRootRef attribute, ProviderRef? provider = null)
+    public static ResultActivityRef CreateInterventionPerformed(this IHealthEvent @event, CodeRootRef code, CodeRootRef attribute, ProviderRef? provider = null)
     {
         InterventionPerformedRef result = CreateInterventionPerformedRef(@event, code);
         result.AuthorDate = @event.Low;
@@ -445,7 +445,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a diagnostic study performed ref
     /// </summary>
-    public static ResultActivityRef CreateDiagnosticStudyPerformed(IHealthEvent @event, CodeRootRef code)
+    public static ResultActivityRef CreateDiagnosticStudyPerformed(this IHealthEvent @event, CodeRootRef code)
     {
         // The cast picks the ResultRef overload, which would otherwise be ambiguous with the
         // CodeRootRef-style overloads for a null literal.
@@ -455,7 +455,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a diagnostic study performed ref with date range
     /// </summary>
-    public static ResultActivityRef CreateDiagnosticStudyPerformed(IHealthEvent @event, CodeRootRef code, DateTime low, DateTime high, ResultRef? result)
+    public static ResultActivityRef CreateDiagnosticStudyPerformed(this IHealthEvent @event, CodeRootRef code, DateTime low, DateTime high, ResultRef? result)
     {
         // The source id is computed inside the inner call from the event's own times; the replaced
         // time range below does not change it.
@@ -469,7 +469,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a diagnostic study performed ref
     /// </summary>
-    public static ResultActivityRef CreateDiagnosticStudyPerformed(IHealthEvent @event, CodeRootRef code, ResultRef? result)
+    public static ResultActivityRef CreateDiagnosticStudyPerformed(this IHealthEvent @event, CodeRootRef code, ResultRef? result)
     {
         ResultActivityRef activity = CreateResultActivityRef(@event, code);
         activity.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -483,7 +483,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a procedure performed ref
     /// </summary>
-    public static ProcedureRef CreateProcedurePerformed(IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
+    public static ProcedureRef CreateProcedurePerformed(this IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
     {
         ProcedureRef result = CreateProcedureRef(@event, code);
         result.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -497,7 +497,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a physical exam performed ref
     /// </summary>
-    public static PhysicalExamPerformedRef CreatePhysicalExamPerformed(IHealthEvent @event, CodeRootRef code, CodeRootRef? attribute, DateTime authorDate, ProviderRef? provider = null)
+    public static PhysicalExamPerformedRef CreatePhysicalExamPerformed(this IHealthEvent @event, CodeRootRef code, CodeRootRef? attribute, DateTime authorDate, ProviderRef? provider = null)
     {
         PhysicalExamPerformedRef result = CreatePhysicalExamPerformedRef(@event, code);
         result.AuthorDate = authorDate;
@@ -513,7 +513,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a physical exam performed ref with result
     /// </summary>
-    public static PhysicalExamPerformedRef CreatePhysicalExamPerformed(IHealthEvent @event, CodeRootRef code, ResultRef? result, ProviderRef? provider = null)
+    public static PhysicalExamPerformedRef CreatePhysicalExamPerformed(this IHealthEvent @event, CodeRootRef code, ResultRef? result, ProviderRef? provider = null)
     {
         // Author date comes from the event's low time here, while the attribute overload takes it
         // as a parameter.
@@ -530,7 +530,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an assessment performed ref
     /// </summary>
-    public static AssessmentPerformedRef CreateAssessmentPerformed(IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
+    public static AssessmentPerformedRef CreateAssessmentPerformed(this IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
     {
         AssessmentPerformedRef result = CreateAssessmentPerformedRef(@event, code);
         result.AuthorDate = @event.Low;
@@ -544,7 +544,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an assessment performed ref with result
     /// </summary>
-    public static AssessmentPerformedRef CreateAssessmentPerformed(IHealthEvent @event, CodeRootRef code, ResultRef? result, ProviderRef? provider = null)
+    public static AssessmentPerformedRef CreateAssessmentPerformed(this IHealthEvent @event, CodeRootRef code, ResultRef? result, ProviderRef? provider = null)
     {
         AssessmentPerformedRef aActivity = CreateAssessmentPerformedRef(@event, code);
         aActivity.AuthorDate = @event.Low;
@@ -582,7 +582,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an encounter performed ref
     /// </summary>
-    public static EncounterRef CreateEncounterPerformed(IHealthEvent @event, CodeRootRef code, CodeSetRef encounterClass, CodeRootRef? modifierCode = null)
+    public static EncounterRef CreateEncounterPerformed(this IHealthEvent @event, CodeRootRef code, CodeSetRef encounterClass, CodeRootRef? modifierCode = null)
     {
       EncounterRef result = CreateEncounterRef(@event, code);
       result.EncounterClass = encounterClass;
@@ -599,7 +599,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an encounter performed ref with high time
     /// </summary>
-    public static EncounterRef CreateEncounterPerformed(IHealthEvent @event, CodeRootRef code, CodeSetRef encounterClass, CodeRootRef modifierCode, DateTime high)
+    public static EncounterRef CreateEncounterPerformed(this IHealthEvent @event, CodeRootRef code, CodeSetRef encounterClass, CodeRootRef modifierCode, DateTime high)
     {
       EncounterRef result = CreateEncounterRef(@event, code);
       result.EncounterClass = encounterClass;
@@ -618,7 +618,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create encounter class from a visit
     /// </summary>
-    public static CodeSetRef CreateEncounterClass(Visit? visit)
+    public static CodeSetRef CreateEncounterClass(this Visit? visit)
     {
       // Arms are checked in order: a visit whose WhereSeen contains "103390000" wins over virtual,
       // emergency and hospital checks. A null visit and any unmatched visit both fall back to
@@ -647,7 +647,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a device applied ref
     /// </summary>
-    public static ProcedureRef CreateDeviceApplied(IHealthEvent @event, CodeRootRef code)
+    public static ProcedureRef CreateDeviceApplied(this IHealthEvent @event, CodeRootRef code)
     {
       // Shares the procedure performed template, so a device applied and a procedure performed
       // with the same event and code get identical source ids.
@@ -678,7 +678,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an intervention order ref
     /// </summary>
-    public static ResultActivityRef CreateInterventionOrder(IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
+    public static ResultActivityRef CreateInterventionOrder(this IHealthEvent @event, CodeRootRef code, ProviderRef? provider = null)
     {
       ResultActivityRef result = CreateResultActivityRef(@event, code);
       result.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -692,7 +692,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a communication performed ref
     /// </summary>
-    public static CommunicationRef CreateCommunicationPerformed(IHealthEvent @event, CodeRootRef code)
+    public static CommunicationRef CreateCommunicationPerformed(this IHealthEvent @event, CodeRootRef code)
     {
       CommunicationRef comActivity = CreateCommunication(@event, code);
       comActivity.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -705,7 +705,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a communication performed ref with low time
     /// </summary>
-    public static CommunicationRef CreateCommunicationPerformed(IHealthEvent @event, CodeRootRef code, DateTime low)
+    public static CommunicationRef CreateCommunicationPerformed(this IHealthEvent @event, CodeRootRef code, DateTime low)
     {
       CommunicationRef comActivity = CreateCommunication(@event, code);
       // Collapses the range to a single point at the given time.
@@ -795,7 +795,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// A null code gives an empty coded ("CD") result, the same as CreateEmptyResultRef.
     /// </summary>
-    public static ResultRef CreateResultRef(CodeRootRef? code)
+    public static ResultRef CreateResultRef(this CodeRootRef? code)
     {
       if (code == null)
       {
@@ -813,7 +813,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a medication order ref
     /// </summary>
-    public static MedicationRef CreateMedicationOrder(IHealthEvent @event, CodeRootRef code)
+    public static MedicationRef CreateMedicationOrder(this IHealthEvent @event, CodeRootRef code)
     {
         MedicationRef result = CreateMedicationRef(@event, code);
         result.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -826,7 +826,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a medication administered ref
     /// </summary>
-    public static MedicationRef CreateMedicationAdministered(IHealthEvent @event, CodeRootRef code)
+    public static MedicationRef CreateMedicationAdministered(this IHealthEvent @event, CodeRootRef code)
     {
         MedicationRef result = CreateMedicationRef(@event, code);
         result.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -839,7 +839,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a medication administered ref with low date
     /// </summary>
-    public static MedicationRef CreateMedicationAdministered(IHealthEvent @event, CodeRootRef code, DateTime? low)
+    public static MedicationRef CreateMedicationAdministered(this IHealthEvent @event, CodeRootRef code, DateTime? low)
     {
         MedicationRef result = CreateMedicationRef(@event, code);
         result.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -917,7 +917,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create an immunization administered ref
     /// </summary>
-    public static ResultActivityRef CreateImmunizationAdministered(IHealthEvent @event, CodeRootRef code)
+    public static ResultActivityRef CreateImmunizationAdministered(this IHealthEvent @event, CodeRootRef code)
     {
         ResultActivityRef result = CreateResultActivityRef(@event, code);
         result.Text = code.Measures?.FirstOrDefault()?.ValueSetName;
@@ -961,7 +961,7 @@ public static class CodeSetHelpers
     /// <summary>
     /// Create a provider reference from a provider domain object
     /// </summary>
-    public static ProviderRef? CreateProviderRef(Provider? provider)
+    public static ProviderRef? CreateProviderRef(this Provider? provider)
     {
         // A missing provider gives null rather than an empty ProviderRef, so callers can pass the
         // result straight to the optional provider parameters.

@@ -44,7 +44,7 @@ namespace Extractor.Core.Translators
             // EKG code set is not found, no EKG event is produced.
             if (vami.IsEkg())
             {
-                var ekgCodeRef = codeSetService.GetCodeSetByCode(CodeSets.StandardElectrocardiogram, new[] { CodeSystemIds.SNOMED_CT });
+                var ekgCodeRef = codeSetService.GetCodeSetByCode(CodeSets.StandardElectrocardiogram, new[] { CodeSystems.SNOMED });
                 if (ekgCodeRef != null)
                 {
                     yield return CodeSetHelpers.CreateDiagnosticStudyPerformed(
@@ -64,7 +64,7 @@ namespace Extractor.Core.Translators
                 {
                     continue;
                 }
-                var codeSet = codeSetService.GetCodeSetByCode(finding.Loinc, new[] { CodeSystemIds.LOINC });
+                var codeSet = codeSetService.GetCodeSetByCode(finding.Loinc, new[] { CodeSystems.LOINC });
                 if (codeSet == null)
                 {
                     continue;
@@ -75,7 +75,7 @@ namespace Extractor.Core.Translators
                 {
                     switch (qdmCategory)
                     {
-                        case QDMCategory.Procedure:
+                        case QdmCategoryType.Procedure:
                             yield return CodeSetHelpers.CreateProcedurePerformed(
                                 finding,
                                 codeSet,

@@ -41,7 +41,7 @@ namespace Extractor.Core.Translators
                 yield break;
             }
 
-            var codeSet = codeSetService.GetCodeSetByCode(medicationCode, new[] { CodeSystemIds.RxNorm });
+            var codeSet = codeSetService.GetCodeSetByCode(medicationCode, new[] { CodeSystems.RXNORM });
             if (codeSet == null)
             {
                 yield break;
@@ -52,12 +52,12 @@ namespace Extractor.Core.Translators
             CodeRootRef medRoute = null;
             if (!string.IsNullOrEmpty(bcmaLog.RouteSNOMED))
             {
-                medRoute = codeSetService.GetCodeSetByCode(bcmaLog.RouteSNOMED, new[] { CodeSystemIds.SNOMED_CT });
+                medRoute = codeSetService.GetCodeSetByCode(bcmaLog.RouteSNOMED, new[] { CodeSystems.SNOMED });
             }
 
             foreach (var qdmCategory in codeSet.QdmCategories)
             {
-                if (qdmCategory == QDMCategory.Medication)
+                if (qdmCategory == QdmCategoryType.Medication)
                 {
                     var entry = TranslateMedication(bcmaLog, codeSet, medRoute);
                     yield return entry;
@@ -94,14 +94,14 @@ namespace Extractor.Core.Translators
             if (IsIVRoute(site))
             {
                 return CodeSetHelpers.CreateCodeSetRef(
-                    codeSetService.GetCodeSetByCode(CodeSets.IntravenousRoute, new[] { CodeSystemIds.SNOMED_CT })
+                    codeSetService.GetCodeSetByCode(CodeSets.IntravenousRoute, new[] { CodeSystems.SNOMED })
                 );
             }
 
             if (IsSubcutaneousRoute(site))
             {
                 return CodeSetHelpers.CreateCodeSetRef(
-                    codeSetService.GetCodeSetByCode(CodeSets.SubcutaneousRoute, new[] { CodeSystemIds.SNOMED_CT })
+                    codeSetService.GetCodeSetByCode(CodeSets.SubcutaneousRoute, new[] { CodeSystems.SNOMED })
                 );
             }
 

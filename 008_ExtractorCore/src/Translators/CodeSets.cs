@@ -25,6 +25,15 @@ namespace Extractor.Core.Translators
         public const string DiastolicBloodPressure = "8462-4";
 
         /// <summary>
+        /// RPMS measurement type codes (the measurement's TypeCode).
+        /// </summary>
+        public static class MeasurementTypeCode
+        {
+            public const string Weight = "WT";
+            public const string BloodPressure = "BP";
+        }
+
+        /// <summary>
         /// NOTE: THESE ARE SNOMED CODES
         /// </summary>
         public const string EstimatedFetalGestationalAgeAtDelivery = "444135009";

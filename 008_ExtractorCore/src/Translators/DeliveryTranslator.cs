@@ -45,17 +45,17 @@ namespace Extractor.Core.Translators
 
             // Both labor SNOMED codes go in one lookup. Each code set returned yields one event
             // per Assessment or Procedure category, and other categories are ignored.
-            var codesets = this.codeSetService.GetCodeSetByCode(new[] { delivery.LaborEstablishedSnomed, delivery.LaborInductionSnomed }, new[] { CodeSystemIds.SNOMED_CT });
+            var codesets = this.codeSetService.GetCodeSetByCode(new[] { delivery.LaborEstablishedSnomed, delivery.LaborInductionSnomed }, new[] { CodeSystems.SNOMED });
             foreach (var codeSet in codesets)
             {
                 foreach (var category in codeSet.QdmCategories)
                 {
                     switch (category)
                     {
-                        case QDMCategory.Assessment:
+                        case QdmCategoryType.Assessment:
                             yield return TranslateAssessment(delivery, codeSet);
                             break;
-                        case QDMCategory.Procedure:
+                        case QdmCategoryType.Procedure:
                             yield return CodeSetHelpers.CreateProcedurePerformed(
                                 delivery, codeSet, CodeSetHelpers.CreateProviderRef(delivery.Provider)
                             );
@@ -89,7 +89,7 @@ namespace Extractor.Core.Translators
 
         private AssessmentPerformedRef TranslateTimeOfDeliveryLoinc(VDeliveryNewborn newBorn, Provider provider)
         {
-            var codeSet = codeSetService.GetCodeSetByCode(newBorn.DateTimeDeliveryLoinc, new[] { CodeSystemIds.LOINC });
+            var codeSet = codeSetService.GetCodeSetByCode(newBorn.DateTimeDeliveryLoinc, new[] { CodeSystems.LOINC });
             if (codeSet != null)
             {
                 // For example, 2024-03-05 14:30:00 gives "20240305143000+0000". The offset text is
@@ -103,7 +103,7 @@ namespace Extractor.Core.Translators
 
         private AssessmentPerformedRef TranslateTimeOfDeliverySnomed(VDeliveryNewborn newBorn, Provider provider)
         {
-            var codeSet = codeSetService.GetCodeSetByCode(newBorn.DateTimeDeliverySnomed, new[] { CodeSystemIds.SNOMED_CT });
+            var codeSet = codeSetService.GetCodeSetByCode(newBorn.DateTimeDeliverySnomed, new[] { CodeSystems.SNOMED });
             var result = CodeSetHelpers.CreateResultRef("TS", newBorn.DateTimeDelivery.ToString("yyyyMMddHHmmss") + "+0000", "");
             var item = CodeSetHelpers.CreateAssessmentPerformed(newBorn, codeSet, result);
             return item;
@@ -111,7 +111,7 @@ namespace Extractor.Core.Translators
 
         private AssessmentPerformedRef TranslateEstimatedGestationalAgeLoinc(VDeliveryNewborn newBorn, Provider provider)
         {
-            var codeSet = codeSetService.GetCodeSetByCode(newBorn.EgaAtDeliveryLoinc, new[] { CodeSystemIds.LOINC });
+            var codeSet = codeSetService.GetCodeSetByCode(newBorn.EgaAtDeliveryLoinc, new[] { CodeSystems.LOINC });
             if (codeSet != null)
             {
                 var num = newBorn.EgaAtDelivery.FractionalWeekStringToDouble();
@@ -130,7 +130,7 @@ namespace Extractor.Core.Translators
 
         private AssessmentPerformedRef TranslateEstimatedGestationalAgeSnomed(VDeliveryNewborn newBorn, Provider provider)
         {
-            var codeSet = codeSetService.GetCodeSetByCode(newBorn.EgaAtDeliverySnomed, new[] { CodeSystemIds.SNOMED_CT });
+            var codeSet = codeSetService.GetCodeSetByCode(newBorn.EgaAtDeliverySnomed, new[] { CodeSystems.SNOMED });
             if (codeSet != null)
             {
                 var num = newBorn.EgaAtDelivery.FractionalWeekStringToDouble();
@@ -146,7 +146,7 @@ namespace Extractor.Core.Translators
 
         private DiagnosisRef TranslateDiagnosisEstimatedGestationalAgeSnomed(VDeliveryNewborn newBorn)
         {
-            var codeSet = codeSetService.GetCodeSetByCode(newBorn.EgaAtDeliverySnomed, new[] { CodeSystemIds.SNOMED_CT });
+            var codeSet = codeSetService.GetCodeSetByCode(newBorn.EgaAtDeliverySnomed, new[] { CodeSystems.SNOMED });
             if (codeSet != null)
             {
                 if (codeSet.ValueSets.Contains(Diagnosis_20to42PlusWeeks))

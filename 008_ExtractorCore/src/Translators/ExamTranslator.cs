@@ -61,7 +61,7 @@ namespace Extractor.Core.Translators
                                 {
                                     // The result is typed CD only when a value code exists.
                                     // Otherwise the assessment has no result.
-                                    resultCode = CodeSetHelpers.CreateResultRef(valueCode, type: "CD");
+                                    resultCode = CodeSetHelpers.CreateResultRef(valueCode, resultType: "CD");
                                 }
                                 yield return CodeSetHelpers.CreateAssessmentPerformed(exam, code, resultCode, CodeSetHelpers.CreateProviderRef(exam.Provider));
                                 break;

@@ -57,8 +57,8 @@ namespace Extractor.Core.Translators
 				}
 			}
 
-			var faceToFaceCodeRoots = codeSetService.GetCodeSetByCode(visit.FaceToFace, new List<string> { "2.16.840.1.113883.6.96" }).ToList();
-			var whereSeenCodeRoots = codeSetService.GetCodeSetByCode(visit.WhereSeen, new List<string> { "2.16.840.1.113883.6.96" }).ToList();
+			var faceToFaceCodeRoots = codeSetService.GetCodeSetByCode(visit.FaceToFace, new[] { "2.16.840.1.113883.6.96" }).ToList();
+			var whereSeenCodeRoots = codeSetService.GetCodeSetByCode(visit.WhereSeen, new[] { "2.16.840.1.113883.6.96" }).ToList();
 
 			// Where-seen codes in the "Transfer of Care" category never become encounters here.
 			// Union also removes duplicates across the two lists.
@@ -68,10 +68,10 @@ namespace Extractor.Core.Translators
 			_ = codes.RemoveAll(x => visit.ServiceCategory == "H" && CodeSets.BCQMDeactivatedCodes.Contains(x.Code));
 
 
-			var encounters = codes.Where(x => x.QdmCategories.Contains(CodeSets.Category.Encounter));
+			var encounters = codes.Where(x => x.QdmCategories.Contains(QdmCategoryType.Encounter));
 			// Every encounter created for this visit receives the same list of location
 			// participants.
-			var transferOfCare = codes.Where(x => x.QdmCategories.Contains(CodeSets.Category.TransferOfCare) || x.QdmCategories.Contains(CodeSets.Category.Attribute) || x.QdmCategories.Contains(CodeSets.Category.General)).ToList();
+			var transferOfCare = codes.Where(x => x.QdmCategories.Contains(QdmCategoryType.TransferOfCare) || x.QdmCategories.Contains(QdmCategoryType.Attribute) || x.QdmCategories.Contains(QdmCategoryType.General)).ToList();
 			var icuAdmission = visit.Admissions.FirstOrDefault(x => x.IsICU);
 			// Nothing is yielded for a visit that is not an encounter visit, whatever codes it
 			// carries.

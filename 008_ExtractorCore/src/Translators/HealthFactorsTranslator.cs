@@ -29,18 +29,18 @@ namespace Extractor.Core.Translators
 		{
 			if (!healthFactor.IsValid()) yield break;
 
-			var snomed = codeSetService.GetCodeSetByCode(healthFactor.Snomeds, new List<string> { "2.16.840.1.113883.6.96" });
-			var loinc = codeSetService.GetCodeSetByCode(healthFactor.Loincs, new List<string> { "2.16.840.1.113883.6.1" });
+			var snomed = codeSetService.GetCodeSetByCode(healthFactor.Snomeds, new[] { "2.16.840.1.113883.6.96" });
+			var loinc = codeSetService.GetCodeSetByCode(healthFactor.Loincs, new[] { "2.16.840.1.113883.6.1" });
 			var codes = snomed.Union(loinc).ToList();
 			// Only the first attribute or general code is used as the result for every assessment.
 			// Other such codes are ignored.
-			var attribute = codes.FirstOrDefault(x => x.QdmCategories.Any(a => a == CodeSets.Category.Attribute || a == CodeSets.Category.General));
+			var attribute = codes.FirstOrDefault(x => x.QdmCategories.Any(a => a == QdmCategoryType.Attribute || a == QdmCategoryType.General));
 			foreach (var code in codes)
 			{
 				// A code listed under Assessment more than once yields one event per listing.
 				foreach (var cat in code.QdmCategories)
 				{
-					if (cat == CodeSets.Category.Assessment)
+					if (cat == QdmCategoryType.Assessment)
 					{
 						yield return attribute == null
 							? healthFactor.CreateAssessmentPerformed(code, healthFactor.Provider.CreateProviderRef())

@@ -40,7 +40,7 @@ namespace Extractor.Core.Translators
 			{
 				//440655000    Transfer of patient from other critical access hospital(finding)
 				//SNOMED
-				var transfer = codeSetService.GetCodeSetByCode("440655000", new List<string> { StandardProfile.ValueSetOIDs.SNOMED });
+				var transfer = codeSetService.GetCodeSetByCode("440655000", new[] { CodeSystems.SNOMED });
 
 				if (transfer != null)
 				{

@@ -33,12 +33,12 @@ namespace Extractor.Core.Translators
 			// A missing discharge code, or one that has no code set, leaves each encounter's
 			// DischargeCode unchanged.
 			if (string.IsNullOrEmpty(hospitalization.DischargeSnomed)) return;
-			var codeSetRef = codeSetService.GetCodeSetByCode(hospitalization.DischargeSnomed, new List<string> { StandardProfile.ValueSetOIDs.SNOMED });
+			var codeSetRef = codeSetService.GetCodeSetByCode(hospitalization.DischargeSnomed, new[] { CodeSystems.SNOMED });
 			if (codeSetRef == null) return;
 
 			// Only attribute or general codes are applied. All encounters share one CodeSetRef
 			// instance.
-			if (codeSetRef.QdmCategories.Contains(CodeSets.Category.Attribute) || codeSetRef.QdmCategories.Contains(CodeSets.Category.General))
+			if (codeSetRef.QdmCategories.Contains(QdmCategoryType.Attribute) || codeSetRef.QdmCategories.Contains(QdmCategoryType.General))
 			{
 				var code = codeSetRef.CreateCodeSetRef();
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Cqm.Models.Qrda;
 using Extractor.Core.Domain;
-using Extractor.Core.Extracts;
 using Extractor.Core.Transforms;
 using Cqm.Services;
 using System.Linq;
@@ -37,11 +36,11 @@ namespace Extractor.Core.Translators
 			// codes are left unchanged.
 			var cvxCode = immunization.ImmunizationCode.PadLeft(2, '0');
 			var cvx = codeSetService.GetCodeSetByCode(new[] { cvxCode }, new[] { "2.16.840.1.113883.12.292" });
-			var snomed = codeSetService.GetCodeSetByCode(immunization.Snomeds, new List<string> { StandardProfile.ValueSetOIDs.SNOMED });
+			var snomed = codeSetService.GetCodeSetByCode(immunization.Snomeds, new[] { CodeSystems.SNOMED });
 			var codes = cvx.Union(snomed).ToList(); //combine cvx and snomed into one code list for immunizations
 			// The first attribute or general code becomes the result for every assessment emitted
 			// for this immunization.
-			var attribute = codes.FirstOrDefault(x => x.QdmCategories.Any(a => a == CodeSets.Category.Attribute || a == CodeSets.Category.General));
+			var attribute = codes.FirstOrDefault(x => x.QdmCategories.Any(a => a == QdmCategoryType.Attribute || a == QdmCategoryType.General));
 
 			// One code can yield several events, one for each matching category.
 			foreach (var code in codes)
@@ -50,15 +49,15 @@ namespace Extractor.Core.Translators
 				{
 					switch (cat)
 					{
-						case CodeSets.Category.Immunization:
+						case QdmCategoryType.Immunization:
 							yield return immunization.CreateImmunizationAdministered(code);
 							break;
 
-						case CodeSets.Category.Procedure:
+						case QdmCategoryType.Procedure:
 							yield return immunization.CreateProcedurePerformed(code, immunization.Provider.CreateProviderRef());
 							break;
 
-						case CodeSets.Category.Assessment:
+						case QdmCategoryType.Assessment:
 							if (attribute == null)
 							{
 								yield return immunization.CreateAssessmentPerformed(code, immunization.Provider.CreateProviderRef());

@@ -33,12 +33,12 @@ namespace Extractor.Core.Translators
 				yield break;
 			}
 
-			var codes = codeSetService.GetCodeSetByCode(infantFeeding.Snomeds, new List<string> { StandardProfile.ValueSetOIDs.SNOMED });
+			var codes = codeSetService.GetCodeSetByCode(infantFeeding.Snomeds, new[] { CodeSystems.SNOMED });
 			foreach (var code in codes)
 			{
 				foreach (var cat in code.QdmCategories)
 				{
-					if (cat == CodeSets.Category.Substance)
+					if (cat == QdmCategoryType.Substance)
 					{
 						yield return infantFeeding.CreateMedicationAdministered(code);
 					}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Cqm.Models.Qrda;
 using Extractor.Core.Domain;
-using Extractor.Core.Extracts;
 using Extractor.Core.Services;
 using Extractor.Core.Transforms;
 using Cqm.Services;
@@ -46,18 +45,18 @@ namespace Extractor.Core.Translators
 			//For newborn patients only, include LOINC 76516-4 (Estimated Gestational Age) as part of the code set for measurement 49051-6 (Gestational Age).
 			if (measurement.Loincs != null
 				&& measurement.Loincs.Count > 0
-				&& measurement.Loincs.Contains(CodeSystem.GestationalAge) && !measurement.Loincs.Contains(CodeSystem.EstimatedGestationalAge) && measurement.AgeInYear <= 2)
+				&& measurement.Loincs.Contains(CodeSets.EstimatedGestationalAge) && !measurement.Loincs.Contains(CodeSets.GestationalAgeAtBirth) && measurement.AgeInYear <= 2)
 			{
 				// Mutates measurement.Loincs in place, so the added code persists on the caller's
 				// object.
-				measurement.Loincs.Add(CodeSystem.EstimatedGestationalAge);
+				measurement.Loincs.Add(CodeSets.GestationalAgeAtBirth);
 			}
 
-			var snomed = codeSetService.GetCodeSetByCode(measurement.Snomeds, new List<string> { StandardProfile.ValueSetOIDs.SNOMED });
-			var loinc = codeSetService.GetCodeSetByCode(measurement.Loincs, new List<string> { StandardProfile.ValueSetOIDs.LONIC });
+			var snomed = codeSetService.GetCodeSetByCode(measurement.Snomeds, new[] { CodeSystems.SNOMED });
+			var loinc = codeSetService.GetCodeSetByCode(measurement.Loincs, new[] { CodeSystems.LOINC });
 			var codes = snomed.Union(loinc).ToList();
 			var attributeList = new List<CodeRootRef>();
-			var attributes = codes.Where(x => x.QdmCategories.Any(a => a == CodeSets.Category.Attribute || a == CodeSets.Category.General)).ToList();
+			var attributes = codes.Where(x => x.QdmCategories.Any(a => a == QdmCategoryType.Attribute || a == QdmCategoryType.General)).ToList();
 			attributes.ForEach(x => attributeList.Add(x));
 			// Attribute and general codes are excluded from the loop and are only used as results.
 			// The first one found becomes the result for every event.
@@ -68,25 +67,25 @@ namespace Extractor.Core.Translators
 				{
 					switch (cat)
 					{
-						case CodeSets.Category.Assessment:
+						case QdmCategoryType.Assessment:
 							{
 								yield return TranslateAssessmentPerformed(measurement, attribute, code);
 								break;
 							}
-						case CodeSets.Category.Intervention:
+						case QdmCategoryType.Intervention:
 							yield return measurement.CreateInterventionPerformed(code, attribute, measurement.Provider.CreateProviderRef());
 							break;
 
-						case CodeSets.Category.PhysicalExam:
+						case QdmCategoryType.PhysicalExam:
 							yield return TranslatePhysicalExam(measurement, code);
 							break;
 
-						case CodeSets.Category.DiagnosticStudy:
+						case QdmCategoryType.DiagnosticStudy:
 							yield return measurement.CreateDiagnosticStudyPerformed(code, GetResultRef(measurement.Value, measurementTypeService.GetMeasurementTypeUnit(measurement.TypeCode)));
 							break;
 
 						//Used for CMS909 and CMS910 only
-						case CodeSets.Category.ConditionDiagnosisProblem:
+						case QdmCategoryType.Problem:
 							// Diagnosis codes outside these two value sets are dropped without
 							// producing an event.
 							if (code.ValueSets.Contains(AssessmentPerformed_AbnormalPresentation) ||
@@ -95,13 +94,13 @@ namespace Extractor.Core.Translators
 								yield return measurement.CreateDiagnosisRef(code);
 							}
 							break;
-						case CodeSets.Category.Procedure:
+						case QdmCategoryType.Procedure:
 							yield return measurement.CreateProcedurePerformed(code);
 							break;
 
 
 						//An Attribute Category on the code should not generate a clinical statement
-						case CodeSets.Category.Attribute:
+						case QdmCategoryType.Attribute:
 							break;
 
 					}
@@ -153,7 +152,7 @@ namespace Extractor.Core.Translators
 					{
 						// The "##.####" format keeps up to four decimals and drops trailing zeros,
 						// for example 38.5 becomes "38.5".
-						result = CodeSetHelpers.CreateResultRef(StandardProfile.ResultTypes.PhysicalQuantity, ((double)result2).ToString("##.####"), "weeks");
+						result = CodeSetHelpers.CreateResultRef("PQ", ((double)result2).ToString("##.####"), "weeks");
 					}
 				}
 
@@ -188,15 +187,15 @@ namespace Extractor.Core.Translators
 				bpMeasurements = msr.Value.Split('/');
 				switch (code.Code)
 				{
-					case CodeSets.MeasurementCode.Systolic:
+					case CodeSets.SystolicBloodPressure:
 						result.Value = bpMeasurements[0];
-						result.ResultType = StandardProfile.ResultTypes.PhysicalQuantity;
+						result.ResultType = "PQ";
 						break;
-					case CodeSets.MeasurementCode.Diastolic:
+					case CodeSets.DiastolicBloodPressure:
 						// A value with no "/" leaves bpMeasurements with a single element, so
 						// indexing [1] throws.
 						result.Value = bpMeasurements[1];
-						result.ResultType = StandardProfile.ResultTypes.PhysicalQuantity;
+						result.ResultType = "PQ";
 						break;
 				}
 			}
@@ -214,7 +213,7 @@ namespace Extractor.Core.Translators
 					// ReSharper disable once PossibleInvalidOperationException
 					result.Value = Math.Round((double)weight, 2).ToString(System.Globalization.CultureInfo.InvariantCulture);
 					result.Unit = "g";
-					result.ResultType = StandardProfile.ResultTypes.PhysicalQuantity;
+					result.ResultType = "PQ";
 				}
 			}
 

@@ -1,6 +1,7 @@
 using Extractor.Core.Domain;
 using Cqm.Models.Qrda;
 using Cqm.Services;
+using Extractor.Core.Transforms;
 using static Extractor.Core.Transforms.CodeSetHelpers;
 
 namespace Extractor.Core.Translators
@@ -39,7 +40,7 @@ namespace Extractor.Core.Translators
             foreach (var category in code.QdmCategories)
             {
                 if (category == "Medication")
-                    yield return CreateMedicationOrder(nonVerifiedOrder, code);
+                    yield return CodeSetHelpers.CreateMedicationOrder(nonVerifiedOrder, code);
             }
         }       
     }

@@ -1,6 +1,7 @@
 using Extractor.Core.Domain;
 using Cqm.Models.Qrda;
 using Cqm.Services;
+using Extractor.Core.Transforms;
 using static Extractor.Core.Transforms.CodeSetHelpers;
 
 namespace Extractor.Core.Translators
@@ -46,10 +47,10 @@ namespace Extractor.Core.Translators
                     switch (category)
                     {
                         case "Diagnostic Study":
-                            yield return CreateDiagnosticStudyPerformed(vCpt, code);
+                            yield return CodeSetHelpers.CreateDiagnosticStudyPerformed(vCpt, code);
                             break;
                         case "Procedure":
-                            yield return CreateProcedurePerformed(vCpt, code, CreateProviderRef(vCpt.Provider));
+                            yield return CodeSetHelpers.CreateProcedurePerformed(vCpt, code, CodeSetHelpers.CreateProviderRef(vCpt.Provider));
                             break;
                         case "Encounter":
                             // Encounter events are only produced for encounter visits; other
@@ -60,9 +61,9 @@ namespace Extractor.Core.Translators
                             // An end time is passed only when the visit has one, so an open visit
                             // gets an encounter with no end.
                             var encounter = vCpt.Visit?.High == null ?
-                                CreateEncounterPerformed(vCpt,
-                                code, CreateEncounterClass(vCpt.Visit), null) :
-                                CreateEncounterPerformed(vCpt, code, CreateEncounterClass(vCpt.Visit), null, vCpt.Visit.High.Value);
+                                CodeSetHelpers.CreateEncounterPerformed(vCpt,
+                                code, CodeSetHelpers.CreateEncounterClass(vCpt.Visit), null) :
+                                CodeSetHelpers.CreateEncounterPerformed(vCpt, code, CodeSetHelpers.CreateEncounterClass(vCpt.Visit), null, vCpt.Visit.High.Value);
                             
                             // Without a visit, Virtual keeps whatever value
                             // CreateEncounterPerformed gave it.

@@ -44,10 +44,10 @@ public class PatientAdmissionTranslator
                 // when the resolved set is in the ATTRIBUTE or GENERAL category.
                 var code = _codeMapper.DischargeCodeMap(admission.DischargeCode);
                 if (!string.IsNullOrEmpty(code)) {
-                    var dischargeCode = _codeSetService.GetCodeSetByCode(code, Constants.CodesystemOid.SNOMED_OID);
+                    var dischargeCode = _codeSetService.GetCodeSetByCode(code, CodeSystems.SNOMED);
                     if (dischargeCode != null) {
-                        if (dischargeCode.QdmCategories.Contains(Constants.QdmCategoryNames.ATTRIBUTE)
-                            || dischargeCode.QdmCategories.Contains(Constants.QdmCategoryNames.GENERAL)) {
+                        if (dischargeCode.QdmCategories.Contains(QdmCategoryType.Attribute)
+                            || dischargeCode.QdmCategories.Contains(QdmCategoryType.General)) {
                             var discharge = CodeSetHelpers.CreateCodeSetRef(dischargeCode);
                             encounter.DischargeCode = discharge;
                         }
@@ -68,10 +68,10 @@ public class PatientAdmissionTranslator
             if (admission.IsDischarged && !string.IsNullOrEmpty(admission.DischargeCode)) {
                 var code = _codeMapper.DischargeCodeMap(admission.DischargeCode);
                 if (!string.IsNullOrEmpty(code)) {
-                    var dischargeCode = _codeSetService.GetCodeSetByCode(code, Constants.CodesystemOid.SNOMED_OID);
+                    var dischargeCode = _codeSetService.GetCodeSetByCode(code, CodeSystems.SNOMED);
                     if (dischargeCode != null) {
-                        if (dischargeCode.QdmCategories.Contains(Constants.QdmCategoryNames.ATTRIBUTE)
-                            || dischargeCode.QdmCategories.Contains(Constants.QdmCategoryNames.GENERAL)) {
+                        if (dischargeCode.QdmCategories.Contains(QdmCategoryType.Attribute)
+                            || dischargeCode.QdmCategories.Contains(QdmCategoryType.General)) {
                             var discharge = CodeSetHelpers.CreateCodeSetRef(dischargeCode);
                             encounter.DischargeCode = discharge;
                         }
@@ -90,7 +90,7 @@ public class PatientAdmissionTranslator
     {
         var code = _codeSetService.GetCodeSetByCode(
             "448951000124107",
-            Constants.CodesystemOid.SNOMED_OID);
+            CodeSystems.SNOMED);
         if (code != null) {
             var result = CodeSetHelpers.CreateEncounterPerformed(
                 admission,
@@ -107,7 +107,7 @@ public class PatientAdmissionTranslator
     {
         var code = _codeSetService.GetCodeSetByCode(
             "110468005",
-            Constants.CodesystemOid.SNOMED_OID);
+            CodeSystems.SNOMED);
         if (code != null) {
             var result = CodeSetHelpers.CreateEncounterPerformed(
                 admission,

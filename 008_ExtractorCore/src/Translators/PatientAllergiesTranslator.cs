@@ -1,6 +1,7 @@
 using Extractor.Core.Domain;
 using Cqm.Models.Qrda;
 using Cqm.Services;
+using Extractor.Core.Transforms;
 using static Extractor.Core.Transforms.CodeSetHelpers;
 using Extractor.Core.Services;
 
@@ -57,7 +58,7 @@ namespace Extractor.Core.Translators
                             yield return CreateAdverseEvent(allergy, code);
                             break;
                         case "Condition/Diagnosis/Problem":
-                            yield return CreateDiagnosisRef(allergy, code);
+                            yield return CodeSetHelpers.CreateDiagnosisRef(allergy, code);
                             break;
                         // Categories other than the three listed produce no event.
                         default:

@@ -1,6 +1,7 @@
 using Extractor.Core.Domain;
 using Cqm.Models.Qrda;
 using Cqm.Services;
+using Extractor.Core.Transforms;
 using static Extractor.Core.Transforms.CodeSetHelpers;
 using Extractor.Core.Services;
 
@@ -75,7 +76,7 @@ namespace Extractor.Core.Translators
                                 yield return CreateAllergyIntolerance(contraindication, code);
                                 break;
                             case "Condition/Diagnosis/Problem":
-                                yield return CreateDiagnosisRef(contraindication, code);
+                                yield return CodeSetHelpers.CreateDiagnosisRef(contraindication, code);
                                 break;
                             default:
                                 break;

@@ -1,6 +1,7 @@
 using Cqm.Models.Qrda;
 using Cqm.Services;
 using Extractor.Core.Domain;
+using Extractor.Core.Transforms;
 using static Extractor.Core.Transforms.CodeSetHelpers;
 
 namespace Extractor.Core.Translators
@@ -44,7 +45,7 @@ namespace Extractor.Core.Translators
                 // Weight is sent as a physical quantity in grams. The text is only trimmed, so a
                 // value such as " 3250 " becomes "3250".
                 var result = CreateResultRef("PQ", patient.BirthWeightInGrams.Trim(), "g");
-                var assessmentPerf = CreateAssessmentPerformed(patient, code, result, null);
+                var assessmentPerf = CodeSetHelpers.CreateAssessmentPerformed(patient, code, result, null);
                 return assessmentPerf;
             }
             return null;
@@ -57,7 +58,7 @@ namespace Extractor.Core.Translators
             {
                 // Gestational age is sent trimmed, as a physical quantity in weeks.
                 var result = CreateResultRef("PQ", patient.GestationalAgeWeeks.Trim(), "weeks");
-                var assessmentPerf = CreateAssessmentPerformed(patient, code, result, null);
+                var assessmentPerf = CodeSetHelpers.CreateAssessmentPerformed(patient, code, result, null);
                 return assessmentPerf;
             }
             return null;
@@ -74,7 +75,7 @@ namespace Extractor.Core.Translators
                 {
                     SourceId = $"{patient.Id}||{Guid.NewGuid()}",
                     EffectiveTime = new DateRangeRef() { Low = patient.DateOfDeath.Value },
-                    ActivityCode = CreateCodeSetRef(code),
+                    ActivityCode = CodeSetHelpers.CreateCodeSetRef(code),
                     Template = "2.16.840.1.113883.10.20.24.3.54"
                 };
                 return death;

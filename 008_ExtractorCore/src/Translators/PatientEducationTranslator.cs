@@ -1,6 +1,7 @@
 using Extractor.Core.Domain;
 using Cqm.Models.Qrda;
 using Cqm.Services;
+using Extractor.Core.Transforms;
 using static Extractor.Core.Transforms.CodeSetHelpers;
 
 namespace Extractor.Core.Translators
@@ -44,11 +45,11 @@ namespace Extractor.Core.Translators
                     switch (category)
                     {
                         case "Intervention":
-                            yield return CreateInterventionPerformed(patientEducation, code, CreateProviderRef(patientEducation.Provider));
-                            yield return CreateInterventionOrder(patientEducation, code, CreateProviderRef(patientEducation.Provider));
+                            yield return CodeSetHelpers.CreateInterventionPerformed(patientEducation, code, CodeSetHelpers.CreateProviderRef(patientEducation.Provider));
+                            yield return CodeSetHelpers.CreateInterventionOrder(patientEducation, code, CodeSetHelpers.CreateProviderRef(patientEducation.Provider));
                             break;
                         case "Communication":
-                            yield return CreateCommunicationPerformed(patientEducation, code);
+                            yield return CodeSetHelpers.CreateCommunicationPerformed(patientEducation, code);
                             break;
                     }
                 }

@@ -37,18 +37,18 @@ public class PatientMedicationOrderTranslator
         if (!string.IsNullOrEmpty(medOrder.RxNorm)) {
             code = _codeSetService.GetCodeSetByCode(
                 medOrder.RxNorm,
-                Constants.CodesystemOid.RXNORM_OID);
+                CodeSystems.RXNORM);
         } else if (!string.IsNullOrEmpty(medOrder.Rxcui)) {
             code = _codeSetService.GetCodeSetByCode(
                 medOrder.Rxcui,
-                Constants.CodesystemOid.RXNORM_OID);
+                CodeSystems.RXNORM);
         }
 
         CodeRootRef medRoute = null;
         if (!string.IsNullOrEmpty(medOrder.RouteSNOMED)) {
             medRoute = _codeSetService.GetCodeSetByCode(
                 medOrder.RouteSNOMED,
-                Constants.CodesystemOid.SNOMED_OID);
+                CodeSystems.SNOMED);
         }
 
         // The route lookup above still runs when no medication code resolved; without a code
@@ -60,7 +60,7 @@ public class PatientMedicationOrderTranslator
         // One event is produced for each MEDICATION entry in QdmCategories, so a duplicated
         // category yields duplicate events.
         foreach (var category in code.QdmCategories) {
-            if (category == Constants.QdmCategoryNames.MEDICATION) {
+            if (category == QdmCategoryType.Medication) {
                 var result = CodeSetHelpers.CreateMedicationOrder(medOrder, code);
                 result.Supply = medOrder.Quantity;
                 result.DaysSupply = medOrder.Supply;

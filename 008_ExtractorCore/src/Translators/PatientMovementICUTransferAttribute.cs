@@ -30,7 +30,7 @@ public class PatientMovementICUTransferAttribute : IEncounterAttributes<PatientA
         if (admission.IsICUTransfer) {
             var unitCode = _codeSetService.GetCodeSetByCode(
                 "309904001",
-                Constants.CodesystemOid.SNOMED_OID);
+                CodeSystems.SNOMED);
             // Encounters that already carry a 309904001 participant are skipped so the ICU
             // location is not added twice by this block.
             var matchedEncounters = encounters
@@ -39,7 +39,7 @@ public class PatientMovementICUTransferAttribute : IEncounterAttributes<PatientA
                             && z.Participants.All(p => p.ActivityCode.Code != "309904001"));
             foreach (var encounter in matchedEncounters) {
                 if (unitCode != null) {
-                    var codeset = CodeSetHelpers.CreateParticipantRef(admission, unitCode, Constants.ParticipationTypeRoles.LOC);
+                    var codeset = CodeSetHelpers.CreateParticipantRef(admission, unitCode, "LOC");
                     // The participant takes its times from the first ICU movement; with no such
                     // movement its times are left as created.
                     var move = admission.Movements?.FirstOrDefault(m => m.IsICU);
@@ -58,13 +58,13 @@ public class PatientMovementICUTransferAttribute : IEncounterAttributes<PatientA
         if (!string.IsNullOrEmpty(admission.HSLOC)) {
             var unitCode = _codeSetService.GetCodeSetByCode(
                 admission.HSLOC,
-                Constants.CodesystemOid.SNOMED_OID);
+                CodeSystems.SNOMED);
             var matchedEncounters = encounters.Where(z =>
                 z.ActivityCode.Code == "32485007"
                 || z.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.666.5.307"));
             foreach (var encounter in matchedEncounters) {
                 if (unitCode != null) {
-                    encounter.Participants.Add(CodeSetHelpers.CreateParticipantRef(admission, unitCode, Constants.ParticipationTypeRoles.LOC));
+                    encounter.Participants.Add(CodeSetHelpers.CreateParticipantRef(admission, unitCode, "LOC"));
                 }
             }
         }
@@ -75,13 +75,13 @@ public class PatientMovementICUTransferAttribute : IEncounterAttributes<PatientA
         if (move2 != null && !string.IsNullOrEmpty(move2.HSLOC)) {
             var unitCode = _codeSetService.GetCodeSetByCode(
                 move2.HSLOC,
-                Constants.CodesystemOid.HospitalServicesLocation_OID);
+                CodeSystems.HSLOC);
             var matchedEncounters = encounters.Where(z =>
                 z.ActivityCode.Code == "32485007"
                 || z.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.666.5.307"));
             foreach (var encounter in matchedEncounters) {
                 if (unitCode != null) {
-                    encounter.Participants.Add(CodeSetHelpers.CreateParticipantRef(move2, unitCode, Constants.ParticipationTypeRoles.LOC));
+                    encounter.Participants.Add(CodeSetHelpers.CreateParticipantRef(move2, unitCode, "LOC"));
                 }
             }
         }

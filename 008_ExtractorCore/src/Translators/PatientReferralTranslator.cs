@@ -39,7 +39,7 @@ public class PatientReferralTranslator
         if (!string.IsNullOrEmpty(referral.ReferralSnomed)) {
             var referralCode = _codeSetService.GetCodeSetByCode(
                 referral.ReferralSnomed,
-                Constants.CodesystemOid.SNOMED_OID);
+                CodeSystems.SNOMED);
             // If the referral code does not resolve, the whole referral is dropped, including the
             // communication part.
             if (referralCode == null) {
@@ -47,7 +47,7 @@ public class PatientReferralTranslator
             }
 
             foreach (var category in referralCode.QdmCategories) {
-                if (category == Constants.QdmCategoryNames.INTERVENTION) {
+                if (category == QdmCategoryType.Intervention) {
                     var referralResult = CodeSetHelpers.CreateInterventionPerformed(referral, referralCode, CodeSetHelpers.CreateProviderRef(referral.Provider));
                     // If several INTERVENTION categories are present, the last intervention's
                     // SourceId becomes the fulfillment reference.
@@ -62,13 +62,13 @@ public class PatientReferralTranslator
         if (!string.IsNullOrEmpty(referral.ClinicalTermSnomed)) {
             var referralCode = _codeSetService.GetCodeSetByCode(
                 referral.ClinicalTermSnomed,
-                Constants.CodesystemOid.SNOMED_OID);
+                CodeSystems.SNOMED);
             if (referralCode == null) {
                 yield break;
             }
 
             foreach (var category in referralCode.QdmCategories) {
-                if (category == Constants.QdmCategoryNames.COMMUNICATION) {
+                if (category == QdmCategoryType.Communication) {
                     var communication = CodeSetHelpers.CreateCommunicationPerformed(
                         referral,
                         referralCode,

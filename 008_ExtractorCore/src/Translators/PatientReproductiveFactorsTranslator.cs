@@ -39,7 +39,7 @@ public class PatientReproductiveFactorsTranslator
                 factor.FullTermBirthsLoinc,
                 factor.EddLoinc,
             },
-            Constants.CodesystemOid.LOINC_OID);
+            CodeSystems.LOINC);
 
         if (!string.IsNullOrEmpty(factor.PrematureBirthsLoinc)) {
             var code = codes.FirstOrDefault(c => c.Code == factor.PrematureBirthsLoinc);
@@ -48,7 +48,7 @@ public class PatientReproductiveFactorsTranslator
                 // the time is still the default DateTime, that item is skipped.
                 var time = factor.PrematureBirthsUpdated.HasValue ? factor.PrematureBirthsUpdated.Value : factor.ObtainedDate;
                 if (time != default(DateTime)) {
-                    var value = new ResultRef { ResultType = Constants.ResultTypes.INT, Value = factor.PrematureBirths.ToString() };
+                    var value = new ResultRef { ResultType = "INT", Value = factor.PrematureBirths.ToString() };
                     yield return CodeSetHelpers.CreateAssessmentPerformedRef(factor, code, time, value);
                 }
             }
@@ -61,7 +61,7 @@ public class PatientReproductiveFactorsTranslator
                     ? factor.FullTermBirthsUpdated.Value
                     : factor.ObtainedDate;
                 if (time != default(DateTime)) {
-                    var value = new ResultRef { ResultType = Constants.ResultTypes.INT, Value = factor.FullTermBirths.ToString() };
+                    var value = new ResultRef { ResultType = "INT", Value = factor.FullTermBirths.ToString() };
                     yield return CodeSetHelpers.CreateAssessmentPerformedRef(factor, code, time, value);
                 }
             }
@@ -75,7 +75,7 @@ public class PatientReproductiveFactorsTranslator
                     ? factor.TotalPregUpdated.Value
                     : factor.ObtainedDate;
                 if (time != default(DateTime)) {
-                    var value = new ResultRef { ResultType = Constants.ResultTypes.INT, Value = factor.TotalParity.ToString() };
+                    var value = new ResultRef { ResultType = "INT", Value = factor.TotalParity.ToString() };
                     yield return CodeSetHelpers.CreateAssessmentPerformedRef(factor, code, time, value);
                 }
             }
@@ -87,7 +87,7 @@ public class PatientReproductiveFactorsTranslator
                 // Gravida is always dated by ObtainedDate.
                 var time = factor.ObtainedDate;
                 if (time != default(DateTime)) {
-                    var value = new ResultRef { ResultType = Constants.ResultTypes.INT, Value = factor.TotalPregnancies.ToString() };
+                    var value = new ResultRef { ResultType = "INT", Value = factor.TotalPregnancies.ToString() };
                     yield return CodeSetHelpers.CreateAssessmentPerformedRef(factor, code, time, value);
                 }
             }
@@ -110,7 +110,7 @@ public class PatientReproductiveFactorsTranslator
                 if (time != default(DateTime)) {
                     // The timestamp is written in UTC form with no conversion, for example
                     // 2024-03-01 08:30 becomes "20240301083000+0000".
-                    var value = CodeSetHelpers.CreateResultRef(Constants.ResultTypes.TS, time.ToString("yyyyMMddHHmmss") + "+0000", "");
+                    var value = CodeSetHelpers.CreateResultRef("TS", time.ToString("yyyyMMddHHmmss") + "+0000", "");
                     yield return CodeSetHelpers.CreateAssessmentPerformedRef(
                         factor,
                         code,

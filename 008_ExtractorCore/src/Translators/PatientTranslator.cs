@@ -1,6 +1,5 @@
 using System;
 using Cqm.Models.Qrda;
-using Cqm.Models.Qrda.Literal;
 using Extractor.Core.Domain;
 using Extractor.Core.Models;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Cqm.Models.Qrda;
-using Cqm.Models.Qrda.Literal;
 using Cqm.Models.Vsac;
 using Cqm.Services;
 using Extractor.Core.Domain;

@@ -1,7 +1,6 @@
 using Cqm.Models.Qrda;
 using Cqm.Services;
 using Extractor.Core.Domain;
-using Extractor.Core.Extracts;
 using System.Collections.Generic;
 using System.Linq;
 using Extractor.Core.Transforms;
@@ -36,11 +35,11 @@ namespace Extractor.Core.Translators
 		{
 			if (!string.IsNullOrEmpty(visit.HSLOCCode) && encounters.Any())
 			{
-				var transfer = codeSetService.GetCodeSetByCode(visit.HSLOCCode, new List<string> { CodeSystem.HSLOC });
+				var transfer = codeSetService.GetCodeSetByCode(visit.HSLOCCode, new[] { CodeSystems.HSLOC });
 
 				if (transfer != null)
 				{
-					foreach (var encounter in encounters.Where(ev => ev.Template == StandardProfile.TemplateIds.EncounterPerformed))
+					foreach (var encounter in encounters.Where(ev => ev.Template == Constants.Encounter.Performed))
 					{
 						encounter.Participants.Add(visit.CreateParticipantRef(transfer, "LOC"));
 					}

@@ -38,7 +38,7 @@ namespace Extractor.Infrastructure.Services
             return targets.First();
         }
 
-        public List<( string input, string output )> GetAllLabUnits()
+        public List<(string UnitDecimal, string UnitString)> GetAllLabUnits()
         {
             var targets = this.root.Descendants( "LabUnit" )
                 .Select( x => ( input: x.Element( "input" ).Value, output: x.Element( "output" ).Value ) )
