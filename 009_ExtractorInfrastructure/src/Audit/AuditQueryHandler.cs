@@ -90,19 +90,19 @@ public class AuditQueryHandler : IRequestHandler<AuditQuery, QueryResult<AuditEv
         {
             switch (request.SortBy)
             {
-                case AuditQuerySort.EventDateTimeDesc:
+                case AuditQuerySort.TimeDescending:
                     query.Append(" ORDER BY EventDateTime DESC");
                     break;
-                case AuditQuerySort.EventDateTimeAsc:
+                case AuditQuerySort.TimeAscending:
                     query.Append(" ORDER BY EventDateTime ASC");
                     break;
-                case AuditQuerySort.CategoryAsc:
+                case AuditQuerySort.Category:
                     query.Append(" ORDER BY Category ASC");
                     break;
-                case AuditQuerySort.TypeAsc:
+                case AuditQuerySort.Type:
                     query.Append(" ORDER BY Type ASC");
                     break;
-                case AuditQuerySort.EventAsc:
+                case AuditQuerySort.Event:
                     query.Append(" ORDER BY Event ASC");
                     break;
                 default:

@@ -35,7 +35,7 @@ namespace Extractor.Infrastructure.Services
             _tenantProvider = tenantProvider;
             _tenantService = tenantService;
             string _tenantId = _tenantProvider.GetTenant();
-            if (_tenantService.GetTenant(_tenantId).Server.ReportingProgram == ReportingProgram.UDS)
+            if (_tenantService.GetTenant(_tenantId).Server.ReportingProgram == ReportingProgram.UDSPlus)
                 ReferenceDBReadOnly = $"Data Source={env.ContentRootPath}/data/reference-uds.sqlite;Mode=ReadOnly;Cache=Shared";
             else
                 ReferenceDBReadOnly = $"Data Source={env.ContentRootPath}/data/reference.sqlite;Mode=ReadOnly;Cache=Shared";
@@ -125,7 +125,7 @@ namespace Extractor.Infrastructure.Services
             _tenantProvider = tenantProvider;
             _tenantService = tenantService;
             string _tenantId = _tenantProvider.GetTenant();
-            if (_tenantService.GetTenant(_tenantId).Server.ReportingProgram == ReportingProgram.UDS)
+            if (_tenantService.GetTenant(_tenantId).Server.ReportingProgram == ReportingProgram.UDSPlus)
                 ReferenceDBReadOnly = $"Data Source={env.ContentRootPath}/data/reference-uds.sqlite;Mode=ReadOnly;Cache=Shared";
             else
                 ReferenceDBReadOnly = $"Data Source={env.ContentRootPath}/data/reference.sqlite;Mode=ReadOnly;Cache=Shared";
@@ -196,8 +196,7 @@ namespace Extractor.Infrastructure.Services
         private readonly SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
         public SqliteSettingsService(IWebHostEnvironment env)
         {
-            // This path is built with backslashes, while the other services use forward slashes.
-            settingsDB = $"Data Source={env.ContentRootPath}\\data\\settings.sqlite;Cache=Shared";
+            settingsDB = $"Data Source={env.ContentRootPath}/data/settings.sqlite;Cache=Shared";
             EnsureSettingDBSetup();
         }
         private void EnsureSettingDBSetup()
