@@ -16,6 +16,7 @@ public static class HostConfiguration
         Directory.CreateDirectory(Path.Combine(builder.Environment.ContentRootPath, "data"));
         builder.Services.AddBackgroundQueues();
         builder.Services.AddCqmServices();
+        builder.Services.AddParsers();
         return builder;
     }
 

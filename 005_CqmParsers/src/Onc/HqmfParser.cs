@@ -412,7 +412,7 @@ public class HqmfParser : ParserBase
         hqmf.IDUR = PullMeasureAttribute(attributes,"IDUR");
         hqmf.STRAT = PullMeasureAttribute(attributes, "STRAT");
         // Scoring is required: if no attribute is coded MSRSCORE, FirstOrDefault returns null and
-        // the chained ElementNS call throws. An unrecognised code maps to Unassigned.
+        // the chained ElementNS call throws. An unrecognised code maps to None.
         var scoring = attributes
             .FirstOrDefault(mat => mat.ElementNS("code")?.Attribute("code") is not null && mat.ElementNS("code")?.Attribute("code")?.Value == "MSRSCORE")
             .ElementNS("value").AttributeNS("code").Value;
@@ -431,7 +431,7 @@ public class HqmfParser : ParserBase
                 hqmf.Scoring = MeasureScoring.Cohort;
                 break;
             default:
-                hqmf.Scoring = MeasureScoring.Unassigned;
+                hqmf.Scoring = MeasureScoring.None;
                 break;
         }
     }

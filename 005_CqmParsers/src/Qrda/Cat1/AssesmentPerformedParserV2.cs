@@ -1,5 +1,4 @@
 using Cqm.Models.Qrda;
-using Cqm.Models.Qrda.DataTypes;
 using System.Xml.Linq;
 using Cqm.Services;
 using Microsoft.Extensions.Logging;

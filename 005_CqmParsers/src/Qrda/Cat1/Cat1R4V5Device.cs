@@ -1,7 +1,6 @@
 using System.Xml.Linq;
 
 using Cqm.Models.Qrda;
-using Cqm.Models.Qrda.DataTypes;
 using Cqm.Services;
 using static Cqm.Parsers.Qrda.Cat1.Cat1R4Constants;
 

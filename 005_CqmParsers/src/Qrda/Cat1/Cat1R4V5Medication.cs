@@ -34,26 +34,26 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         /// </summary>
         public void LoadMedicationOrders(Cat1RootRef doc, XElement section) {
             foreach (XElement entryXml in section.ElementsNS(EEntry).ElementsNS(ESubstanceAdministration)
-                .Where(e => e.ElementsNS(Cat1R4Constants.TemplateId).Any(t =>
-                    t.Attribute(Cat1R4Constants.Root).Value == VMedicationOrderRootId))) {
+                .Where(e => e.ElementsNS(Cat1R4Constants.ETemplateId).Any(t =>
+                    t.Attribute(Cat1R4Constants.ARoot).Value == VMedicationOrderRootId))) {
 
                 var resultMedication = new MedicationRef();
 
-                var idXml = entryXml.ElementsNS(Cat1R4Constants.Id)
-                    .Where(e => e.Attribute(Cat1R4Constants.Root).Value == "1.3.6.1.4.1.115").FirstOrDefault();
+                var idXml = entryXml.ElementsNS(Cat1R4Constants.EId)
+                    .Where(e => e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
                 resultMedication.SourceId =
-                    idXml.Attribute(Cat1R4Constants.Extension).Value;
+                    idXml.Attribute(Cat1R4Constants.AExtension).Value;
                 // Template is the first templateId whose root differs from the order root. If no
                 // such templateId exists, First throws.
                 resultMedication.Template =
-                    entryXml.ElementsNS(Cat1R4Constants.TemplateId).Where(t =>
-                        t.Attribute(Cat1R4Constants.Root).Value != VMedicationOrderRootId).First()
-                            .Attribute(Cat1R4Constants.Root).Value;
+                    entryXml.ElementsNS(Cat1R4Constants.ETemplateId).Where(t =>
+                        t.Attribute(Cat1R4Constants.ARoot).Value != VMedicationOrderRootId).First()
+                            .Attribute(Cat1R4Constants.ARoot).Value;
                 LoadNegation(entryXml, resultMedication);
 
-                if (entryXml.ElementNS(Cat1R4Constants.Text) != null)
+                if (entryXml.ElementNS(Cat1R4Constants.EText) != null)
                 {
-                    resultMedication.Text = entryXml.ElementNS(Cat1R4Constants.Text).Value;
+                    resultMedication.Text = entryXml.ElementNS(Cat1R4Constants.EText).Value;
                 }
 
                 var productXml = entryXml.ElementNS(EConsumable);
@@ -62,33 +62,33 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                 if (resultMedication.ActivityCode != null) {
                     // Only an effectiveTime typed IVL_TS gives the date range. A PIVL_TS sibling
                     // holds frequency, not dates, so it is skipped here.
-                    var effectiveTimeXml = entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.Type) != null && x.AttributeNS(Cat1R4Constants.Type).Value == MedEffTimeType).FirstOrDefault();
+                    var effectiveTimeXml = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.AType) != null && x.AttributeNS(Cat1R4Constants.AType).Value == MedEffTimeType).FirstOrDefault();
 
                     if (effectiveTimeXml != null) {
                         resultMedication.EffectiveTime = LoadDateRange(effectiveTimeXml);
                     }
-                    var medFreqXml = entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.Type) != null && x.AttributeNS(Cat1R4Constants.Type).Value == MedEffTimeTypePeriod).FirstOrDefault();
+                    var medFreqXml = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.AType) != null && x.AttributeNS(Cat1R4Constants.AType).Value == MedEffTimeTypePeriod).FirstOrDefault();
                     // The period is read only when period has a value attribute. double.Parse uses
                     // the current culture, so "0.5" can parse differently or fail under a culture
                     // that uses a comma decimal separator. Example: value="6" unit="h" gives
                     // Period 6, Unit "h".
-                    if (medFreqXml != null && medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Value) != null) {
-                        resultMedication.Period = new MedicationPeriod() { Period = double.Parse(medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Value).Value), Unit = medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Unit).Value };
+                    if (medFreqXml != null && medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AValue) != null) {
+                        resultMedication.Period = new MedicationPeriod() { Period = double.Parse(medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AValue).Value), Unit = medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AUnit).Value };
                     }
                     var repeatNumberXml = entryXml.ElementsNS(Cat1R4Constants.RepeatNumber).FirstOrDefault();
                     if (repeatNumberXml != null) {
-                        resultMedication.RepeatNumber = repeatNumberXml.Attribute(Cat1R4Constants.Value).Value;
+                        resultMedication.RepeatNumber = repeatNumberXml.Attribute(Cat1R4Constants.AValue).Value;
                     }
                     // This is the fallback for a single point-in-time effectiveTime. The guard
                     // checks that any effectiveTime has a value attribute, but the date is parsed
                     // from the first effectiveTime. If the first one has no value attribute,
                     // Attribute returns null and parsing throws.
-                    if (resultMedication.EffectiveTime == null && entryXml.ElementsNS(Cat1R4Constants.EffectiveTime) != null) {
-                        if(entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.Value) != null) != null) {
-                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).FirstOrDefault();
+                    if (resultMedication.EffectiveTime == null && entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime) != null) {
+                        if(entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null) != null) {
+                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault();
                             resultMedication.EffectiveTime = new DateRangeRef
                             {
-                                Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.Value).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
+                                Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.AValue).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
                             };
                         }
                     }
@@ -103,23 +103,23 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         /// </summary>
         public void LoadMedications(Cat1RootRef doc, XElement section) {
             foreach (XElement entryXml in section.ElementsNS(EEntry).ElementsNS(ESubstanceAdministration)
-                .Where(e => e.ElementsNS(Cat1R4Constants.TemplateId).Any(t =>
-                    t.Attribute(Cat1R4Constants.Root).Value == VMedicationActiveRootId))) {
+                .Where(e => e.ElementsNS(Cat1R4Constants.ETemplateId).Any(t =>
+                    t.Attribute(Cat1R4Constants.ARoot).Value == VMedicationActiveRootId))) {
 
                 var resultMedication = new MedicationRef();
 
-                var idXml = entryXml.ElementsNS(Cat1R4Constants.Id)
-                    .Where(e => e.Attribute(Cat1R4Constants.Root) != null &&
-                    e.Attribute(Cat1R4Constants.Root).Value == "1.3.6.1.4.1.115").FirstOrDefault();
+                var idXml = entryXml.ElementsNS(Cat1R4Constants.EId)
+                    .Where(e => e.Attribute(Cat1R4Constants.ARoot) != null &&
+                    e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
 
-                var templatesXml = entryXml.ElementsNS(Cat1R4Constants.TemplateId);
+                var templatesXml = entryXml.ElementsNS(Cat1R4Constants.ETemplateId);
 
                 // If every templateId equals the active root, FirstOrDefault returns null and
                 // reading its Attribute throws.
-                resultMedication.Template = templatesXml.Where(x => x.Attribute(Cat1R4Constants.Root).Value != VMedicationActiveRootId).FirstOrDefault().Attribute(Cat1R4Constants.Root).Value;
+                resultMedication.Template = templatesXml.Where(x => x.Attribute(Cat1R4Constants.ARoot).Value != VMedicationActiveRootId).FirstOrDefault().Attribute(Cat1R4Constants.ARoot).Value;
                 if (idXml != null) {
                     resultMedication.SourceId =
-                        idXml.Attribute(Cat1R4Constants.Extension).Value;
+                        idXml.Attribute(Cat1R4Constants.AExtension).Value;
                 }
 
                 LoadNegation(entryXml, resultMedication);
@@ -132,7 +132,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
 
                     // The first effectiveTime is used whatever its type, so a PIVL_TS listed first
                     // is passed to LoadDateRange as the date range.
-                    var effectiveTimeXml = entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).FirstOrDefault();
+                    var effectiveTimeXml = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault();
 
                     resultMedication.EffectiveTime = LoadDateRange(effectiveTimeXml);
 
@@ -142,25 +142,25 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                         resultMedication.RouteCode = LoadCodeSet(routeCodeXml);
                     }
 
-                    var medFreqXml = entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.Type) != null && x.AttributeNS(Cat1R4Constants.Type).Value == MedEffTimeTypePeriod).FirstOrDefault();
+                    var medFreqXml = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.AType) != null && x.AttributeNS(Cat1R4Constants.AType).Value == MedEffTimeTypePeriod).FirstOrDefault();
                     // The test here is the absence of nullFlavor rather than the presence of a
                     // value. A period with neither attribute reaches double.Parse with a null
                     // Attribute and throws.
-                    if (medFreqXml != null && medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.NullFlavor) == null) {
-                        resultMedication.Period = new MedicationPeriod() { Period = double.Parse(medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Value).Value), Unit = medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Unit).Value };
+                    if (medFreqXml != null && medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.ANullFlavor) == null) {
+                        resultMedication.Period = new MedicationPeriod() { Period = double.Parse(medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AValue).Value), Unit = medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AUnit).Value };
                     }
                     var repeatNumberXml = entryXml.ElementsNS(Cat1R4Constants.RepeatNumber).FirstOrDefault();
                     if (repeatNumberXml != null) {
-                        resultMedication.RepeatNumber = repeatNumberXml.Attribute(Cat1R4Constants.Value).Value;
+                        resultMedication.RepeatNumber = repeatNumberXml.Attribute(Cat1R4Constants.AValue).Value;
                     }
                     // This fallback only runs when LoadDateRange returned null for the first
                     // effectiveTime.
-                    if (resultMedication.EffectiveTime == null && entryXml.ElementsNS(Cat1R4Constants.EffectiveTime) != null) {
-                        if(entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.Value) != null) != null) {
-                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EffectiveTime).FirstOrDefault();
+                    if (resultMedication.EffectiveTime == null && entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime) != null) {
+                        if(entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null) != null) {
+                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault();
                             resultMedication.EffectiveTime = new DateRangeRef
                             {
-                                Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.Value).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
+                                Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.AValue).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
                             };
                         }
                     }
@@ -175,12 +175,12 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         /// SourceId, and Template is always the discharge root.
         /// </summary>
         public void LoadDischargeMedications(Cat1RootRef doc, XElement section) {
-            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.Act).Where(e => e.ElementsNS(Cat1R4Constants.TemplateId).Any(t => t.Attribute(Cat1R4Constants.Root) != null && t.Attribute(Cat1R4Constants.Root).Value == VDischargeMedicationRootId))) {
+            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.EAct).Where(e => e.ElementsNS(Cat1R4Constants.ETemplateId).Any(t => t.Attribute(Cat1R4Constants.ARoot) != null && t.Attribute(Cat1R4Constants.ARoot).Value == VDischargeMedicationRootId))) {
 
                 var dischargeMedicationXml = new MedicationRef();
 
-                var idXml = entryXml.ElementsNS(Cat1R4Constants.Id).Where(e => e.Attribute(Cat1R4Constants.Root) != null && e.Attribute(Cat1R4Constants.Root).Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                dischargeMedicationXml.SourceId = idXml != null ? idXml.Attribute(Cat1R4Constants.Extension).Value : string.Empty;
+                var idXml = entryXml.ElementsNS(Cat1R4Constants.EId).Where(e => e.Attribute(Cat1R4Constants.ARoot) != null && e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
+                dischargeMedicationXml.SourceId = idXml != null ? idXml.Attribute(Cat1R4Constants.AExtension).Value : string.Empty;
                 dischargeMedicationXml.Template = VDischargeMedicationRootId;
 
                 // Negation is read before the code, so it is set even on records that are later
@@ -189,35 +189,35 @@ namespace Cqm.Parsers.Qrda.Cat1 {
 
                 // The first entryRelationship typed SUBJ must exist, or First throws. Every
                 // entryRelationship checked must also carry a typeCode attribute.
-                var substanceAdminXml = entryXml.ElementsNS(Cat1R4Constants.EntryRelationship).First(e => e.Attribute(Cat1R4Constants.TypeCode).Value == VSubj).ElementNS(ESubstanceAdministration);
+                var substanceAdminXml = entryXml.ElementsNS(Cat1R4Constants.EEntryRelationship).First(e => e.Attribute(Cat1R4Constants.ATypeCode).Value == VSubj).ElementNS(ESubstanceAdministration);
 
-                if (substanceAdminXml.ElementNS(Cat1R4Constants.Text) != null) {
-                    dischargeMedicationXml.Text = substanceAdminXml.ElementNS(Cat1R4Constants.Text).Value;
+                if (substanceAdminXml.ElementNS(Cat1R4Constants.EText) != null) {
+                    dischargeMedicationXml.Text = substanceAdminXml.ElementNS(Cat1R4Constants.EText).Value;
                 }
 
                 var productXml = substanceAdminXml.ElementNS(EConsumable);
                 dischargeMedicationXml.ActivityCode = LoadCodeSetFromManufacturedProduct(productXml);
 
                 if (dischargeMedicationXml.ActivityCode != null) {
-                    var effectiveTimeXml = substanceAdminXml.ElementsNS(Cat1R4Constants.EffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.Type) != null && x.AttributeNS(Cat1R4Constants.Type).Value == MedEffTimeType).FirstOrDefault();
+                    var effectiveTimeXml = substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.AType) != null && x.AttributeNS(Cat1R4Constants.AType).Value == MedEffTimeType).FirstOrDefault();
 
                     if (effectiveTimeXml != null) {
                         dischargeMedicationXml.EffectiveTime = LoadDateRange(effectiveTimeXml);
                     }
-                    var medFreqXml = substanceAdminXml.ElementsNS(Cat1R4Constants.EffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.Type) != null && x.AttributeNS(Cat1R4Constants.Type).Value == MedEffTimeTypePeriod).FirstOrDefault();
-                    if (medFreqXml != null && medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Value) != null) {
-                        dischargeMedicationXml.Period = new MedicationPeriod() { Period = double.Parse(medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Value).Value), Unit = medFreqXml.ElementNS(Cat1R4Constants.Period).Attribute(Cat1R4Constants.Unit).Value };
+                    var medFreqXml = substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime).Where(x => x.AttributeNS(Cat1R4Constants.AType) != null && x.AttributeNS(Cat1R4Constants.AType).Value == MedEffTimeTypePeriod).FirstOrDefault();
+                    if (medFreqXml != null && medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AValue) != null) {
+                        dischargeMedicationXml.Period = new MedicationPeriod() { Period = double.Parse(medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AValue).Value), Unit = medFreqXml.ElementNS(Cat1R4Constants.EPeriod).Attribute(Cat1R4Constants.AUnit).Value };
                     }
                     var repeatNumberXml = substanceAdminXml.ElementsNS(Cat1R4Constants.RepeatNumber).FirstOrDefault();
                     if (repeatNumberXml != null) {
-                        dischargeMedicationXml.RepeatNumber = repeatNumberXml.Attribute(Cat1R4Constants.Value).Value;
+                        dischargeMedicationXml.RepeatNumber = repeatNumberXml.Attribute(Cat1R4Constants.AValue).Value;
                     }
-                    if (dischargeMedicationXml.EffectiveTime == null && substanceAdminXml.ElementsNS(Cat1R4Constants.EffectiveTime) != null) {
-                        if(substanceAdminXml.ElementsNS(Cat1R4Constants.EffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.Value) != null) != null) {
-                            var dateSplit = substanceAdminXml.ElementsNS(Cat1R4Constants.EffectiveTime).FirstOrDefault();
+                    if (dischargeMedicationXml.EffectiveTime == null && substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime) != null) {
+                        if(substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null) != null) {
+                            var dateSplit = substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault();
                             dischargeMedicationXml.EffectiveTime = new DateRangeRef
                             {
-                                Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.Value).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
+                                Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.AValue).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
                             };
                         }
                     }
@@ -231,7 +231,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         /// or a null parentXml, throws before LoadCodeSet is reached.
         /// </summary>
         private CodeSetRef LoadCodeSetFromManufacturedProduct(XElement parentXml) {
-            var codeXml = parentXml.ElementNS(EManufacturedProduct).ElementNS(EManufacturedMaterial).ElementNS(Cat1R4Constants.Code);
+            var codeXml = parentXml.ElementNS(EManufacturedProduct).ElementNS(EManufacturedMaterial).ElementNS(Cat1R4Constants.ECode);
 
             return LoadCodeSet(codeXml);
         }
@@ -248,7 +248,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         /// </summary>
         public void LoadMedicationNegation(XElement entryXml, ResultActivityRef resultActivity) {
 
-            var negationIndicator = entryXml.AttributeNS(Cat1R4Constants.NegationInd);
+            var negationIndicator = entryXml.AttributeNS(Cat1R4Constants.ANegationInd);
             if (negationIndicator == null)
             {
                 return;
@@ -258,10 +258,10 @@ namespace Cqm.Parsers.Qrda.Cat1 {
             if (resultActivity.Negation) {
                 // This assumes the act layout used for discharge medications. An entry with
                 // negationInd but no SUBJ relationship throws.
-                var reasonXml = entryXml.ElementsNS(Cat1R4Constants.EntryRelationship)
-                .First(e => e.Attribute(Cat1R4Constants.TypeCode).Value == VSubj)
+                var reasonXml = entryXml.ElementsNS(Cat1R4Constants.EEntryRelationship)
+                .First(e => e.Attribute(Cat1R4Constants.ATypeCode).Value == VSubj)
                     .ElementNS(ESubstanceAdministration)
-                        .ElementsNS(Cat1R4Constants.EntryRelationship).FirstOrDefault(e => e.Attribute(Cat1R4Constants.TypeCode).Value == "RSON");
+                        .ElementsNS(Cat1R4Constants.EEntryRelationship).FirstOrDefault(e => e.Attribute(Cat1R4Constants.ATypeCode).Value == "RSON");
                 // A negated entry with no RSON relationship stays negated with no reason.
                 if (reasonXml != null) {
                     resultActivity.NegationReason = LoadReason(reasonXml);

@@ -22,29 +22,29 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         /// the matched root, idXml is null and the SourceId line throws.
         /// </summary>
         public void LoadPatientCharacteristicTobaccos(Cat1RootRef doc, XElement section) {
-            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.Observation)
-                .Where(e => e.ElementsNS(Cat1R4Constants.TemplateId).Any(t =>
-                    t.Attribute(Cat1R4Constants.Root).Value == VPatientCharacteristicTobaccoRootId))) {
+            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.EObservation)
+                .Where(e => e.ElementsNS(Cat1R4Constants.ETemplateId).Any(t =>
+                    t.Attribute(Cat1R4Constants.ARoot).Value == VPatientCharacteristicTobaccoRootId))) {
 
                 var resultCharacteristic = new ActivityRef();
 
-                var idXml = entryXml.ElementsNS(Cat1R4Constants.Id)
-                    .Where(e => e.Attribute(Cat1R4Constants.Root).Value == "1.3.6.1.4.1.115").FirstOrDefault();
+                var idXml = entryXml.ElementsNS(Cat1R4Constants.EId)
+                    .Where(e => e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
                 resultCharacteristic.SourceId =
-                    idXml.Attribute(Cat1R4Constants.Extension).Value;
+                    idXml.Attribute(Cat1R4Constants.AExtension).Value;
                 resultCharacteristic.Template = VPatientCharacteristicTobaccoRootId;
 
-                var textXml = entryXml.ElementNS(Cat1R4Constants.Text);
+                var textXml = entryXml.ElementNS(Cat1R4Constants.EText);
                 resultCharacteristic.Text = textXml == null ? null : textXml.Value;
 
-                var valueXml = entryXml.ElementNS(Cat1R4Constants.Value);
+                var valueXml = entryXml.ElementNS(Cat1R4Constants.EValue);
 
                 // A tobacco observation whose value yields no code set is not added.
                 resultCharacteristic.ActivityCode = LoadCodeSet(valueXml, "Individual Characteristic");
 
                 if (resultCharacteristic.ActivityCode != null) {
 
-                    var effectiveTimeXml = entryXml.ElementNS(Cat1R4Constants.EffectiveTime);
+                    var effectiveTimeXml = entryXml.ElementNS(Cat1R4Constants.EEffectiveTime);
                     resultCharacteristic.EffectiveTime = LoadDateRange(effectiveTimeXml);
 
                     doc.Activities.Add(resultCharacteristic);
@@ -53,27 +53,27 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         }
 
         public void LoadPatientCharacteristicPayers(Cat1RootRef doc, XElement section) {
-            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.Observation)
-                .Where(e => e.ElementsNS(Cat1R4Constants.TemplateId).Any(t =>
-                    t.Attribute(Cat1R4Constants.Root).Value == VPatientCharacteristicPayerRootId))) {
+            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.EObservation)
+                .Where(e => e.ElementsNS(Cat1R4Constants.ETemplateId).Any(t =>
+                    t.Attribute(Cat1R4Constants.ARoot).Value == VPatientCharacteristicPayerRootId))) {
 
                 var resultPayer = new PayerRef();
 
                 // For payers, SourceId is the root of the first id rather than its extension. An
                 // observation with no id throws.
-                var idXml = entryXml.ElementsNS(Cat1R4Constants.Id).FirstOrDefault();
+                var idXml = entryXml.ElementsNS(Cat1R4Constants.EId).FirstOrDefault();
                 resultPayer.SourceId =
-                    idXml.Attribute(Cat1R4Constants.Root).Value;
+                    idXml.Attribute(Cat1R4Constants.ARoot).Value;
                 resultPayer.Template = VPatientCharacteristicPayerRootId;
 
-                var valueXml = entryXml.ElementNS(Cat1R4Constants.Value);
+                var valueXml = entryXml.ElementNS(Cat1R4Constants.EValue);
                 resultPayer.ActivityCode = LoadCodeSet(valueXml, "Individual Characteristic");
 
                 if (resultPayer.ActivityCode != null) {
 
                     // An absent effectiveTime leaves the payer with no dates instead of calling
                     // LoadDateRange with null.
-                    var effectiveTimeXml = entryXml.ElementNS(Cat1R4Constants.EffectiveTime);
+                    var effectiveTimeXml = entryXml.ElementNS(Cat1R4Constants.EEffectiveTime);
                     if (effectiveTimeXml != null) {
                         resultPayer.EffectiveTime = LoadDateRange(effectiveTimeXml);
                     }
@@ -87,16 +87,16 @@ namespace Cqm.Parsers.Qrda.Cat1 {
         /// loaded. A missing effectiveTime is passed to LoadDateRange as null.
         /// </summary>
         public void LoadPatientCharacteristicExpired(Cat1RootRef doc, XElement section) {
-            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.Observation)
-                .Where(e => e.ElementsNS(Cat1R4Constants.TemplateId).Any(t =>
-                    t.Attribute(Cat1R4Constants.Root).Value == VPatientCharacteristicExpiredRootId))) {
+            foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.EObservation)
+                .Where(e => e.ElementsNS(Cat1R4Constants.ETemplateId).Any(t =>
+                    t.Attribute(Cat1R4Constants.ARoot).Value == VPatientCharacteristicExpiredRootId))) {
 
                 var resultCharacteristic = new ActivityRef();
-                var idXml = entryXml.ElementsNS(Cat1R4Constants.Id)
-                    .Where(e => e.Attribute(Cat1R4Constants.Root).Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                resultCharacteristic.SourceId = idXml.Attribute(Cat1R4Constants.Extension).Value;
+                var idXml = entryXml.ElementsNS(Cat1R4Constants.EId)
+                    .Where(e => e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
+                resultCharacteristic.SourceId = idXml.Attribute(Cat1R4Constants.AExtension).Value;
                 resultCharacteristic.Template = VPatientCharacteristicExpiredRootId;
-                var effectiveTimeXml = entryXml.ElementNS(Cat1R4Constants.EffectiveTime);
+                var effectiveTimeXml = entryXml.ElementNS(Cat1R4Constants.EEffectiveTime);
                 resultCharacteristic.EffectiveTime = LoadDateRange(effectiveTimeXml);
 
                 doc.Activities.Add(resultCharacteristic);

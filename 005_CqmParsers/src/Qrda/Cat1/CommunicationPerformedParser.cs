@@ -20,7 +20,7 @@ namespace Cqm.Parsers.Qrda.Cat1
         private readonly AuthorParser authorParser;
         private readonly IdParser idParser;
 
-        public CommunicationPerformedParser(ICodeSetService codeSetService, ILogger logger) : base(codeSetService) 
+        public CommunicationPerformedParser(ICodeSetService codeSetService, ILogger logger) : base(codeSetService, logger) 
         {
             reasonParser = new ReasonParserV3(codeSetService, logger);
             valueParser = new ValueParser(codeSetService, logger);

@@ -22,7 +22,7 @@ namespace Cqm.Parsers.Qrda.Cat1
         private readonly IdParser idParser;
         private readonly AuthorParser authorParser;
 
-        public DiagnosisParserV3(ICodeSetService codeSetService, ILogger logger) : base(codeSetService)
+        public DiagnosisParserV3(ICodeSetService codeSetService, ILogger logger) : base(codeSetService, logger)
         {
             reasonParser = new ReasonParserV3(codeSetService, logger);
             severityParser = new SeverityParserV2(codeSetService, logger);

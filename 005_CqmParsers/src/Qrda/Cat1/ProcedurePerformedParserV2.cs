@@ -1,7 +1,6 @@
 using Cqm.Models.Qrda;
 using Cqm.Services;
 using Microsoft.Extensions.Logging;
-using Cqm.Models.Cqm;
 using System.Xml.Linq;
 
 namespace Cqm.Parsers.Qrda.Cat1

@@ -1,0 +1,19 @@
+using Cqm.Parsers.Onc;
+using Cqm.Parsers.Qrda.Cat1;
+using Cqm.Parsers.Vsac;
+
+namespace Extractor.Host;
+
+public static class ParsersRegistration
+{
+    /// <summary>
+    /// The QRDA Cat I, HQMF and VSAC value set parsers; the Cat I parser reads value sets
+    /// through the registered code set service.
+    /// </summary>
+    public static void AddParsers(this IServiceCollection services)
+    {
+        services.AddSingleton<Cat1R4V8Parser>();
+        services.AddSingleton<HqmfParser>();
+        services.AddSingleton(sp => new ValueSetParser(sp.GetRequiredService<ILoggerFactory>().CreateLogger<ValueSetParser>()));
+    }
+}
