@@ -17,6 +17,7 @@ public static class HostConfiguration
         builder.Services.AddBackgroundQueues();
         builder.Services.AddCqmServices();
         builder.Services.AddExtractor(builder.Environment);
+        builder.Services.AddRpms();
         builder.Services.AddParsers();
         return builder;
     }

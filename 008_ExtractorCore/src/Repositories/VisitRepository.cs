@@ -296,7 +296,7 @@ namespace Extractor.Core.Repositories
                                 LENGTH_OF_EDUC_MINUTES as LengthOfEducation,LEVEL_OF_UNDERSTANDING as LevelOfUnderstanding,SNOMED_TOPIC as SnomedTopic,
                                 JSON_OBJECT('Id':ENCOUNTER_PROVIDER, 'Name':ENCOUNTER_PROVIDER->NAME, 'Npi':ENCOUNTER_PROVIDER->NPI) as Provider,
                                 (SELECT JSON_ARRAYAGG(CODE) from (SELECT  SNOMED_CT as CODE from BMW.SNOMED_CT_9000010_16C9000010_1626 where V_PATIENT_ED= ed.RowId)) AS SNOMEDS,
-                                (SELECT JSON_ARRAYAGG(CODE) from (SELECT  LOINC_ODES as CODE from BMW.LOINC_CODES_9000010_16C9000010_1627 where V_PATIENT_ED= ed.RowId)) AS LOINCS
+                                (SELECT JSON_ARRAYAGG(CODE) from (SELECT  LOINC_CODES as CODE from BMW.LOINC_CODES_9000010_16C9000010_1627 where V_PATIENT_ED= ed.RowId)) AS LOINCS
                                 FROM BMW.V_PATIENT_ED as ed
                                 WHERE VISIT IN @VisitIds";
 

@@ -21,17 +21,17 @@ namespace Extractor.Infrastructure.Data
         /// Takes the password as given and puts it straight into the connection string, with no
         /// decryption.
         /// </summary>
-        public IDbConnection GetDbConnection((string ip, int port, string userName, string password, string nameSpace, ServerType serverType) parameters)
+        public IDbConnection GetDbConnection((string ip, int port, string @namespace, string userName, string password, ServerType serverType) parameters)
         {
-            if (parameters.serverType == ServerType.Iris)
+            if (parameters.serverType == ServerType.IRIS)
                 return new IRISADOConnection($@"Server={parameters.ip};
-                                            Namespace={parameters.nameSpace};
+                                            Namespace={parameters.@namespace};
                                             User ID={parameters.userName};
                                             Password={parameters.password};
                                             Port={parameters.port}");
 
             return new CacheADOConnection($@"Server={parameters.ip};
-                                            Namespace={parameters.nameSpace};
+                                            Namespace={parameters.@namespace};
                                             User ID={parameters.userName};
                                             Password={parameters.password};
                                             Port={parameters.port}");
@@ -44,7 +44,7 @@ namespace Extractor.Infrastructure.Data
         /// </summary>
         public IDbConnection GetDbConnection(IConnectionParameters parameters)
         {
-            if (parameters.ServerType == ServerType.Iris)
+            if (parameters.ServerType == ServerType.IRIS)
                 return new IRISADOConnection($@"Server={parameters.IpAddress};
                                             Namespace={parameters.NameSpace};
                                             User ID={parameters.UserName};
