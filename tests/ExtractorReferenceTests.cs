@@ -52,6 +52,7 @@ public class ExtractorReferenceTests : IAsyncLifetime
         var second = await mediator.Send(new AuditQuery { TenantId = "t1", PageNumber = 2, PageSize = 1 });
         Assert.Equal("LOGOUT", Assert.Single(second.Results).Event);
         Assert.Equal(2, second.Page);
+        Assert.Equal(3, second.TotalPages);
         Assert.Empty((await mediator.Send(new AuditQuery { Category = AuditEventCategory.Authentication, FromDateTime = DateTime.UtcNow.AddDays(1), PageNumber = 1, PageSize = 10 })).Results);
     }
 

@@ -84,6 +84,9 @@ public class AuditQueryHandler : IRequestHandler<AuditQuery, QueryResult<AuditEv
             parameters.Add(new SqliteParameter("@ToDateTime", request.ToDateTime.Value.AddDays(1).ToString("o")));
         }
 
+        var filter = query.ToString();
+        var filterParameters = parameters.ToArray();
+
         // Sort columns come only from fixed literals, never from request text. A null or unknown
         // value falls back to newest first.
         if (request.SortBy is not null)
@@ -147,8 +150,10 @@ public class AuditQueryHandler : IRequestHandler<AuditQuery, QueryResult<AuditEv
             });
         }
 
-        // This count runs as a separate statement without the WHERE filters.
-        var total = connection.ExecuteScalar<int>("SELECT COUNT(*) FROM AuditEvents");
+        // The total counts the rows that pass the same filters, so the page count fits the search.
+        using var countCommand = new SqliteCommand($"SELECT COUNT(*) FROM ({filter})", connection);
+        countCommand.Parameters.AddRange(filterParameters.Select(p => new SqliteParameter(p.ParameterName, p.Value)).ToArray());
+        var total = Convert.ToInt32(await countCommand.ExecuteScalarAsync(cancellationToken));
 
         connection.Close();
 
