@@ -59,12 +59,12 @@ namespace Cqm.Measures
 				throw new InvalidOperationException("Invalid MeasureId in " + GetType().AssemblyQualifiedName);
 			}
 
-			if (this.Subject == MeasureSubject.Unknown)
+			if (this.Subject == MeasureSubject.None)
 			{
 				throw new InvalidOperationException("Invalid Subject in " + GetType().AssemblyQualifiedName);
 			}
 
-			if (this.Scoring == MeasureScoring.Unknown)
+			if (this.Scoring == MeasureScoring.None)
 			{
 				throw new InvalidOperationException("Invalid Scoring in " + GetType().AssemblyQualifiedName);
 			}
@@ -72,7 +72,7 @@ namespace Cqm.Measures
 			// The operator must be set only for continuous variables. The ratio path also calls
 			// MOBS, and there an Unknown operator matches no branch, so the stored result is
 			// written back unchanged.
-			if (this.Scoring == MeasureScoring.CONTINUOUS_VARIABLE && this.Operator == MeasureObservationOp.Unknown)
+			if (this.Scoring == MeasureScoring.ContinuousVariable && this.Operator == MeasureObservationOp.Unknown)
 			{
 				throw new InvalidOperationException("Invalid Scoring Operator in " + GetType().AssemblyQualifiedName);
 			}
@@ -148,15 +148,15 @@ namespace Cqm.Measures
 		/// <param name="units">Evaluation results for a given patient</param>
 		public void Aggregate(MeasureResultAggregate aggregate, List<LogicResult> units)
 		{
-			if (this.Scoring == MeasureScoring.PROPORTION || this.Scoring == MeasureScoring.COHORT)
+			if (this.Scoring == MeasureScoring.Proportion || this.Scoring == MeasureScoring.Cohort)
 			{
 				this.AggregateProportion(aggregate, units);
 			}
-			else if (this.Scoring == MeasureScoring.RATIO)
+			else if (this.Scoring == MeasureScoring.Ratio)
 			{
 				this.AggregateRatio(aggregate, units);
 			}
-			else  // Scoring == MeasureScoring.CONTINUOUS_VARIABLE
+			else  // Scoring == MeasureScoring.ContinuousVariable
 			{
 				this.AggregateContinuousVariable(aggregate, units);
 			}
@@ -876,11 +876,11 @@ namespace Cqm.Measures
 				// Observation lists are created only for the scoring types that fill them: one
 				// list for continuous variables, and separate numerator and denominator lists for
 				// ratio.
-				if (this.Scoring == MeasureScoring.CONTINUOUS_VARIABLE)
+				if (this.Scoring == MeasureScoring.ContinuousVariable)
 				{
 					logicAggregate.MeasureObservations = new List<float>();
 				}
-				else if (this.Scoring == MeasureScoring.RATIO)
+				else if (this.Scoring == MeasureScoring.Ratio)
 				{
 					logicAggregate.MeasureDenomObservations = new List<float>();
 					logicAggregate.MeasureNumerObservations = new List<float>();
@@ -899,7 +899,7 @@ namespace Cqm.Measures
 							Name = evaluator.Stratums[j]
 						};
 
-						if (this.Scoring == MeasureScoring.CONTINUOUS_VARIABLE)
+						if (this.Scoring == MeasureScoring.ContinuousVariable)
 						{
 							stratumAggregate.MeasureObservations = new List<float>();
 						}

@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+using Cqm.Models.Core;
+using Cqm.Models.Qrda;
+
+namespace Cqm.Measures.Utils
+{
+    /// <summary>
+    /// Builds one list of encounters for a query.
+    /// </summary>
+    public delegate List<EncounterRef> QueryBuilder();
+
+    /// <summary>
+    /// Base of the per-patient queries of an evaluator: the patient, the period, the patient's
+    /// performed encounters, and encounter lists built once each and kept by name.
+    /// </summary>
+    public abstract class EncounterQuery
+    {
+        protected readonly PatientRoot _patient;
+        protected readonly MeasurementPeriod _period;
+        protected readonly List<EncounterRef> _encounters;
+        private readonly Dictionary<string, List<EncounterRef>> _built = new Dictionary<string, List<EncounterRef>>();
+
+        protected EncounterQuery(PatientRoot patient, MeasurementPeriod period)
+        {
+            _patient = patient;
+            _period = period;
+            _encounters = patient.EncountersPerformed.ToList();
+        }
+
+        /// <summary>
+        /// The list kept under name, built by builder on the first call; the name defaults to the
+        /// calling member.
+        /// </summary>
+        protected List<EncounterRef> GetOrBuild(QueryBuilder builder, [CallerMemberName] string name = null)
+        {
+            if (!_built.TryGetValue(name, out List<EncounterRef> list))
+            {
+                list = builder();
+                _built[name] = list;
+            }
+            return list;
+        }
+    }
+}
