@@ -11,7 +11,7 @@ namespace Cqm.Measures.EP
         public CMS117v11Evaluator()
         {
             MeasureId = "CMS117v11";
-            Subject = Core.MeasureSubject.Individual;
+            Subject = Core.MeasureSubject.Patient;
             Scoring = Core.MeasureScoring.Proportion;
 
             AddLogic(new CMS117v11Population1Evaluator());

@@ -10,8 +10,8 @@ public class CMS117v12Evaluator : MeasureEvaluator
     public CMS117v12Evaluator()
     {
         MeasureId = "CMS117v12";
-        Subject = MeasureSubject.PrincipalDiagnosis;
-        Scoring = MeasureScoring.RatioProportion;
+        Subject = MeasureSubject.Patient;
+        Scoring = MeasureScoring.Proportion;
         AddLogic(new CMS117v12Population1Evaluator());
     }
 }

@@ -1,7 +1,6 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
-using Cqm.Measures.MeasureUtils;
 
 namespace Cqm.Measures.EP
 {
@@ -13,7 +12,7 @@ namespace Cqm.Measures.EP
         public CMS117v13Evaluator()
         {
             MeasureId = "CMS117v13";
-            Subject = MeasureSubject.Encounter;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS117v13Population1Evaluator());

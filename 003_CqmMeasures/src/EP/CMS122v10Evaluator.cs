@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
+using Cqm.Models.Qrda;
 
 namespace Cqm.Measures.EP
 {    

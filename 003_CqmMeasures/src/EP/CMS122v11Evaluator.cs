@@ -1,7 +1,6 @@
 using CQMObjectModel = Cqm.Models;
 using System.Linq;
 using System;
-using Cqm.Measures.Interfaces;
 using Cqm.Measures.Utils;
 
 namespace Cqm.Measures.EP

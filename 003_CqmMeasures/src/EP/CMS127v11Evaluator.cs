@@ -1,5 +1,4 @@
 using CQMObjectModel = Cqm.Models;
-using Cqm.Measures.Interfaces;
 using Cqm.Measures.Utils;
 
 namespace Cqm.Measures.EP

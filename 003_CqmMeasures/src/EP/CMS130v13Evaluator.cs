@@ -9,7 +9,7 @@ namespace Cqm.Measures.EP
     {
         public CMS130v13Evaluator() {
             MeasureId = "CMS130v13";
-            Subject = MeasureSubject.Individual;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS130v13Population1Evaluator());
         }

@@ -98,6 +98,14 @@ namespace Cqm.Measures.EP
         {
             private MeasurementPeriod fop;
 
+            public CMS130v13Query(PatientRoot patient, MeasurementPeriod period) : base(patient, period)
+            {
+                fop = period;
+                PeriodAndTwoYearsPrior = new DateRangeRef(period.EffectiveTime.Low.AddYears(-2), period.EffectiveTime.High);
+                PeriodAndFourYearsPrior = new DateRangeRef(period.EffectiveTime.Low.AddYears(-4), period.EffectiveTime.High);
+                PeriodAndNineYearsPrior = new DateRangeRef(period.EffectiveTime.Low.AddYears(-9), period.EffectiveTime.High);
+            }
+
             /// <summary>
             /// Negated records, meaning procedures documented as not done, never count as
             /// screening.

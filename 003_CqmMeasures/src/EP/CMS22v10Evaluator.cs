@@ -10,7 +10,7 @@ public class CMS22v10Evaluator : MeasureEvaluator
     public CMS22v10Evaluator()
     {
         MeasureId = "CMS22v10";
-        Subject = MeasureSubject.Patient;
+        Subject = MeasureSubject.Episode;
         Scoring = MeasureScoring.Proportion;
         AddLogic(new CMS22v10Population1Evaluator());
     }

@@ -11,7 +11,7 @@ namespace Cqm.Measures.EP
         public CMS22v11Evaluator()
         {
             MeasureId = "CMS22v11";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
     
             AddLogic(new CMS22v11Population1Evaluator());

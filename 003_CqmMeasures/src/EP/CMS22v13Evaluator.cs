@@ -1,4 +1,3 @@
-using Cqm.Models.Cql;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
@@ -12,10 +11,10 @@ namespace Cqm.Measures.EP
     {
         public CMS22v13Evaluator()
         {
-            // This id identifies the measure; it is a patient-based proportion measure with a
+            // This id identifies the measure; it is an episode-based (per visit) proportion measure with a
             // single population.
             MeasureId = "CMS22v13";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS22v13Population1Evaluator());
         }

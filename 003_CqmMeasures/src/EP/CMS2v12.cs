@@ -15,7 +15,7 @@ public class CMS2v12Evaluator : MeasureEvaluator
   public CMS2v12Evaluator()
   {
     MeasureId = "CMS2v12";
-    Subject = Cqm.Models.Core.MeasureSubject.Individual;
+    Subject = Cqm.Models.Core.MeasureSubject.Patient;
     Scoring = Cqm.Models.Core.MeasureScoring.Proportion;
 
     AddLogic(new CMS2v12Population1Evaluator());

@@ -9,7 +9,7 @@ public class CMS2v13Evaluator : MeasureEvaluator
         // A single population logic is registered, so results for this measure come from
         // Population1 only.
         MeasureId = "CMS2v13";
-        Subject = Cqm.Models.Core.MeasureSubject.EP;
+        Subject = Cqm.Models.Core.MeasureSubject.Patient;
         Scoring = Cqm.Models.Core.MeasureScoring.Proportion;
 
         AddLogic(new CMS2v13Population1Evaluator());

@@ -12,7 +12,7 @@ public class CMS2v14Evaluator : MeasureEvaluator
     public CMS2v14Evaluator()
     {
         MeasureId = "CMS2v14";
-        Subject = MeasureSubject.EligiblePatients;
+        Subject = MeasureSubject.Patient;
         Scoring = MeasureScoring.Proportion;
 
         AddLogic(new CMS2v14Population1Evaluator());

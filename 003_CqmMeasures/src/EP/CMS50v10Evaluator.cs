@@ -1,6 +1,4 @@
-using Cqm.Models.Coded;
 using Cqm.Models.Core;
-using Cqm.Models.Qdm;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
 

@@ -1,5 +1,4 @@
 using Cqm.Models.Core;
-using Cqm.Models.Qdm;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
 
@@ -34,7 +33,7 @@ namespace Cqm.Measures.EP
             Name = "Population1";
         }
 
-        public override void Numerator(Core.MeasureSubject? subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
+        public override void Numerator(MeasureSubject subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
         {
             if (Query!.ReferringClinicianReceivesConsultantReportToCloseReferralLoop)
             {
@@ -42,7 +41,7 @@ namespace Cqm.Measures.EP
             }
         }
 
-        public override void PatientPopulation(Core.MeasureSubject? subject, Core.MeasureScoring? calculation, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
+        public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
         {
             Query = new Cms50v13Query(patient!, period!);
             // Membership needs a qualifying encounter or intervention in the period, and also a

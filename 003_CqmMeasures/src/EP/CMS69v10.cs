@@ -13,7 +13,7 @@ namespace Cqm.Measures.EP
         public CMS69v10Evaluator()
         {
             MeasureId = "CMS69v10";
-            Subject = Core.MeasureSubject.Individual;
+            Subject = Core.MeasureSubject.Patient;
             Scoring = Core.MeasureScoring.Proportion;
 
             AddLogic(new CMS69v10Population1Evaluator());
@@ -148,7 +148,7 @@ namespace Cqm.Measures.EP
                     && occurrenceAofEncounterBmi.Any(oeb =>
                         pep.StartsSameDay(oeb)
                     )
-            ) || denominatorException;
+            );
 
             // Holds the result of both branches: the same-day refusals and the BMI exam not done.
             if (denominatorException)

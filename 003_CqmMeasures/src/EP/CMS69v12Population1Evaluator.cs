@@ -3,8 +3,6 @@ using System.Linq;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
-using Cqm.Measures.MeasureUtils;
-using Cqm.Models.Qrda.ValueObjects;
 
 namespace Cqm.Measures.EP
 {
@@ -52,7 +50,7 @@ namespace Cqm.Measures.EP
             // the patient was at least 18 at the visit start.
             var occurrenceAOfEncounterPerformed = patient.EncountersPerformed
                 .Where(enc => !enc.Virtual && enc.During(period) && enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterToEvaluateBMI)
-                              && patient.Birth.StartsBeforeStart(enc, TemporalUnit.Year, TemporalBound.Low, 18, qdm50Compatability: true))
+                              && patient.Birth.StartsBeforeStart(enc, TemporalUnit.Year, TemporalBound.Low, 18, allowAbutting: true))
                 .ToList();
 
             // Patients with no qualifying visit get no entry under this key, so later stages that

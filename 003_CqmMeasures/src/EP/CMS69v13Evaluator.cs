@@ -10,8 +10,8 @@ namespace Cqm.Measures.EP
         public CMS69v13Evaluator()
         {
             MeasureId = "CMS69v13";
-            Subject = MeasureSubject.Individual;
-            Scoring = MeasureScoring.CohortPCA;
+            Subject = MeasureSubject.Patient;
+            Scoring = MeasureScoring.Proportion;
 
             // The only population for this measure.
             AddLogic(new CMS69v13Population1Evaluator());

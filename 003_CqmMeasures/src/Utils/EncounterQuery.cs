@@ -43,5 +43,33 @@ namespace Cqm.Measures.Utils
             }
             return list;
         }
+
+        /// <summary>
+        /// Narrows the patient's encounters and every list built so far to the initial population,
+        /// so the later steps see only its encounters.
+        /// </summary>
+        public void SetInitialPopulation(IEnumerable<EncounterRef> population)
+        {
+            List<EncounterRef> keep = population.ToList();
+            _encounters.RemoveAll(enc => !keep.Contains(enc));
+            foreach (List<EncounterRef> list in _built.Values)
+            {
+                list.RemoveAll(enc => !keep.Contains(enc));
+            }
+        }
+
+        /// <summary>
+        /// Takes the encounters out of the patient's encounters and every list built so far, so
+        /// the later steps no longer count them.
+        /// </summary>
+        public void RemoveAll(IEnumerable<EncounterRef> encounters)
+        {
+            List<EncounterRef> drop = encounters.ToList();
+            _encounters.RemoveAll(drop.Contains);
+            foreach (List<EncounterRef> list in _built.Values)
+            {
+                list.RemoveAll(drop.Contains);
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 using Cqm.Models.Core;
@@ -12,7 +13,7 @@ namespace Cqm.Measures.Utils
     /// frailty and long-term care exclusions (after the eCQM Hospice, PalliativeCare and AIFrailLTCF
     /// libraries).
     /// </summary>
-    public static class PatientExtensions
+    public static class PatientEvaluatorExtension
     {
         private const string EncounterPerformed_EncounterInpatient = "2.16.840.1.113883.3.666.5.307";
         private const string DischargeStatus_DischargedHomeHospiceCare = "428361000124107";
@@ -54,6 +55,24 @@ namespace Cqm.Measures.Utils
 
         public static bool AgeAtEndBetween(this PatientRoot patient, EventRef at, int low, int high)
             => patient.AgeAtEnd(at).Between(low, high);
+
+        /// <summary>
+        /// The text as a number, read with the invariant culture; 0 for none or unreadable text.
+        /// </summary>
+        public static double ToDouble(this string value)
+            => double.TryParse(value?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : 0;
+
+        /// <summary>
+        /// low &lt;= value &lt;= high.
+        /// </summary>
+        public static bool Between(this int value, int low, int high)
+            => low <= value && value <= high;
+
+        /// <summary>
+        /// value lies between low and high, each end in or out as given.
+        /// </summary>
+        public static bool Between(this double value, double low, double high, bool lowInclusive = true, bool highInclusive = true)
+            => (lowInclusive ? value >= low : value > low) && (highInclusive ? value <= high : value < high);
 
         /// <summary>
         /// Hospice care in the period: an inpatient stay ending in it with discharge to hospice,
