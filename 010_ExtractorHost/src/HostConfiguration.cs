@@ -15,6 +15,7 @@ public static class HostConfiguration
         var builder = WebApplication.CreateBuilder(args);
         Directory.CreateDirectory(Path.Combine(builder.Environment.ContentRootPath, "data"));
         builder.Services.AddBackgroundQueues();
+        builder.Services.AddMeasures();
         return builder;
     }
 
