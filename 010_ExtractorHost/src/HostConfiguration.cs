@@ -18,6 +18,7 @@ public static class HostConfiguration
         builder.Services.AddCqmServices();
         builder.Services.AddExtractor(builder.Environment);
         builder.Services.AddParsers();
+        builder.Services.AddMeasures();
         return builder;
     }
 
