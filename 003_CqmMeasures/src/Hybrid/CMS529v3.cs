@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Util;
-using Cqm.Models.Util.Enumerations;
 using Cqm.Measures.Utils;
 using System.Linq;
 
@@ -19,8 +17,8 @@ namespace Cqm.Measures.Hybrid
         public CMS529v3Evaluator()
         {
             MeasureId = "CMS529v3";
-            Scoring = MeasureScoring.RATIO;
-            Subject = MeasureSubject.PATIENT;
+            Scoring = MeasureScoring.Ratio;
+            Subject = MeasureSubject.Patient;
             AddLogic(new CMS529v3Population1Evaluator());
         }
     }
@@ -66,7 +64,7 @@ namespace Cqm.Measures.Hybrid
             // Medicare. The first Where checks the encounter itself, and the second checks age at
             // start and the stay length that includes observation time. An encounter of 364 days
             // passes; one of 365 days fails the strict less-than.
-            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && TemporalOps.LengthOfStay(enc, 365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && ((patient.HospitalizationWithObservationLengthofStay(enc)) < 365)).ToList().Any() && patient.HasMedicare())
+            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && enc.LengthOfStay(365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && ((patient.HospitalizationWithObservationLengthofStay(enc)) < 365)).ToList().Any() && patient.HasMedicare())
             {
                 // Nothing is cleared on failure; a patient who does not qualify simply leaves the
                 // result unset.

@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Util;
-using Cqm.Models.Util.Enumerations;
 using Cqm.Measures.Utils;
 using System.Linq;
 
@@ -19,8 +17,8 @@ namespace Cqm.Measures.Hybrid
         public CMS529v4Evaluator()
         {
             MeasureId = "CMS529v4";
-            Scoring = MeasureScoring.RATIO;
-            Subject = MeasureSubject.PATIENT;
+            Scoring = MeasureScoring.Ratio;
+            Subject = MeasureSubject.Patient;
             AddLogic(new CMS529v4Population1Evaluator());
         }
     }
@@ -67,7 +65,7 @@ namespace Cqm.Measures.Hybrid
             // the length-of-stay check, the patient is 65 or older at start, and the stay
             // including observation is under 365 days. Payer is checked afterward, in the nested
             // test.
-            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && TemporalOps.LengthOfStay(enc, 365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && (patient.HospitalizationWithObservationLengthofStay(enc) < 365)).ToList().Any())
+            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && enc.LengthOfStay(365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && (patient.HospitalizationWithObservationLengthofStay(enc) < 365)).ToList().Any())
             {
                 // The general Medicare check is split into fee-for-service or Medicare Advantage,
                 // so either payer type alone is enough. A patient with neither is left out even

@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Util;
-using Cqm.Models.Util.Enumerations;
 using Cqm.Measures.Utils;
 using System.Linq;
 
@@ -19,8 +17,8 @@ namespace Cqm.Measures.Hybrid
         public CMS529v5Evaluator()
         {
             MeasureId = "CMS529v5";
-            Scoring = MeasureScoring.RATIO;
-            Subject = MeasureSubject.PATIENT;
+            Scoring = MeasureScoring.Ratio;
+            Subject = MeasureSubject.Patient;
             AddLogic(new CMS529v5Population1Evaluator());
         }
     }

@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Util;
-using Cqm.Models.Util.Enumerations;
 using Cqm.Measures.Utils;
 using System.Linq;
 
@@ -19,8 +17,8 @@ namespace Cqm.Measures.Hybrid
         public CMS844v3Evaluator()
         {
             MeasureId = "CMS844v3";
-            Scoring = MeasureScoring.RATIO;
-            Subject = MeasureSubject.PATIENT;
+            Scoring = MeasureScoring.Ratio;
+            Subject = MeasureSubject.Patient;
             AddLogic(new CMS844v3Population1Evaluator());
         }
     }
@@ -62,7 +60,7 @@ namespace Cqm.Measures.Hybrid
             // years before the encounter starts, using the high bound. Taken with the 65 check,
             // ages 65 through 94 qualify at admission. The extra parentheses do not change the
             // order of evaluation.
-            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && TemporalOps.LengthOfStay(enc, 365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && ((((TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.High, 94, true)) && ((patient.HospitalizationWithObservationLengthofStay(enc)) < 365))))).ToList().Any() && patient.HasMedicare())
+            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && enc.LengthOfStay(365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && ((((TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.High, 94, true)) && ((patient.HospitalizationWithObservationLengthofStay(enc)) < 365))))).ToList().Any() && patient.HasMedicare())
             {
                 // The result is set only when some encounter meets every condition and the
                 // Medicare check also passes.

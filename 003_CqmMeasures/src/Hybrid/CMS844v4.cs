@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Util;
-using Cqm.Models.Util.Enumerations;
 using Cqm.Measures.Utils;
 using System.Linq;
 
@@ -19,8 +17,8 @@ namespace Cqm.Measures.Hybrid
         public CMS844v4Evaluator()
         {
             MeasureId = "CMS844v4";
-            Scoring = MeasureScoring.RATIO;
-            Subject = MeasureSubject.PATIENT;
+            Scoring = MeasureScoring.Ratio;
+            Subject = MeasureSubject.Patient;
             AddLogic(new CMS844v4Population1Evaluator());
         }
     }
@@ -63,7 +61,7 @@ namespace Cqm.Measures.Hybrid
             // This keeps the v3 ages of 65 through 94 at admission, written as two
             // StartsBeforeStart checks with low and high bounds. The stay including observation
             // must be under 365 days.
-            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && TemporalOps.LengthOfStay(enc, 365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.High, 94, true)) && (patient.HospitalizationWithObservationLengthofStay(enc) < 365)).ToList().Any())
+            if ((patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && TemporalOps.EndsDuring(enc, period) && enc.LengthOfStay(365, TemporalBound.Low, true)).ToList()).Where(enc => (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 65, true)) && (TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.High, 94, true)) && (patient.HospitalizationWithObservationLengthofStay(enc) < 365)).ToList().Any())
             {
                 // Either fee-for-service or Advantage coverage is enough; the order of the two
                 // calls has no effect on the result.

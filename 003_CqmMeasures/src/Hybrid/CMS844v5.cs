@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Util;
-using Cqm.Models.Util.Enumerations;
 using Cqm.Measures.Utils;
 using System.Linq;
 
@@ -18,8 +16,8 @@ namespace Cqm.Measures.Hybrid
         public CMS844v5Evaluator()
         {
             MeasureId = "CMS844v5";
-            Scoring = MeasureScoring.RATIO;
-            Subject = MeasureSubject.PATIENT;
+            Scoring = MeasureScoring.Ratio;
+            Subject = MeasureSubject.Patient;
             AddLogic(new CMS844v5Population1Evaluator());
         }
     }
@@ -61,7 +59,7 @@ namespace Cqm.Measures.Hybrid
             // This matches CMS529v5 except for age: Between(65, 94, true, true) includes both
             // ends, so ages 65 and 94 at admission qualify and 95 does not. The stay measure
             // includes observation and outpatient surgery time and must be under 365 days.
-            if ((patient.HasMedicareFFS() || patient.HasMedicareAdvantagePayer()) && patient.EncountersPerformed.Any(enc => enc.HasActivity(EncounterPerformed_EncounterInpatient) && ((patient.HospitalizationWithObservationAndOutpatientSurgeryServiceLengthOfStay(enc)) < 365) && TemporalOps.EndsDuring(enc, period) && (patient.AgeAtStart(enc)).Between(65, 94, true, true)))
+            if ((patient.HasMedicareFFS() || patient.HasMedicareAdvantagePayer()) && patient.EncountersPerformed.Any(enc => enc.HasActivity(EncounterPerformed_EncounterInpatient) && ((patient.HospitalizationWithObservationAndOutpatientSurgeryServiceLengthOfStay(enc)) < 365) && TemporalOps.EndsDuring(enc, period) && ((double)patient.AgeAtStart(enc)).Between(65, 94, true, true)))
             {
                 // Set only for a Medicare fee-for-service or Advantage patient with at least one
                 // qualifying encounter.
