@@ -101,12 +101,15 @@ public class EpMeasureTests
     }
 
     [Fact]
-    public async Task CMS125v12_mammography_within_27_months_of_the_period_end_meets()
+    public async Task CMS125v13_mammography_from_october_two_years_back_meets_and_both_sides_mastectomy_excludes()
     {
         const string mammography = "2.16.840.1.113883.3.464.1003.108.12.1018";
         var recent = Patient("recent", new DateTime(1960, 6, 1)).DiagnosticStudy(mammography, new DateTime(2022, 10, 1));
         var old = Patient("old", new DateTime(1960, 6, 1)).DiagnosticStudy(mammography, new DateTime(2022, 9, 30));
-        Assert.Equal((2u, 2u, 0u, 1u, 0u), await Populations("CMS125v12", recent, old));
+        var oneSide = Patient("oneSide", new DateTime(1960, 6, 1)).Procedure("2.16.840.1.113883.3.464.1003.198.12.1133", new DateTime(2015, 1, 1));
+        var bothSides = Patient("bothSides", new DateTime(1960, 6, 1)).Procedure("2.16.840.1.113883.3.464.1003.198.12.1133", new DateTime(2015, 1, 1))
+            .Procedure("2.16.840.1.113883.3.464.1003.198.12.1134", new DateTime(2016, 1, 1));
+        Assert.Equal((4u, 4u, 1u, 1u, 0u), await Populations("CMS125v13", recent, old, oneSide, bothSides));
     }
 
     [Fact]
