@@ -19,6 +19,7 @@ public static class HostConfiguration
         builder.Services.AddExtractor(builder.Environment);
         builder.Services.AddRpms();
         builder.Services.AddParsers();
+        builder.Services.AddMeasures();
         return builder;
     }
 
