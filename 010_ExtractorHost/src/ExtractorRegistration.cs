@@ -1,3 +1,4 @@
+using Cqm.Services;
 using Cqm.Shared.Audit;
 using Cqm.Shared.Models;
 using Dapper;
@@ -16,9 +17,9 @@ public static class ExtractorRegistration
 {
     /// <summary>
     /// Tenants, settings, audit and reference data in SQLite under data/, the resources' lab units
-    /// and measurement types, the translators and the repositories. ICodeSetService and
-    /// IMeasureService stay on the document store; the tenant's reference.sqlite services are
-    /// resolved as themselves inside a scope whose tenant is set.
+    /// and measurement types, the translators and the repositories. The translators look codes up
+    /// through ICodeSetService in the tenant's reference.sqlite, so they are resolved inside a scope
+    /// whose tenant is set; IMeasureService stays on the document store.
     /// </summary>
     public static void AddExtractor(this IServiceCollection services, IHostEnvironment env)
     {
@@ -31,6 +32,7 @@ public static class ExtractorRegistration
         services.AddSingleton<ISettingsService, SqliteSettingsService>();
         services.AddScoped<ITenantProvider, ScopedTenantProvider>();
         services.AddScoped<SQLiteDBCodeSetService>();
+        services.AddScoped<ICodeSetService>(sp => sp.GetRequiredService<SQLiteDBCodeSetService>());
         services.AddScoped<SQLiteDBMeasureService>();
         services.AddSingleton<IAuditLog, SQLiteAuditLog>();
         services.AddMediatR(cfg => cfg.RegisterServicesFromAssemblyContaining<AuditQueryHandler>());

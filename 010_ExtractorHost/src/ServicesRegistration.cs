@@ -7,7 +7,8 @@ public static class ServicesRegistration
 {
     /// <summary>
     /// The document store and the reference data services that read it. Each service is also
-    /// registered as itself, so it stays reachable where another part binds the same interface.
+    /// registered as itself, so it stays reachable where another part binds the same interface
+    /// (the Extractor binds ICodeSetService to the tenant's reference database).
     /// </summary>
     public static void AddCqmServices(this IServiceCollection services)
     {
@@ -17,7 +18,6 @@ public static class ServicesRegistration
         services.AddSingleton<RavenDBCodeSetService>();
         services.AddSingleton<RavenDBValueSetService>();
         services.AddSingleton<IMeasureService>(sp => sp.GetRequiredService<RavenDBMeasureService>());
-        services.AddSingleton<ICodeSetService>(sp => sp.GetRequiredService<RavenDBCodeSetService>());
         services.AddSingleton<IValueSetService>(sp => sp.GetRequiredService<RavenDBValueSetService>());
         services.AddSingleton<IProviderService, ProviderService>();
         services.AddSingleton<ICat1RootRefMergeService, Cat1RootRefMergeService>();

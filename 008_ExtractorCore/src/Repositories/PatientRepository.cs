@@ -89,6 +89,8 @@ namespace Extractor.Core.Repositories
                 patient.Refusals.AddRange(await GetPatientRefusals(connection, id, start, end));
                 patient.Consultations.AddRange(await GetPatientRequestConsults(connection, id, start, end));
                 patient.Referrals.AddRange(await GetPatientReferrals(connection, id, start, end));
+                patient.UnitDoses.AddRange(await GetPatientUnitDoses(connection, id, start, end));
+                patient.NonVerifiedOrders.AddRange(await GetPatientNonVerifiedOrders(connection, id, start));
                 // This uses two years before start with no upper bound, so logs inside and after
                 // the period are included.
                 patient.MedicationLogs.AddRange(await GetPatientBcmaLogs(connection, id, start.AddYears(-2)));

@@ -1,6 +1,5 @@
 using Cqm.Models.Onc;
 using Cqm.Models.Qrda;
-using Cqm.Services;
 using Extractor.Core.Domain;
 using Extractor.Core.Models;
 using Extractor.Core.Repositories;
@@ -41,32 +40,32 @@ public class ExtractionService : IExtractionService
 
         using var scope = scopeFactory.CreateScope();
         scope.ServiceProvider.GetRequiredService<ITenantProvider>().SetTenant(tenant.Id);
-        var translators = new TenantTranslators(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<SQLiteDBCodeSetService>());
+        var translators = scope.ServiceProvider;
 
-        var root = new Cat1RootRef { Patient = translators.Get<PatientTranslator>().Translate(patient, tenant, startDate) };
-        var events = translators.Get<VisitTranslator>().Translate(patient.Visits, tenant.Server.ReportingProgram)
-            .Concat(translators.Get<PatientProblemsTranslator>().Translate(patient.Problems.Cast<IProblem>().ToList()))
-            .Concat(translators.Get<PatientAllergiesTranslator>().Translate(patient.Allergies))
-            .Concat(translators.Get<ImmunizationTranslator>().Translate(patient.Immunizations))
-            .Concat(translators.Get<PastCptTranslator>().Translate(patient.PastCpts))
-            .Concat(translators.Get<ExamTranslator>().Translate(patient.Exams))
-            .Concat(translators.Get<PatientRefusalsTranslator>().Translate(patient.Refusals))
-            .Concat(translators.Get<PatientRequestConsultTranslator>().Translate(patient.Consultations))
-            .Concat(translators.Get<PatientReferralTranslator>().Translate(patient.Referrals))
-            .Concat(translators.Get<UnitDoseTranslator>().Translate(patient.UnitDoses))
-            .Concat(translators.Get<NonVerifiedOrderTranslator>().Translate(patient.NonVerifiedOrders))
-            .Concat(translators.Get<BcmaMedicationLogTranslator>().Translate(patient.MedicationLogs))
-            .Concat(translators.Get<RadiologyTranslator>().Translate(patient.PastRadiologies))
-            .Concat(translators.Get<VisitLabTranslator>().Translate(patient.PastLabs))
-            .Concat(translators.Get<ProcedureTranslator>().Translate(patient.PastProcedures))
-            .Concat(translators.Get<VisitMedicationTranslator>().Translate(patient.PastMedications))
-            .Concat(translators.Get<PurposeOfVisitTranslator>().Translate(patient.PastPovs))
-            .Concat(translators.Get<MeasurementTranslator>().Translate(patient.PastMeasurements))
-            .Concat(translators.Get<PatientMedicationOrderTranslator>().Translate(patient.MedicationOrders))
-            .Concat(translators.Get<PatientLabOrderTranslator>().Translate(patient.LabOrders))
-            .Concat(translators.Get<PatientBiContraindicationTranslator>().Translate(patient.BiContradictions))
-            .Concat(translators.Get<PatientReproductiveFactorsTranslator>().Translate(patient.ReproductiveFactors))
-            .Concat(translators.Get<PatientCharacteristicsTranslator>().Translate(patient, startDate));
+        var root = new Cat1RootRef { Patient = translators.GetRequiredService<PatientTranslator>().Translate(patient, tenant, startDate) };
+        var events = translators.GetRequiredService<VisitTranslator>().Translate(patient.Visits, tenant.Server.ReportingProgram)
+            .Concat(translators.GetRequiredService<PatientProblemsTranslator>().Translate(patient.Problems.Cast<IProblem>().ToList()))
+            .Concat(translators.GetRequiredService<PatientAllergiesTranslator>().Translate(patient.Allergies))
+            .Concat(translators.GetRequiredService<ImmunizationTranslator>().Translate(patient.Immunizations))
+            .Concat(translators.GetRequiredService<PastCptTranslator>().Translate(patient.PastCpts))
+            .Concat(translators.GetRequiredService<ExamTranslator>().Translate(patient.Exams))
+            .Concat(translators.GetRequiredService<PatientRefusalsTranslator>().Translate(patient.Refusals))
+            .Concat(translators.GetRequiredService<PatientRequestConsultTranslator>().Translate(patient.Consultations))
+            .Concat(translators.GetRequiredService<PatientReferralTranslator>().Translate(patient.Referrals))
+            .Concat(translators.GetRequiredService<UnitDoseTranslator>().Translate(patient.UnitDoses))
+            .Concat(translators.GetRequiredService<NonVerifiedOrderTranslator>().Translate(patient.NonVerifiedOrders))
+            .Concat(translators.GetRequiredService<BcmaMedicationLogTranslator>().Translate(patient.MedicationLogs))
+            .Concat(translators.GetRequiredService<RadiologyTranslator>().Translate(patient.PastRadiologies))
+            .Concat(translators.GetRequiredService<VisitLabTranslator>().Translate(patient.PastLabs))
+            .Concat(translators.GetRequiredService<ProcedureTranslator>().Translate(patient.PastProcedures))
+            .Concat(translators.GetRequiredService<VisitMedicationTranslator>().Translate(patient.PastMedications))
+            .Concat(translators.GetRequiredService<PurposeOfVisitTranslator>().Translate(patient.PastPovs))
+            .Concat(translators.GetRequiredService<MeasurementTranslator>().Translate(patient.PastMeasurements))
+            .Concat(translators.GetRequiredService<PatientMedicationOrderTranslator>().Translate(patient.MedicationOrders))
+            .Concat(translators.GetRequiredService<PatientLabOrderTranslator>().Translate(patient.LabOrders))
+            .Concat(translators.GetRequiredService<PatientBiContraindicationTranslator>().Translate(patient.BiContradictions))
+            .Concat(translators.GetRequiredService<PatientReproductiveFactorsTranslator>().Translate(patient.ReproductiveFactors))
+            .Concat(translators.GetRequiredService<PatientCharacteristicsTranslator>().Translate(patient, startDate));
 
         foreach (var @event in events)
             Add(root, @event);
@@ -97,19 +96,5 @@ public class ExtractionService : IExtractionService
             case ResultActivityRef result: root.ResultActivities.Add(result); break;
             case ActivityRef activity: root.Activities.Add(activity); break;
         }
-    }
-
-    /// <summary>
-    /// Builds the translators over the scope's services, with the tenant's code set service in
-    /// place of the registered one.
-    /// </summary>
-    private sealed class TenantTranslators(IServiceProvider scope, ICodeSetService codeSets) : IServiceProvider
-    {
-        public T Get<T>() => (T)GetService(typeof(T))!;
-
-        public object? GetService(Type type) =>
-            type == typeof(ICodeSetService) ? codeSets
-            : type.Namespace == typeof(VisitTranslator).Namespace ? ActivatorUtilities.CreateInstance(this, type)
-            : scope.GetService(type);
     }
 }
