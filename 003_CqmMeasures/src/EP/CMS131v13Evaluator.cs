@@ -9,7 +9,7 @@ namespace Cqm.Measures.EP
     {
         public CMS131v13Evaluator() {
             MeasureId = "CMS131v13";
-            Subject = MeasureSubject.Individual;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS131v13Population1Evaluator());
         }

@@ -10,7 +10,7 @@ namespace Cqm.Measures.EP
         public CMS134v10Evaluator()
         {
             MeasureId = "CMS134v10";
-            Subject = MeasureSubject.Individual;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
         
             // Initialize Logic

@@ -90,7 +90,7 @@ public class CMS137v10Population1Evaluator : LogicEvaluator
         // three copies must change together.
         var firstDiagnosis = patient.Diagnosis.Where(d =>
             d.ActivityCode.ValueSets.Contains(Diagnosis_AlcoholDrugDependence)
-            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).First(x => x.EffectiveTime.Low);
+            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).OrderBy(x => x.EffectiveTime.Low).First();
         // A null result means no qualifying diagnosis. The age test alone then still decides the
         // strata below.
         var validDiagnosis = firstDiagnosis != null;
@@ -134,7 +134,7 @@ public class CMS137v10Population1Evaluator : LogicEvaluator
             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits))).ToList();
         var firstDiagnosis = patient.Diagnosis.Where(d =>
             d.ActivityCode.ValueSets.Contains(Diagnosis_AlcoholDrugDependence)
-            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).First(x => x.EffectiveTime.Low);
+            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).OrderBy(x => x.EffectiveTime.Low).First();
         var validIntervention = false;
         // Prior-treatment exclusion is tested only when an index diagnosis exists. Hospice alone
         // can still exclude the patient below.
@@ -185,7 +185,7 @@ public class CMS137v10Population1Evaluator : LogicEvaluator
             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits))).ToList();
         var firstDiagnosis = patient.Diagnosis.Where(d =>
             d.ActivityCode.ValueSets.Contains(Diagnosis_AlcoholDrugDependence)
-            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).First(x => x.EffectiveTime.Low);
+            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).OrderBy(x => x.EffectiveTime.Low).First();
         // Treatment must start within 14 days after the index diagnosis. For example, a diagnosis
         // on day 0 is met by a session on day 14, and the 14 sets the window for all three checks
         // here.

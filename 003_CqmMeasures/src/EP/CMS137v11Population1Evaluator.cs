@@ -72,7 +72,7 @@ namespace Cqm.Measures.EP
             // A qualifying diagnosis must start during one of those encounters. It must also pass
             // the 47-day test against the period's low bound. The same expression is repeated in
             // Numerator, and the two must stay identical so both methods pick the same diagnosis.
-            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) && validEncounter.Any(ve => TemporalOps.StartsDuring(d, ve) && TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Day, TemporalBound.Low, 47, true))).First(x=>x.EffectiveTime.Low);
+            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) && validEncounter.Any(ve => TemporalOps.StartsDuring(d, ve) && TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Day, TemporalBound.Low, 47, true))).OrderBy(x => x.EffectiveTime.Low).First();
             // This starts as false, so a patient without a qualifying diagnosis is never counted
             // as having prior treatment. The population test then fails only on the firstDiagnosis
             // check.
@@ -161,7 +161,7 @@ namespace Cqm.Measures.EP
                                                                            enc.ActivityCode.ValueSets.Contains(EncounterPerformed_DischargeServicesHospitalInpatient) ||
                                                                            enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OnlineAssessments) ||
                                                                            enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits))).ToList();
-            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) && validEncounter.Any(ve => TemporalOps.StartsDuring(d, ve) && TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Day, TemporalBound.Low, 47, true))).First(x=>x.EffectiveTime.Low);
+            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) && validEncounter.Any(ve => TemporalOps.StartsDuring(d, ve) && TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Day, TemporalBound.Low, 47, true))).OrderBy(x => x.EffectiveTime.Low).First();
             // Treatment counts if it starts within 14 days after the diagnosis start. For example,
             // a diagnosis on day 0 allows treatment through day 14. Interventions, encounters,
             // medication orders and administrations are each accepted.

@@ -70,7 +70,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         // The age test is measured against the low bound of the period, so a birthday later in the
         // period does not count toward the 13-year minimum.
         var validAge1 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year,
-            TemporalBound.Low, 13, inclusive: true);
+            TemporalBound.Low, 13, allowAbutting: true);
         // This encounter filter is repeated in Numerator. Both copies must list the same value
         // sets, or the two methods will pick a different first diagnosis for the same patient.
         var validEncounter = patient.EncountersPerformed.Where(enc =>
@@ -99,7 +99,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
                         && validEncounter.Any(ve =>
                             d.StartsDuring(ve)
                             && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low,
-                                47, inclusive: true))).First(x => x.EffectiveTime.Low);
+                                47, allowAbutting: true))).OrderBy(x => x.EffectiveTime.Low).First();
         // Stays false when there is no first diagnosis. The null check on the next line then keeps
         // the patient out of the initial population anyway.
         var hasSUDMH = false;
@@ -117,17 +117,17 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
                                 InterventionPerformed_SUDTreatment))
                            && d.StartsBeforeStart(
                                firstDiagnosis, TemporalUnit.Day, TemporalBound.High, 60,
-                               inclusive: true)) || patient.ProceduresPerformed.Any(d =>
+                               allowAbutting: true)) || patient.ProceduresPerformed.Any(d =>
                            (d.ActivityCode.ValueSets.Contains(
                                 ProcedurePerformed_SUDLongActingMedicationAdministration)
                             || d.ActivityCode.ValueSets.Contains(
                                 ProcedurePerformed_SUDShortActingMedicationAdministration))
                            && d.StartsBeforeStart(
                                firstDiagnosis, TemporalUnit.Day, TemporalBound.High, 60,
-                               inclusive: true)) || patient.EncountersPerformed.Any(enc =>
+                               allowAbutting: true)) || patient.EncountersPerformed.Any(enc =>
                            enc.StartsBeforeStart(
                                firstDiagnosis, TemporalUnit.Day, TemporalBound.High, 60,
-                               inclusive: true)
+                               allowAbutting: true)
                            && (enc.ActivityCode.ValueSets.Contains(
                                    EncounterPerformed_OfficeVisit)
                                || enc.ActivityCode.ValueSets.Contains(
@@ -150,7 +150,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
                                 MedicationOrder_SUDShortActingMedication))
                            && d.StartsBeforeStart(
                                firstDiagnosis, TemporalUnit.Day, TemporalBound.High, 60,
-                               inclusive: true));
+                               allowAbutting: true));
         }
 
         // All three conditions must hold. A patient with a prior treatment record is left out even
@@ -164,23 +164,23 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         // Stratum bounds are tested against the start of the period. The strata cover the 13–17,
         // 18–64 and 65-and-over bands, so at most one is expected to match.
         var validAgeStratum1 =
-            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 13, inclusive: true) &&
-            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 17, inclusive: false);
+            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 13, allowAbutting: true) &&
+            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 17, allowAbutting: false);
         if (initialPopulation && validAgeStratum1)
         {
             result.SetStratum(Stratum1);
         }
 
         var validAgeStratum2 =
-            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, inclusive: true) &&
-            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 64, inclusive: false);
+            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, allowAbutting: true) &&
+            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 64, allowAbutting: false);
         if (initialPopulation && validAgeStratum2)
         {
             result.SetStratum(Stratum2);
         }
 
         var validAgeStratum3 =
-            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 65, inclusive: true);
+            patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 65, allowAbutting: true);
         if (initialPopulation && validAgeStratum3)
         {
             result.SetStratum(Stratum3);
@@ -230,7 +230,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
                         && validEncounter.Any(ve =>
                             d.StartsDuring(ve)
                             && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low,
-                                47, inclusive: true))).First(x => x.EffectiveTime.Low);
+                                47, allowAbutting: true))).OrderBy(x => x.EffectiveTime.Low).First();
         // This is the earliest qualifying encounter that contains a qualifying SUD diagnosis,
         // ordered by encounter start. When there is none, the window below falls back to the first
         // diagnosis start.
@@ -239,7 +239,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
             .FirstOrDefault(enc => patient.Diagnosis.Any(d =>
                 d.ActivityCode.ValueSets.Contains(Diagnosis_SUD)
                 && d.StartsDuring(enc)
-                && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, inclusive: true)));
+                && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, allowAbutting: true)));
 
         // Initiation window runs from the anchor start to 14 days later. For example, an anchor on
         // day 0 gives a window that ends on day 14.
@@ -259,7 +259,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         var dtiList1 = patient.InterventionPerformed.Where(enc => (enc.ActivityCode.ValueSets.Contains(InterventionPerformed_SUDTreatment)
                     || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy))
                 && enc.StartsAfterStart(psychosocialVisitInterval, TemporalUnit.Day, TemporalBound.High, 34,
-                    inclusive: true)).ToList();
+                    allowAbutting: true)).ToList();
 
         // Telephone and online visits count here only when the encounter itself carries an SUD
         // diagnosis.
@@ -267,7 +267,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
                 || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits))
             && enc.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_SUD))
             && enc.StartsAfterStart(psychosocialVisitInterval, TemporalUnit.Day, TemporalBound.High, 34,
-                    inclusive: true)).ToList();
+                    allowAbutting: true)).ToList();
         // Two or more qualifying items across both lists satisfy this path. One intervention plus
         // one telephone visit is enough.
         var dtiCondition = dtiList1.Count() + dtiList2.Count() >= 2;
@@ -277,17 +277,17 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         var dtiCList1 = patient.InterventionPerformed.Where(enc => (enc.ActivityCode.ValueSets.Contains(InterventionPerformed_SUDTreatment)
                     || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy))
                 && (dtiList1.Any(d =>
-                    enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true))
+                    enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true))
                     || dtiList2.Any(d =>
-                    enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)
+                    enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)
                     ))).ToList();
 
         var dtiCList2 = patient.EncountersPerformed.Where(enc => (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OnlineAssessments)
                                                                   || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits))
                                                                  && (dtiList1.Any(d =>
-                                                                     enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true))
+                                                                     enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true))
                                                                      || dtiList2.Any(d =>
-                                                                         enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)
+                                                                         enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)
                                                                      ))).ToList();
         var dtiCCondition = dtiCList1.Count() + dtiCList2.Count() >= 2;
 
@@ -306,15 +306,15 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         // after a continuation item.
         var ctCondition = ctList.Any(ct =>
                               dtiCList1.Any(d =>
-                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)) ||
+                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)) ||
                               dtiCList2.Any(d =>
-                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)
+                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)
                               ))
                           || ctProcList.Any(ct =>
                               dtiCList1.Any(d =>
-                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)) ||
+                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)) ||
                               dtiCList2.Any(d =>
-                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)
+                                  ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)
                               ));
 
 
@@ -323,13 +323,13 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         var timoList = patient.MedicationsOrdered
             .Where(enc => (enc.ActivityCode.ValueSets.Contains(MedicationOrder_SUDLongActingMedication)
                 || enc.ActivityCode.ValueSets.Contains(MedicationOrder_SUDShortActingMedication))
-                && enc.StartsAfterStart(firstDiagnosis, TemporalUnit.Day, TemporalBound.High, 14, inclusive: true));
+                && enc.StartsAfterStart(firstDiagnosis, TemporalUnit.Day, TemporalBound.High, 14, allowAbutting: true));
 
         var procList = patient.ProceduresPerformed
             .Where(enc => (enc.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDLongActingMedicationAdministration)
                            || enc.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDShortActingMedicationAdministration))
                           && enc.StartsAfterStart(firstDiagnosis, TemporalUnit.Day, TemporalBound.High, 14,
-                              inclusive: true)).ToList();
+                              allowAbutting: true)).ToList();
 
         // These assignments reuse the continuation variables for the medication-started path. The
         // values computed earlier are no longer needed, because dtiCCondition has already been
@@ -337,11 +337,11 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         dtiCList1 = patient.InterventionPerformed.Where(enc => (enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy)
                 || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy))
             && timoList.Any(d =>
-                enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true))).ToList();
+                enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true))).ToList();
 
         dtiCList2 = patient.EncountersPerformed.Where(enc => (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OnlineAssessments)
                                  || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits))
-             && timoList.Any(d => enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)))
+             && timoList.Any(d => enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)))
             .ToList();
         // Two or more visits within 34 days after an early medication order satisfy this path.
         var dticcCondition = dtiCList1.Count() + dtiCList2.Count() >= 2;
@@ -353,11 +353,11 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
                              .Contains(InterventionPerformed_PsychVisitPsychotherapy)
                          || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy))
                          && procList.Any(
-                             d => enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true))) ||
+                             d => enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true))) ||
                      ctList.Any(ct => timoList.Any(d =>
-                         ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)))
+                         ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)))
                      || ctProcList.Any(ct => procList.Any(d =>
-                         ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, inclusive: true)));
+                         ct.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true)));
 
         // Any single path is enough. The paths are not mutually exclusive, and the numerator is
         // set only once.

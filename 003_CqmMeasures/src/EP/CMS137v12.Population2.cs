@@ -60,7 +60,7 @@ public class CMS137v12Population2Evaluator : LogicEvaluator
 							  where d.ActivityCode.ValueSets.Contains(Diagnosis_SUD)
 								  && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))
 							  select d)
-								  .First(x => x.EffectiveTime.Low);
+								  .OrderBy(x => x.EffectiveTime.Low).First();
 
 		var psychotherapyMedicationTreatment = false;
 
@@ -155,7 +155,7 @@ public class CMS137v12Population2Evaluator : LogicEvaluator
 							  where d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) 
 								  && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))
 							  select d)
-								  .First(x => x.EffectiveTime.Low);
+								  .OrderBy(x => x.EffectiveTime.Low).First();
 
 		// Encounters are ordered by start so that FirstOrDefault returns the earliest one holding
 		// an eligible SUD diagnosis. Null means no encounter matched, and the window then falls
@@ -219,7 +219,7 @@ public class CMS137v12Population2Evaluator : LogicEvaluator
 		var medicationOrderList = patient.MedicationsOrdered.Where(mo => (mo.ActivityCode.ValueSets.Contains(MedicationOrder_SUDLongActingMedication)
 						|| mo.ActivityCode.ValueSets.Contains(MedicationOrder_SUDShortActingMedication))
 						&& mo.AuthorDate.HasValue
-						&& mo.AuthorDate.Value.During(period));
+						&& mo.AuthorDate.During(period.EffectiveTime));
 
 		var procedureList = patient.ProceduresPerformed.Where(enc => ( enc.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDLongActingMedicationAdministration)
 														|| enc.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDShortActingMedicationAdministration))
@@ -237,7 +237,7 @@ public class CMS137v12Population2Evaluator : LogicEvaluator
 		var timoList = patient.MedicationsOrdered.Where(enc => (enc.ActivityCode.ValueSets.Contains(MedicationOrder_SUDLongActingMedication)
 						|| enc.ActivityCode.ValueSets.Contains(MedicationOrder_SUDShortActingMedication))
 						&& enc.AuthorDate.HasValue
-						&& enc.AuthorDate.Value.During(psychosocialVisitInterval));
+						&& enc.AuthorDate.During(psychosocialVisitInterval.EffectiveTime));
 
 		// These lines reuse dtiCList1 and dtiCList2 for visits after a medication order.
 		// hasMedicationAfterVisits must be computed before this point, because it reads the

@@ -54,7 +54,7 @@ namespace Cqm.Measures.EP
         {
             // Age is tested against the start of the period, so a patient must be 13 or older by
             // the first day of the period.
-            var isMemberOfInitialPopulationCondition1 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.Low, 13, inclusive: true);
+            var isMemberOfInitialPopulationCondition1 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.Low, 13, allowAbutting: true);
             var validEncounter = patient.EncountersPerformed
                 .Where(enc =>
                     enc.During(period) &&
@@ -77,8 +77,8 @@ namespace Cqm.Measures.EP
             var isDiagnosisCondition1 = patient.Diagnosis.Where(d =>
                 d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) &&
                 validEncounter.Any(ve => d.StartsDuring(ve) &&
-                                         d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, inclusive: true)))
-                .First(x => x.EffectiveTime.Low);
+                                         d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, allowAbutting: true)))
+                .OrderBy(x => x.EffectiveTime.Low).First();
             var isExceptionCondition2 = false;
 
             if (isDiagnosisCondition1 is not null)
@@ -92,15 +92,15 @@ namespace Cqm.Measures.EP
                     patient.InterventionPerformed.Any(d =>
                         (d.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy) ||
                          d.ActivityCode.ValueSets.Contains(InterventionPerformed_SUDTreatment)) &&
-                        d.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, inclusive: true)
+                        d.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, allowAbutting: true)
                     ) ||
                     patient.ProceduresPerformed.Any(d =>
                         (d.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDLongActingMedicationAdministration) ||
                          d.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDShortActingMedicationAdministration)) &&
-                        d.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, inclusive: true)
+                        d.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, allowAbutting: true)
                     ) ||
                     patient.EncountersPerformed.Any(enc =>
-                        enc.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, inclusive: true) &&
+                        enc.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, allowAbutting: true) &&
                         (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit) ||
                          enc.ActivityCode.ValueSets.Contains(EncounterPerformed_HospitalInpatientVisitInitial) ||
                          enc.ActivityCode.ValueSets.Contains(EncounterPerformed_HospitalObservationCareInitial) ||
@@ -113,7 +113,7 @@ namespace Cqm.Measures.EP
                     patient.MedicationsOrdered.Any(d =>
                         (d.ActivityCode.ValueSets.Contains(MedicationOrder_SUDLongActingMedication) ||
                          d.ActivityCode.ValueSets.Contains(MedicationOrder_SUDShortActingMedication)) &&
-                        d.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, inclusive: true)
+                        d.StartsBeforeStart(isDiagnosisCondition1, TemporalUnit.Day, TemporalBound.High, 60, allowAbutting: true)
                     );
             }
 
@@ -128,23 +128,23 @@ namespace Cqm.Measures.EP
             // limit. A patient who is 17 falls in the first band and drops out of it at 18.
             // Stratum 2 takes patients aged 18 through 63 in the same way, and stratum 3 takes
             // those 65 and older.
-            var isAge13To17 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 13, inclusive: true) &&
-                              patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 17, inclusive: false);
+            var isAge13To17 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 13, allowAbutting: true) &&
+                              patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 17, allowAbutting: false);
 
             if (isMemberOfInitialPopulationCondition1 && isDiagnosisCondition1 is not null && !isExceptionCondition2 && isAge13To17)
             {
                 result.SetStratum(Stratum1);
             }
 
-            var isAge18To64 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, inclusive: true) &&
-                              patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 64, inclusive: false);
+            var isAge18To64 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, allowAbutting: true) &&
+                              patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 64, allowAbutting: false);
 
             if (isMemberOfInitialPopulationCondition1 && isDiagnosisCondition1 is not null && !isExceptionCondition2 && isAge18To64)
             {
                 result.SetStratum(Stratum2);
             }
 
-            var isAge65Older = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 65, inclusive: true);
+            var isAge65Older = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 65, allowAbutting: true);
 
             if (isMemberOfInitialPopulationCondition1 && isDiagnosisCondition1 is not null && !isExceptionCondition2 && isAge65Older)
             {
@@ -198,8 +198,8 @@ namespace Cqm.Measures.EP
                 .Where(ve => patient.Diagnosis.Any(d =>
                     d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) &&
                     d.StartsDuring(ve) &&
-                    d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, inclusive: true)))
-                .First(x => x.EffectiveTime.Low);
+                    d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, allowAbutting: true)))
+                .OrderBy(x => x.EffectiveTime.Low).First();
             // The window runs from the encounter's start date, with the time dropped, to 14 days
             // later. An encounter on day D at 16:30 gives a window from D 00:00 to D+14 00:00.
             var treatmentInterval = new EventRef
@@ -218,7 +218,7 @@ namespace Cqm.Measures.EP
                                     patient.MedicationsOrdered.Any(enc => (enc.ActivityCode.ValueSets.Contains(MedicationOrder_SUDLongActingMedication) ||
                                                                            enc.ActivityCode.ValueSets.Contains(MedicationOrder_SUDShortActingMedication)) &&
                                                                           enc.AuthorDate is not null &&
-                                                                          enc.AuthorDate.Value.During(treatmentInterval)) ||
+                                                                          enc.AuthorDate.During(treatmentInterval.EffectiveTime)) ||
                                     patient.ProceduresPerformed.Any(enc => (enc.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDLongActingMedicationAdministration) ||
                                                                             enc.ActivityCode.ValueSets.Contains(ProcedurePerformed_SUDShortActingMedicationAdministration)) &&
                                                                            enc.StartsDuring(treatmentInterval));

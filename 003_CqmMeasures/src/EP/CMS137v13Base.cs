@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cqm.Measures.Utils;
-using Cqm.Measures.Utils.EP;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 

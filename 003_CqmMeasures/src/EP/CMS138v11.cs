@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Cql;
 using Cqm.Measures;
 using Cqm.Measures.Utils;
 
@@ -20,7 +19,7 @@ namespace Cqm.Measures.EP
 		public CMS138v11Evaluator()
 		{
 			MeasureId = "CMS138v11";
-			Subject = MeasureSubject.Individual;
+			Subject = MeasureSubject.Patient;
 			Scoring = MeasureScoring.Proportion;
 
 			AddLogic(new CMS138v11Population1Evaluator());

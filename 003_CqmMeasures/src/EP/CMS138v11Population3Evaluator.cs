@@ -1,6 +1,5 @@
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
-using Cqm.Models.Logic;
 using Cqm.Models.Qrda;
 using System;
 using System.Collections.Generic;

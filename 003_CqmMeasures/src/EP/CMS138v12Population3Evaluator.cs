@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cqm.Models.Core;
-using Cqm.Models.Limits;
 using Cqm.Models.Qrda;
-using Cqm.Models.Shared;
 using Cqm.Measures.Utils;
 
 namespace Cqm.Measures.EP

@@ -93,12 +93,12 @@ namespace Cqm.Measures.EP
             public AssessmentPerformedRef MostRecentTobaccoUseScreening => _mostRecentTobaccoUseScreening ??= _patient.AssessmentPerformed.Where(ap => ap.During(_period) && ap.HasActivity(AssessmentPerformed_TobaccoUseScreening)).OrderByDescending(ap => ap.EffectiveTime.Low).FirstOrDefault();
 
             /// <summary>
-            /// The screening is dereferenced without a null check, so this relies on HasResult
+            /// The screening is dereferenced without a null check, so this relies on HasResultCode
             /// handling a null receiver when the patient has no screening in the period.
             /// </summary>
-            public bool MostRecentTobaccoUseScreeningIndicatesTobaccoNonUser => MostRecentTobaccoUseScreening.HasResult(Result_TobaccoNonUser);
+            public bool MostRecentTobaccoUseScreeningIndicatesTobaccoNonUser => MostRecentTobaccoUseScreening.HasResultCode(Result_TobaccoNonUser);
 
-            public bool MostRecentTobaccoUseScreeningIndicatesTobaccoUser => MostRecentTobaccoUseScreening.HasResult(Result_TobaccoUser);
+            public bool MostRecentTobaccoUseScreeningIndicatesTobaccoUser => MostRecentTobaccoUseScreening.HasResultCode(Result_TobaccoUser);
 
             /// <summary>
             /// A new list is built on each access. The second array holds single codes that are

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using Cqm.Models.Core;
-using Cqm.Models.Limits;
 using Cqm.Models.Qrda;
-using Cqm.Models.Shared;
 using Cqm.Measures.Utils;
 
 namespace Cqm.Measures.EP
@@ -16,7 +14,7 @@ namespace Cqm.Measures.EP
         public CMS139v12Evaluator() : base()
         {
             MeasureId = "CMS139v12";
-            Subject = MeasureSubject.Population;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS139v12Population1Evaluator());

@@ -113,7 +113,7 @@ namespace Cqm.Measures.EP
 
             bool denominatorRule;
 
-            var denominator1=encounterResult_HeartFailureOutpatientEncounter.Where(hfe=>patient.DiagnosticStudyPerformed.Any(dsp=>( dsp.ActivityCode.ValueSets.Contains(DiagnosticStudyPerformed_EjectionFraction) && dsp.StartsBeforeEnd(hfe, TemporalUnit.Minute, TemporalBound.Low, 0) && dsp.Result != null && !dsp.Result.IsTypeST && !string.IsNullOrEmpty(dsp.Result.Value) && ToDouble(dsp.Result.Value) < 40.0))).ToList();
+            var denominator1=encounterResult_HeartFailureOutpatientEncounter.Where(hfe=>patient.DiagnosticStudyPerformed.Any(dsp=>( dsp.ActivityCode.ValueSets.Contains(DiagnosticStudyPerformed_EjectionFraction) && dsp.StartsBeforeEnd(hfe, TemporalUnit.Minute, TemporalBound.Low, 0) && dsp.Result != null && !dsp.Result.IsTypeST && !string.IsNullOrEmpty(dsp.Result.Value) && dsp.Result.Value.ToDouble() < 40.0))).ToList();
             var denominator2=encounterResult_HeartFailureOutpatientEncounter.Where(hfe=>patient.Diagnosis.Any(dia=>( dia.ActivityCode.ValueSets.Contains(Diagnosis_ModerateorSevereLVSD) && dia.StartsBeforeEnd(hfe, TemporalUnit.Minute, TemporalBound.Low, 0)))).ToList();
             // Matches one diagnosis code rather than a value set, and also requires a severity in
             // the moderate-or-severe value set; a missing severity excludes it.
@@ -170,10 +170,10 @@ namespace Cqm.Measures.EP
             if(mostrecentHeartRate != null){
                 // Heart rates below 50 are checked only on numeric results; 50 exactly does not
                 // qualify.
-                denominatorException_DenominatorExceptionRule = encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>(mostrecentHeartRate.During(msd) && mostrecentHeartRate.Result != null && !mostrecentHeartRate.Result.IsTypeST && !string.IsNullOrEmpty(mostrecentHeartRate.Result.Value) && ToDouble(mostrecentHeartRate.Result.Value) < 50.0));
+                denominatorException_DenominatorExceptionRule = encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>(mostrecentHeartRate.During(msd) && mostrecentHeartRate.Result != null && !mostrecentHeartRate.Result.IsTypeST && !string.IsNullOrEmpty(mostrecentHeartRate.Result.Value) && mostrecentHeartRate.Result.Value.ToDouble() < 50.0));
             }
             if(mostrecentPriorHeartRate != null){
-                denominatorException_Denominator_2_DenominatorException = encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>(mostrecentPriorHeartRate.During(msd) && mostrecentPriorHeartRate.Result != null && !mostrecentPriorHeartRate.Result.IsTypeST && !string.IsNullOrEmpty(mostrecentPriorHeartRate.Result.Value) && ToDouble(mostrecentPriorHeartRate.Result.Value) < 50.0));
+                denominatorException_Denominator_2_DenominatorException = encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>(mostrecentPriorHeartRate.During(msd) && mostrecentPriorHeartRate.Result != null && !mostrecentPriorHeartRate.Result.IsTypeST && !string.IsNullOrEmpty(mostrecentPriorHeartRate.Result.Value) && mostrecentPriorHeartRate.Result.Value.ToDouble() < 50.0));
             }
             // The heart-rate exception needs both the latest and the prior reading to be below 50
             // and each to fall within a qualifying encounter.

@@ -171,7 +171,7 @@ var htmdrmbirl =  hvermtv && hrub50;
 
         // Uses OverlapsAfter rather than Overlaps, and matches devices that are not in the cardiac
         // pacer set.
-        var dcpovistra = msot.Any(msd => patient.DeviceApplied.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && !diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
+        var dcpovistra = msot.Any(msd => patient.DeviceApplied.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && !diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
 
 
         // Any single condition is enough to set the exception; the checks do not depend on each

@@ -131,7 +131,7 @@ namespace Cqm.Measures.EP
             var numerator_1 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msot => patient.MedicationsOrdered.Any(med => !med.Negation && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && TemporalOps.StartsDuring(med, msot)));
             // An active beta-blocker counts when it overlaps after the encounter. Orders and
             // active medications are checked separately, and either one is enough.
-            var numerator_2 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msot => patient.MedicationsActive.Any(med => med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && TemporalOps.OverlapsAfter(med, msot)));
+            var numerator_2 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msot => patient.MedicationsActive.Any(med => med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && OverlapsAfterExtensions.OverlapsAfter(med, msot)));
             
             if (numerator_1 || numerator_2)
             {
@@ -191,13 +191,13 @@ namespace Cqm.Measures.EP
             var denominatorException_6 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy)));
             // Intolerance and allergy diagnoses are checked with overlap-after. Allergy is also
             // checked with plain overlap in the step above. Either check alone is enough.
-            var denominatorException_7 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy) || diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy))));
+            var denominatorException_7 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy) || diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy))));
             var denominatorException_8 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_Bradycardia)));
             // An allergy or intolerance matches either the ingredient value set or the single
             // substance code. The code is compared directly, not through value sets.
-            var denominatorException_9 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.AllergyIntolerance.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) || diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction)));
+            var denominatorException_9 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.AllergyIntolerance.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) || diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction)));
             var denominatorException_10 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock)));
-            var denominatorException_11 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)));
+            var denominatorException_11 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)));
             // Pacer procedures need only start before the end of the encounter, so a pacer placed
             // long before still counts.
             var denominatorException_12 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.ProceduresPerformed.Any(diag => TemporalOps.StartsBeforeEnd(diag, msd, TemporalUnit.Minute, TemporalBound.Low, 0, false) && diag.ActivityCode.ValueSets.Contains(ProcedurePerformed_CardiacPacer)));

@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Limits;
-using Cqm.Models.Shared;
 using Cqm.Measures.Utils;
 
 namespace Cqm.Measures.EP
@@ -14,7 +12,7 @@ namespace Cqm.Measures.EP
         public CMS144v12Evaluator() : base()
         {
             MeasureId = "CMS144v12";
-            Subject = MeasureSubject.Population;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS144v12Population1Evaluator());

@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
-using Cqm.Models.Cql;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
-using Cqm.Measures.Enums;
 
 namespace Cqm.Measures.EP
 {

@@ -229,7 +229,7 @@ namespace Cqm.Measures.EP
             // encounter, including ones that continue after it.
             var medActive = lowEnc.Any(msot => patient.MedicationsOrdered.Any(med => !med.Negation && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && TemporalOps.StartsDuring(med, msot)));
 
-            var medActive2 = lowEnc.Any(msot => patient.MedicationsActive.Any(med => med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && TemporalOps.OverlapsAfter(med, msot)));
+            var medActive2 = lowEnc.Any(msot => patient.MedicationsActive.Any(med => med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && OverlapsAfterExtensions.OverlapsAfter(med, msot)));
 
             if (medActive || medActive2)
             {
@@ -283,21 +283,21 @@ namespace Cqm.Measures.EP
                     msd =>
                         patient.MedicationAllergies.Any(
                             diag =>
-                                TemporalOps.OverlapsAfter(diag, msd) &&
+                                OverlapsAfterExtensions.OverlapsAfter(diag, msd) &&
                                 (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) ||
                                  diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction_Code))) ||
                 medstobeconsidered.Any(
                     msd =>
                         patient.AllergyIntolerance.Any(
                             diag =>
-                                TemporalOps.OverlapsAfter(diag, msd) &&
+                                OverlapsAfterExtensions.OverlapsAfter(diag, msd) &&
                                 (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) ||
                                  diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction_Code))) ||
                 medstobeconsidered.Any(
                     msd =>
                         patient.Diagnosis.Any(
                             diag =>
-                                TemporalOps.OverlapsAfter(diag, msd) &&
+                                OverlapsAfterExtensions.OverlapsAfter(diag, msd) &&
                                 (diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy) ||
                                  diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy))));
 
@@ -318,7 +318,7 @@ namespace Cqm.Measures.EP
             // Heart block counts only when the diagnosis is not itself coded as pacer in situ and
             // no cardiac pacer device overlaps the same encounter.
             var pacer = medstobeconsidered.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock) && !diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu))
-                && !patient.DeviceApplied.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
+                && !patient.DeviceApplied.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
 
             if (asthma || lowRate || adverse || medNeg || pacer)
             {

@@ -1,4 +1,3 @@
-using Cqm.Models.Cql;
 using Cqm.Measures.Utils;
 using System;
 using System.Collections.Generic;
@@ -9,7 +8,7 @@ using Cqm.Models.Qrda;
 namespace Cqm.Measures.EP
 {
     /// <summary>
-    /// This registers two population evaluators for the cohort-proportion measure. Each one fills
+    /// This registers two population evaluators for the proportion measure. Each one fills
     /// its own LogicResult.
     /// </summary>
     public class CMS145v11Evaluator : MeasureEvaluator
@@ -17,8 +16,8 @@ namespace Cqm.Measures.EP
         public CMS145v11Evaluator()
         {
             MeasureId = "CMS145v11";
-            Subject = MeasureSubject.Individual;
-            Scoring = MeasureScoring.CohortProportion;
+            Subject = MeasureSubject.Patient;
+            Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS145v11Population1Evaluator());
             AddLogic(new CMS145v11Population2Evaluator());
@@ -138,7 +137,7 @@ namespace Cqm.Measures.EP
             bool numeratorBetaBlockertherapyMedActive = modOrSevereLVSDEncounters.Any(msot => patient.MedicationsOrdered.Any(med => (!med.Negation && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && TemporalOps.StartsDuring(med, msot))));
             // The numerator is also met by an active beta-blocker medication that overlaps after
             // one of those encounters.
-            bool numeratorBetaBlockerTherapyMedsActive = modOrSevereLVSDEncounters.Any(msot => patient.MedicationsActive.Any(med => (med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && TemporalOps.OverlapsAfter(med, msot))));
+            bool numeratorBetaBlockerTherapyMedsActive = modOrSevereLVSDEncounters.Any(msot => patient.MedicationsActive.Any(med => (med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && OverlapsAfterExtensions.OverlapsAfter(med, msot))));
             if (numeratorBetaBlockertherapyMedActive || numeratorBetaBlockerTherapyMedsActive)
             {
                 result.SetNumerator(1);
@@ -174,14 +173,14 @@ namespace Cqm.Measures.EP
             // exception.
             denominatorExceptionPhysicalExamPerformed = heartRateInfoAfter && heartRateInfoPrior;
 
-            var denominatorExceptionAllergyIntolerance = modOrSevereLVSDEncounters.Any(msd => patient.AllergyIntolerance.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) || diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction_Code)));
-            var denominatorExceptionAllergyIntoleranceDiagnosis = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy) || diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy))));
+            var denominatorExceptionAllergyIntolerance = modOrSevereLVSDEncounters.Any(msd => patient.AllergyIntolerance.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) || diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction_Code)));
+            var denominatorExceptionAllergyIntoleranceDiagnosis = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy) || diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy))));
             // This only counts a beta-blocker order marked as not done during the encounter. The
             // negation reason must be a system, patient or medical reason, and NegationReason is
             // read without a null check.
             var denominatorExceptionBetaBlockerTherapyMedsNotOrdered = modOrSevereLVSDEncounters.Any(msd => patient.MedicationsOrdered.Any(med => med.Negation && TemporalOps.StartsDuring(med, msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
             var denominatorExceptionAtrioventricularBlock = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock)));
-            var denominatorExceptionCardiacPacer = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)));
+            var denominatorExceptionCardiacPacer = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)));
             var denominatorExceptionProcedure = modOrSevereLVSDEncounters.Any(msd => patient.ProceduresPerformed.Any(diag => TemporalOps.StartsBeforeEnd(diag, msd, TemporalUnit.Minute, TemporalBound.Low, 0, false) && diag.ActivityCode.ValueSets.Contains(ProcedurePerformed_CardiacPacer)));
             // Atrioventricular block counts only when there is no cardiac pacer diagnosis and no
             // pacer procedure. Every other exception reason is enough on its own.

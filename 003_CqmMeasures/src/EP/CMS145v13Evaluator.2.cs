@@ -91,7 +91,7 @@ namespace Cqm.Measures.EP
         public override void DenominatorException(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
             // The flags mirror Population1's exclusions but use the prior-heart-attack variants;
-            // the reason-not-ordered flag is a general one instead of one tied to the encounter.
+            // the reason-not-ordered flag is for beta-blocker therapy in general, not the LVSD one.
             bool inException =
                 this.Query.HasArrhythmiaWithQualifyingCadEncounterAndPriorMi ||
                 this.Query.HasAsthmaWithQualifyingCadEncounterAndPriorMi ||

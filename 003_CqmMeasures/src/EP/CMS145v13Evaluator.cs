@@ -3,7 +3,7 @@ using Cqm.Models.Core;
 namespace Cqm.Measures.EP;
 
 /// <summary>
-/// Evaluator for measure CMS145v13, scored per clinician as a proportion over two registered
+/// Evaluator for measure CMS145v13, scored per patient as a proportion over two registered
 /// populations.
 /// </summary>
 public class CMS145v13Evaluator : MeasureEvaluator
@@ -11,7 +11,7 @@ public class CMS145v13Evaluator : MeasureEvaluator
     public CMS145v13Evaluator()
     {
         MeasureId = "CMS145v13";
-        Subject = MeasureSubject.Clinician;
+        Subject = MeasureSubject.Patient;
         Scoring = MeasureScoring.Proportion;
         
         // Population logic is registered in this order, population 1 before population 2.

@@ -62,7 +62,7 @@ namespace Cqm.Measures.EP
             // Age test, inclusive, counted in months from birth against the low bound of the
             // period.
             var isAge6months = TemporalOps.StartsBeforeStart(patient.Birth, period,
-                TemporalUnit.Month, TemporalBound.Low, 6, inclusive: true);
+                TemporalUnit.Month, TemporalBound.Low, 6, allowAbutting: true);
 
             // Any qualifying encounter must lie wholly within the measurement period; an empty
             // encounter list yields false.
@@ -193,7 +193,7 @@ namespace Cqm.Measures.EP
                              where (diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoEggs) ||
                              diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoInfluenzaVaccine) ||
                              diag.ActivityCode.ValueSets.Contains(Diagnosis_IntoleranceToInfluenzaVaccine))
-                             && TemporalOps.OverlapsAfter(diag, InfluenzaSeason)
+                             && OverlapsAfterExtensions.OverlapsAfter(diag, InfluenzaSeason)
                              select diag).Any();
 
             // Egg substance, influenza vaccine and influenza vaccination value sets all count; the
@@ -202,7 +202,7 @@ namespace Cqm.Measures.EP
                                       where (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_EggSubstance) ||
                                       diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_InfluenzaVaccine) ||
                                       diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_InfluenzaVaccination))
-                                      && TemporalOps.OverlapsAfter(diag, InfluenzaSeason)
+                                      && OverlapsAfterExtensions.OverlapsAfter(diag, InfluenzaSeason)
                                       select diag).Any();
 
             // Any single exception source is enough; they are independent and order does not

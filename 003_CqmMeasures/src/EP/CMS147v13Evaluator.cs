@@ -5,7 +5,7 @@ using Cqm.Measures.Utils;
 namespace Cqm.Measures.EP;
 
 /// <summary>
-/// This is a proportion measure over a quantifiable subject with a single population, evaluated by
+/// This is a proportion measure per patient with a single population, evaluated by
 /// CMS147v13Population1Evaluator.
 /// </summary>
 public class CMS147v13Evaluator : MeasureEvaluator
@@ -13,7 +13,7 @@ public class CMS147v13Evaluator : MeasureEvaluator
     public CMS147v13Evaluator()
     {
         MeasureId = "CMS147v13";
-        Subject = MeasureSubject.QuantifiableEntity;
+        Subject = MeasureSubject.Patient;
         Scoring = MeasureScoring.Proportion;
         AddLogic(new CMS147v13Population1Evaluator());
     }

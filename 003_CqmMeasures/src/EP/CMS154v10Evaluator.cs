@@ -11,7 +11,7 @@ public class CMS154v10Evaluator : MeasureEvaluator
     {
         MeasureId = "CMS154v10";
         Subject = MeasureSubject.Episode;
-        Scoring = MeasureScoring.Ratio;
+        Scoring = MeasureScoring.Proportion;
 
         // Only one logic evaluator is registered, so every population comes from that block.
         AddLogic(new CMS154v10Numerator1Evaluator());

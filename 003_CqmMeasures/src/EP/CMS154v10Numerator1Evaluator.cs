@@ -92,7 +92,7 @@ namespace Cqm.Measures.EP
                 .Where(enc => patient
                     .Diagnosis
                     .Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_UpperRespiratoryInfection) &&
-                        (TemporalOps.StartsDuring(d, enc) || TemporalOps.OverlapsBefore(d, enc))))
+                        (TemporalOps.StartsDuring(d, enc) || d.OverlapsBefore(enc))))
                 .ToList();
 
             // Checks birth against the period start with a lower bound of 3 months. The same check

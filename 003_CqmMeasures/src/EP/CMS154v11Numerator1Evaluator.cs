@@ -112,7 +112,7 @@ namespace Cqm.Measures.EP
 
             // Keep encounters where a URI starts during or overlaps before the encounter
             var outpatientEncounters2 = outpatientEncounters
-                .Where(enc => patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_UpperRespiratoryInfection) && (enc.StartsDuring(d) || d.OverlapsBefore(enc))))
+                .Where(enc => patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_UpperRespiratoryInfection) && (d.StartsDuring(enc) || d.OverlapsBefore(enc))))
                 .ToList();
 
             // Age gate for the whole population: birth must start at least three months before the

@@ -16,10 +16,8 @@ namespace Cqm.Measures.EP
             this.MeasureId = "CMS154v13";
             // Each encounter is counted as its own subject, so one patient with several encounters
             // can add more than one result.
-            this.Subject = MeasureSubject.Encounter;
-            // Cohort scoring works with a single counting rule and no denominator, which is why
-            // only one logic evaluator is added.
-            this.Scoring = MeasureScoring.CohortScoring;
+            this.Subject = MeasureSubject.Episode;
+            this.Scoring = MeasureScoring.Proportion;
             this.AddLogic(new CMS154v13Numerator1Evaluator());
         }
     }

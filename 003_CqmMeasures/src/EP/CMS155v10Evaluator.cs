@@ -13,7 +13,7 @@ namespace Cqm.Measures.EP
         {
             MeasureId = "CMS155v10";
             Subject = MeasureSubject.Patient;
-            Scoring = MeasureScoring.CV;
+            Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS155v10Numerator1Evaluator());
             AddLogic(new CMS155v10Numerator2Evaluator());
