@@ -257,15 +257,12 @@ namespace Cqm.Measures.EP
                         return false;
                     }
 
-                    // Only an upper bound of 34 days is checked here, so any long-acting order or
-                    // administration on or before the initiation date also qualifies.
                     return _patient.MedicationsOrdered.Any(mo =>
                                mo.HasActivity(MedicationOrder_SUDLongActingMedication) &&
-                               mo.AuthorDate.HasValue && (mo.AuthorDate.Value - initiationTreatmentDate).TotalDays <=
-                               34) ||
+                               mo.AuthorDate.HasValue && InEngagementWindow(mo.AuthorDate.Value, initiationTreatmentDate)) ||
                            _patient.ProceduresPerformed.Any(pp =>
                                pp.HasActivity(ProcedurePerformed_SUDLongActingMedicationAdministration) &&
-                               (pp.EffectiveTime.Low - initiationTreatmentDate).TotalDays <= 34);
+                               InEngagementWindow(pp.EffectiveTime.Low, initiationTreatmentDate));
                 }
             }
 
@@ -283,20 +280,24 @@ namespace Cqm.Measures.EP
                         return false;
                     }
 
-                    // Needs at least two distinct events within 34 days after initiation, mixing
+                    // Needs at least two distinct events in the 34 days after initiation, mixing
                     // psychosocial visits, short-acting administrations and short-acting orders.
                     // Union drops duplicate references, so the same event is never counted twice.
                     return PsychosocialVisit
                                .Union(_patient.ProceduresPerformed.Where(pp =>
                                    pp.HasActivity(ProcedurePerformed_SUDShortActingMedicationAdministration))).Where(
-                                   x => (x.EffectiveTime.Low - initiationTreatmentDate).TotalDays <= 34)
+                                   x => InEngagementWindow(x.EffectiveTime.Low, initiationTreatmentDate))
                                .Union(_patient.MedicationsOrdered.Where(mo =>
                                    mo.HasActivity(MedicationOrder_SUDShortActingMedication) &&
-                                   mo.AuthorDate.HasValue && (mo.AuthorDate.Value - initiationTreatmentDate)
-                                   .TotalDays <=
-                                   34)).Count() >= 2;
+                                   mo.AuthorDate.HasValue && InEngagementWindow(mo.AuthorDate.Value, initiationTreatmentDate))).Count() >= 2;
                 }
             }
+
+            /// <summary>
+            /// From the day after the initiation day through the 34th day after it.
+            /// </summary>
+            private static bool InEngagementWindow(DateTime at, DateTime initiation)
+                => (at.Date - initiation.Date).TotalDays is >= 1 and <= 34;
 
             /// <summary>
             /// Psychosocial visits are SUD or psychotherapy interventions plus telephone or virtual
