@@ -9,7 +9,7 @@ namespace Extractor.Tests;
 
 /// <summary>
 /// The newest version of the EP measures CMS131 to CMS155 through the engine the start registers
-/// (CMS144v12: CMS144v13 stays out of the build): patients who meet the numerator and patients who
+/// : patients who meet the numerator and patients who
 /// do not or are excluded, with the rules the populations rest on.
 /// </summary>
 public class Ep131MeasureTests
@@ -94,7 +94,7 @@ public class Ep131MeasureTests
     }
 
     [Fact]
-    public async Task CMS144v12_beta_blocker_meets_and_two_low_heart_rates_are_an_exception()
+    public async Task CMS144v13_beta_blocker_meets_and_two_low_heart_rates_are_an_exception()
     {
         CatBuilder HeartFailure(string id, string ejectionFraction) => Patient(id, new DateTime(1960, 1, 1))
             .Encounter(OfficeVisit, Visit.AddMonths(2), Visit.AddMonths(2).AddMinutes(30))
@@ -103,7 +103,7 @@ public class Ep131MeasureTests
         var treated = MedicationActive(HeartFailure("treated", "35"), "2.16.840.1.113883.3.526.3.1184", new DateTime(2023, 1, 1));
         var slow = HeartFailure("slow", "35").PhysicalExam("2.16.840.1.113883.3.526.3.1176", Visit.AddMinutes(5), CatBuilder.Value("45"))
             .PhysicalExam("2.16.840.1.113883.3.526.3.1176", Visit.AddMinutes(15), CatBuilder.Value("48"));
-        Assert.Equal((3u, 2u, 0u, 1u, 1u), (await Populations("CMS144v12", treated, slow, HeartFailure("preserved", "45")))[0]);
+        Assert.Equal((3u, 2u, 0u, 1u, 1u), (await Populations("CMS144v13", treated, slow, HeartFailure("preserved", "45")))[0]);
     }
 
     [Fact]
