@@ -12,7 +12,7 @@ namespace Cqm.Measures.EP
         {
             MeasureId = "CMS156v10";
             Subject = MeasureSubject.Patient;
-            Scoring = MeasureScoring.CV;
+            Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS156v10Numerator1Evaluator());
             AddLogic(new CMS156v10Numerator2Evaluator());

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Cqm.Models.Cql;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
@@ -167,6 +166,11 @@ namespace Cqm.Measures.EP
         protected partial class CMS156v13Query : EncounterQuery
         {
             private MeasurementPeriod fsa;
+
+            public CMS156v13Query(PatientRoot patient, MeasurementPeriod period) : base(patient, period)
+            {
+                fsa = period;
+            }
 
             /// <summary>
             /// Has Same High Risk Medications Ordered On Different Days

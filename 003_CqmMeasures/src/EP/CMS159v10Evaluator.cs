@@ -8,8 +8,8 @@ public class CMS159v10Evaluator : MeasureEvaluator
     {
         MeasureId = "CMS159v10";
         Subject = MeasureSubject.Patient;
-        Scoring = MeasureScoring.NormalizedProportion;
-        // This measure uses normalized proportion scoring and registers a single population
+        Scoring = MeasureScoring.Proportion;
+        // This measure uses proportion scoring and registers a single population
         // evaluator.
         AddLogic(new CMS159v10Population1Evaluator());
     }

@@ -77,7 +77,7 @@ namespace Cqm.Measures.EP
                               && !ap.Result.IsTypeST
                               && !string.IsNullOrEmpty(ap.Result.Value)
                               && ap.Result.Value.ToDouble() > 9)
-                    .First(o => o.EffectiveTime.Low);
+                    .OrderBy(o => o.EffectiveTime.Low).FirstOrDefault();
 
             // Without an index assessment the patient is in no population, and no result is stored
             // under FirstIndexAssessment.

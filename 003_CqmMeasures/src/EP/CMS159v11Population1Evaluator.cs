@@ -64,7 +64,7 @@ public class CMS159v11Population1Evaluator : LogicEvaluator
             ap.ActivityCode.ValueSets.Contains(AssessmentPerformed_PHQ9_PHQ_9MTools)
              && DepressionEncounter.Any(de => TemporalOps.StartsDuring(ap, de)) 
              && ap.Result != null && !ap.Result.IsTypeST && !string.IsNullOrEmpty(ap.Result.Value) && ap.Result.Value.ToDouble() > 9)
-            .First(o => o.EffectiveTime.Low);
+            .OrderBy(o => o.EffectiveTime.Low).FirstOrDefault();
             
 
 

@@ -16,7 +16,7 @@ namespace Cqm.Measures.EP
             MeasureId = "CMS159v12";
             // Individual subject with proportion scoring means each patient is counted once
             // against the population.
-            Subject = MeasureSubject.Individual;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
 
             // Only one population evaluator is registered for this measure.

@@ -51,7 +51,7 @@ namespace Cqm.Measures.EP
             // The assessment may start up to 7 days before a depression visit and no later than
             // that visit's end; text results, empty values and scores of 9 or less are skipped,
             // and the earliest start wins.
-            AssessmentPerformedRef? FirstIndexAssessment = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.ValueSets.Contains(AssessmentPerformed_PHQ9_PHQ_9MTools) && DepressionEncounter.Any(de => ap.StartsDuring(new EventRef { EffectiveTime = new DateRangeRef { Low = de.EffectiveTime.Low.AddDays(-7), High = de.EffectiveTime.High } })) && ap.Result != null && !ap.Result.IsTypeST && !string.IsNullOrEmpty(ap.Result.Value) && ap.Result.Value.ToDouble() > 9).First(o => o.EffectiveTime.Low);
+            AssessmentPerformedRef? FirstIndexAssessment = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.ValueSets.Contains(AssessmentPerformed_PHQ9_PHQ_9MTools) && DepressionEncounter.Any(de => ap.StartsDuring(new EventRef { EffectiveTime = new DateRangeRef { Low = de.EffectiveTime.Low.AddDays(-7), High = de.EffectiveTime.High } })) && ap.Result != null && !ap.Result.IsTypeST && !string.IsNullOrEmpty(ap.Result.Value) && ap.Result.Value.ToDouble() > 9).OrderBy(o => o.EffectiveTime.Low).FirstOrDefault();
             // With no index assessment the patient stays out of every population, and later steps
             // expect the stored index result to exist.
             if (FirstIndexAssessment == null)

@@ -46,7 +46,7 @@ public class CMS159v13Population1Evaluator : LogicEvaluator
 	{
 		// The exclusion window reaches from the start of the identification window to the end of
 		// the measurement period.
-		DateRangeRef exclusionPeriod = new DateRangeRef(Query.DenominatorIdentificationPeriod.Low, period.EffectiveTime.High);
+		MeasurementPeriod exclusionPeriod = new MeasurementPeriod { EffectiveTime = new DateRangeRef(Query.DenominatorIdentificationPeriod.Low, period.EffectiveTime.High) };
 		if (patient.HasHospice(exclusionPeriod) ||
 			patient.PalliativeCareInPeriod(exclusionPeriod) ||
 			Query.PatientExpired ||

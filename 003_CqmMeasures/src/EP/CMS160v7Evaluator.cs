@@ -11,7 +11,7 @@ namespace Cqm.Measures.EP
         public CMS160v7Evaluator()
         {
             MeasureId = "CMS160v7";
-            Subject = MeasureSubject.Population;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
 
             // The three logics are added in a fixed order, which also sets the order they are

@@ -12,7 +12,7 @@ namespace Cqm.Measures.EP
         public CMS165v10Evaluator()
         {
             MeasureId = "CMS165v10";
-            Subject = MeasureSubject.Individual;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS165v10Population1Evaluator());
         }

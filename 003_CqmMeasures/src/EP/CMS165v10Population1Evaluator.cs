@@ -243,12 +243,12 @@ public class CMS165v10Population1Evaluator : LogicEvaluator
         var bloodPressuresInPeriod = patient
             .PhysicalExamsPerformed.Where(p =>
                 p.AuthorDate.HasValue
-                && !inpatientAndEdVisitEncounters.Any(enc => p.AuthorDate.Value.During(enc))
+                && !inpatientAndEdVisitEncounters.Any(enc => p.AuthorDate.During(enc.EffectiveTime))
                 && p.Result != null
                 && p.Result.Unit == "mm[Hg]"
             )
             .Where(p =>
-                p.AuthorDate.Value.During(period)
+                p.AuthorDate.During(period.EffectiveTime)
                 && (
                     p.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure
                     || p.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure

@@ -74,8 +74,8 @@ namespace Cqm.Measures.EP
             var encList= patient.EncountersPerformed.Where(enc=>TemporalOps.During(enc, period) && (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EmergencyDepartmentEvaluationAndManagementVisit)));
             // Readings taken during an inpatient or emergency department encounter in the period
             // are dropped, as are readings with no result or a unit other than mm[Hg].
-            var vitalsInCalPeriod= patient.PhysicalExamsPerformed.Where(p => !encList.Any(enc => TemporalOps.During((DateTime)p.AuthorDate, enc)) && p.Result != null && p.Result.Unit == "mm[Hg]")
-            .Where(p => TemporalOps.During((DateTime)p.AuthorDate, period) && (p.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure || p.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure) && p.AuthorDate.HasValue);
+            var vitalsInCalPeriod= patient.PhysicalExamsPerformed.Where(p => !encList.Any(enc => TemporalOps.During(p.AuthorDate, enc.EffectiveTime)) && p.Result != null && p.Result.Unit == "mm[Hg]")
+            .Where(p => TemporalOps.During(p.AuthorDate, period.EffectiveTime) && (p.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure || p.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure) && p.AuthorDate.HasValue);
             // Does nothing when there are no usable readings, so the patient stays out of the
             // numerator.
             if (vitalsInCalPeriod.Count() > 0)

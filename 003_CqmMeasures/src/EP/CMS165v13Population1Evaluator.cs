@@ -283,6 +283,19 @@ namespace Cqm.Measures.EP
                 return result;
             }
 
+            /// <summary>
+            /// A diastolic reading with a result, taken in the period and not during an inpatient
+            /// stay or emergency visit.
+            /// </summary>
+            private bool IsQualifyingDiastolicBloodPressureReading(PhysicalExamPerformedRef pep)
+                => pep.HasActivityCode(PhysicalExamPerformed_DiastolicBloodPressureCode) && IsQualifyingBloodPressureReading(pep);
+
+            private bool IsQualifyingSystolicBloodPressureReading(PhysicalExamPerformedRef pep)
+                => pep.HasActivityCode(PhysicalExamPerformed_SystolicBloodPressureCode) && IsQualifyingBloodPressureReading(pep);
+
+            private bool IsQualifyingBloodPressureReading(PhysicalExamPerformedRef pep)
+                => pep.Result != null && pep.StartsDuring(_period) && !BpReadingDisqualifyingEncounters.Any(enc => pep.StartsDuring(enc));
+
             private List<EncounterRef> _buildInpatientEncounters()
             {
                 var result = new List<EncounterRef>();

@@ -1,4 +1,3 @@
-using Cqm.Models.Cql;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Cqm.Models.Qrda;
-using Cqm.Models.Cql;
 using Cqm.Models.Core;
 
 namespace Cqm.Measures.EP

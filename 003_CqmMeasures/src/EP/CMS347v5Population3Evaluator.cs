@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using Cqm.Models.Coded;
 using Cqm.Models.Core;
-using Cqm.Models.Qdm;
 using Cqm.Models.Qrda;
 
 namespace Cqm.Measures.EP

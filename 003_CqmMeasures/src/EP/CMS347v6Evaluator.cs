@@ -14,7 +14,7 @@ public class CMS347v6Evaluator : MeasureEvaluator
   public CMS347v6Evaluator()
   {
     MeasureId = "CMS347v6";
-    Subject = Cqm.Models.Core.MeasureSubject.Individual;
+    Subject = Cqm.Models.Core.MeasureSubject.Patient;
     Scoring = Cqm.Models.Core.MeasureScoring.Proportion;
 
     AddLogic(new CMS347v6Population1Evaluator());

@@ -9,7 +9,7 @@ public class CMS347v7Evaluator : MeasureEvaluator
         // Unlike CMS2v13, this measure registers four population logics, and each is evaluated as
         // its own population.
         MeasureId = "CMS347v7";
-        Subject = Cqm.Models.Core.MeasureSubject.EP;
+        Subject = Cqm.Models.Core.MeasureSubject.Patient;
         Scoring = Cqm.Models.Core.MeasureScoring.Proportion;
 
         AddLogic(new CMS347v7Population1Evaluator());

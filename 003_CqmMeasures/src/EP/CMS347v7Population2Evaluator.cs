@@ -118,7 +118,7 @@ namespace Cqm.Measures.EP
                     TemporalUnit.Year,
                     TemporalBound.Low,
                     20,
-                    convert: true
+                    allowAbutting: true
                 ) // Patient Characteristic Birthdate: birth date (Payload)
                 && patient.EncountersPerformed.Any(enc =>
                     (

@@ -26,6 +26,11 @@ namespace Cqm.Measures.EP
             /// </summary>
             MeasurementPeriod _measurementPeriod;
 
+            public CMS347v8Query(PatientRoot patient, MeasurementPeriod period) : base(patient, period)
+            {
+                _measurementPeriod = period;
+            }
+
             private DateRangeRef _periodEnded;
 
             /// <summary>

@@ -1,5 +1,4 @@
 using Cqm.Models.Core;
-using Cqm.Models.Qdm;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
 using static Cqm.Measures.EP.CMS347v8Base;
@@ -13,7 +12,7 @@ namespace Cqm.Measures.EP
             Name = "Population2";
         }
 
-        public override void PatientPopulation(Core.MeasureSubject subject, Core.MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result)
+        public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
             // Rebuilt per call so the other population methods read this patient's query, not a
             // previous one.

@@ -1,5 +1,4 @@
 using Cqm.Models.Core;
-using Cqm.Models.Qdm;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
 using static Cqm.Measures.EP.CMS347v8Base;
@@ -13,7 +12,7 @@ namespace Cqm.Measures.EP
             Name = "Population3";
         }
 
-        public override void PatientPopulation(Core.MeasureSubject subject, Core.MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result)
+        public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
             // Rebuilt per call so later population steps see the current patient and period.
             Query = new CMS347v8Query(patient, period);

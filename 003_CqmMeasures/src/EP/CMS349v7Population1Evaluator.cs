@@ -1,5 +1,4 @@
 using Cqm.Models.Core;
-using Cqm.Models.Qdm;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
 
@@ -31,7 +30,7 @@ namespace Cqm.Measures.EP
         /// Counts as an exception when a death finding is recorded before the day after the period
         /// ends.
         /// </summary>
-        public override void DenominatorException(Core.MeasureSubject? subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
+        public override void DenominatorException(MeasureSubject subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
         {
             if (Query!.PatientExpiredBeforeEndOfPeriod)
             {
@@ -42,7 +41,7 @@ namespace Cqm.Measures.EP
         /// <summary>
         /// Excludes patients whose HIV diagnosis starts before the period starts.
         /// </summary>
-        public override void DenominatorExclusion(Core.MeasureSubject? subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
+        public override void DenominatorExclusion(MeasureSubject subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
         {
             if (Query!.PatientHasHivDiagnosisBeforePeriodStart)
             {
@@ -50,7 +49,7 @@ namespace Cqm.Measures.EP
             }
         }
 
-        public override void Numerator(Core.MeasureSubject? subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
+        public override void Numerator(MeasureSubject subject, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
         {
             if (Query!.HasHivTestPerformed)
             {
@@ -58,12 +57,12 @@ namespace Cqm.Measures.EP
             }
         }
 
-        public override void PatientPopulation(Core.MeasureSubject? subject, Core.MeasureScoring? calculation, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
+        public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot? patient, MeasurementPeriod? period, LogicResult result)
         {
             Query = new CMS349v7Query(patient!, period!);
             // Age at period start must be 15 through 65 inclusive, plus at least one qualifying
             // office or preventive visit.
-            if (patient!.AgeAtStart(period!).Between(15, 65, true, true) && Query.QualifyingEncounters.Count != 0)
+            if (patient!.AgeAtStart(period!).Between(15, 65) && Query.QualifyingEncounters.Count != 0)
             {
                 result!.SetPatientPopulation(1);
             }
@@ -84,7 +83,7 @@ namespace Cqm.Measures.EP
             /// than the population's 15 through 65.
             /// </summary>
             public bool HasHivTestPerformed => _patient!.LaboratoryTestPerformed!
-                .Any(ltp => _patient!.AgeAtStart(ltp).Between(18, 65, true, true) && ltp.StartsBeforeStart(PeriodEnded, TemporalUnit.Minute)
+                .Any(ltp => _patient!.AgeAtStart(ltp).Between(18, 65) && ltp.StartsBeforeStart(PeriodEnded, TemporalUnit.Minute)
                 && ltp.HasActivity(LaboratoryTestPerformed_HivLabTests, LaboratoryTestPerformed_HIV1_2TestsMeaningfulUseLoincCode));
 
             public bool PatientExpiredBeforeEndOfPeriod => _patient!.PatientCharacteristicExpired!.Any(expired => expired.StartsBeforeStart(PeriodEnded, TemporalUnit.Minute) && expired.HasActivityCode(Code_Dead_Finding));

@@ -1,7 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Util;
-using Cqm.Models.Util.Enumerations;
 using Cqm.Measures.Utils;
 
 namespace Cqm.Measures.EP
@@ -12,14 +10,14 @@ namespace Cqm.Measures.EP
     public class CMS816v2Evaluator : MeasureEvaluator
     {
         /// <summary>
-        /// The subject here is the provider, not the patient, and scoring is a proportion, unlike
+        /// The subject here is the patient, and scoring is a proportion, unlike
         /// the hybrid ratio measures.
         /// </summary>
         public CMS816v2Evaluator()
         {
             MeasureId = "CMS816v2";
-            Subject = MeasureSubject.PROVIDER;
-            Scoring = MeasureScoring.PROPORTION;
+            Subject = MeasureSubject.Patient;
+            Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS816v2Population1Evaluator());
         }
     }

@@ -3,8 +3,6 @@ using System.Linq;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Shared;
-using Cqm.Models.Utils;
 
 namespace Cqm.Measures.EP
 {

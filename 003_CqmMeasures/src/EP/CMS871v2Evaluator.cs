@@ -1,8 +1,6 @@
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Shared;
-using Cqm.Models.Utils;
 
 namespace Cqm.Measures.EP
 {
@@ -10,10 +8,10 @@ namespace Cqm.Measures.EP
     {
         public CMS871v2Evaluator() : base()
         {
-            // Continuous-variable measure whose observations are summed across patients.
+            // Ratio measure whose observations are summed across patients.
             MeasureId = "CMS871v2";
             Subject = MeasureSubject.Patient;
-            Scoring = MeasureScoring.Cv;
+            Scoring = MeasureScoring.Ratio;
             Operator = MeasureObservationOp.Sum;
 
             AddLogic(new CMS871v2Population1Evaluator());

@@ -24,7 +24,7 @@ namespace Cqm.Measures.EP
             // The measure id has to match the folder and the class names, so results are reported
             // under this identifier.
             MeasureId = "CMS138v10";
-            Subject = MeasureSubject.Individual;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
 
             // Registration order follows the population numbering, so Population1 is added before
