@@ -24,7 +24,7 @@ public class CMS159v13Population1Evaluator : LogicEvaluator
 	private const string Code_Dead_Finding = "419099009";
 	private const string Diagnosis_BipolarDisorder = "2.16.840.1.113883.3.67.1.101.1.128";
 	private const string Diagnosis_Dysthymia = "2.16.840.1.113883.3.67.1.101.1.254";
-	private const string Diagnosis_MajorDepressionIncludingRemission = "2.16.840.113883.3.67.1.101.3.2444";
+	private const string Diagnosis_MajorDepressionIncludingRemission = "2.16.840.1.113883.3.67.1.101.3.2444";
 	private const string Diagnosis_PersonalityDisorderEmotionallyLabile = "2.16.840.1.113883.3.67.1.101.1.246";
 	private const string Diagnosis_PervasiveDevelopmentalDisorder = "2.16.840.1.113883.3.464.1003.105.12.1152";
 	private const string Diagnosis_SchizophreniaOrPsychoticDisorder = "2.16.840.1.113883.3.464.1003.105.12.1104";
@@ -120,7 +120,7 @@ public class CMS159v13Population1Evaluator : LogicEvaluator
 		public IEnumerable<AssessmentPerformedRef> DepressionAssessments =>
 			this._patient.AssessmentPerformed.Where(ap => ap.HasActivity(AssessmentPerformed_PHQ9_PHQ_9MTools));
 		public IEnumerable<AssessmentPerformedRef> DepressionAssessmentsGreaterThan9 =>
-			this._patient.AssessmentPerformed.Where(ap => ap.Result?.Value?.ToDouble() > 9.0);
+			this.DepressionAssessments.Where(ap => ap.Result?.Value?.ToDouble() > 9.0);
 		public List<DiagnosisRef> DepressionDiagnoses =>
 			this._depressionDiagnoses ??= GetDiagnoses();
 		private List<DiagnosisRef> GetDiagnoses()

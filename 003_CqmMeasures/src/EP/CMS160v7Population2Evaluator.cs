@@ -127,7 +127,7 @@ public class CMS160v7Population2Evaluator : LogicEvaluator
 
     private const string Diagnosis_BipolarDisorder = "2.16.840.1.113883.3.67.1.101.1.128";
     private const string Diagnosis_Dysthymia = "2.16.840.1.113883.3.67.1.101.1.254";
-    private const string Diagnosis_MajorDepressionIncludingRemission = "2.16.840.113883.3.67.1.101.3.2444";
+    private const string Diagnosis_MajorDepressionIncludingRemission = "2.16.840.1.113883.3.67.1.101.3.2444";
     private const string Diagnosis_PersonalityDisorder = "2.16.840.1.113883.3.67.1.101.1.246";
     private const string Diagnosis_PervasiveDevelopmentalDisorder = "2.16.840.1.113883.3.464.1003.105.12.1152";
     private const string Diagnosis_SchizophreniaorPsychoticDisorder = "2.16.840.1.113883.3.464.1003.105.12.1104";

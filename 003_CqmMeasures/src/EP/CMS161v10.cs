@@ -8,14 +8,14 @@ using System.Linq;
 namespace Cqm.Measures.EP
 {
     /// <summary>
-    /// Registers one proportion measure scored per patient, with a single population.
+    /// Registers one proportion measure scored per encounter, with a single population.
     /// </summary>
     public class CMS161v10Evaluator : MeasureEvaluator
     {
         public CMS161v10Evaluator()
         {
             MeasureId = "CMS161v10";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS161v10Population1Evaluator());
         }

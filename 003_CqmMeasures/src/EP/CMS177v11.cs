@@ -10,7 +10,7 @@ namespace Cqm.Measures.EP
         public CMS177v11Evaluator()
         {
             MeasureId = "CMS177v11";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
     
             AddLogic(new CMS177v11Population1Evaluator());

@@ -11,10 +11,10 @@ namespace Cqm.Measures.EP
     {
         public CMS177v13Evaluator()
         {
-            // This id identifies the measure; it is a patient-based proportion measure with a
+            // This id identifies the measure; it is an encounter-based proportion measure with a
             // single population.
             MeasureId = "CMS177v13";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS177v13Population1Evaluator());
         }

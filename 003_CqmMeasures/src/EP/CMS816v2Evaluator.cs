@@ -10,13 +10,13 @@ namespace Cqm.Measures.EP
     public class CMS816v2Evaluator : MeasureEvaluator
     {
         /// <summary>
-        /// The subject here is the patient, and scoring is a proportion, unlike
+        /// The subject here is the episode (each inpatient stay), and scoring is a proportion, unlike
         /// the hybrid ratio measures.
         /// </summary>
         public CMS816v2Evaluator()
         {
             MeasureId = "CMS816v2";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS816v2Population1Evaluator());
         }

@@ -10,7 +10,7 @@ namespace Cqm.Measures.EP
         {
             // Ratio measure whose observations are summed across patients.
             MeasureId = "CMS871v2";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Ratio;
             Operator = MeasureObservationOp.Sum;
 
