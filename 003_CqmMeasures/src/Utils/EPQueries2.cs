@@ -12,11 +12,6 @@ namespace Cqm.Measures.Utils
     /// </summary>
     public static class EPQueries2
     {
-        private const string Device_Frailty = "2.16.840.1.113883.3.464.1003.118.12.1300";
-        private const string Diagnosis_Frailty = "2.16.840.1.113883.3.464.1003.113.12.1074";
-        private const string EncounterPerformed_Frailty = "2.16.840.1.113883.3.464.1003.101.12.1088";
-        private const string Symptom_Frailty = "2.16.840.1.113883.3.464.1003.113.12.1075";
-
         /// <summary>
         /// low &lt;= age at the start of the event &lt;= high.
         /// </summary>
@@ -58,14 +53,5 @@ namespace Cqm.Measures.Utils
         public static bool FrailtyLTIAdvancedIllnessandFrailtyExclusionIncludingOverAge80(this PatientRoot patient, MeasurementPeriod period)
             => patient.AIFrailLTCFIsAge66To80WithAdvancedIllnessAndFrailtyOrIs81OlderWithFrailty(period);
 
-        /// <summary>
-        /// A frailty device, diagnosis, encounter or symptom in the period.
-        /// </summary>
-        private static bool HasFrailty(this PatientRoot patient, MeasurementPeriod period)
-            => patient.DeviceOrderd.Any(d => d.HasActivity(Device_Frailty) && d.StartsDuring(period))
-               || patient.DeviceApplied.Any(d => d.HasActivity(Device_Frailty) && d.Overlaps(period))
-               || patient.Diagnosis.Any(d => d.HasActivity(Diagnosis_Frailty) && d.Overlaps(period))
-               || patient.EncountersPerformed.Any(enc => enc.HasActivity(EncounterPerformed_Frailty) && enc.Overlaps(period))
-               || patient.Symptoms.Any(s => s.HasActivity(Symptom_Frailty) && s.Overlaps(period));
     }
 }

@@ -170,7 +170,7 @@ namespace Cqm.Measures.Utils
             return merged;
         }
 
-        private static bool HasFrailty(this PatientRoot patient, MeasurementPeriod period)
+        internal static bool HasFrailty(this PatientRoot patient, MeasurementPeriod period)
             => patient.DeviceOrderd.Any(d => d.HasActivity(Device_Frailty) && d.StartsDuring(period))
                || patient.DeviceApplied.Any(d => d.HasActivity(Device_Frailty) && d.Overlaps(period))
                || patient.Diagnosis.Any(d => d.HasActivity(Diagnosis_Frailty) && d.Overlaps(period))
