@@ -9,7 +9,7 @@ namespace Cqm.Measures.EH
         {
             MeasureId = "CMS9v10";
             Scoring = Models.Core.MeasureScoring.Proportion;
-            Subject = Models.Core.MeasureSubject.EpisodeOfCare;
+            Subject = Models.Core.MeasureSubject.Episode;
             AddLogic(new CMS9v10Population1Evaluator());
         }
     }

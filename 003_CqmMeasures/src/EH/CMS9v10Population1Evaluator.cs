@@ -1,4 +1,3 @@
-using Cqm.Measures.Result;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;

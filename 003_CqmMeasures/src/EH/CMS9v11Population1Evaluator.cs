@@ -113,7 +113,7 @@ public class CMS9v11Population1Evaluator : LogicEvaluator
                             && (par.ActivityCode.ValueSets.Contains(NeonatalIntensiveCareUnit_NICU)
                                 || par.ActivityCode.ValueSets.Contains(IntensiveCareUnit_ICU))
                             && TemporalOps.During(par, enc)) // During: Encounter
-                        || TemporalOps.LengthOfStay(enc, 120, TemporalBound.High, true)
+                        || LengthOfStayExtensions.LengthOfStay(enc, 120, TemporalBound.High, true)
                         || patient.ProceduresPerformed.Any(pp =>
                             // Parenteral Nutrition
                             pp.ActivityCode.ValueSets.Contains(ProcedurePerformed_ParenteralNutrition)
