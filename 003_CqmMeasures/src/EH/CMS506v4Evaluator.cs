@@ -10,7 +10,7 @@ public class CMS506v4Evaluator : MeasureEvaluator
 	{
 		MeasureId = "CMS506v4";
 		Scoring = MeasureScoring.Proportion;
-		Subject = MeasureSubject.Patient;
+		Subject = MeasureSubject.Episode;
 		AddLogic(new CMS506v4Population1Evaluator());
 	}
 }
@@ -40,7 +40,7 @@ public class CMS506v4Population1Evaluator : LogicEvaluator
 		// during the period, the patient is at least 18 at its start, and a discharge opioid or
 		// benzodiazepine starts during it.
 		List<EncounterRef> list = (from enc in patient.EncountersPerformed
-			where enc.LengthOfStay(120, TemporalBound.Low, compare: true) && enc.EndsDuring(period) && enc.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.666.5.307")
+			where enc.LengthOfStay(120, TemporalBound.Low, inclusive: true) && enc.EndsDuring(period) && enc.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.666.5.307")
 			select enc into enc
 			where patient.Birth.StartsBeforeStart(enc, TemporalUnit.Year, TemporalBound.Low, 18, true)
 			select enc into enc

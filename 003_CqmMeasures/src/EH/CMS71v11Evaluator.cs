@@ -10,7 +10,7 @@ public class CMS71v11Evaluator : MeasureEvaluator
 	{
 		MeasureId = "CMS71v11";
 		Scoring = MeasureScoring.Proportion;
-		Subject = MeasureSubject.Patient;
+		Subject = MeasureSubject.Episode;
 		AddLogic(new CMS71v11Population1Evaluator());
 	}
 }
@@ -40,7 +40,7 @@ public class CMS71v11Population1Evaluator : LogicEvaluator
 	public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result)
 	{
 		List<EncounterRef> list = (from enc in patient.EncountersPerformed
-			where enc.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.117.1.7.1.424") && enc.LengthOfStay(120, TemporalBound.Low, compare: true) && enc.EndsDuring(period)
+			where enc.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.117.1.7.1.424") && enc.LengthOfStay(120, TemporalBound.Low, inclusive: true) && enc.EndsDuring(period)
 			select enc).ToList();
 		// The age and principal-diagnosis filter decides the initial population count, but the
 		// unfiltered list is what gets stored.

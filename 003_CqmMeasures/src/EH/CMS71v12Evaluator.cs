@@ -8,8 +8,8 @@ namespace Cqm.Measures.EH
         public CMS71v12Evaluator()
         {
             MeasureId = "CMS71v12";
-            Scoring = Cqm.Models.Core.MeasureScoring.RATIO;
-            Subject = Cqm.Models.Core.MeasureSubject.EP;
+            Scoring = Cqm.Models.Core.MeasureScoring.Proportion;
+            Subject = Cqm.Models.Core.MeasureSubject.Episode;
             AddLogic(new CMS71v12Population1Evaluator());
         }
     }

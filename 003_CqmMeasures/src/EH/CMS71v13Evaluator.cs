@@ -12,8 +12,8 @@ namespace Cqm.Measures.EH
             // Scored per episode of care as a proportion, through the single population evaluator
             // below.
             MeasureId = "CMS71v13";
-            Scoring = MeasureScoring.PROPORTION;
-            Subject = MeasureSubject.Episodeofcare;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
             AddLogic(new CMS71v13Population1Evaluator());
         }
     }

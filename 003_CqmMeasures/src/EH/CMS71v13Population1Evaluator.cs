@@ -42,7 +42,7 @@ namespace Cqm.Measures.EH {
 		
 		public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result) {
 			// EncounterWithConditions  = SDE Ethnicity, SDE Race, SDE Sex, Encounter Performed: Non-Elective Inpatient Encounter,
-			var b = patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_NonElectiveInpatient) && TemporalOps.LengthOfStay((enc), 120, TemporalBound.Low, true) && TemporalOps.EndsDuring(enc, period)).ToList();
+			var b = patient.EncountersPerformed.Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_NonElectiveInpatient) && LengthOfStayExtensions.LengthOfStay((enc), 120, TemporalBound.Low, true) && TemporalOps.EndsDuring(enc, period)).ToList();
 			var c = b.Where(enc => TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 18, true)).Where(enc => enc.PrincipalDiagnosis != null && (enc.PrincipalDiagnosis.ActivityCode.ValueSets.Contains(Diagnosis_IschemicStroke) || enc.PrincipalDiagnosis.ActivityCode.ValueSets.Contains(Diagnosis_HemorrhagicStroke))).ToList();
 			if (c.Count>0) {
 				// Stores every qualifying inpatient stay, not just the adult stroke subset, and
@@ -62,9 +62,9 @@ namespace Cqm.Measures.EH {
 				// procedure, no prior ablation-history diagnosis, no patient-level fibrillation
 				// diagnosis starting before or at its end, no fibrillation diagnosis on the
 				// encounter itself, and no ablation-history assessment by its end.
-				if (!patient.ProceduresPerformed.Any(pp => pp.ActivityCode.ValueSets.Contains(ProcedurePerformed_AtrialAblation) && TemporalOps.StartsBeforeStart(pp, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)) && !patient.Diagnosis.Any(pp => pp.ActivityCode.ValueSets.Contains("2.16.840.1.113762.1.4.1110.76") && TemporalOps.StartsBeforeStart(pp, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)) && !patient.Diagnosis.Any(pa => pa.ActivityCode.ValueSets.Contains(Diagnosis_AtrialFibrillationFlutter) && (TemporalOps.StartsBeforeEnd(pa, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false) || TemporalOps.ConcurrentWithEnd(pa, enc)))) {
+				if (!patient.ProceduresPerformed.Any(pp => pp.ActivityCode.ValueSets.Contains(ProcedurePerformed_AtrialAblation) && TemporalOps.StartsBeforeStart(pp, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)) && !patient.Diagnosis.Any(pp => pp.ActivityCode.ValueSets.Contains("2.16.840.1.113762.1.4.1110.76") && TemporalOps.StartsBeforeStart(pp, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)) && !patient.Diagnosis.Any(pa => pa.ActivityCode.ValueSets.Contains(Diagnosis_AtrialFibrillationFlutter) && (TemporalOps.StartsBeforeEnd(pa, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false) || HospitalExtensions.ConcurrentWithEnd(pa, enc)))) {
 					if (!enc.Diagnosis.Any(pap => ( pap).ActivityCode.ValueSets.Contains(Diagnosis_AtrialFibrillationFlutter))) {
-						return patient.AssessmentPerformed.Any( pa => pa.ActivityCode.ValueSets.Contains(Diagnosis_HistoryOfAtrialAblation) && (TemporalOps.StartsBeforeEnd(pa, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false) || TemporalOps.ConcurrentWithEnd(pa, enc)));
+						return patient.AssessmentPerformed.Any( pa => pa.ActivityCode.ValueSets.Contains(Diagnosis_HistoryOfAtrialAblation) && (TemporalOps.StartsBeforeEnd(pa, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false) || HospitalExtensions.ConcurrentWithEnd(pa, enc)));
 					}
 				}
 				return true;

@@ -9,8 +9,8 @@ namespace Cqm.Measures.EH
             MeasureId = @"CMS71v14";
             // Each qualifying encounter is its own subject, so counts are per stay, not per
             // patient.
-            Scoring = MeasureScoring.CohortAsProportion;
-            Subject = MeasureSubject.Encounter;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
             AddLogic(new CMS71v14Population1Evaluator());
         }
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Cqm.Measures.Attributes;
 using Cqm.Measures.Utils;
-using Cqm.Models.EH;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 
@@ -135,7 +134,7 @@ namespace Cqm.Measures.EH
             public IEnumerable<EncounterRef> EncounterWithComfortMeasuresDuringHospitalizationForPatientsWithDocumentedAtrialFibrillationOrFlutter
                 => InitialPopulation
                     .Where(enc => InterventionComfortMeasures
-                            .Any(icm => icm.StartsDuring(HospitalizationWithObservation(enc))));
+                            .Any(icm => icm.StartsDuring(_patient.HospitalizationWithObservation(enc))));
 
             public IEnumerable<EncounterRef> EncounterWithPriorOrPresentDiagnosisOfAtrialFibrillationOrFlutter
                 =>  IschemicStrokeEncounter

@@ -31,6 +31,11 @@ namespace Cqm.Measures.Utils
         }
 
         /// <summary>
+        /// The patient's encounters left in the initial population (all of them until it is set).
+        /// </summary>
+        public List<EncounterRef> InitialPopulation => _encounters;
+
+        /// <summary>
         /// The list kept under name, built by builder on the first call; the name defaults to the
         /// calling member.
         /// </summary>
