@@ -1,7 +1,7 @@
 namespace Cqm.Measures.EH
 {
     /// <summary>
-    /// Wires the single population evaluator for this measure, scored as a ratio per encounter.
+    /// Wires the single population evaluator for this measure, scored as a proportion per episode.
     /// </summary>
     public class CMS71v12Evaluator : MeasureEvaluator
     {

@@ -12,7 +12,7 @@ public class CMS72v10Evaluator : MeasureEvaluator
 	{
 		MeasureId = "CMS72v10";
 		Scoring = MeasureScoring.Proportion;
-		Subject = MeasureSubject.Patient;
+		Subject = MeasureSubject.Episode;
 		AddLogic(new CMS72v10Population1Evaluator());
 	}
 }

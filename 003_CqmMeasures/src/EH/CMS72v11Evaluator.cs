@@ -8,14 +8,14 @@ namespace Cqm.Measures.EH
     public class CMS72v11Evaluator : MeasureEvaluator
     {
         /// <summary>
-        /// This is a continuous-variable measure scored per provider, with a single population
+        /// This is a proportion measure scored per episode, with a single population
         /// evaluator.
         /// </summary>
         public CMS72v11Evaluator()
         {
             MeasureId = "CMS72v11";
-            Scoring = MeasureScoring.CONTINUOUS_VARIABLE;
-            Subject = MeasureSubject.PROVIDER;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
             AddLogic(new CMS72v11Population1Evaluator());
         }
     }

@@ -62,7 +62,7 @@ namespace Cqm.Measures.EH
             // ischemic or hemorrhagic stroke.
             var StrokeHospitalizationResult = ((patient.EncountersPerformed
                 .Where(enc =>
-                    TemporalOps.LengthOfStay(enc,120, TemporalBound.Low,true) &&
+                    LengthOfStayExtensions.LengthOfStay(enc,120, TemporalBound.Low,true) &&
                     TemporalOps.EndsDuring(enc,period) &&
                     enc.ActivityCode.ValueSets.Contains(EncounterPerformed_NonElectiveInpatient)
                 ).ToList()
@@ -124,8 +124,8 @@ namespace Cqm.Measures.EH
                         {
                             EffectiveTime = new DateRangeRef()
                             {
-                                Low = PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc).EffectiveTime.Low.AddHours(-24),
-                                High = PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc).EffectiveTime.High
+                                Low = HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc).EffectiveTime.Low.AddHours(-24),
+                                High = HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc).EffectiveTime.High
                             }
                         };
 
@@ -133,17 +133,17 @@ namespace Cqm.Measures.EH
                         // exclusions apply: the length-of-stay check under 2, comfort measures, or
                         // tPA given or performed in the window. Any of those makes it fall through
                         // to return true.
-                        if (!TemporalOps.LengthOfStay(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc), 2, TemporalBound.Low,false) &&
+                        if (!LengthOfStayExtensions.LengthOfStay(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc), 2, TemporalBound.Low,false) &&
                             !(patient.InterventionOrders
                                 .Any(io => 
                                     io.ActivityCode.ValueSets.Contains(ComfortMeasures_ValueSet) &&
-                                    TemporalOps.During(io,  CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))
+                                    TemporalOps.During(io,  CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))
                                 )
                             ) &&
                             !(patient.InterventionPerformed
                                 .Any(ip => 
                                     ip.ActivityCode.ValueSets.Contains(ComfortMeasures_ValueSet) &&
-                                    TemporalOps.During(ip,  CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))
+                                    TemporalOps.During(ip,  CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))
                                 )
                             ) &&
                             !(patient.MedicationsAdministered
@@ -172,7 +172,7 @@ namespace Cqm.Measures.EH
                             return patient.Diagnosis
                                     .Any(d =>
                                         d.ActivityCode.ValueSets.Contains(Diagnosis_IntravenousIntraArterialThrombolyticTherapyPriorArrival) &&
-                                        TemporalOps.StartsDuring(d,  PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))
+                                        TemporalOps.StartsDuring(d,  HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))
                                     );
 
                         }
@@ -212,7 +212,7 @@ namespace Cqm.Measures.EH
                         .Any(ma => 
                             ma.ActivityCode.ValueSets.Contains(MedicationOrder_AntithromboticTherapy) &&
                             ma.Negation == false &&    
-                            TemporalOps.StartsDuring(ma,  CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))
+                            TemporalOps.StartsDuring(ma,  CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))
                         )
                     ).ToList();
                 
@@ -261,7 +261,7 @@ namespace Cqm.Measures.EH
                         .Any(mo =>
                             mo.Negation == true &&
                             mo.ActivityCode.ValueSets.Contains(MedicationAdministered_AntithromboticTherapy) &&
-                            TemporalOps.StartsDuring(mo,  CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))) &&
+                            TemporalOps.StartsDuring(mo,  CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))) &&
                             mo.NegationReason?.ReasonCode != null &&
                             (mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalReason) ||
                              mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_PatientRefusal))
@@ -270,7 +270,7 @@ namespace Cqm.Measures.EH
                         .Any(mo =>
                             mo.Negation == true &&
                             mo.ActivityCode.ValueSets.Contains(MedicationAdministered_AntithromboticTherapy) &&
-                            TemporalOps.StartsDuring(mo,  CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))) &&
+                            TemporalOps.StartsDuring(mo,  CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))) &&
                             mo.NegationReason?.ReasonCode != null &&
                             (mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalReason) ||
                              mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_PatientRefusal))
@@ -279,7 +279,7 @@ namespace Cqm.Measures.EH
                         .Any(ma =>
                             ma.Negation == false &&
                             ma.ActivityCode.ValueSets.Contains(MedicationAdministered_PharmacologicalContraindicationsForAntithromboticTherapy) &&
-                            TemporalOps.StartsDuring(ma,  CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))
+                            TemporalOps.StartsDuring(ma,  CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))
                         ) ||
                     patient.LaboratoryTestPerformed
                         .Any(lt =>
@@ -288,7 +288,7 @@ namespace Cqm.Measures.EH
                             !lt.Result.IsTypeST && 
                             !String.IsNullOrEmpty(lt.Result.Value) &&
                             lt.Result.Value.ToDouble() > 3.5 && 
-                            TemporalOps.During(lt,  CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))
+                            TemporalOps.During(lt,  CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))
                         )
                     ).ToList();
 

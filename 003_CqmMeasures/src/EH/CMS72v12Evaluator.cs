@@ -2,7 +2,7 @@ using Cqm.Models.Core;
 
 namespace Cqm.Measures.EH {
 	/// <summary>
-	/// Ratio measure scored per episode of care, with its logic supplied by a single population
+	/// Proportion measure scored per episode of care, with its logic supplied by a single population
 	/// evaluator.
 	/// </summary>
 	public class CMS72v12Evaluator : MeasureEvaluator {
@@ -10,8 +10,8 @@ namespace Cqm.Measures.EH {
 		public CMS72v12Evaluator() : base() {
             MeasureId = "CMS72v12";
             
-            Scoring = MeasureScoring.RATIO;
-            Subject = MeasureSubject.EPISODE_OF_CARE;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
 
 			AddLogic(new CMS72v12Population1Evaluator());
 		}

@@ -35,7 +35,7 @@ namespace Cqm.Measures.EH
         {
             var populationCheck = patient.EncountersPerformed
 				.ToList() // Convert IEnumerable to List
-                .Where(enc => TemporalOps.LengthOfStay(enc, 120, TemporalBound.Low))
+                .Where(enc => LengthOfStayExtensions.LengthOfStay(enc, 120, TemporalBound.Low))
                 .Where(enc => TemporalOps.EndsDuring(enc, period))
                 .Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_NonElectiveInpatient))
 				.ToList() // Convert IEnumerable to List
@@ -78,14 +78,14 @@ namespace Cqm.Measures.EH
                     // The exclusion window starts 24 hours before the
                     // hospitalization-with-observation start, so thrombolytic therapy given just
                     // before arrival also counts.
-                    var locationPeriod = new EventRef { EffectiveTime = new DateRangeRef { Low = PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc).EffectiveTime.Low.AddHours(-24), High = PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc).EffectiveTime.High } };
+                    var locationPeriod = new EventRef { EffectiveTime = new DateRangeRef { Low = HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc).EffectiveTime.Low.AddHours(-24), High = HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc).EffectiveTime.High } };
 
                     // An encounter is excluded unless every one of these checks fails: stay under
                     // 2 days, comfort measures on the day of or the day after the start, or IV
                     // thrombolytic therapy in the widened window.
-                    if (!TemporalOps.LengthOfStay(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc), 2, TemporalBound.Low, false) &&
-                        !patient.InterventionOrders.Any(io => io.ActivityCode.ValueSets.Contains(ComfortMeasures_ValueSet) && TemporalOps.During(io, CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))) &&
-                        !patient.InterventionPerformed.Any(ip => ip.ActivityCode.ValueSets.Contains(ComfortMeasures_ValueSet) && TemporalOps.During(ip, CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))) &&
+                    if (!LengthOfStayExtensions.LengthOfStay(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc), 2, TemporalBound.Low, false) &&
+                        !patient.InterventionOrders.Any(io => io.ActivityCode.ValueSets.Contains(ComfortMeasures_ValueSet) && TemporalOps.During(io, CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))) &&
+                        !patient.InterventionPerformed.Any(ip => ip.ActivityCode.ValueSets.Contains(ComfortMeasures_ValueSet) && TemporalOps.During(ip, CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))) &&
                         !patient.MedicationsAdministered.Any(ma => ma.ActivityCode.ValueSets.Contains(MedicationAdministered_ThrombolytictPATherapy) && !ma.Negation && TemporalOps.StartsDuring(ma, locationPeriod)) &&
                         !patient.ProceduresPerformed.Any(pp => pp.ActivityCode.ValueSets.Contains(ProcedurePerformed_IntravenousThrombolytictPATherapy) && !pp.Negation && TemporalOps.StartsDuring(pp, locationPeriod)))
                     {
@@ -95,7 +95,7 @@ namespace Cqm.Measures.EH
                         if (!enc.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_IntravenousIntraArterialThrombolyticTherapyPriorArrival)))
                         {
                             return patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_IntravenousIntraArterialThrombolyticTherapyPriorArrival) &&
-                                TemporalOps.StartsDuring(d, PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)));
+                                TemporalOps.StartsDuring(d, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)));
                         }
                     }
                     // Reached when any exclusion condition held, or when the encounter carries the
@@ -123,7 +123,7 @@ namespace Cqm.Measures.EH
             var numerator = encounters
                 .Where(enc => patient.MedicationsAdministered.Any(ma =>
                     ma.ActivityCode.ValueSets.Contains("2.16.840.1.113762.1.4.1110.62") && !ma.Negation &&
-                    TemporalOps.StartsDuring(ma, CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))))
+                    TemporalOps.StartsDuring(ma, CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))))
                 .ToList();
 
             if (numerator.Count > 0)
@@ -145,20 +145,20 @@ namespace Cqm.Measures.EH
             var encounters = result.Encounters[OccurrenceAofEncounterPerformedNonElectiveInpatientEncounter]
                 .Where(enc => patient.MedicationsOrdered.Any(mo =>
                     mo.Negation && mo.ActivityCode.ValueSets.Contains("2.16.840.1.113762.1.4.1110.62") &&
-                    TemporalOps.StartsDuring(mo, CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))) &&
+                    TemporalOps.StartsDuring(mo, CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))) &&
                     mo.NegationReason?.ReasonCode != null &&
                     (mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalReason) || mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_PatientRefusal))) ||
                     patient.MedicationsAdministered.Any(mo =>
                     mo.Negation && mo.ActivityCode.ValueSets.Contains("2.16.840.1.113762.1.4.1110.62") &&
-                    TemporalOps.StartsDuring(mo, CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))) &&
+                    TemporalOps.StartsDuring(mo, CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))) &&
                     mo.NegationReason?.ReasonCode != null &&
                     (mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalReason) || mo.NegationReason.ReasonCode.ValueSets.Contains(Notdone_PatientRefusal))) ||
                     patient.MedicationsAdministered.Any(ma =>
                         !ma.Negation && ma.ActivityCode.ValueSets.Contains(MedicationAdministered_PharmacologicalContraindicationsForAntithromboticTherapy) &&
-                        TemporalOps.StartsDuring(ma, CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))) ||
+                        TemporalOps.StartsDuring(ma, CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))) ||
                     patient.LaboratoryTestPerformed.Any(lt =>
                         lt.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_INR) && lt.Result != null && !lt.Result.IsTypeST && !string.IsNullOrEmpty(lt.Result.Value) &&
-                        PatientEvaluatorExtension.ToDouble((lt.Result.Value)) > 3.5 && TemporalOps.During(lt, CalendarDayOfOrDayAfter(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)))))
+                        PatientEvaluatorExtension.ToDouble((lt.Result.Value)) > 3.5 && TemporalOps.During(lt, CalendarDayOfOrDayAfter(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)))))
                 .ToList();
 
             if (encounters.Count > 0)
