@@ -20,6 +20,11 @@ namespace Cqm.Measures
         /// </summary>
         public List<string> Stratums { get; } = new List<string>();
 
+        /// <summary>
+        /// How this population set's observations fold into one result; Unknown is unset.
+        /// </summary>
+        public MeasureObservationOp Operator { get; set; }
+
         protected void AddStratum(string name)
         {
             Stratums.Add(name);

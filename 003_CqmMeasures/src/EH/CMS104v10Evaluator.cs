@@ -1,4 +1,3 @@
-using Cqm.Models.Adapters;
 using Cqm.Models.Core;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.Net.Mail;
 using System.Security.Principal;
 using Cqm.Measures.Utils;
 using Cqm.Models.Qrda;
-using Valueset = Cqm.Models.Adapters.Valueset;
 using static Cqm.Measures.Utils.PatientEvaluatorExtension;
 
 
@@ -26,7 +24,7 @@ namespace Cqm.Measures.EH
 		{
 			MeasureId = "CMS104v10";
 			Scoring = MeasureScoring.Proportion;
-			Subject = MeasureSubject.Encounter;
+			Subject = MeasureSubject.Episode;
 
 			AddLogic(new CMS104v10Population1Evaluator());
 
@@ -62,7 +60,7 @@ namespace Cqm.Measures.EH
 			// the measurement period, and are coded as non-elective inpatient.
 			List<EncounterRef> candidates = patient.EncountersPerformed
 				.Where(enc => 
-					TemporalOps.LengthOfStay(enc, 120, TemporalBound.Low, true) &&
+					LengthOfStayExtensions.LengthOfStay(enc, 120, TemporalBound.Low, true) &&
 					TemporalOps.EndsDuring(enc, period) &&
 					enc.ActivityCode.ValueSets.Contains(EncounterPerformed_NonElectiveInpatientEncounter))
 				.ToList();

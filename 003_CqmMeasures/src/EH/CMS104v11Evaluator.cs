@@ -8,7 +8,7 @@ public class CMS104v11Evaluator : MeasureEvaluator
         {
                 // Scored per episode, so counts come from encounters, not patients.
                 MeasureId = "CMS104v11";
-                Scoring = MeasureScoring.ProportionRatio;
+                Scoring = MeasureScoring.Proportion;
                 Subject = MeasureSubject.Episode;
                 AddLogic(new CMS104v11Population1Evaluator());
         }

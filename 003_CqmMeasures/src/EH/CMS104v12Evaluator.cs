@@ -6,13 +6,13 @@ namespace Cqm.Measures.EH
   public class CMS104v12Evaluator : MeasureEvaluator
   {
     /// <summary>
-    /// Measure-level settings: proportion scoring evaluated per patient, with one population logic.
+    /// Measure-level settings: proportion scoring evaluated per episode, with one population logic.
     /// </summary>
     public CMS104v12Evaluator()
     {
         MeasureId = "CMS104v12";
         Scoring = MeasureScoring.Proportion;
-        Subject = MeasureSubject.Patient;
+        Subject = MeasureSubject.Episode;
 
         AddLogic(new CMS104v12Population1Evaluator());
     }

@@ -18,5 +18,10 @@ namespace Cqm.Measures.Utils
         /// </summary>
         public static bool ConcurrentWithEnd(this EventRef a, EventRef b)
             => b.EffectiveTime.High.HasValue && a.EffectiveTime.Low == b.EffectiveTime.High.Value;
+
+        /// <summary>
+        /// The instant lies within the event, ends included; a missing instant is during nothing.
+        /// </summary>
+        public static bool During(this DateTime? a, EventRef b) => a.During(b.EffectiveTime);
     }
 }
