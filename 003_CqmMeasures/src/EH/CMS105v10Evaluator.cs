@@ -1,4 +1,3 @@
-using Cqm.Models.Adapters;
 using Cqm.Models.Core;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.Net.Mail;
 using System.Security.Principal;
 using Cqm.Measures.Utils;
 using Cqm.Models.Qrda;
-using Valueset = Cqm.Models.Adapters.Valueset;
 using static Cqm.Measures.Utils.PatientEvaluatorExtension;
 
 
@@ -25,7 +23,7 @@ namespace Cqm.Measures.EH
 		{
 			MeasureId = "CMS105v10";
 			Scoring = MeasureScoring.Proportion;
-			Subject = MeasureSubject.Encounter;
+			Subject = MeasureSubject.Episode;
 
 			AddLogic(new CMS105v10Population1Evaluator());
 
@@ -62,7 +60,7 @@ namespace Cqm.Measures.EH
 			// count always match.
 			List<EncounterRef> encounters = patient.EncountersPerformed
 				.Where(enc => 
-					TemporalOps.LengthOfStay(enc, 120, TemporalBound.Low, true) &&
+					LengthOfStayExtensions.LengthOfStay(enc, 120, TemporalBound.Low, true) &&
 					TemporalOps.EndsDuring(enc, period) &&
 					enc.ActivityCode.ValueSets.Contains(EncounterPerformed_NonElectiveInpatient))
 				.Where(enc => 
@@ -169,12 +167,12 @@ namespace Cqm.Measures.EH
 					patient.MedicationAllergies.Any(ma =>
 						ma.ActivityCode.ValueSets.Contains(AllergyIntolerance_StatinAllergen) &&
 						(TemporalOps.StartsBeforeEnd(ma, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false) ||
-						TemporalOps.ConcurrentWithEnd(ma, enc)))
+						HospitalExtensions.ConcurrentWithEnd(ma, enc)))
 					||
 					patient.AllergyIntolerance.Any(ma =>
 						ma.ActivityCode.ValueSets.Contains(AllergyIntolerance_StatinAllergen) &&
 						(TemporalOps.StartsBeforeEnd(ma, enc, TemporalUnit.Minute, TemporalBound.Low, 0, false) ||
-						TemporalOps.ConcurrentWithEnd(ma, enc)))
+						HospitalExtensions.ConcurrentWithEnd(ma, enc)))
 					||
 					patient.MedicationsDischarge.Any(md =>
 						md.Negation == true && TemporalOps.StartsDuring(md, enc) && 

@@ -17,8 +17,8 @@ namespace Cqm.Measures.EH
             : base()
         {
             MeasureId = "CMS105v11";
-            Scoring = MeasureScoring.PROPORTION;
-            Subject = MeasureSubject.EPISODEOFCARE;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
             AddLogic(new CMS105v11Population1Evaluator());
         }
     }
