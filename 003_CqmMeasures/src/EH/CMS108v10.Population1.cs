@@ -1,4 +1,3 @@
-using Cqm.Measures.DataRepository;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
@@ -126,7 +125,7 @@ namespace Cqm.Measures.EH
                     || (
                         (encInp.Location?.ActivityCode != null && (encInp.Location?.ActivityCode?.ValueSets?.Any() ?? false) && encInp.Location.ActivityCode.ValueSets.Contains(IntensiveCareUnit)
                         && !(encInp.Location.EffectiveTime.High.HasValue
-                        && TemporalOps.HourDuration(encInp.Location.EffectiveTime.Low, encInp.Location.EffectiveTime.High.Value) < 24)
+                        && HospitalExtensions.HourDuration(encInp.Location.EffectiveTime.Low, encInp.Location.EffectiveTime.High.Value) < 24)
                         && encInp.Location.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(encInp.EffectiveTime.Low)))
 
                         || (encInp.PrincipalDiagnosis != null && (encInp.PrincipalDiagnosis.ActivityCode.ValueSets.Contains(Diagnosis_MentalHealthDiagnoses)

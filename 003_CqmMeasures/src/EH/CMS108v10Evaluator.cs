@@ -1,10 +1,8 @@
-using Cqm.Models.Adapters;
 using Cqm.Models.Core;
 using System.Net.Mail;
 using System.Security.Principal;
 using Cqm.Measures.Utils;
 using Cqm.Models.Qrda;
-using Valueset = Cqm.Models.Adapters.Valueset;
 
 
 /// <summary>
@@ -21,7 +19,7 @@ namespace Cqm.Measures.EH
 		{
 			MeasureId = "CMS108v10";
 			Scoring = MeasureScoring.Proportion;
-			Subject = MeasureSubject.Encounter;
+			Subject = MeasureSubject.Episode;
 
 			AddLogic(new CMS108v10Population1Evaluator());
 

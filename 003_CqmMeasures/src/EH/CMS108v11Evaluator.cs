@@ -14,8 +14,8 @@ namespace Cqm.Measures.EH
             : base()
         {
             MeasureId = "CMS108v11";
-            Scoring = MeasureScoring.PROPORTION;
-            Subject = MeasureSubject.EPISODEOFCARE;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
             AddLogic(new CMS108v11Population1Evaluator());
         }
     }

@@ -104,7 +104,7 @@ namespace Cqm.Measures.EH
                 (encInp.LengthOfStay(2, TemporalBound.Low, false) ||
                  (encInp.Location != null && encInp.Location.ActivityCode != null && encInp.Location.ActivityCode.ValueSets.Any() &&
                   (encInp.Location.ActivityCode.ValueSets.Contains(IntensiveCareUnit) &&
-                   ((!encInp.Location.EffectiveTime.High.HasValue || TemporalOps.HourDuration(encInp.Location.EffectiveTime.Low, encInp.Location.EffectiveTime.High.Value) >= 24) &&
+                   ((!encInp.Location.EffectiveTime.High.HasValue || HospitalExtensions.HourDuration(encInp.Location.EffectiveTime.Low, encInp.Location.EffectiveTime.High.Value) >= 24) &&
                     encInp.Location.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(encInp.EffectiveTime.Low))))) ||
                  (encInp.PrincipalDiagnosis != null &&
                   (encInp.PrincipalDiagnosis.ActivityCode.ValueSets.Contains(Diagnosis_MentalHealthDiagnoses) ||

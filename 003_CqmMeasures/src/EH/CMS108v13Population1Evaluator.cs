@@ -233,7 +233,7 @@ namespace Cqm.Measures.EH
                   .SelectMany(x => AnesthesiaProcedures, (enc, ap) => new { enc, ap })
                   .SelectMany(a => NoMechanicalVteProphylaxisPerformedOrOrdered, (a, noMech) => new { a, noMech })
                   .Where(a => a.noMech.HasReason(Notdone_MedicalReason)
-                      && TemporalOps.StartsDuringDayOf(a.noMech, DayOfOrDayAfter(a.a.ap.EffectiveTime.High.Value)))
+                      && HospitalExtensions.StartsDuringDayOf(a.noMech, DayOfOrDayAfter(a.a.ap.EffectiveTime.High.Value)))
                   .Select(a => a.a.enc);
                 }
             }
@@ -270,7 +270,7 @@ namespace Cqm.Measures.EH
                     return EncounterWithAgeRangeAndWithoutVteDiagnosisOrObstetricalConditions
                   .SelectMany(x => AnesthesiaProcedures, (enc, ap) => new { enc, ap })
                   .SelectMany(a => NoMechanicalOrPharmacologicalVteProphylaxisDueToPatientRefusal, (a, pr) => new { a, pr })
-                  .Where(a => TemporalOps.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
+                  .Where(a => HospitalExtensions.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
                       && TemporalOps.StartsDuring(a.pr, DayOfOrDayAfter(a.a.ap.EffectiveTime.High.Value)))
                   .Select(a => a.a.enc);
                 }
@@ -327,8 +327,8 @@ namespace Cqm.Measures.EH
                   .SelectMany(x => AnesthesiaProcedures, (enc, ap) => new { enc, ap })
                   .SelectMany(a => NoVteProphylaxisMedicationAdministeredOrOrdered, (a, noMeds) => new { a, noMeds })
                   .Where(a => a.noMeds.HasNegationReason(Notdone_MedicalReason) &&
-                      TemporalOps.EndsAfterStart(a.a.ap,a.a.enc,TemporalUnit.Day,TemporalBound.High, 1,true) 
-                      && TemporalOps.DuringDayOf(a.noMeds.AuthorDate.Value,DayOfOrDayAfter( a.a.ap.EffectiveTime.High.Value)))
+                      HospitalExtensions.EndsAfterStart(a.a.ap,a.a.enc,TemporalUnit.Day,TemporalBound.High, 1,true) 
+                      && HospitalExtensions.DuringDayOf(a.noMeds.AuthorDate.Value,DayOfOrDayAfter( a.a.ap.EffectiveTime.High.Value)))
                   .Select(a => a.a.enc);
 
                 }
@@ -433,7 +433,7 @@ namespace Cqm.Measures.EH
                     return EncounterWithAgeRangeAndWithoutVteDiagnosisOrObstetricalConditions
                           .SelectMany(x => AnesthesiaProcedures, (enc, ap) => new { enc, ap })
                           .Where(a => InterventionComfortMeasures.Any(cm => a.ap.EffectiveTime.High.HasValue
-                              && TemporalOps.EndsAfterStart(a.ap, a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
+                              && HospitalExtensions.EndsAfterStart(a.ap, a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
                               && cm.DuringDayOf(DayOfOrDayAfter(a.ap.EffectiveTime.High.Value))))
                           .Select(a => a.enc);
                 }
@@ -452,8 +452,8 @@ namespace Cqm.Measures.EH
                         .Union(EncounterWithAgeRangeAndWithoutVteDiagnosisOrObstetricalConditions
                           .SelectMany(x => AnesthesiaProcedures, (enc, ap) => new { enc, ap })
                           .SelectMany(a => PharmacologicalOrMechanicalVteProphylaxisReceived, (a, pr) => new { a, pr })
-                          .Where(a => TemporalOps.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
-                              && TemporalOps.StartsDuringDayOf(a.pr, DayOfOrDayAfter(a.a.ap.EffectiveTime.High.Value)))
+                          .Where(a => HospitalExtensions.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
+                              && HospitalExtensions.StartsDuringDayOf(a.pr, DayOfOrDayAfter(a.a.ap.EffectiveTime.High.Value)))
                           .Select(a => a.a.enc));
                 }
             }
@@ -473,7 +473,7 @@ namespace Cqm.Measures.EH
                         .Union(EncounterWithAgeRangeAndWithoutVteDiagnosisOrObstetricalConditions
                           .SelectMany(x => AnesthesiaProcedures, (enc, ap) => new { enc, ap })
                           .SelectMany(a => oralFactorXaInhibitorMedAdministered, (a, ma) => new { a, ma })
-                          .Where(a => TemporalOps.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
+                          .Where(a => HospitalExtensions.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
                               && TemporalOps.StartsDuring(a.ma, DayOfOrDayAfter(a.a.ap.EffectiveTime.High.Value)))
                           .Select(a => a.a.enc));
                 }
@@ -484,7 +484,7 @@ namespace Cqm.Measures.EH
                 get
                 {
                     return EncounterWithAgeRangeAndWithoutVteDiagnosisOrObstetricalConditions.Where(enc => LowRiskIndicatorForVte
-                        .Any(lri => TemporalOps.DuringDayOf(lri, _patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(enc))));
+                        .Any(lri => HospitalExtensions.DuringDayOf(lri, _patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(enc))));
                 }
             }
 
@@ -495,7 +495,7 @@ namespace Cqm.Measures.EH
                     return EncounterWithAgeRangeAndWithoutVteDiagnosisOrObstetricalConditions
                           .SelectMany(x => AnesthesiaProcedures, (enc, ap) => new { enc, ap })
                           .SelectMany(a=> LowRiskIndicatorForVte, (a,lri) => new {a, lri})
-                          .Where(a => TemporalOps.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
+                          .Where(a => HospitalExtensions.EndsAfterStart(a.a.ap, a.a.enc, TemporalUnit.Day, TemporalBound.High, 1, true)
                               && TemporalOps.During(a.lri, DayOfOrDayAfter(a.a.ap.EffectiveTime.High.Value)))
                           .Select(a => a.a.enc);
                 }
