@@ -17,7 +17,7 @@ namespace Cqm.Measures.EH
         {
             MeasureId = "CMS111v10";
             Subject = MeasureSubject.Episode;
-            Scoring = MeasureScoring.RateContinuousVariable;
+            Scoring = MeasureScoring.ContinuousVariable;
             Operator = MeasureObservationOp.Median;
 
             AddLogic(new CMS111v10Population1Evaluator());

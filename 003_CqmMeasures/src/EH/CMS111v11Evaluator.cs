@@ -12,7 +12,7 @@ namespace Cqm.Measures.EH
         public CMS111v11Evaluator() : base()
         {
             MeasureId = "CMS111v11";
-            Subject = MeasureSubject.Patient;
+            Subject = MeasureSubject.Episode;
             // Continuous variable scoring: each remaining stay contributes its minute value, and
             // the median of those values is reported.
             Scoring = MeasureScoring.ContinuousVariable;
@@ -55,7 +55,7 @@ namespace Cqm.Measures.EH
             var EncounterTuple = patient.EncountersPerformed
                 .Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient)
                          && TemporalOps.EndsDuring(enc, period)
-                         && TemporalOps.LengthOfStay(enc, 120, TemporalBound.Low, true)
+                         && LengthOfStayExtensions.LengthOfStay(enc, 120, TemporalBound.Low, true)
                  )
                 .Select(encPerfInp =>
                 {
@@ -77,14 +77,14 @@ namespace Cqm.Measures.EH
                            .FirstOrDefault(
                                encOrd => encOrd.ActivityCode.ValueSets.Contains(EncounterOrder_DecisiontoAdmittoHospitalInpatient)
                                        && TemporalOps.StartsDuring(encOrd, encPerfEdv)
-                                       && TemporalOps.StartsBeforeEnd(encOrd, encPerfEdv.Location, TemporalUnit.Minute, TemporalBound.Low, 0, inclusive: false)
+                                       && TemporalOps.StartsBeforeEnd(encOrd, encPerfEdv.Location, TemporalUnit.Minute, TemporalBound.Low, 0, allowAbutting: false)
                            );
 
                         var assessPerfED = patient.AssessmentPerformed
                             .FirstOrDefault(
                                encOrd => encOrd.ActivityCode.ValueSets.Contains(AssessmentPerformed_EmergencyDepartmentEvaluation)
                                        && TemporalOps.StartsDuring(encOrd, encPerfEdv)
-                                       && TemporalOps.StartsBeforeEnd(encOrd, encPerfEdv.Location, TemporalUnit.Minute, TemporalBound.Low, 0, inclusive: false)
+                                       && TemporalOps.StartsBeforeEnd(encOrd, encPerfEdv.Location, TemporalUnit.Minute, TemporalBound.Low, 0, allowAbutting: false)
                            );
 
                         if (encOrderDtaa != null)
