@@ -383,7 +383,7 @@ return q;
         {
 var q = new List< EncounterRef >(
 from enc in this.InpatientEncounter
-where this._patient.AgeAtStart( enc ).Between( 8, 64, true, true )
+where ((double)this._patient.AgeAtStart( enc )).Between( 8, 64, true, true )
 select enc );
 return q;
         }

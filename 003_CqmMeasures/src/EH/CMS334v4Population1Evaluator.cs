@@ -60,8 +60,8 @@ namespace Cqm.Measures.EH
             enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) && 
             TemporalOps.EndsDuring(enc, period)))
             /* Encounter Inpatient (Encounter Performed) EndsDuring Measurement Period */)
-            .Where(enc => TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 8, inclusive: true) && 
-                TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 65, inclusive: false) && 
+            .Where(enc => TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 8, allowAbutting: true) && 
+                TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 65, allowAbutting: false) && 
                 patient.ProceduresPerformed.Any(pp => pp.ActivityCode.ValueSets.Contains(ProcedurePerformed_DeliveryProcedures) && 
                     TemporalOps.StartsDuring(pp, patient.HospitalizationWithEDOBTriageObservation(enc)))));
 

@@ -13,8 +13,8 @@ namespace Cqm.Measures.EH
         public CMS334v5Evaluator()
         {
             MeasureId = "CMS334v5";
-            Scoring = MeasureScoring.PROPORTION;
-            Subject = MeasureSubject.Episodeofcare;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
             AddLogic(new CMS334v5Population1Evaluator());
         }
     }

@@ -8,15 +8,15 @@ using Cqm.Measures.Utils;
 namespace Cqm.Measures.EH
 {
     /// <summary>
-    /// Continuous variable measure for hospital encounters with one population evaluator.
+    /// Proportion measure for hospital encounters with one population evaluator.
     /// </summary>
     public class CMS334v6Evaluator : MeasureEvaluator
     {
         public CMS334v6Evaluator()
         {
             MeasureId = "CMS334v6";
-            Scoring = MeasureScoring.CV;
-            Subject = MeasureSubject.EH;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
 
             AddLogic(new CMS334v6Population1Evaluator());
         }
@@ -251,7 +251,7 @@ namespace Cqm.Measures.EH
                 List<EncounterRef> returnValue = [];
                 // Both bounds are inclusive, so patients aged exactly 8 or 64 at encounter start
                 // are kept.
-                returnValue.AddRange(_encounters.Where(enc => PatientEvaluatorExtension.AgeAtStart(_patient,enc).Between(8,64,true,true)).ToList());
+                returnValue.AddRange(_encounters.Where(enc => ((double)PatientEvaluatorExtension.AgeAtStart(_patient,enc)).Between(8,64,true,true)).ToList());
                 return returnValue;
             }
 
@@ -293,7 +293,7 @@ namespace Cqm.Measures.EH
             protected DateRangeRef HospitalizationWithEdobTriageObservation(EncounterRef enc) {
                 if (!_hospitalizationWithEdobTriageObservation.TryGetValue(enc, out var returnValue))
                 {
-                    returnValue = PatientEvaluatorExtension.HospitalizationWithEDOBTriageObservation(_patient, enc);
+                    returnValue = HospitalExtensions.HospitalizationWithEDOBTriageObservation(_patient, enc);
                     _hospitalizationWithEdobTriageObservation[enc] = returnValue;
                 }
                 return returnValue;

@@ -12,6 +12,43 @@ namespace Cqm.Measures.Utils
     /// </summary>
     public static class HospitalExtensions
     {
+        private const string EncounterPerformed_ObservationServices = "2.16.840.1.113762.1.4.1111.143";
+        private const string EncounterPerformed_EmergencyDepartmentVisit = "2.16.840.1.113883.3.117.1.7.1.292";
+        private const string EncounterPerformed_EDVisitandOBTriage = "2.16.840.1.113762.1.4.1029.369";
+        private const string EncounterPerformed_OutpatientSurgeryService = "2.16.840.1.113762.1.4.1110.38";
+
+        /// <summary>
+        /// The stay widened back to the observation stay that ended an hour or less before it, and
+        /// then to the ED visit or OB triage that ended an hour or less before that (PCMaternal).
+        /// </summary>
+        public static DateRangeRef HospitalizationWithEDOBTriageObservation(this PatientRoot patient, EncounterRef encounter)
+            => Widened(patient, encounter, EncounterPerformed_ObservationServices, EncounterPerformed_EDVisitandOBTriage).EffectiveTime;
+
+        /// <summary>
+        /// The hospitalization with observation widened further back to the outpatient surgery
+        /// that ended an hour or less before it.
+        /// </summary>
+        public static EventRef HospitalizationWithObservationAndOutpatientSurgeryService(this PatientRoot patient, EncounterRef encounter)
+            => Widened(patient, encounter, EncounterPerformed_ObservationServices, EncounterPerformed_EmergencyDepartmentVisit, EncounterPerformed_OutpatientSurgeryService);
+
+        /// <summary>
+        /// From the start of the last encounter of each value set in turn that ended an hour or less
+        /// on or before the start so far, to the end of the stay.
+        /// </summary>
+        private static EventRef Widened(PatientRoot patient, EncounterRef encounter, params string[] valueSets)
+        {
+            DateTime start = encounter.EffectiveTime.Low;
+            foreach (string valueSet in valueSets)
+            {
+                DateRangeRef at = new DateRangeRef(start);
+                EncounterRef before = patient.EncountersPerformed
+                    .Where(e => e.HasActivity(valueSet) && e.EffectiveTime.High.HasValue && e.EndsBeforeStart(at, TemporalUnit.Hour, TemporalBound.High, 1, true))
+                    .MostRecent(e => e.EffectiveTime.High.Value);
+                start = before?.EffectiveTime.Low ?? start;
+            }
+            return new EventRef { EffectiveTime = new DateRangeRef(start, encounter.EffectiveTime.High) };
+        }
+
         /// <summary>
         /// a starts at the instant b ends ("starts concurrent with end of"); nothing starts at an
         /// open end.
@@ -71,5 +108,10 @@ namespace Cqm.Measures.Utils
             };
 
         private static DateRangeRef WholeDays(DateRangeRef r) => new DateRangeRef(r.Low.Date, (r.High ?? r.Low).EndOfDay());
+
+        /// <summary>
+        /// a starts at the start of the range.
+        /// </summary>
+        public static bool StartsConcurrent(this EventRef a, DateRangeRef b) => a.EffectiveTime.Low == b.Low;
     }
 }
