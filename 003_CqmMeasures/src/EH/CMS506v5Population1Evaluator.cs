@@ -45,10 +45,10 @@ namespace Cqm.Measures.EH
             // least 18, with an opioid or benzodiazepine discharge medication.
             var OccurrenceAofInpatientEncounter1 = new List<EncounterRef>(new List<EncounterRef>(new List<EncounterRef>(
                 patient.EncountersPerformed.Where(enc => 
-                TemporalOps.LengthOfStay(enc, 120, TemporalBound.Low, inclusive: true) && 
+                LengthOfStayExtensions.LengthOfStay(enc, 120, TemporalBound.Low, inclusive: true) && 
                 TemporalOps.EndsDuring(enc, period) && 
                 enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient)))
-                .Where(enc => TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 18, inclusive: true)))
+                .Where(enc => TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 18, allowAbutting: true)))
                 .Where(enc => patient.MedicationsDischarge.Any(md => TemporalOps.StartsDuring(md, enc) &&
                 (md.ActivityCode.ValueSets.Contains(MedicationDischarge_ScheduleIVBenzodiazepines) ||
                  md.ActivityCode.ValueSets.Contains(MedicationDischarge_ScheduleIIIIIOpioidMedications)))));

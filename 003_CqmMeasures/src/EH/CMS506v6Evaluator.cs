@@ -13,8 +13,8 @@ namespace Cqm.Measures.EH
         public CMS506v6Evaluator()
         {
             MeasureId = "CMS506v6";
-            Scoring = MeasureScoring.PROPORTION;
-            Subject = MeasureSubject.Episodeofcare;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
             AddLogic(new CMS506v6Population1Evaluator());
         }
     }

@@ -5,7 +5,7 @@ using Cqm.Measures.Utils;
 namespace Cqm.Measures.EH
 {
     /// <summary>
-    /// Continuous variable measure for hospital encounters, evaluated by a single population
+    /// Proportion measure for hospital encounters, evaluated by a single population
     /// evaluator.
     /// </summary>
     public class CMS506v7Evaluator : MeasureEvaluator
@@ -13,8 +13,8 @@ namespace Cqm.Measures.EH
         public CMS506v7Evaluator()
         {
             MeasureId = "CMS506v7";
-            Scoring = MeasureScoring.CV;
-            Subject = MeasureSubject.EH;
+            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Episode;
 
             AddLogic(new CMS506v7Population1Evaluator());
         }
