@@ -37,8 +37,8 @@ namespace Cqm.Measures.EH
 		    var tuples = patient.EncountersPerformed
 		        .Where(enc => TemporalOps.EndsDuring((EventRef)enc, (EventRef)period))                              // Ends Within Measurement Period
 		        .Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient))           // Encounter
-		        .Where(enc => TemporalOps.StartsBeforeEnd(patient.Birth, PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc), TemporalUnit.Year, TemporalBound.Low, 18))  // Age
-		        .Select(encPerfInp => (encPerfInp, PatientEvaluatorExtension.HospitalizationWithObservation(patient, encPerfInp))) // Tuple assignment "encounter with Hospitalization Period"
+		        .Where(enc => TemporalOps.StartsBeforeEnd(patient.Birth, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc), TemporalUnit.Year, TemporalBound.Low, 18))  // Age
+		        .Select(encPerfInp => (encPerfInp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, encPerfInp))) // Tuple assignment "encounter with Hospitalization Period"
 		        .Where(enc => patient.MedicationsAdministered.Any(pa => pa.ActivityCode.ValueSets.Contains(MedicationAdministered_HypoglycemicSevereHypoglycemia) && TemporalOps.StartsDuring(pa, enc.Item2)))
 		        .Select(enc => enc.Item1);
 
@@ -61,7 +61,7 @@ namespace Cqm.Measures.EH
                     // FirstOrDefault takes the first match in list order, which is not necessarily
                     // the earliest in time.
                     var firstLab = patient.LaboratoryTestPerformed
-                        .FirstOrDefault(ltp => TemporalOps.During(ltp, PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc)) 
+                        .FirstOrDefault(ltp => TemporalOps.During(ltp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)) 
                             && ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_GlucoseLabTestMassPerVolume)
                             && ltp.Result != null && !ltp.Result.IsTypeST
                             && PatientEvaluatorExtension.ToDouble((ltp.Result.Value)) < 40.0
@@ -72,7 +72,7 @@ namespace Cqm.Measures.EH
                     return firstLab != null &&
                            !patient.LaboratoryTestPerformed.Any(ltp => ltp.SourceId != firstLab.SourceId && ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_GlucoseLabTestMassPerVolume)
                                                                && TemporalOps.StartsAfterEnd(ltp, firstLab, TemporalUnit.Minute, TemporalBound.High, 5)
-                                                               && TemporalOps.During(ltp, PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))
+                                                               && TemporalOps.During(ltp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))
                                                                && ltp.Result != null && !ltp.Result.IsTypeST && PatientEvaluatorExtension.ToDouble(ltp.Result.Value) > 80.0);
                 });
 			if(numerators.Any())

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Cqm.Models.Core;
-using Cqm.Models.Cql;
 using Cqm.Models.Qrda;
 using System.Linq;
 using Cqm.Measures.Utils;
@@ -16,7 +15,7 @@ namespace Cqm.Measures.EH
         public CMS816v4Evaluator()
         {
             MeasureId = "CMS816v4";
-            Subject = MeasureSubject.Encounter;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS816v4Population1Evaluator());
@@ -74,7 +73,7 @@ namespace Cqm.Measures.EH
                     enc =>
                      HypoglycemicMedicationAdministration.Any(
                      ma =>
-                     ma.StartsDuring(HospitalizationWithObservation(enc)))));
+                     ma.StartsDuring(_patient.HospitalizationWithObservation(enc)))));
                 return temp;
             }
             public CMS816v4Query(PatientRoot patient, MeasurementPeriod period) : base(patient, period) { }
@@ -121,7 +120,7 @@ namespace Cqm.Measures.EH
                     // counted under more than one overlapping encounter.
                     temp.AddRange(InitialPopulation.SelectMany(enc => SevereHypoglycemicHarmEvent, (enc, hypoglycemicEvent) => new { enc, hypoglycemicEvent })
                     .Where(a =>
-                    a.hypoglycemicEvent.StartsDuring(HospitalizationWithObservation(a.enc)))
+                    a.hypoglycemicEvent.StartsDuring(_patient.HospitalizationWithObservation(a.enc)))
                     .Select(a => a.enc));
                     return temp;
                 }
@@ -136,7 +135,7 @@ namespace Cqm.Measures.EH
                     (enc, hma) => new { enc, hma })
                     .SelectMany(a => _patient.LaboratoryTestPerformed.Where(
                         ltp => ltp.HasActivity(LaboratoryTestPerformed_GlucoseLabTestMassPerVolume) && ltp.Result != null), (a, glucoseTest) => new { a, glucoseTest })
-                    .Select(a => new { a, hospitalization = HospitalizationWithObservation(a.a.enc) })
+                    .Select(a => new { a, hospitalization = _patient.HospitalizationWithObservation(a.a.enc) })
                     .Where(a =>
                     a.a.glucoseTest.StartsDuring(a.hospitalization) &&
                     a.a.glucoseTest.Result != null &&
@@ -159,7 +158,7 @@ namespace Cqm.Measures.EH
                     ltp.SourceId != a.lowGlucoseTest.SourceId &&
                     ltp.StartsAfterEnd(a.lowGlucoseTest, TemporalUnit.Minute, TemporalBound.High, 5) &&
                     ltp.Result != null), (a, FollowupGlucoseTest) => new { a, FollowupGlucoseTest })
-                    .Select(a => new { a, hospitalization = HospitalizationWithObservation(a.a.enc) })
+                    .Select(a => new { a, hospitalization = _patient.HospitalizationWithObservation(a.a.enc) })
                     .Where(a =>
                     a.a.a.lowGlucoseTest.StartsDuring(a.hospitalization) &&
                     a.a.FollowupGlucoseTest.StartsDuring(a.hospitalization) &&

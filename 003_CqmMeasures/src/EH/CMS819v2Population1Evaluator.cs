@@ -82,7 +82,7 @@ namespace Cqm.Measures.EH
                         from pa in patient.MedicationsAdministered
                         where pa.ActivityCode.ValueSets.Contains(MedicationAdministered_OpioidsAll)
                         where pa.StartsDuring(patient.HospitalizationWithObservation(enc))
-                        where pa.EndsBeforeStart(ma, TemporalUnit.Hour, TemporalBound.High, 12, exclusive: false)
+                        where pa.EndsBeforeStart(ma, TemporalUnit.Hour, TemporalBound.High, 12, allowAbutting: true)
                         select pa
                     ).Any()
                     select ma

@@ -1,5 +1,4 @@
 using Cqm.Models.Core;
-using Cqm.Models.Cql;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
 
@@ -13,7 +12,7 @@ namespace Cqm.Measures.EH
         public CMS819v3Evaluator()
         {
             MeasureId = "CMS819v3";
-            Subject = MeasureSubject.Encounter;
+            Subject = MeasureSubject.Episode;
             Scoring = MeasureScoring.Proportion;
 
             AddLogic(new CMS819v3Population1Evaluator());

@@ -70,7 +70,7 @@ namespace Cqm.Measures.EH
                     from NonEnteralOpioidAntagonistGiven in NonEnteralOpioidAntagonistAdministration
                     from OpioidGiven in OpioidAdministration
                     from enc in _encounters
-                    let hospitalization = HospitalizationWithObservation(enc)
+                    let hospitalization = _patient.HospitalizationWithObservation(enc)
                     let operatingRoomSuite = GetOperatingRoomSuite(enc)
                     where operatingRoomSuite == null
                         || !NonEnteralOpioidAntagonistGiven.StartsDuring(operatingRoomSuite)
@@ -94,7 +94,7 @@ namespace Cqm.Measures.EH
                     list.AddRange(
                     from enc in QualifyingEncounter
                     let operatingRoomSuite = GetOperatingRoomSuite(enc)
-                    where OpioidAdministration.Any(oa => oa.StartsDuring(HospitalizationWithObservation(enc)) && (operatingRoomSuite == null || !oa.StartsDuring(operatingRoomSuite)))
+                    where OpioidAdministration.Any(oa => oa.StartsDuring(_patient.HospitalizationWithObservation(enc)) && (operatingRoomSuite == null || !oa.StartsDuring(operatingRoomSuite)))
                     select enc
                     );
                     return list;
