@@ -128,7 +128,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
                 ? Array.Empty<EncounterRef>()
                 : _encounters
                 .Where(enc => enc.HasActivity(EncounterPerformed_InpatientEncounter))
-                .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, durationHours = (a.hospitalization.EffectiveTime.High.Value - a.hospitalization.EffectiveTime.Low).TotalHours })
                 .Where(a => a.durationHours >= 48 && a.a.enc.EndsDuring(_period) && !(_patient.AgeAtStart(a.a.enc) < 18))
                 .Select(a => a.a.enc);
@@ -137,7 +137,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
 
         public IEnumerable<EncounterRef> EncounterWithHighRiskDiagnosisForAki =>
             EncounterWithCreatinineAndWithoutObstetricalConditions
-            .Where(enc => enc.During(HospitalizationWithObservation(enc)) && enc.Diagnosis.Any(d => d.HasActivity(Diagnosis_HighRiskDiagnosisForAKI) && POA_YesOrUnableToDetermine(d)));
+            .Where(enc => enc.During(_patient.HospitalizationWithObservation(enc)) && enc.Diagnosis.Any(d => d.HasActivity(Diagnosis_HighRiskDiagnosisForAKI) && POA_YesOrUnableToDetermine(d)));
 
         /// <summary>
         /// Only procedures that start during the stay's hospitalization count. Stays with no
@@ -145,7 +145,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public IEnumerable<EncounterRef> EncounterWithHighRiskProceduresForAki =>
             EncounterWithCreatinineAndWithoutObstetricalConditions
-            .Where(enc => _patient.ProceduresPerformed.Any(pp => pp.HasActivity(ProcedurePerformed_HighRiskProceduresForAKI) && pp.StartsDuring(HospitalizationWithObservation(enc))));
+            .Where(enc => _patient.ProceduresPerformed.Any(pp => pp.HasActivity(ProcedurePerformed_HighRiskProceduresForAKI) && pp.StartsDuring(_patient.HospitalizationWithObservation(enc))));
 
         public IEnumerable<EncounterRef> EncounterWithIndexEgfrLessThan60WithinFirst48Hours =>
             MaleEncounterWithEgfrLessThan60
@@ -158,7 +158,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public IEnumerable<EncounterRef> EncounterWithKidneyDialysisStarted48HoursOrLessAfterArrival =>
             EncounterWithCreatinineAndWithoutObstetricalConditions
-                .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, first48Hours = new DateRangeRef(a.hospitalization.EffectiveTime.Low, a.hospitalization.EffectiveTime.Low.AddHours(48)) })
                 .Where(a => _patient.ProceduresPerformed.Any(pp => pp.HasActivity(ProcedurePerformed_HospitalBasedDialysisServices) && pp.StartsDuring(a.a.hospitalization) && pp.StartsDuring(a.first48Hours)))
                 .Select(a => a.a.enc);
@@ -177,7 +177,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public IEnumerable<EncounterRef> EncounterWithKidneyDialysisStartedMoreThan48HoursAfterArrival =>
             _encounters
-            .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+            .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
             .Where(a => a.hospitalization.EffectiveTime.High.HasValue && (a.hospitalization.EffectiveTime.High.Value - a.hospitalization.EffectiveTime.Low).TotalHours > 48)
             .Select(a => new { a, hospitalizationExceptFirst48Hours = new DateRangeRef(a.hospitalization.EffectiveTime.Low.AddHours(48), a.hospitalization.EffectiveTime.High) })
             .Where(a => _patient.ProceduresPerformed.Any(pp => pp.HasActivity(ProcedurePerformed_HospitalBasedDialysisServices) && pp.StartsDuring(a.hospitalizationExceptFirst48Hours) && pp.StartsDuring(a.a.hospitalization)))
@@ -214,7 +214,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public IEnumerable<EncounterRef> IncreaseOf0_3OrMoreUsingFirstCreatinineWithinFirst48Hours =>
             EncounterWithCreatinineAndWithoutObstetricalConditions
-                .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, first48Hours = new DateRangeRef(a.hospitalization.EffectiveTime.Low, a.hospitalization.EffectiveTime.Low.AddHours(48)) })
                 .Select(a => new { a, lowestValue = LowestSerumCreatinine(a.a.enc).Result.Value.ToDouble() })
                 .Select(a => new { a, creatinineChronological = SerumCreatinineSequencebyTime(a.a.a.enc) })
@@ -232,7 +232,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public IEnumerable<EncounterRef> InpatientEncounterWithCreatinine =>
             EncounterWithAge18AndLengthOfStay48HoursOrMoreAndMaleOrFemaleSex
-                .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, hospitalizationExceptFirst48Hours = new DateRangeRef(a.hospitalization.EffectiveTime.Low.AddHours(48), a.hospitalization.EffectiveTime.High) })
                 .Where(a => CreatinineResultsInPeriodChronological.Any(ltp => ltp.StartsDuring(a.hospitalizationExceptFirst48Hours) && ltp.StartsDuring(a.a.hospitalization)))
                 .Select(a => a.a.enc);
@@ -279,7 +279,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public List<ResultActivityRef> CreatinineLabTestwithResultwithinFirst48Hours(EncounterRef enc)
         {
-            var hospitalization = HospitalizationWithObservation(enc);
+            var hospitalization = _patient.HospitalizationWithObservation(enc);
             var hospitalizationFirst48Hours = new DateRangeRef(hospitalization.EffectiveTime.Low, hospitalization.EffectiveTime.Low.AddHours(48));
 
             var creatinineTests = new List<ResultActivityRef>();
@@ -326,7 +326,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public double FirstBodyTemperature(EncounterRef enc) =>
                 _patient.PhysicalExamsPerformed
-                    .Where(pep => pep.HasActivity(PhsyicalExamPerformed_BodyTemperature) && pep.StartsDuring(HospitalizationWithObservation(enc)) && pep.Result?.Value.ToDouble() != 0)
+                    .Where(pep => pep.HasActivity(PhsyicalExamPerformed_BodyTemperature) && pep.StartsDuring(_patient.HospitalizationWithObservation(enc)) && pep.Result?.Value.ToDouble() != 0)
                     .OrderBy(pep => pep.EffectiveTime.Low)
                     .FirstOrDefault()?.Result?.Value.ToDouble() ?? 0;
 
@@ -336,17 +336,17 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public double FirstHeartRate(EncounterRef enc) =>
             _patient.PhysicalExamsPerformed
-                .Where(pep => pep.HasActivityCode(PhysicalExamPerformed_HeartRateCode) && pep.StartsDuring(HospitalizationWithObservation(enc)) && pep.Result?.Value.ToDouble() != 0)
+                .Where(pep => pep.HasActivityCode(PhysicalExamPerformed_HeartRateCode) && pep.StartsDuring(_patient.HospitalizationWithObservation(enc)) && pep.Result?.Value.ToDouble() != 0)
                 .FirstOrDefault()?.Result?.Value.ToDouble() ?? 0;
 
         public double FirstRespiratoryRate(EncounterRef enc) =>
             _patient.PhysicalExamsPerformed
-                .Where(pep => pep.HasActivityCode(PhysicalExamPerformed_RespiratoryRateCode) && pep.StartsDuring(HospitalizationWithObservation(enc)) && pep.Result?.Value.ToDouble() != 0)
+                .Where(pep => pep.HasActivityCode(PhysicalExamPerformed_RespiratoryRateCode) && pep.StartsDuring(_patient.HospitalizationWithObservation(enc)) && pep.Result?.Value.ToDouble() != 0)
                 .FirstOrDefault()?.Result?.Value.ToDouble() ?? 0;
 
         public ResultActivityRef FirstSerumCreatinineIn48Hours(EncounterRef enc)
         {
-            var hospitalization = HospitalizationWithObservation(enc);
+            var hospitalization = _patient.HospitalizationWithObservation(enc);
             var hospitalizationFirst48Hours = new DateRangeRef(hospitalization.EffectiveTime.Low, hospitalization.EffectiveTime.Low.AddHours(48));
             return CreatinineResultsInPeriodChronological
                 .Where(ltp => ltp.StartsDuring(hospitalizationFirst48Hours) && ltp.StartsDuring(hospitalization))
@@ -355,7 +355,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
 
         public double FirstSystolicBloodPressure(EncounterRef enc)
         {
-            var hospitalization = HospitalizationWithObservation(enc);
+            var hospitalization = _patient.HospitalizationWithObservation(enc);
             return _patient.PhysicalExamsPerformed
                 .Where(pep => pep.StartsDuring(hospitalization) && pep.HasActivityCode(PhysicalExamPerformed_SystolicBloodPressureCode) && pep.Result?.Value.ToDouble() != 0)
                 .OrderBy(pep => pep.EffectiveTime.Low)
@@ -389,7 +389,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
 
         public ResultActivityRef LowestSerumCreatinineIn24Hours(EncounterRef enc)
         {
-            var hospitalization = HospitalizationWithObservation(enc);
+            var hospitalization = _patient.HospitalizationWithObservation(enc);
             var hospitalizationFirst24Hours = new DateRangeRef(hospitalization.EffectiveTime.Low, hospitalization.EffectiveTime.Low.AddHours(24));
             return CreatinineResultsInPeriodChronological
                 .Where(ltp => ltp.StartsDuring(hospitalizationFirst24Hours) && ltp.StartsDuring(hospitalization))
@@ -412,7 +412,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         /// </summary>
         public ResultActivityRef LowestSerumCreatinineWithin7DaysPrior(EncounterRef enc, ResultActivityRef creatinineTest) =>
             SerumCreatinineSequenceByQuantity(enc)
-                .Where(ltp => ltp != creatinineTest && ltp.StartsBeforeStart(creatinineTest, TemporalUnit.Day, TemporalBound.High, 7, inclusive: true))
+                .Where(ltp => ltp != creatinineTest && ltp.StartsBeforeStart(creatinineTest, TemporalUnit.Day, TemporalBound.High, 7, allowAbutting: true))
                 .FirstOrDefault();
 
         /// <summary>
@@ -460,7 +460,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
                 ? result
                 : _serumCreatinineSequencebyTime[enc] = new List<ResultActivityRef>(
                     CreatinineResultsInPeriodChronological
-                        .Where(ltp => ltp.StartsDuring(HospitalizationWithObservation(enc))));
+                        .Where(ltp => ltp.StartsDuring(_patient.HospitalizationWithObservation(enc))));
 
         /// <summary>
         /// A qualifying result starts between arrival + 48 hours and arrival + 30 days. It must be
@@ -472,7 +472,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         {
             var result = new List<EncounterRef>();
             result.AddRange(EncounterWithCreatinineAndWithoutObstetricalConditions
-                .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, creatinineChronological = SerumCreatinineSequencebyTime(a.enc) })
                 .Select(a => new { a, highTestTimeRange = new DateRangeRef(a.a.hospitalization.EffectiveTime.Low.AddHours(48), a.a.hospitalization.EffectiveTime.Low.AddDays(30)) })
                 .Where(a => a.a.creatinineChronological.Any(creatinineTest =>
@@ -509,7 +509,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         {
             var result = new List<EncounterRef>();
             result.AddRange(EncounterWith1_5TimesSerumCreatinineIncrease
-                .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, creatinineChronological = SerumCreatinineSequencebyTime(a.enc) })
                 .Select(a => new { a, highTestTimeRange = new DateRangeRef(a.a.hospitalization.EffectiveTime.Low.AddHours(48), a.a.hospitalization.EffectiveTime.Low.AddDays(30)) })
                 .Where(a => a.a.creatinineChronological.Any(creatinineTest =>
@@ -555,7 +555,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         {
             var result = new List<EncounterRef>();
             result.AddRange(EncounterWithCreatinineAndWithoutObstetricalConditions
-                .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, first24Hours = new DateRangeRef(a.hospitalization.EffectiveTime.Low, a.hospitalization.EffectiveTime.Low.AddHours(24)) })
                 .Select(a => new { a, first48Hours = new DateRangeRef(a.a.hospitalization.EffectiveTime.Low, a.a.hospitalization.EffectiveTime.Low.AddHours(48)) })
                 .Select(a => new { a, lowestValue = LowestSerumCreatinine(a.a.a.enc).Result.Value.ToDouble() })
@@ -577,6 +577,6 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
                 ? result
                 : _serumCreatinineSequenceByQuantity[enc] = new List<ResultActivityRef>(
                     SerumCreatinineSequenceByQuantityAllEncounters
-                    .Where(sc => sc.StartsDuring(HospitalizationWithObservation(enc))));
+                    .Where(sc => sc.StartsDuring(_patient.HospitalizationWithObservation(enc))));
     }
 }
