@@ -3,7 +3,7 @@ using Cqm.Models.Core;
 namespace Cqm.Measures.EH;
 
 /// <summary>
-/// Ratio measure over groups; per-group observations are summed, with one population logic
+/// Ratio measure over episodes; their observations are summed, with one population logic
 /// registered.
 /// </summary>
 public class CMS871v4Evaluator : MeasureEvaluator
@@ -11,7 +11,7 @@ public class CMS871v4Evaluator : MeasureEvaluator
     public CMS871v4Evaluator()
     {
         MeasureId = "CMS871v4";
-        Subject = MeasureSubject.Group;
+        Subject = MeasureSubject.Episode;
         Scoring = MeasureScoring.Ratio;
         Operator = MeasureObservationOp.Sum;
         AddLogic(new CMS871v4Population1Evaluator());

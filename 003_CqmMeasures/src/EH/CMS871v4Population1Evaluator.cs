@@ -196,7 +196,7 @@ public class CMS871v4Population1Evaluator : LogicEvaluator
                 // by HospitalizationWithObservation, rather than from the encounter itself. Its
                 // days are then capped at ten by HospitalDaysMax10.
                 return InitialPopulation
-                    .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                    .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                     .Select(a => new { a, relevantPeriod = HospitalDaysMax10(a.hospitalization) })
                     .Select(a => new DaysInHospitalizationResult
                     {
@@ -316,7 +316,7 @@ public class CMS871v4Population1Evaluator : LogicEvaluator
                     QualifyingEncounter.Select(enc => new EncounterWithHospitalizationPeriodResult
                     {
                         QualifyingHospitalization = enc,
-                        HospitalizationPeriod = HospitalizationWithObservation(enc),
+                        HospitalizationPeriod = _patient.HospitalizationWithObservation(enc),
                     }));
             }
         }
@@ -351,7 +351,7 @@ public class CMS871v4Population1Evaluator : LogicEvaluator
             {
                 return InitialPopulation
                     .Where(enc => ComfortMeasuresCare
-                        .Any(cmc => cmc.During(HospitalizationWithObservation(enc))));
+                        .Any(cmc => cmc.During(_patient.HospitalizationWithObservation(enc))));
             }
         }
 
@@ -394,7 +394,7 @@ public class CMS871v4Population1Evaluator : LogicEvaluator
             get
             {
                 return InitialPopulation
-                    .Select(enc => new { enc, hospitalization = HospitalizationWithObservation(enc) })
+                    .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                     .Select(a => new
                     {
                         a,
