@@ -1,6 +1,5 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
-using Cqm.Models.Subject;
 
 using Cqm.Measures.Utils;
 
@@ -14,8 +13,8 @@ public class CMS986v2Evaluator : MeasureEvaluator
 {
 	public CMS986v2Evaluator() : base() {
 		MeasureId = "CMS986v2";
-		Subject = MeasureSubject.Encounter;
-		Scoring = MeasureScoring.Proportion;
+		Subject = MeasureSubject.Episode;
+		Scoring = MeasureScoring.ContinuousVariable;
         Operator = MeasureObservationOp.Sum;
 		AddLogic(new CMS986v2Population1Evaluator());
 		AddLogic(new CMS986v2Population2Evaluator());

@@ -1,5 +1,4 @@
 using Cqm.Models.Core;
-using Cqm.Models.Subject;
 using Cqm.Measures;
 using System.Linq;
 using Cqm.Models.Qrda;

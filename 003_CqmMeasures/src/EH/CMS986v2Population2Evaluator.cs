@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Cqm.Models.Core;
-using Cqm.Models.Subject;
 using Cqm.Measures;
 using System.Linq;
 using Cqm.Models.Qrda;

@@ -101,14 +101,14 @@ namespace Cqm.Measures.EH
             bool anyNotMalnourished = encounters.Any(enc => {
                 bool hasMalnutritionRiskScreening = patient.AssessmentPerformed.Any(ap =>
                     ap.ActivityCode.ValueSets.Contains(AssessmentPerformed_MalnutritionRiskScreening)
-                    && ap.StartsDuring(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))
+                    && ap.StartsDuring(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))
                     && ap.Result is not null
                     && ap.Result.Code.ValueSets.Contains(Result_MalnutritionScreeningNotAtRisk)
                 );
 
                 bool hasDietitianOrder = patient.InterventionOrders.Any(ap =>
                     ap.ActivityCode.ValueSets.Contains(InterventionOrder_HospitalDietitianReferral)
-                    && ap.StartsDuring(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))
+                    && ap.StartsDuring(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))
                 );
 
                 return hasMalnutritionRiskScreening && !hasDietitianOrder;
@@ -118,7 +118,7 @@ namespace Cqm.Measures.EH
             bool anyMildlyMalnourished = encounters.Any(enc => {
                 bool hasNutritionAssessment = patient.AssessmentPerformed.Any(ap =>
                     ap.ActivityCode.ValueSets.Contains(AssessmentPerformed_NutritionAssessment)
-                    && ap.StartsDuring(PatientEvaluatorExtension.HospitalizationWithObservation(patient, enc))
+                    && ap.StartsDuring(HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))
                     && ap.Result is not null
                     && ap.Result.Code.ValueSets.Contains(Status_NutritionAssessment_NotMildlyMalnourished)
                 );

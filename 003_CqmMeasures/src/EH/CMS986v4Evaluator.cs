@@ -16,7 +16,7 @@ public class CMS986v4Evaluator : MeasureEvaluator
 		// registered: four single-component observations, then a per-encounter total and a
 		// per-encounter percentage score.
 		MeasureId = "CMS986v4";
-		Subject = MeasureSubject.Encounter;
+		Subject = MeasureSubject.Episode;
 		Scoring = MeasureScoring.ContinuousVariable;
 		Operator = MeasureObservationOp.Sum;
 		// Registration order fixes the order of the Population1 to Population6 results.

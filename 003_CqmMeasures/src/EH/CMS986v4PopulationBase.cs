@@ -222,7 +222,7 @@ namespace Cqm.Measures.EH {
         var result = new List<EncounterRef>();
 
         result.AddRange(InitialPopulation.Where(enc =>
-          _patient.InterventionOrders.Any(io => io.HasActivity(InterventionOrder_HospitalDietitianReferral) && io.StartsDuring(HospitalizationWithObservation(enc)))
+          _patient.InterventionOrders.Any(io => io.HasActivity(InterventionOrder_HospitalDietitianReferral) && io.StartsDuring(_patient.HospitalizationWithObservation(enc)))
         ));
 
         return result;
@@ -232,7 +232,7 @@ namespace Cqm.Measures.EH {
         var result = new List<EncounterRef>();
 
         result.AddRange(InitialPopulation.Where(enc =>
-          _patient.Diagnosis.Any(d => d.HasActivity(Diagnosis_MalnutritionDiagnosis) && d.Overlaps(HospitalizationWithObservation(enc)))
+          _patient.Diagnosis.Any(d => d.HasActivity(Diagnosis_MalnutritionDiagnosis) && d.Overlaps(_patient.HospitalizationWithObservation(enc)))
         ));
 
         return result;
@@ -258,7 +258,7 @@ namespace Cqm.Measures.EH {
         result.AddRange(InitialPopulation.Where(enc =>
           _patient.AssessmentPerformed.Any(ap =>
             ap.HasActivity(AssessmentPerformed_MalnutritionRiskScreening)
-            && ap.StartsDuring(HospitalizationWithObservation(enc))
+            && ap.StartsDuring(_patient.HospitalizationWithObservation(enc))
             && (ap.HasResult(Result_MalnutritionScreeningAtRisk, Result_MalnutritionScreeningNotAtRisk)
             || EncounterWithHospitalDietitianReferral.Contains(enc))
           )
@@ -273,7 +273,7 @@ namespace Cqm.Measures.EH {
         result.AddRange(InitialPopulation.Where(enc =>
           _patient.AssessmentPerformed.Any(ap =>
             ap.HasActivity(AssessmentPerformed_MalnutritionRiskScreening)
-            && ap.StartsDuring(HospitalizationWithObservation(enc))
+            && ap.StartsDuring(_patient.HospitalizationWithObservation(enc))
             && ap.HasResult(Result_MalnutritionScreeningAtRisk)
             && !EncounterWithMalnutritionScreeningNotAtRiskResult.Contains(enc)
           )
@@ -288,7 +288,7 @@ namespace Cqm.Measures.EH {
         result.AddRange(InitialPopulation.Where(enc =>
           _patient.AssessmentPerformed.Any(ap =>
             ap.HasActivity(AssessmentPerformed_MalnutritionRiskScreening)
-            && ap.StartsDuring(HospitalizationWithObservation(enc))
+            && ap.StartsDuring(_patient.HospitalizationWithObservation(enc))
             && ap.HasResult(Result_MalnutritionScreeningNotAtRisk)
           )
         ));
@@ -302,7 +302,7 @@ namespace Cqm.Measures.EH {
         result.AddRange(InitialPopulation.Where(enc =>
           _patient.AssessmentPerformed.Any(ap =>
             ap.HasActivity(AssessmentPerformed_NutritionAssessment)
-            && ap.StartsDuring(HospitalizationWithObservation(enc))
+            && ap.StartsDuring(_patient.HospitalizationWithObservation(enc))
             && ap.HasResult(Status_NutritionAssessment_NotMildlyMalnourished, Status_NutritionAssessment_ModeratelyMalnourished, Status_NutritionAssessment_SeverelyMalnourished)
             && (EncounterWithMalnutritionScreeningAtRiskResult.Contains(enc) || EncounterWithHospitalDietitianReferral.Contains(enc))
           )
@@ -317,7 +317,7 @@ namespace Cqm.Measures.EH {
         result.AddRange(InitialPopulation.Where(enc =>
           _patient.AssessmentPerformed.Any(ap =>
             ap.HasActivity(AssessmentPerformed_NutritionAssessment)
-            && ap.StartsDuring(HospitalizationWithObservation(enc))
+            && ap.StartsDuring(_patient.HospitalizationWithObservation(enc))
             && ap.HasResult(Status_NutritionAssessment_ModeratelyMalnourished)
           )
         ));
@@ -331,7 +331,7 @@ namespace Cqm.Measures.EH {
         result.AddRange(InitialPopulation.Where(enc =>
           _patient.AssessmentPerformed.Any(ap =>
             ap.HasActivity(AssessmentPerformed_NutritionAssessment)
-            && ap.StartsDuring(HospitalizationWithObservation(enc))
+            && ap.StartsDuring(_patient.HospitalizationWithObservation(enc))
             && ap.HasResult(Status_NutritionAssessment_SeverelyMalnourished)
           )
         ));
@@ -345,7 +345,7 @@ namespace Cqm.Measures.EH {
         result.AddRange(InitialPopulation.Where(enc =>
           _patient.AssessmentPerformed.Any(ap =>
             ap.HasActivity(AssessmentPerformed_NutritionAssessment)
-            && ap.StartsDuring(HospitalizationWithObservation(enc))
+            && ap.StartsDuring(_patient.HospitalizationWithObservation(enc))
             && ap.HasResult(Status_NutritionAssessment_NotMildlyMalnourished)
           )
         ));
@@ -357,7 +357,7 @@ namespace Cqm.Measures.EH {
         var result = new List<EncounterRef>();
 
         result.AddRange(InitialPopulation.Where(enc =>
-          _patient.InterventionPerformed.Any(ip => ip.HasActivity(InterventionPerformed_NutritionCarePlan) && ip.StartsDuring(HospitalizationWithObservation(enc)))
+          _patient.InterventionPerformed.Any(ip => ip.HasActivity(InterventionPerformed_NutritionCarePlan) && ip.StartsDuring(_patient.HospitalizationWithObservation(enc)))
         ));
 
         return result;
