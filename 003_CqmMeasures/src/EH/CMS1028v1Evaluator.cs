@@ -1,9 +1,8 @@
-using Cqm.Measures.Result;
 
 namespace Cqm.Measures.EH
 {
     /// <summary>
-    /// Registers a population-subject cohort measure with a single logic evaluator. It produces the
+    /// Registers an episode-subject proportion measure with a single logic evaluator. It produces the
     /// patient population, the exclusion and the numerator counts per stay.
     /// </summary>
     public class CMS1028v1Evaluator : MeasureEvaluator
@@ -11,8 +10,8 @@ namespace Cqm.Measures.EH
         public CMS1028v1Evaluator()
         {
             MeasureId = "CMS1028v1";
-            Scoring = Cqm.Models.Core.MeasureScoring.COHORT;
-            Subject = Cqm.Models.Core.MeasureSubject.POPULATION;
+            Scoring = Cqm.Models.Core.MeasureScoring.Proportion;
+            Subject = Cqm.Models.Core.MeasureSubject.Episode;
             AddLogic(new CMS1028v1Population1Evaluator());
         }
     }
