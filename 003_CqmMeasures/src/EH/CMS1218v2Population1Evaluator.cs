@@ -145,7 +145,7 @@ namespace Cqm.Measures.EH
             {
                 get
                 {
-                    return this.GetOrBuild(new EncounterQuery.QueryBuilder(this._buildElectiveInpatientEncounterWithORProcedureWithin3Days), "ElectiveInpatientEncounterWithORProcedureWithin3Days");
+                    return this.GetOrBuild(new QueryBuilder(this._buildElectiveInpatientEncounterWithORProcedureWithin3Days), "ElectiveInpatientEncounterWithORProcedureWithin3Days");
                 }
             }
 

@@ -13,7 +13,7 @@ namespace Cqm.Measures.EH
         {
             MeasureId = "CMS190v10";
             Subject = MeasureSubject.Episode;
-            Scoring = MeasureScoring.RateProportion;
+            Scoring = MeasureScoring.Proportion;
             
             AddLogic(new CMS190v10Population1Evaluator());
         }

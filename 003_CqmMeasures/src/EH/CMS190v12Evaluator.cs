@@ -1,6 +1,4 @@
 using Cqm.Models.Core;
-using Cqm.Models.EH;
-using Cqm.Models.MAT;
 
 namespace Cqm.Measures.EH
 {
@@ -14,8 +12,8 @@ namespace Cqm.Measures.EH
 			: base()
 		{
 			MeasureId = "CMS190v12";
-            Subject = MeasureSubject.Patient;
-            Scoring = MeasureScoring.Ratio;
+            Subject = MeasureSubject.Episode;
+            Scoring = MeasureScoring.Proportion;
             // The single logic component decides which patients count toward this measure.
             AddLogic(new CMS190v12Population1Evaluator());
         }

@@ -113,5 +113,17 @@ namespace Cqm.Measures.Utils
         /// a starts at the start of the range.
         /// </summary>
         public static bool StartsConcurrent(this EventRef a, DateRangeRef b) => a.EffectiveTime.Low == b.Low;
+
+        /// <summary>
+        /// The encounter's locations (participants typed "LOC") in one of the value sets.
+        /// </summary>
+        public static List<ParticipantRef> GetLocations(this EncounterRef encounter, params string[] valueSets)
+            => (encounter.Participants ?? new List<ParticipantRef>()).Where(p => p.Type == "LOC" && p.HasActivity(valueSets)).ToList();
+
+        /// <summary>
+        /// The event with its end moved to the last instant of its end day; an open end stays open.
+        /// </summary>
+        public static EventRef EndOfDay(this EventRef e)
+            => new EventRef { EffectiveTime = new DateRangeRef(e.EffectiveTime.Low, e.EffectiveTime.High?.EndOfDay()) };
     }
 }
