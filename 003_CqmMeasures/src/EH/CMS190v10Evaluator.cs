@@ -13,7 +13,7 @@ namespace Cqm.Measures.EH
         {
             MeasureId = "CMS190v10";
             Subject = MeasureSubject.Episode;
-            Scoring = MeasureScoring.Proportion;
+            Scoring = MeasureScoring.RateProportion;
             
             AddLogic(new CMS190v10Population1Evaluator());
         }

@@ -8,7 +8,7 @@ namespace Cqm.Measures.EH
         public CMS190v11Evaluator() : base()
         {
             MeasureId = "CMS190v11";
-            Subject = MeasureSubject.Episode;
+            Subject = MeasureSubject.Patient;
             // Proportion scoring. The population logic comes from CMS190v11Population1Evaluator.
             Scoring = MeasureScoring.Proportion;
             AddLogic(new CMS190v11Population1Evaluator());

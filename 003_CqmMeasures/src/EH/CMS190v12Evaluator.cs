@@ -1,4 +1,6 @@
 using Cqm.Models.Core;
+using Cqm.Models.EH;
+using Cqm.Models.MAT;
 
 namespace Cqm.Measures.EH
 {
@@ -12,8 +14,8 @@ namespace Cqm.Measures.EH
 			: base()
 		{
 			MeasureId = "CMS190v12";
-            Subject = MeasureSubject.Episode;
-            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Patient;
+            Scoring = MeasureScoring.Ratio;
             // The single logic component decides which patients count toward this measure.
             AddLogic(new CMS190v12Population1Evaluator());
         }

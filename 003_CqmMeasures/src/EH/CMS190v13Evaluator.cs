@@ -10,8 +10,8 @@ namespace Cqm.Measures.EH
         public CMS190v13Evaluator()
         {
             MeasureId = "CMS190v13";
-            Subject = MeasureSubject.Episode;
-            Scoring = MeasureScoring.Proportion;
+            Subject = MeasureSubject.Eligible_Hospital;
+            Scoring = MeasureScoring.PROPORTION;
             
             // Population logic is registered in the constructor so the engine sees it before any
             // evaluation.

@@ -7,7 +7,7 @@ namespace Cqm.Measures.EH
         public CMS826v2Evaluator() : base()
         {
             MeasureId = "CMS826v2";
-            Subject = MeasureSubject.Episode;
+            Subject = MeasureSubject.Patient;
             Scoring = MeasureScoring.Proportion;
             // Proportion scoring for a patient-based measure with one population evaluator.
             AddLogic(new CMS826v2Population1Evaluator());
