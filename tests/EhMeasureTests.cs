@@ -39,7 +39,7 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
     List<LogicResultAggregate> RunAll(string measure, params PatientRoot[] patients)
     {
         var result = fixture.Host.Services.GetRequiredService<Engine>().Compute(patients.ToList(), new List<string> { measure }, From, To);
-        Assert.Null(result.Errors);
+        Assert.True(result.Errors == null, result.Errors == null ? "" : string.Join("\n", result.Errors));
         return result.Results.Single().Results;
     }
 
@@ -181,5 +181,203 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
 
         Assert.Equal((3u, 3u, 1u), (aggregate.PatientPopulation.Count, aggregate.MeasurePopulation.Count, aggregate.MeasurePopulationExclusion.Count));
         Assert.Equal(150f, aggregate.MeasureObservationResult);   // the median of 240 and 60
+    }
+    [Fact]
+    public void CMS334v6_counts_cesareans_among_first_term_singleton_deliveries_in_the_period()
+    {
+        const string Cesarean = "2.16.840.1.113883.3.117.1.7.1.282", Herpes = "2.16.840.1.113883.3.464.1003.110.12.1049";
+        var mother = new CatBuilder(new DateTime(1994, 5, 5));
+        void Delivery(DateTime admitted, bool cesarean, params string[] diagnoses)
+        {
+            DateTime born = admitted.AddDays(1);
+            Stay(mother, Inpatient, admitted, admitted.AddDays(3), null, new[] { "2.16.840.1.113762.1.4.1045.99", "2.16.840.1.113762.1.4.1110.68" }.Concat(diagnoses).ToArray());
+            mother.Procedure("2.16.840.1.113762.1.4.1045.59", born);
+            if (cesarean) mother.Procedure(Cesarean, born);
+            mother.Assessment("93857-1", born, new ResultRef { ResultType = "TS", Value = born.ToString("yyyyMMddHHmm") })
+                .Assessment("11977-6", admitted, CatBuilder.Value("0"));   // parity 0
+        }
+        Delivery(D(3, 1), cesarean: true);
+        Delivery(D(6, 1), cesarean: false);
+        Delivery(D(9, 1), cesarean: true, Herpes);                       // excluded
+        Delivery(new DateTime(2023, 11, 1, 10, 0, 0), cesarean: true);   // ends before the period
+
+        Assert.Equal((3u, 3u, 1u, 1u, 0u), Counts(Run("CMS334v6", mother.Build())));
+    }
+
+    [Fact]
+    public void CMS506v7_counts_stays_discharged_on_two_opioids_or_an_opioid_and_a_benzodiazepine()
+    {
+        const string Opioid = "2.16.840.1.113762.1.4.1046.241", Benzodiazepine = "2.16.840.1.113762.1.4.1125.1";
+        var patient = new CatBuilder(Adult);
+        Stay(patient, Inpatient, D(3, 1), D(3, 5));
+        Discharge(patient, Opioid, D(3, 5, 9));
+        Discharge(patient, Benzodiazepine, D(3, 5, 9));
+        Stay(patient, Inpatient, D(6, 1), D(6, 5));
+        Discharge(patient, Opioid, D(6, 5, 9));
+        Stay(patient, Inpatient, D(9, 1), D(9, 5), "2.16.840.1.113883.3.117.1.7.1.309");
+        Discharge(patient, Opioid, D(9, 5, 9));
+        Stay(patient, Inpatient, D(11, 1), D(11, 5));   // nothing at discharge: not in the population
+
+        Assert.Equal((3u, 3u, 1u, 1u, 0u), Counts(Run("CMS506v7", patient.Build())));
+    }
+
+    const string Insulin = "2.16.840.1.113762.1.4.1196.393", Glucose = "2.16.840.1.113762.1.4.1248.34";
+
+    [Fact]
+    public void CMS816v4_counts_each_stay_with_an_uncorrected_severe_low_glucose_after_insulin_once()
+    {
+        var patient = new CatBuilder(Adult);
+        Stay(patient, Inpatient, D(3, 1), D(3, 5));
+        Administered(patient, Insulin, D(3, 2, 8));
+        Administered(patient, Insulin, D(3, 2, 9));
+        patient.Lab(Glucose, D(3, 2, 10), CatBuilder.Value("35"));
+        Stay(patient, Inpatient, D(6, 1), D(6, 5));
+        Administered(patient, Insulin, D(6, 2, 8));
+        patient.Lab(Glucose, D(6, 2, 10), CatBuilder.Value("35"));
+        patient.Lab(Glucose, D(6, 2, 10).AddMinutes(4), CatBuilder.Value("90"));   // corrected within five minutes
+        Stay(patient, Inpatient, D(9, 1), D(9, 5));                                 // no insulin: not in the population
+
+        Assert.Equal((2u, 2u, 0u, 1u, 0u), Counts(Run("CMS816v4", patient.Build())));
+    }
+
+    [Fact]
+    public void Hospitalization_with_observation_reaches_back_to_an_ed_visit_ending_an_hour_or_less_before()
+    {
+        PatientRoot InsulinInEd(int edEndsMinutesBefore)
+        {
+            var patient = new CatBuilder(Adult);
+            patient.Encounter(Emergency, D(3, 1, 6), D(3, 1, 12).AddMinutes(-edEndsMinutesBefore));
+            Stay(patient, Inpatient, D(3, 1, 12), D(3, 5));
+            Administered(patient, Insulin, D(3, 1, 7));
+            return patient.Build();
+        }
+
+        Assert.Equal(1u, Run("CMS816v4", InsulinInEd(60)).PatientPopulation.Count);
+        Assert.Equal(0u, Run("CMS816v4", InsulinInEd(61)).PatientPopulation?.Count ?? 0u);
+    }
+
+    [Fact]
+    public void Length_of_stay_of_120_days_or_less_admits_a_stroke_stay()
+    {
+        PatientRoot StayOfDays(int days) => Stay(new CatBuilder(Adult), NonElective, D(1, 1), D(1, 1).AddDays(days), null, IschemicStroke).Build();
+
+        Assert.Equal(1u, Run("CMS105v11", StayOfDays(120)).PatientPopulation.Count);
+        Assert.Equal(0u, Run("CMS105v11", StayOfDays(121)).PatientPopulation?.Count ?? 0u);
+    }
+
+    [Fact]
+    public void CMS819v3_counts_each_stay_with_an_opioid_antagonist_within_12_hours_of_an_opioid_once()
+    {
+        const string Opioid = "2.16.840.1.113762.1.4.1196.226", Antagonist = "2.16.840.1.113762.1.4.1248.119";
+        var patient = new CatBuilder(Adult);
+        Stay(patient, Inpatient, D(3, 1), D(3, 5));
+        Administered(patient, Opioid, D(3, 2, 8));
+        Administered(patient, Opioid, D(3, 2, 9));
+        Administered(patient, Antagonist, D(3, 2, 12), m => m.RouteCode = CatBuilder.Code("2.16.840.1.113762.1.4.1248.187"));
+        Stay(patient, Inpatient, D(6, 1), D(6, 5));
+        Administered(patient, Opioid, D(6, 2, 8));
+
+        Assert.Equal((2u, 2u, 0u, 1u, 0u), Counts(Run("CMS819v3", patient.Build())));
+    }
+
+    [Fact]
+    public void CMS832v3_counts_stays_whose_creatinine_doubles_after_the_first_48_hours()
+    {
+        const string Creatinine = "2.16.840.1.113762.1.4.1248.21";
+        var patient = new CatBuilder(Adult, "M");
+        void StayWithCreatinine(int month, params (int Day, string Value)[] results)
+        {
+            Stay(patient, Inpatient, D(month, 1), D(month, 10));
+            foreach (var (day, value) in results) patient.Lab(Creatinine, D(month, day, 12), CatBuilder.Value(value));
+        }
+        StayWithCreatinine(3, (1, "1.0"), (2, "1.1"), (5, "2.5"));
+        StayWithCreatinine(6, (1, "1.0"), (2, "1.1"), (5, "1.2"));
+        StayWithCreatinine(9, (1, "1.0"), (5, "2.5"));   // one result in the first 48 hours: excluded
+
+        Assert.Equal((3u, 3u, 1u, 1u, 0u), Counts(Run("CMS832v3", patient.Build())));
+    }
+
+    [Fact]
+    public void CMS871v4_observes_hyperglycemic_days_among_eligible_days()
+    {
+        const string Diabetes = "2.16.840.1.113883.3.464.1003.103.12.1001";
+        var patient = new CatBuilder(Adult).Diagnosis(Diabetes, new DateTime(2015, 1, 1));
+        void StayWithGlucose(int month, int days, params string[] dailyValues)
+        {
+            Stay(patient, Inpatient, D(month, 1), D(month, 1).AddDays(days));
+            for (int i = 0; i < dailyValues.Length; i++) patient.Lab(Glucose, D(month, 1, 12).AddDays(i), CatBuilder.Value(dailyValues[i]));
+        }
+        StayWithGlucose(3, 4, "150", "350", "150", "150");   // days 2-4 eligible, day 2 an event
+        StayWithGlucose(6, 2, "150", "150");                 // day 2 eligible, no event
+        StayWithGlucose(9, 3, "150", "350", "150");
+        patient.InterventionOrder("1.3.6.1.4.1.33895.1.3.0.45", D(9, 2));   // comfort measures: excluded
+
+        var aggregate = Run("CMS871v4", patient.Build());
+
+        Assert.Equal((3u, 3u, 1u, 1u), (aggregate.PatientPopulation.Count, aggregate.Denominator.Count, aggregate.DenominatorExclusion.Count, aggregate.Numerator.Count));
+        Assert.Equal((4f, 1f), (aggregate.MeasureDenomObservationResult, aggregate.MeasureNumerObservationResult));
+    }
+
+    [Fact]
+    public void CMS986v4_scores_malnutrition_care_per_stay_and_averages_the_total_score()
+    {
+        var patient = new CatBuilder(new DateTime(1950, 1, 1));
+        Stay(patient, Inpatient, D(3, 1), D(3, 5));
+        patient.Assessment("2.16.840.1.113762.1.4.1095.92", D(3, 1, 12), CatBuilder.Coded("2.16.840.1.113762.1.4.1095.89"))   // at risk
+            .Assessment("2.16.840.1.113762.1.4.1095.21", D(3, 2), CatBuilder.Coded("2.16.840.1.113762.1.4.1095.47"))          // moderately malnourished
+            .Diagnosis("2.16.840.1.113762.1.4.1095.55", D(3, 2), D(3, 5))
+            .InterventionPerformed("2.16.840.1.113762.1.4.1095.93", D(3, 3));                                                  // care plan
+        Stay(patient, Inpatient, D(6, 1), D(6, 5));                                                                              // nothing done
+
+        var populations = RunAll("CMS986v4", patient.Build());
+
+        Assert.Equal((2u, 2u), (populations[0].PatientPopulation.Count, populations[0].MeasurePopulation.Count));
+        Assert.Equal(1f, populations[0].MeasureObservationResult);    // screened in at least one stay
+        Assert.Equal(50f, populations[5].MeasureObservationResult);   // (100 + 0) / 2
+    }
+
+    [Fact]
+    public void CMS1028v3_counts_deliveries_with_severe_complications_with_and_without_transfusion_only()
+    {
+        var mother = new CatBuilder(new DateTime(1994, 5, 5));
+        void Delivery(int month, Action<DateTime>? complication = null, params string[] diagnoses)
+        {
+            Stay(mother, Inpatient, D(month, 1), D(month, 4), null, new[] { "2.16.840.1.113762.1.4.1110.67" }.Concat(diagnoses).ToArray());
+            mother.Procedure("2.16.840.1.113762.1.4.1045.59", D(month, 2));
+            mother.Procedure("2.16.840.1.113762.1.4.1045.59", D(month, 2, 11));   // a second delivery procedure in the same stay
+            complication?.Invoke(D(month, 2, 12));
+        }
+        Delivery(3, diagnoses: "2.16.840.1.113762.1.4.1029.255");
+        mother.Root.Encounters.Last().Diagnosis.Last().PresentOnAdmission = "N";
+        Delivery(6);
+        Delivery(9, at => mother.Procedure("2.16.840.1.113762.1.4.1029.213", at));   // transfusion only
+
+        var populations = RunAll("CMS1028v3", mother.Build());
+
+        Assert.Equal((3u, 3u, 0u, 2u, 0u), Counts(populations[0]));
+        Assert.Equal(1u, populations[1].Numerator.Count);
+    }
+
+    [Fact]
+    public void CMS1218v2_counts_elective_surgical_stays_in_the_period_with_intubation_after_surgery()
+    {
+        const string Anesthesia = "2.16.840.1.113762.1.4.1248.208", Intubation = "2.16.840.1.113762.1.4.1248.179";
+        var patient = new CatBuilder(Adult);
+        void Surgery(DateTime admitted, bool intubated = false, params string[] diagnoses)
+        {
+            patient.Encounter("2.16.840.1.113762.1.4.1248.85", admitted, admitted.AddDays(7), e =>
+            {
+                e.EncounterClass = CatBuilder.Code("103390000");
+                e.Diagnosis.AddRange(diagnoses.Select(d => new EncounterDiagnosisRef { ActivityCode = CatBuilder.Code(d), Rank = 1 }));
+            });
+            patient.Procedure(Anesthesia, admitted.AddHours(1), admitted.AddHours(3));
+            if (intubated) patient.Procedure(Intubation, admitted.AddDays(2));
+        }
+        Surgery(D(3, 1), intubated: true);
+        Surgery(D(6, 1));
+        Surgery(D(9, 1), intubated: true, "2.16.840.1.113762.1.4.1248.88");   // acute respiratory failure: excluded
+        Surgery(new DateTime(2023, 3, 1, 10, 0, 0), intubated: true);          // before the period
+
+        Assert.Equal((3u, 3u, 1u, 1u, 0u), Counts(Run("CMS1218v2", patient.Build())));
     }
 }

@@ -578,6 +578,7 @@ namespace Cqm.Measures
 				LogicResultAggregate logicAggregate = aggregate.Results[i];
 				LogicResult unit = units[i];
 				List<string>? stratums = this.Evaluators.First(e => e.Name == unit.Name).Stratums;
+				MeasureObservationOp op = this.Evaluators.First(e => e.Name == unit.Name).Operator;
 
 				PatientContribution contribution = new PatientContribution(unit.Patient);
 				List<PatientContribution> strataContributions = new List<PatientContribution>();
@@ -627,7 +628,7 @@ namespace Cqm.Measures
 					}
 					this.AggregateSupplementalData(logicAggregate.MeasurePopulation, contribution, unit.Patient);
 					logicAggregate.MeasurePopulation.Count += unit.MeasurePopulationCount;
-					this.MOBS(unit.MeasureObservationResults, logicAggregate, MeasureObservationType.MSRPL);
+					this.MOBS(unit.MeasureObservationResults, logicAggregate, MeasureObservationType.MSRPL, op);
 					if (stratums != null && stratums.Count > 0)
 					{
 						for (int j = 0; j < stratums.Count; j++)
@@ -656,7 +657,7 @@ namespace Cqm.Measures
 							{
 								List<float> result = unit.MeasureObservationStratumResults[stratums[j]];
 								StratumResultAggregate stratumAggregate = logicAggregate.StratumAggregates.First(sa => sa.Name == stratums[j]);
-								this.MOBS(result, stratumAggregate, MeasureObservationType.MSRPL);
+								this.MOBS(result, stratumAggregate, MeasureObservationType.MSRPL, op);
 							}
 						}
 					}
@@ -692,9 +693,11 @@ namespace Cqm.Measures
 		/// list returns at once and leaves the stored result as it was. Example with Median: stored
 		/// {2, 8} plus a new {5} gives {2, 5, 8} and a result of 5.
 		/// </summary>
-		private void MOBS(List<float> unit, ResultAggregateBase aggregate, MeasureObservationType observationType = MeasureObservationType.MSRPL)
+		private void MOBS(List<float> unit, ResultAggregateBase aggregate, MeasureObservationType observationType = MeasureObservationType.MSRPL, MeasureObservationOp op = MeasureObservationOp.Unknown)
 		{
 			if (unit == null || unit.Count <= 0) return;
+			// A population set's own operator, where it has one, takes the place of the measure's.
+			if (op == MeasureObservationOp.Unknown) op = this.Operator;
 
 			List<float>? measureObs = new List<float>();
 			float measureObsResult;
@@ -728,7 +731,7 @@ namespace Cqm.Measures
 			// leave it sorted only up to their own values. With an even count the two middle
 			// values are averaged. Example: {1, 3, 4, 10} has four values, secondIndex is 2, and
 			// the result is 0.5 * (4 + 3) = 3.5.
-			if (this.Operator == MeasureObservationOp.Median)
+			if (op == MeasureObservationOp.Median)
 			{
 				unit.Sort();
 				measureObs.AddRange(unit);
@@ -744,17 +747,17 @@ namespace Cqm.Measures
 					measureObsResult = measureObs[index];
 				}
 			}
-			else if (this.Operator == MeasureObservationOp.Average)
+			else if (op == MeasureObservationOp.Average)
 			{
 				measureObs.AddRange(unit);
 				measureObsResult = measureObs.Average();
 			}
-			else if (this.Operator == MeasureObservationOp.Sum)
+			else if (op == MeasureObservationOp.Sum)
 			{
 				measureObs.AddRange(unit);
 				measureObsResult = measureObs.Sum();
 			}
-			else if (this.Operator == MeasureObservationOp.Count)
+			else if (op == MeasureObservationOp.Count)
 			{
 				measureObs.AddRange(unit);
 				measureObsResult = 1f;

@@ -376,7 +376,7 @@ hospitalization = this._patient.HospitalizationWithEDOBTriageObservation( enc ),
 from pp in _patient.ProceduresPerformed
 where
 pp.HasActivity(ProcedurePerformed_DeliveryProcedures) && pp.StartsDuring(a.hospitalization)
-select a.enc);
+select a.enc).Distinct().ToList();
 return q;
         }
         private List< EncounterRef > _buildEncounterWithAgeRange()

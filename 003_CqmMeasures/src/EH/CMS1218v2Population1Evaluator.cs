@@ -176,6 +176,11 @@ namespace Cqm.Measures.EH
                             where _patient.ProceduresPerformed.Any(extubation => 
                             {
                                 ResultActivityRef latestGeneralAnestheia = LatestGeneralAnesthesiaOrMAC(extubation);
+                                // A procedure with no anesthesia ended before it has no window.
+                                if (latestGeneralAnestheia == null)
+                                {
+                                    return false;
+                                }
                                 // The oxygen and extubation window runs from 48 to 72 hours after
                                 // the end of the latest anesthesia that ended before this
                                 // extubation. If anesthesia ends at 10:00 on day 1, the window is
@@ -615,7 +620,7 @@ namespace Cqm.Measures.EH
                 get
                 {
                     return (from enc in this._encounters
-                        where (enc.HasActivity(EncounterPerformed_ElectiveInpatientEncounter) 
+                        where (enc.HasActivity(EncounterPerformed_ElectiveInpatientEncounter) && enc.EndsDuring(_period)
                                     && ((enc.EncounterClass?.Code == EncounterType_ElectiveCode) 
                                     && (_patient.AgeAtStart(enc) >= 18) && !this._encounters.Any(ed => ed.HasActivity(EncounterPerformed_EmergencyDepartmentVisit) && ed.EndsBeforeStart(enc, TemporalUnit.Hour, TemporalBound.High, 1, true))))
                         select enc);

@@ -249,9 +249,9 @@ namespace Cqm.Measures.EH
             {
                 //1.EncounterWithAgeRangePopulation1InitialPopulationUnionFunctionwhereAgeAtStart(enc).Between(8,64,true,true)
                 List<EncounterRef> returnValue = [];
-                // Both bounds are inclusive, so patients aged exactly 8 or 64 at encounter start
-                // are kept.
-                returnValue.AddRange(_encounters.Where(enc => ((double)PatientEvaluatorExtension.AgeAtStart(_patient,enc)).Between(8,64,true,true)).ToList());
+                // Inpatient stays ending in the period; both age bounds are inclusive, so patients
+                // aged exactly 8 or 64 at encounter start are kept.
+                returnValue.AddRange(_encounters.Where(enc => enc.HasActivity(EncounterPerformed_EncounterInpatient) && enc.EndsDuring(_period) && ((double)PatientEvaluatorExtension.AgeAtStart(_patient,enc)).Between(8,64,true,true)).ToList());
                 return returnValue;
             }
 

@@ -121,7 +121,7 @@ namespace Cqm.Measures.EH
                     temp.AddRange(InitialPopulation.SelectMany(enc => SevereHypoglycemicHarmEvent, (enc, hypoglycemicEvent) => new { enc, hypoglycemicEvent })
                     .Where(a =>
                     a.hypoglycemicEvent.StartsDuring(_patient.HospitalizationWithObservation(a.enc)))
-                    .Select(a => a.enc));
+                    .Select(a => a.enc).Distinct());
                     return temp;
                 }
             }

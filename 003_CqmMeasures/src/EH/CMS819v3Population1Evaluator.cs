@@ -79,7 +79,7 @@ namespace Cqm.Measures.EH
                     where NonEnteralOpioidAntagonistGiven.StartsDuring(hospitalization)
                           && OpioidGiven.EndsDuring(opioidAntagonistTime12HoursPrior)
                     select enc
-                    ).ToList());
+                    ).Distinct().ToList());
                 }
             }
 
