@@ -376,14 +376,14 @@ hospitalization = this._patient.HospitalizationWithEDOBTriageObservation( enc ),
 from pp in _patient.ProceduresPerformed
 where
 pp.HasActivity(ProcedurePerformed_DeliveryProcedures) && pp.StartsDuring(a.hospitalization)
-select a.enc);
+select a.enc).Distinct().ToList();
 return q;
         }
         private List< EncounterRef > _buildEncounterWithAgeRange()
         {
 var q = new List< EncounterRef >(
 from enc in this.InpatientEncounter
-where this._patient.AgeAtStart( enc ).Between( 8, 64, true, true )
+where ((double)this._patient.AgeAtStart( enc )).Between( 8, 64, true, true )
 select enc );
 return q;
         }

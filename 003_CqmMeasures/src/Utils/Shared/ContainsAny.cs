@@ -8,7 +8,7 @@ namespace Cqm.Measures.Utils
         /// <summary>
         /// The list holds at least one of the values; false for no list.
         /// </summary>
-        public static bool ContainsAny(this IEnumerable<string> source, params string[] values)
+        public static bool ContainsAny<T>(this IEnumerable<T> source, params T[] values)
             => source != null && values.Any(source.Contains);
     }
 }

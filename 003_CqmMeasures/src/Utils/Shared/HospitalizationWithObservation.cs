@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 
 using Cqm.Models.Core;
@@ -12,27 +11,25 @@ namespace Cqm.Measures.Utils
         private const string EncounterPerformed_ObservationServices = "2.16.840.1.113762.1.4.1111.143";
 
         /// <summary>
-        /// The hospitalization of an inpatient encounter: from the start of the last observation
-        /// service that ends 1 hour or less before the encounter starts, and then of the last
-        /// emergency department visit that ends 1 hour or less before that, to the encounter's end.
+        /// The stay widened back to the observation stay that ended an hour or less before it, and
+        /// then to the emergency visit that ended an hour or less before that (the last of each);
+        /// it ends when the stay ends.
         /// </summary>
-        public static EventRef HospitalizationWithObservation(this PatientRoot patient, EncounterRef enc)
+        public static EventRef HospitalizationWithObservation(this PatientRoot patient, EncounterRef encounter)
         {
-            DateTime start = StartOfLastBefore(patient, EncounterPerformed_ObservationServices, enc.EffectiveTime.Low);
-            start = StartOfLastBefore(patient, EncounterPerformed_EmergencyDepartmentVisit, start);
-            return new EventRef { EffectiveTime = new DateRangeRef(start, enc.EffectiveTime.High) };
+            EncounterRef observation = LastEndingJustBefore(patient, EncounterPerformed_ObservationServices, new DateRangeRef(encounter.EffectiveTime.Low));
+            DateRangeRef start = new DateRangeRef(observation?.EffectiveTime.Low ?? encounter.EffectiveTime.Low);
+            EncounterRef emergency = LastEndingJustBefore(patient, EncounterPerformed_EmergencyDepartmentVisit, start);
+            return new EventRef { EffectiveTime = new DateRangeRef(emergency?.EffectiveTime.Low ?? start.Low, encounter.EffectiveTime.High) };
         }
 
         /// <summary>
-        /// The start of the last encounter of the value set ending 1 hour or less before start;
-        /// start itself when there is none.
+        /// The encounter of the value set that ends latest among those ending an hour or less on or
+        /// before the start given; null for none.
         /// </summary>
-        private static DateTime StartOfLastBefore(PatientRoot patient, string valueSet, DateTime start)
-        {
-            EncounterRef last = patient.EncountersPerformed
-                .Where(e => e.HasActivity(valueSet) && e.EndsBeforeStart(new DateRangeRef(start), TemporalUnit.Hour, TemporalBound.High, 1, true))
+        private static EncounterRef LastEndingJustBefore(PatientRoot patient, string valueSet, DateRangeRef start)
+            => patient.EncountersPerformed
+                .Where(e => e.HasActivity(valueSet) && e.EffectiveTime.High.HasValue && e.EndsBeforeStart(start, TemporalUnit.Hour, TemporalBound.High, 1, true))
                 .MostRecent(e => e.EffectiveTime.High.Value);
-            return last?.EffectiveTime.Low ?? start;
-        }
     }
 }
