@@ -4,6 +4,7 @@ using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Extractor.Tests.Builders;
 using Microsoft.Extensions.DependencyInjection;
+using static Extractor.Tests.Builders.MeasureRun;
 
 namespace Extractor.Tests;
 
@@ -42,10 +43,6 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
         Assert.True(result.Errors == null, result.Errors == null ? "" : string.Join("\n", result.Errors));
         return result.Results.Single().Results;
     }
-
-    /// <summary>Initial population, denominator, exclusions, numerator and exceptions.</summary>
-    static (uint Ipop, uint Denom, uint Excl, uint Numer, uint Excep) Counts(LogicResultAggregate a)
-        => (a.PatientPopulation?.Count ?? 0, a.Denominator?.Count ?? 0, a.DenominatorExclusion?.Count ?? 0, a.Numerator?.Count ?? 0, a.DenominatorException?.Count ?? 0);
 
     /// <summary>A stay with its own diagnoses (the first one principal) and discharge disposition.</summary>
     static CatBuilder Stay(CatBuilder b, string code, DateTime low, DateTime high, string? discharge = null, params string[] diagnoses)

@@ -4,6 +4,7 @@ using Cqm.Models.Qrda;
 using Extractor.Tests.Builders;
 using Microsoft.Extensions.DependencyInjection;
 using static Extractor.Tests.MeasuresEngineTests;
+using static Extractor.Tests.Builders.MeasureRun;
 
 namespace Extractor.Tests;
 
@@ -23,14 +24,7 @@ public class Ep131MeasureTests
 
     /// <summary>Counts of every population set: IPP, DENOM, DENEX, NUMER, DENEXCEP.</summary>
     static async Task<(uint, uint, uint, uint, uint)[]> Populations(string measure, params CatBuilder[] patients)
-    {
-        await using var host = new TestHost();
-        var result = host.Services.GetRequiredService<Engine>().Compute(patients.Select(p => p.Build()).ToList(), new List<string> { measure }, From, To);
-        Assert.Null(result.Errors);
-        return result.Results.Single().Results
-            .Select(a => (a.PatientPopulation.Count, a.Denominator?.Count ?? 0, a.DenominatorExclusion?.Count ?? 0, a.Numerator?.Count ?? 0, a.DenominatorException?.Count ?? 0))
-            .ToArray();
-    }
+        => (await Compute(measure, patients)).Select(Counts).ToArray();
 
     static CatBuilder MedicationActive(CatBuilder b, string code, DateTime from)
         => b.Add(b.Root.Medications, "2.16.840.1.113883.10.20.24.3.41", code, from, null, m => m.EffectiveTime.High = null);

@@ -4,6 +4,7 @@ using Cqm.Models.Qrda;
 using Extractor.Tests.Builders;
 using Microsoft.Extensions.DependencyInjection;
 using static Extractor.Tests.MeasuresEngineTests;
+using static Extractor.Tests.Builders.MeasureRun;
 
 namespace Extractor.Tests;
 
@@ -30,17 +31,8 @@ public class Ep2MeasureTests
     static void WithDiagnosis(EncounterRef enc, string code)
         => enc.Diagnosis.Add(new EncounterDiagnosisRef { ActivityCode = CatBuilder.Code(code), Rank = 1 });
 
-    /// <summary>Counts of the measure's first population set: IPP, DENOM, DENEX, NUMER, DENEXCEP.</summary>
-    static (uint, uint, uint, uint, uint) Counts(LogicResultAggregate a)
-        => (a.PatientPopulation.Count, a.Denominator.Count, a.DenominatorExclusion.Count, a.Numerator.Count, a.DenominatorException.Count);
-
     static async Task<LogicResultAggregate> Aggregate(string measure, params CatBuilder[] patients)
-    {
-        await using var host = new TestHost();
-        var result = host.Services.GetRequiredService<Engine>().Compute(patients.Select(p => p.Build()).ToList(), new List<string> { measure }, From, To);
-        Assert.Null(result.Errors);
-        return result.Results.Single().Results[0];
-    }
+        => (await Compute(measure, patients))[0];
 
     [Fact]
     public async Task CMS156v13_a_high_risk_medication_ordered_on_two_days_meets_and_twice_on_one_day_does_not()

@@ -3,6 +3,7 @@ using Cqm.Models.Core;
 using Extractor.Tests.Builders;
 using Microsoft.Extensions.DependencyInjection;
 using static Extractor.Tests.MeasuresEngineTests;
+using static Extractor.Tests.Builders.MeasureRun;
 
 namespace Extractor.Tests;
 
@@ -21,18 +22,10 @@ public class EpMeasureTests
 
     /// <summary>Counts of the measure's first population set: IPP, DENOM, DENEX, NUMER, DENEXCEP.</summary>
     static async Task<(uint, uint, uint, uint, uint)> Populations(string measure, params CatBuilder[] patients)
-    {
-        var aggregate = await Aggregate(measure, patients);
-        return (aggregate.PatientPopulation.Count, aggregate.Denominator.Count, aggregate.DenominatorExclusion.Count, aggregate.Numerator.Count, aggregate.DenominatorException.Count);
-    }
+        => Counts(await Aggregate(measure, patients));
 
     static async Task<LogicResultAggregate> Aggregate(string measure, CatBuilder[] patients)
-    {
-        await using var host = new TestHost();
-        var result = host.Services.GetRequiredService<Engine>().Compute(patients.Select(p => p.Build()).ToList(), new List<string> { measure }, From, To);
-        Assert.Null(result.Errors);
-        return result.Results.Single().Results[0];
-    }
+        => (await Compute(measure, patients))[0];
 
     [Fact]
     public async Task CMS2v14_negative_adult_screening_before_the_visit_meets_the_numerator()
