@@ -15,6 +15,9 @@ public class ExtractionTests : IAsyncLifetime
     private const string Diabetes = "2.16.840.1.113883.3.464.1003.103.12.1001";
     private const string HbA1c = "2.16.840.1.113883.3.464.1003.198.12.1013";
     private const string Metformin = "2.16.840.1.113883.3.464.1003.196.12.1001";
+    private const string OutpatientSurgery = "2.16.840.1.113762.1.4.1110.38";
+    private const string IntravenousRoute = "2.16.840.1.113883.3.117.1.7.1.222";
+    private const string Culture = "culture";
     private readonly TestHost host = new();
 
     public Task InitializeAsync() => Task.CompletedTask;
@@ -36,6 +39,9 @@ public class ExtractionTests : IAsyncLifetime
         AddCode("44054006", "2.16.840.1.113883.6.96", "Condition/Diagnosis/Problem", Diabetes);
         AddCode("4548-4", "2.16.840.1.113883.6.1", "Laboratory Test", HbA1c);
         AddCode("860975", "2.16.840.1.113883.6.88", "Medication", Metformin);
+        AddCode("600-7", "2.16.840.1.113883.6.1", "Laboratory Test", Culture);
+        AddCode("47625008", "2.16.840.1.113883.6.96", "Attribute", IntravenousRoute);
+        AddCode("110468005", "2.16.840.1.113883.6.96", "Encounter", OutpatientSurgery);
         AddCode("9999", "2.16.840.1.113883.3.221.5", "Patient Characteristic Payer", "2.16.840.1.114222.4.11.3591");
         var extraction = host.Services.GetRequiredService<IExtractionService>();
 
@@ -46,18 +52,20 @@ public class ExtractionTests : IAsyncLifetime
         Assert.Equal(("1", "JOHN", "DOE", "M", "2106-3", "2186-5"),
             (cat1.Patient.PatientId, cat1.Patient.Name.Given, cat1.Patient.Name.Family, cat1.Patient.AdministrativeGenderCode, cat1.Patient.RaceCode, cat1.Patient.EthnicGroupCode));
         Assert.Equal("9999", Assert.Single(cat1.Patient.Payers).ActivityCode.Code);
-        var encounter = Assert.Single(cat1.Encounters);
-        Assert.Equal(("99213", OfficeVisit), (encounter.ActivityCode.Code, encounter.ActivityCode.ValueSets.Single()));
+        // The visit's CPT and its discharged day-surgery admission.
+        Assert.Equal(new[] { ("99213", OfficeVisit), ("110468005", OutpatientSurgery) }, cat1.Encounters.Select(e => (e.ActivityCode.Code, e.ActivityCode.ValueSets.Single())));
         Assert.All(cat1.Diagnosis, d => Assert.Equal(("44054006", Diabetes), (d.ActivityCode.Code, d.ActivityCode.ValueSets.Single())));
-        // The lab of the visit and the past lab of the year before the period.
-        Assert.Equal(2, cat1.ResultActivities.Count);
-        Assert.All(cat1.ResultActivities, r => Assert.Equal(("4548-4", HbA1c), (r.ActivityCode.Code, r.ActivityCode.ValueSets.Single())));
-        Assert.Equal(("860975", Metformin), (Assert.Single(cat1.Medications).ActivityCode.Code, cat1.Medications[0].ActivityCode.ValueSets.Single()));
+        // The lab of the visit, its microbiology performed and resulted, and the past lab of the year before the period.
+        Assert.Equal(new[] { ("4548-4", HbA1c, "7.1"), ("600-7", Culture, null), ("600-7", Culture, "E. coli"), ("4548-4", HbA1c, "7.4") },
+            cat1.ResultActivities.Select(r => (r.ActivityCode.Code, r.ActivityCode.ValueSets.Single(), r.Result?.Value)));
+        var medication = Assert.Single(cat1.Medications);
+        Assert.Equal(("860975", Metformin, "47625008", IntravenousRoute),
+            (medication.ActivityCode.Code, medication.ActivityCode.ValueSets.Single(), medication.RouteCode.Code, medication.RouteCode.ValueSets.Single()));
 
         var patient = new PatientRoot(cat1);
-        Assert.Single(patient.EncountersPerformed);
+        Assert.Equal(2, patient.EncountersPerformed.Count());
         Assert.NotEmpty(patient.Diagnosis);
-        Assert.Equal(new[] { "7.1", "7.4" }, patient.LaboratoryTestPerformed.Select(r => r.Result.Value));
+        Assert.Equal(new[] { "7.1", null, "7.4" }, patient.LaboratoryTestPerformed.Select(r => r.Result?.Value));
         Assert.Single(patient.MedicationsActive);
     }
 }

@@ -28,6 +28,7 @@ namespace Extractor.Core.Domain
         public string Refills { get; set; }
         public string Supply { get; set; }
         public string Dosage { get; set; }
+        public string RouteSNOMED { get; set; }
         public string PrescriptionOrderId { get; set; }
         public string Remarks { get; set; }
 

@@ -31,7 +31,7 @@ namespace Extractor.Core.Domain
         public string NonVaOrderId { get; set; }
         public DateTime? EventDateTime { get; set; }
         public string RxNorm { get; set; }
-        public string RouteSNOMED { get; set; }
+        public string RouteSNOMED => Prescription?.RouteSNOMED;
         public DateTime VisitDateTime { get; set; }
         public DateTime? DiscontinuedDate { get; set; }
         public string EhrOutsideMed { get; set; }

@@ -67,6 +67,7 @@ namespace Extractor.Core.Repositories
                 var hosp = GetHospitalizationByVisit(connection, visitIds).GroupBy(x => x.VisitId).ToDictionary(x => x.Key, x => x.ToList());
                 var exams = GetExamsByVisit(connection, visitIds).GroupBy(x => x.VisitId).ToDictionary(x => x.Key, x => x.ToList());
                 var labs = GetLabsByVisit(connection, visitIds).GroupBy(x => x.VisitId).ToDictionary(x => x.Key, x => x.ToList());
+                var microbiologies = GetMicrobiologiesByVisit(connection, visitIds).GroupBy(x => x.VisitId).ToDictionary(x => x.Key, x => x.ToList());
                 var radiologies = GetRadiologiesByVisit(connection, visitIds).GroupBy(x => x.VisitId).ToDictionary(x => x.Key, x => x.ToList());
                 var procedures = GetProceduresByVisit(connection, visitIds).GroupBy(x => x.VisitId).ToDictionary(x => x.Key, x => x.ToList());
                 var healthfactors = GetHealthFactorsByVisit(connection, visitIds).GroupBy(x => x.VisitId).ToDictionary(x => x.Key, x => x.ToList());
@@ -118,6 +119,7 @@ namespace Extractor.Core.Repositories
                     AddVisitEntity(visit, pov, visit.PurposeOfVisits);
                     AddVisitEntity(visit, exams, visit.VExams);
                     AddVisitEntity(visit, labs, visit.VLabs);
+                    AddVisitEntity(visit, microbiologies, visit.VMicrobiologies);
                     AddVisitEntity(visit, procedures, visit.Procedures);
                     AddVisitEntity(visit, radiologies, visit.VRadiologies);
                     AddVisitEntity(visit, healthfactors, visit.VHealthFactors);
@@ -179,6 +181,7 @@ namespace Extractor.Core.Repositories
         {
             var sql = @"SELECT pm.IEN as Id,pm.DATETIME as DateTime, pm.MAS_MOVEMENT_TYPE as MovementType, 
                                 pm.VISIT_FILE_ENTRY as VisitId,
+                                pm.FACILITY_TREATING_SPECIALTY->IHS_CODE as IhsCode,
                                 pm.DISCHARGECHECKOUT_MOVEMENT_DATETIME as DischargeTime,
                                 wd.ICUSCU_WARD as IsICU,
                                 (SELECT TOP 1 nhsn.NHSN_CODE_CODE from bmw.cqm_nhsn_hl_mapping nhsn WHERE nhsn.LOCATION=pm.WARD_LOCATION->HOSPITAL_LOCATION_FILE_POINTER ) AS HSLOC 

@@ -28,6 +28,7 @@ public static class TranslatorsConfiguration
         services.AddTransient<ExamTranslator>();
         services.AddTransient<InfantFeedingTranslator>();
         services.AddTransient<VisitLabTranslator>();
+        services.AddTransient<MicroBiologiesTranslator>();
         services.AddTransient<MeasurementTranslator>();
         services.AddTransient<DeliveryTranslator>();
         services.AddTransient<RadiologyTranslator>();

@@ -27,6 +27,7 @@ namespace Extractor.Core.Translators
         private readonly TransferOfCareAttribute transferOfCareAttribute;
         private readonly HospitalizationAdmissionTransferOfCareAttribute hospitalizationAdmissionTransferOfCareAttribute;
         private readonly VisitLabTranslator labTranslator;
+        private readonly MicroBiologiesTranslator microBiologiesTranslator;
         private readonly PurposeOfVisitTranslator purposeOfVisitTranslator;
         private readonly ProcedureTranslator procedureTranslator;
         private readonly HealthFactorsTranslator healthFactorsTranslator;
@@ -52,6 +53,7 @@ namespace Extractor.Core.Translators
         public VisitTranslator(ImmunizationTranslator immunizationTranslator,
             VisitCptTranslator visitCptTranslator,
             VisitLabTranslator labTranslator,
+            MicroBiologiesTranslator microBiologiesTranslator,
             PurposeOfVisitTranslator purposeOfVisitTranslator,
             ProcedureTranslator procedureTranslator,
             HealthFactorsTranslator healthFactorsTranslator,
@@ -84,6 +86,7 @@ namespace Extractor.Core.Translators
             this.immunizationTranslator = immunizationTranslator;
             this.visitCptTranslator = visitCptTranslator;
             this.labTranslator = labTranslator;
+            this.microBiologiesTranslator = microBiologiesTranslator;
             this.purposeOfVisitTranslator = purposeOfVisitTranslator;
             this.procedureTranslator = procedureTranslator;
             this.healthFactorsTranslator = healthFactorsTranslator;
@@ -144,6 +147,7 @@ namespace Extractor.Core.Translators
                    .Concat(immunizationTranslator.Translate(visit.Immunizations))
                    .Concat(amiTranslator.Translate(visit.VAmis))
                    .Concat(labTranslator.Translate(visit.VLabs))
+                   .Concat(visit.VMicrobiologies.SelectMany(microBiologiesTranslator.Translate))
                    .Concat(medicationTranslator.Translate(visit.VMedications))
                    .Concat(infantFeedingTranslator.Translate(visit.VInfantFeedings))
                    .Concat(deliveryTranslator.Translate(visit.VDeliveries))
