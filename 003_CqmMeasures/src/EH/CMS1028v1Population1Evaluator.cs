@@ -197,10 +197,10 @@ public class CMS1028v1Population1Evaluator : LogicEvaluator
                         result.SetNumerator((uint)list.Count);
                 }
 
-                // The stratum reuses the numerator criteria except death at discharge, so a stay
-                // in the numerator only because the patient expired never sets Stratum 1.
+                // The stratum reuses the numerator criteria except blood transfusion, so a stay
+                // in the numerator only because of a transfusion never sets Stratum 1.
                 if ((from enc in list
-                        where enc.Diagnosis.Any((EncounterDiagnosisRef d) => d.ActivityCode!.ValueSets.Contains("2.16.840.1.113762.1.4.1029.255") && PresentOnAdmission_NoUnableToDetermine.Contains(d.PresentOnAdmission)) || patient.ProceduresPerformed.Any((ProcedureRef pp) => pp.ActivityCode!.ValueSets.Contains("2.16.840.1.113762.1.4.1029.256") && pp.StartsDuring(patient.HospitalizationWithEDOBTriageObservation(enc)!)) || patient.ProceduresPerformed.Any((ProcedureRef pp) => pp.ActivityCode!.ValueSets.Contains("2.16.840.1.113762.1.4.1029.213") && pp.StartsDuring(patient.HospitalizationWithEDOBTriageObservation(enc)!))
+                        where enc.Diagnosis.Any((EncounterDiagnosisRef d) => d.ActivityCode!.ValueSets.Contains("2.16.840.1.113762.1.4.1029.255") && PresentOnAdmission_NoUnableToDetermine.Contains(d.PresentOnAdmission)) || patient.ProceduresPerformed.Any((ProcedureRef pp) => pp.ActivityCode!.ValueSets.Contains("2.16.840.1.113762.1.4.1029.256") && pp.StartsDuring(patient.HospitalizationWithEDOBTriageObservation(enc)!)) || (enc.DischargeCode != null && enc.DischargeCode.ValueSets.Contains("2.16.840.1.113883.3.117.1.7.1.309"))
                         select enc).ToList().Count > 0)
                 {
                         // Set at most once per call, however many stays meet the criteria.
