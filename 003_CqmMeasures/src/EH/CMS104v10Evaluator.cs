@@ -80,9 +80,8 @@ namespace Cqm.Measures.EH
 			// result.Encounters by that key, so they depend on the framework skipping them.
 			if (encounters.Any())
 			{
-				// This stores candidates, not the narrowed list. The population count comes from
-				// encounters, so the stored list can be longer than the count.
-				result.Encounters.Add(OccurrenceAEncounterPerformedNonElectiveInpatientEncounter, candidates);
+				// This stores the narrowed list, so the stored list matches the population count.
+				result.Encounters.Add(OccurrenceAEncounterPerformedNonElectiveInpatientEncounter, encounters);
 				result.SetPatientPopulation((uint)encounters.Count);
 			}
 		}
