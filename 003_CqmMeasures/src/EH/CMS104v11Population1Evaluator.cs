@@ -58,8 +58,8 @@ namespace Cqm.Measures.EH
                     && enc.ActivityCode.ValueSets.Contains(EncounterPerformed_NonElectiveInpatientEncounter))
                 .ToList();
 
-            // The age and principal-diagnosis filters apply only to the count. The list that is
-            // stored is the wider, unfiltered one.
+            // The age and principal-diagnosis filters apply to the count and to the list that is
+            // stored.
             var principal = encounters
                 .Where(enc => patient.Birth.StartsBeforeStart(enc, TemporalUnit.Year, TemporalBound.Low, 18, true))
                 .Where(enc => enc.PrincipalDiagnosis != null && (enc.PrincipalDiagnosis.ActivityCode.ValueSets.Contains(Diagnosis_IschemicStroke)
@@ -71,10 +71,10 @@ namespace Cqm.Measures.EH
             // initial population is zero.
             if (principal.Any())
             {
-                // The stored list is encounters, not principal, so stays that fail the age or
-                // stroke-diagnosis filter still reach the denominator step. This differs from
-                // CMS105v11, which stores the filtered list.
-                result.Encounters.Add(OccurrenceAEncounterPerformedNonElectiveInpatientEncounter, encounters);
+                // The stored list is principal, so stays that fail the age or stroke-diagnosis
+                // filter do not reach the denominator step. This matches CMS105v11, which also
+                // stores the filtered list.
+                result.Encounters.Add(OccurrenceAEncounterPerformedNonElectiveInpatientEncounter, principal);
                 result.SetPatientPopulation((uint)principal.Count);
             }
         }
