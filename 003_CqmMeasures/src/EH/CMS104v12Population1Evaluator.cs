@@ -67,7 +67,7 @@ namespace Cqm.Measures.EH
                 // This stores the age- and stay-filtered list, not the stroke-filtered one;
                 // Denominator then narrows it to ischemic stroke, so hemorrhagic-only stays count
                 // here but never reach the later stages.
-                result.Encounters.Add (OccurrenceAEncounterPerformedNonElectiveInpatientEncounter, EncounterPerformedNonElectiveInpatientEncounter_AgeAtLEnd);
+                result.Encounters.Add (OccurrenceAEncounterPerformedNonElectiveInpatientEncounter, OccurrenceAEncounterPerformedNonElectiveInpatientEncounter_AgeAtLEnd_18YearsOrOlder);
 
                 result.SetPatientPopulation ((uint)OccurrenceAEncounterPerformedNonElectiveInpatientEncounter_AgeAtLEnd_Ischemicorhemorrhagicstroke.Count);
             }
