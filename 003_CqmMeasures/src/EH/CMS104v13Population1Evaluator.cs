@@ -127,8 +127,8 @@ namespace Cqm.Measures.EH
 
             private List<MedicationRef> _reasonForNotGivingAnthithromboticAtDischarge;
             /// <summary>
-            /// Negated discharge medications with a medical reason or patient refusal; any
-            /// medication is accepted here, not only antithrombotics.
+            /// Negated antithrombotic discharge medications with a medical reason or patient
+            /// refusal.
             /// </summary>
             private List<MedicationRef> ReasonForNotGivingAnthithromboticAtDischarge
             {
@@ -138,6 +138,7 @@ namespace Cqm.Measures.EH
                     {
                         var lst = new List<MedicationRef>();
                         lst.AddRange(_patient.MedicationsDischarge.Where(md =>
+                            md.HasActivity(MedicationDischarge_AntithromboticTherapyForIschemicStroke) &&
                             md.HasNegationReason(Notdone_MedicalReason, Notdone_PatientRefusal)));
                         _reasonForNotGivingAnthithromboticAtDischarge = lst;
                     }
@@ -186,9 +187,9 @@ namespace Cqm.Measures.EH
             private List<EncounterRef> _buildEncounterWithPharmacologicalContraindicationsForAntithromboticTherapyAtDischarge()
             {
                 // Contraindication medications are filtered once outside the encounter loop;
-                // negated entries are not excluded here.
+                // negated entries are excluded here.
                 var pharmacologicalContraindications = _patient.MedicationsDischarge.Where(md =>
-                                                       md.HasActivity(MedicationDischarge_PharmacologicalContraindicationsForAntithromboticTherapy)).ToList();
+                                                       !md.Negation && md.HasActivity(MedicationDischarge_PharmacologicalContraindicationsForAntithromboticTherapy)).ToList();
 
                 var eps = new List<EncounterRef>();
                 eps.AddRange(IschemicStrokeEncounter.Where(enc =>
