@@ -72,15 +72,15 @@ namespace Cqm.Measures.EH
         private const string OccurrenceAofEncounterInpatient = "Occurrence A of $EncounterInpatient";
 
         /// <summary>
-        /// The window starts at dt and ends exactly 48 hours later. It is not rounded to midnight,
-        /// so for dt = day 1 10:00 it covers up to day 3 10:00.
+        /// The window runs from the start of dt's calendar day to the end of the next calendar
+        /// day, so for dt = day 1 10:00 it covers day 1 00:00 up to the end of day 2.
         /// </summary>
         public EventRef VTEICU_CalendarDayOfOrDayAfter(DateTime dt)
             => new EventRef {
                 EffectiveTime = new DateRangeRef
                 {
-                    Low = dt,
-                    High = dt.AddDays(2)
+                    Low = dt.Date,
+                    High = dt.Date.AddDays(2).AddTicks(-1)
                 }
             };
 
@@ -369,16 +369,16 @@ namespace Cqm.Measures.EH
                 || da.ActivityCode.ValueSets.Contains(DeviceOrder_GraduatedCompressionStockings))
                 ).ToList();
 
-            // Because && binds tighter than ||, each medication test is paired with the list on
-            // the line after it. Each third line stands on its own as an alternative.
+            // Each medication test is paired with either device list on the two lines after it,
+            // in the same window; a device test never qualifies on its own.
             var ListNUM004 = result.Encounters[OccurrenceAofEncounterInpatient]
                 .Where(encInp =>
                     NoMedicationVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
-                    && NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
-                    || NoDeviceAppliedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
+                    && (NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
+                    || NoDeviceAppliedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp))))
                     || NoMedicationVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
-                    && NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
-                    || NoDeviceAppliedVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
+                    && (NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
+                    || NoDeviceAppliedVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value)))))
                 )
                 .ToList();
 
@@ -386,7 +386,8 @@ namespace Cqm.Measures.EH
         }
 
         /// <summary>
-        /// Same structure as NUM004, but the reason code must be in the patient-refusal set.
+        /// Like NUM004, but the reason code must be in the patient-refusal set and any one refusal
+        /// qualifies without a medication and device pair.
         /// </summary>
         private List<EncounterRef> NUM005(PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
@@ -434,15 +435,15 @@ namespace Cqm.Measures.EH
                 || da.ActivityCode.ValueSets.Contains(DeviceOrder_GraduatedCompressionStockings))
                 ).ToList();
 
-            // Because && binds tighter than ||, the grouping is the same as in NUM004: each
-            // medication test is paired with the list on the line after it.
+            // Each line stands on its own as an alternative, so any one refusal in the window
+            // qualifies the stay.
             var ListNUM005 = result.Encounters[OccurrenceAofEncounterInpatient]
                 .Where(encInp =>
                     NoMedicationVTEProphylaxisPatientRefusal.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
-                    && NoDeviceOrderedVTEProphylaxisPatientRefusal.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
+                    || NoDeviceOrderedVTEProphylaxisPatientRefusal.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
                     || NoDeviceAppliedVTEProphylaxisPatientRefusal.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))
                     || NoMedicationVTEProphylaxisPatientRefusal.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
-                    && NoDeviceOrderedVTEProphylaxisPatientRefusal.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
+                    || NoDeviceOrderedVTEProphylaxisPatientRefusal.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
                     || NoDeviceAppliedVTEProphylaxisPatientRefusal.Any(ma => patient.ProceduresPerformed.Any(ep => ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) && ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) && ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))
                 )
                 .ToList();
