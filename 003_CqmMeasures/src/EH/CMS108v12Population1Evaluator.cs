@@ -58,8 +58,8 @@ namespace Cqm.Measures.EH
         private const string OccurrenceAofEncounterInpatient = "Occurrence A of $EncounterInpatient";
 
         /// <summary>
-        /// Builds a window from dt through dt plus two days, not the end of the next calendar day.
-        /// For example, 2024-03-05 10:00 gives 2024-03-05 10:00 through 2024-03-07 10:00. Whether
+        /// Builds a window from the start of dt's calendar day through the end of the next calendar day.
+        /// For example, 2024-03-05 10:00 gives 2024-03-05 00:00 through 2024-03-06 23:59:59.9999999. Whether
         /// either end is inclusive depends on StartsDuring.
         /// </summary>
         public Cqm.Models.Qrda.EventRef VTEICU_CalendarDayOfOrDayAfter(System.DateTime dt)
@@ -68,8 +68,8 @@ namespace Cqm.Measures.EH
             {
                 EffectiveTime = new Cqm.Models.Qrda.DateRangeRef
                 {
-                    Low = dt,
-                    High = dt.AddDays(2)
+                    Low = dt.Date,
+                    High = dt.Date.AddDays(2).AddTicks(-1)
                 }
             };
         }
@@ -302,24 +302,24 @@ namespace Cqm.Measures.EH
                               da.ActivityCode.ValueSets.Contains(DeviceOrder_VenousFootPumps) ||
                               da.ActivityCode.ValueSets.Contains(DeviceOrder_GraduatedCompressionStockings))).ToList();
 
-            // A not-done medication only qualifies together with a not-done device procedure in
-            // the same window. A not-done device order qualifies on its own.
+            // A not-done medication only qualifies together with a not-done device procedure or
+            // device order in the same window.
             return result.Encounters[OccurrenceAofEncounterInpatient].Where(encInp =>
                 (NoMedicationVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp))) &&
-                 NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp)))) ||
-                NoDeviceAppliedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp))) ||
+                 (NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp))) ||
+                  NoDeviceAppliedVTEProphylaxisMedicalReason.Any(ma => ma.StartsDuring(patient.VTEICU_FromDayOfStartOfHospitalizationToDayAfterAdmission(encInp))))) ||
                 ((NoMedicationVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep =>
                      ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) &&
                      ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) &&
                      ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value)))) &&
-                  NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep =>
+                  (NoDeviceOrderedVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep =>
                      ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) &&
                      ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) &&
-                     ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value))))) ||
+                     ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value)))) ||
                  NoDeviceAppliedVTEProphylaxisMedicalReason.Any(ma => patient.ProceduresPerformed.Any(ep =>
                      ep.ActivityCode.ValueSets.Contains(ProcedurePerformed_GeneralNeuraxialAnesthesia) &&
                      ep.EndsAfterStart(encInp, TemporalUnit.Day, TemporalBound.High, 1, true) &&
-                     ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value)))))).ToList();
+                     ma.StartsDuring(VTEICU_CalendarDayOfOrDayAfter(ep.EffectiveTime.High.Value)))))))).ToList();
         }
 
         private List<Cqm.Models.Qrda.EncounterRef> NUM005(PatientRoot patient, MeasurementPeriod period,
