@@ -271,8 +271,9 @@ namespace Cqm.Measures.EH
             return encounterTuple.Select(enct =>
                 {
                     var elm = enct.Item2.Location;
-                    // A missing location end becomes DateTime.MinValue, which yields a large
-                    // negative value instead of being skipped.
+                    // A missing location end yields NaN, which the filter below skips.
+                    if (!elm.EffectiveTime.High.HasValue)
+                        return float.NaN;
                     var highEndTime = elm.EffectiveTime.High.HasValue ? elm.EffectiveTime.High.Value : DateTime.MinValue;
                 
                     // Item4 is non-null here whenever Item3 is null, because a tuple without an
