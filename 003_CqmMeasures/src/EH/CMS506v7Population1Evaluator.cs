@@ -155,7 +155,8 @@ public class CMS506v7Population1Evaluator : LogicEvaluator
                                     mo.HasActivity(Medication_ForOpioidUseDisorder)))
                             .Where(MedicationTreatment =>
                                 _patient.InterventionPerformed.Any(
-                                    MAT => MedicationTreatment.StartsDuringDayOf(MAT)) &&
+                                    MAT => MAT.HasActivity(InterventionPerformed_OpioidMedicationAssistedTreatment) &&
+                                           MedicationTreatment.StartsDuringDayOf(MAT)) &&
                                 MedicationTreatment.StartsDuring(_period)));
                     _treatmentForOpioidUseDisorders = list;
                 }
