@@ -230,14 +230,14 @@ namespace Cqm.Measures.EH
         }
 
         /// <summary>
-        /// Interval starting at the start of StartValue and ending at 23:59:59 of the second
+        /// Interval starting at the start of StartValue and ending at 23:59:59 of the
         /// calendar day after the day on which StartValue starts
         /// </summary>
         public EventRef CalendarDayOfOrDayAfter(EventRef StartValue)
         {
             // The window starts at the exact start time but ends at the close of a whole calendar
             // day, with the time of day dropped. For a start at 14:30 on day 5, the end is
-            // 23:59:59 on day 7.
+            // 23:59:59 on day 6.
             var low = StartValue.EffectiveTime.Low;
 
             return new EventRef
@@ -246,7 +246,7 @@ namespace Cqm.Measures.EH
                 {
                     Low = low,
                     High = new DateTime(low.Year, low.Month, low.Day)
-                        .AddDays(2d)
+                        .AddDays(1d)
                         .AddHours(23d)
                         .AddMinutes(59d)
                         .AddSeconds(59d),
