@@ -236,7 +236,7 @@ namespace Cqm.Measures.EH
             {
                 EffectiveTime = new DateRangeRef() {
                    Low = start, 
-                   High = new DateTime(start.Year,start.Month,start.Day).AddDays(2).AddHours(23).AddMinutes(59).AddSeconds(59) 
+                   High = new DateTime(start.Year,start.Month,start.Day).AddDays(1).AddHours(23).AddMinutes(59).AddSeconds(59) 
                 }
             };
             return start_val;
