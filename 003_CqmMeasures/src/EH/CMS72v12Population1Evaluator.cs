@@ -168,8 +168,8 @@ namespace Cqm.Measures.EH
         }
 
         /// <summary>
-        /// Builds a window from the event start to 23:59:59 of the second calendar day after it;
-        /// for a start at 10:00 on the 1st the window ends at 23:59:59 on the 3rd.
+        /// Builds a window from the event start to 23:59:59 of the calendar day after it;
+        /// for a start at 10:00 on the 1st the window ends at 23:59:59 on the 2nd.
         /// </summary>
         public EventRef CalendarDayOfOrDayAfter(EventRef StartValue)
         {
@@ -179,7 +179,7 @@ namespace Cqm.Measures.EH
             {
                 Low = StartDate,
                 High = new DateTime(StartDate.Year, StartDate.Month, StartDate.Day)
-                    .AddDays(2).AddHours(23.0).AddMinutes(59.0).AddSeconds(59.0)
+                    .AddDays(1).AddHours(23.0).AddMinutes(59.0).AddSeconds(59.0)
             };
             return computedValue;
         }
