@@ -206,7 +206,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
             .Select(a => a.enc);
 
         /// <summary>
-        /// The index result is the stay's lowest creatinine, and it must start in the first 48
+        /// The index result is the stay's first creatinine that starts in the first 48
         /// hours. A later result, also in the first 48 hours and within 48 hours after the index,
         /// must exceed it by more than 0.299. For example, 1.0 then 1.3 gives 0.30000000000000004,
         /// which passes. The 0.299 cut-off lets an exact 0.3 rise pass despite floating-point
@@ -216,7 +216,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
             EncounterWithCreatinineAndWithoutObstetricalConditions
                 .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, first48Hours = new DateRangeRef(a.hospitalization.EffectiveTime.Low, a.hospitalization.EffectiveTime.Low.AddHours(48)) })
-                .Select(a => new { a, lowestValue = LowestSerumCreatinine(a.a.enc).Result.Value.ToDouble() })
+                .Select(a => new { a, lowestValue = FirstSerumCreatinineIn48Hours(a.a.enc)?.Result.Value.ToDouble() ?? double.NaN })
                 .Select(a => new { a, creatinineChronological = SerumCreatinineSequencebyTime(a.a.a.enc) })
                 .Where(a => a.creatinineChronological.Any(index => index.Result.Value.ToDouble() == a.a.lowestValue && index.StartsDuring(a.a.a.a.hospitalization) && index.StartsDuring(a.a.a.first48Hours) && a.creatinineChronological.Any(subsequent =>
                     subsequent.StartsAfterStart(index) && subsequent.StartsDuring(a.a.a.a.hospitalization) && subsequent.StartsDuring(a.a.a.first48Hours)
@@ -558,7 +558,7 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
                 .Select(enc => new { enc, hospitalization = _patient.HospitalizationWithObservation(enc) })
                 .Select(a => new { a, first24Hours = new DateRangeRef(a.hospitalization.EffectiveTime.Low, a.hospitalization.EffectiveTime.Low.AddHours(24)) })
                 .Select(a => new { a, first48Hours = new DateRangeRef(a.a.hospitalization.EffectiveTime.Low, a.a.hospitalization.EffectiveTime.Low.AddHours(48)) })
-                .Select(a => new { a, lowestValue = LowestSerumCreatinine(a.a.a.enc).Result.Value.ToDouble() })
+                .Select(a => new { a, lowestValue = LowestSerumCreatinineIn24Hours(a.a.a.enc)?.Result.Value.ToDouble() ?? double.NaN })
                 .Select(a => new { a, creatinineChronological = SerumCreatinineSequencebyTime(a.a.a.a.enc) })
                 .Where(a => a.creatinineChronological.Any(index => index.Result.Value.ToDouble() == a.a.lowestValue && index.StartsDuring(a.a.a.a.a.hospitalization) && index.StartsDuring(a.a.a.a.first24Hours) && a.creatinineChronological.Any(subsequent =>
                     subsequent.StartsAfterStart(index) && subsequent.StartsDuring(a.a.a.a.a.hospitalization) && subsequent.StartsDuring(a.a.a.first48Hours)
