@@ -88,13 +88,14 @@ namespace Cqm.Measures.EH
         //Remove all the encounters in the denominator exclusion population
         result.Encounters[EncounterWithHospitalizationPeriod]
         .RemoveAll(enc => Severity_Exclusions.Any(d => d.enc.SourceId == enc.SourceId));
-        } else {
+        }
+        {
         var DaysWithHyperglycemicEvents_result = DaysWithHyperglycemicEvents(patient, result);
         if (DaysWithHyperglycemicEvents_result.Any(e => e.Item3.Count() >= 0))
         {
-            // Each encounter's day count is capped at 9 for the denominator observation. Example:
-            // a ten-day stay reports 9.
-            var Unique_Exclusion_Counts = DaysWithHyperglycemicEvents_result.Select(s => s.Item3.Count() > 9 ? 9f : s.Item3.Count());
+            // Each encounter's count of days from day 2 on is capped at 9 for the denominator
+            // observation. Example: a ten-day stay reports 9, a four-day stay 3.
+            var Unique_Exclusion_Counts = DaysWithHyperglycemicEvents_result.Select(s => s.Item3.Count(d => d.Item1 > 1) > 9 ? 9f : s.Item3.Count(d => d.Item1 > 1));
             result.SetMeasureDenomObservationResult( Unique_Exclusion_Counts.ToList());
         }
         }
