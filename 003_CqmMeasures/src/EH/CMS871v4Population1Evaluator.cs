@@ -292,9 +292,9 @@ public class CMS871v4Population1Evaluator : LogicEvaluator
         /// </summary>
         private static bool PriorDayHasElevatedResult(DaysWithGlucoseResultRelevantDay resultDay, DaysWithGlucoseResultsResult encounterWithResultDays, int daysBack)
         {
-            // This guard keeps the index in range. Day 3 with daysBack 3 returns false, while day
+            // This guard keeps the index in range. Day 2 with daysBack 3 returns false, while day
             // 4 with daysBack 3 reads index 1 (day 2).
-            if (resultDay.DayNumber < daysBack + 1)
+            if (resultDay.DayNumber < daysBack)
             {
                 return false;
             }
@@ -416,7 +416,7 @@ public class CMS871v4Population1Evaluator : LogicEvaluator
                     .Where(hospitalization => _patient.LaboratoryTestPerformed
                         .Any(ltp => ltp.HasActivity(LaboratoryTestPerformed_GlucoseLabTestMassPerVolume)
                                     && ltp.StartsDuring(hospitalization.HospitalizationPeriod)
-                                    && ltp.Result.Value.ToDouble() >= 200))
+                                    && ltp.Result?.Value.ToDouble() >= 200))
                     .Select(hospitalization => hospitalization.QualifyingHospitalization);
             }
         }
