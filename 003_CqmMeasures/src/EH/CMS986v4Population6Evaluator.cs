@@ -41,7 +41,7 @@ public class CMS986v4Population6Evaluator : CMS986v4PopulationBase
 			if (Query.EncounterWithMalnutritionScreeningNotAtRiskResult.Contains(encounterRef) && !Query.EncounterWithHospitalDietitianReferral.Contains(encounterRef))
 				divisor = 1;
             else if ((Query.EncounterWithMalnutritionScreeningAtRiskResult.Contains(encounterRef) || Query.EncounterWithHospitalDietitianReferral.Contains(encounterRef)) && 
-                    Query.EncounterWithNutritionAssessmentStatusNotOrMildlyMalnourished.Contains(encounterRef) || !Query.EncounterWithNutritionAssessmentAndIdentifiedStatus.Contains(encounterRef))
+                    (Query.EncounterWithNutritionAssessmentStatusNotOrMildlyMalnourished.Contains(encounterRef) || !Query.EncounterWithNutritionAssessmentAndIdentifiedStatus.Contains(encounterRef)))
 				divisor = 2;
 
 			// Percentage of the applicable components. For example, a total of 3 over divisor 4
