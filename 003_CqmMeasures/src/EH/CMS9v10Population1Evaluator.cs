@@ -63,7 +63,7 @@ namespace Cqm.Measures.EH
                                 .Where(enc => !patient.AssessmentPerformed.Any(pe =>
                                     pe.ActivityCode.Code == AssessmentPerformed_GestationalAgeAtBirth &&
                                     pe.During(enc) &&
-                                    pe.Result != null && !string.IsNullOrEmpty(pe.Result.Value)) &&
+                                    pe.Result != null && !pe.Result.IsTypeST && !string.IsNullOrEmpty(pe.Result.Value)) &&
                                     patient.AssessmentPerformed.Any(pe =>
                                         pe.ActivityCode.ValueSets.Contains(AssessmentPerformed_BirthWeight) &&
                                         pe.During(enc) &&
