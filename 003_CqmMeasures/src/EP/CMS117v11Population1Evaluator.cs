@@ -246,10 +246,10 @@ NUM0010(patient, period) == true
             // Three hepatitis B records, each starting at least one day after the previous one
             // ends.
             bool DoseProcDayPerf = hepatitisBVaccine.Any(dtp1 => hepatitisBVaccine.Any(dtp2 => TemporalOps.StartsAfterEnd(dtp1, dtp2, TemporalUnit.Day, TemporalBound.Low, 1, true) && hepatitisBVaccine.Any(dtp3 => TemporalOps.StartsAfterEnd(dtp2, dtp3, TemporalUnit.Day, TemporalBound.Low, 1, true))));
-            // Any one hepatitis B dose starting within the first seven days after birth satisfies
-            // the whole rule on its own. For example, a dose on day 3 passes even with no other
-            // doses.
-            bool perfTime = hepatitisBVaccine.Any(dtp1 => TemporalOps.StartsDuring(dtp1, new EventRef { EffectiveTime = new DateRangeRef { Low = patient.PatientRef.BirthTime, High = patient.PatientRef.BirthTime.AddDays(7) } }));
+            // A hepatitis B dose starting within the first seven days after birth counts only when
+            // followed by two more doses, each on a later day. For example, a dose on day 3 with no
+            // other doses does not pass.
+            bool perfTime = hepatitisBVaccine.Any(dtp1 => TemporalOps.StartsDuring(dtp1, new EventRef { EffectiveTime = new DateRangeRef { Low = patient.PatientRef.BirthTime, High = patient.PatientRef.BirthTime.AddDays(7) } }) && hepatitisBVaccine.Any(dtp2 => TemporalOps.StartsAfterEnd(dtp2, dtp1, TemporalUnit.Day, TemporalBound.Low, 1, true) && hepatitisBVaccine.Any(dtp3 => TemporalOps.StartsAfterEnd(dtp3, dtp2, TemporalUnit.Day, TemporalBound.Low, 1, true))));
             // An anaphylaxis code or a hepatitis B diagnosis starting in the first 24 months
             // replaces the doses.
             bool Diagnoses = (patient.Diagnosis.Any(pa => TemporalOps.StartsDuring(pa, first2Years) && (pa.ActivityCode.Code == Diagnosis_AnaphylaxisdueHepatitisBvaccinedisorder || pa.ActivityCode.ValueSets.Contains(Diagnosis_HepatitisB))));
