@@ -374,7 +374,10 @@ namespace Cqm.Measures.EP
                     && hepatitisBVaccine.Any(dtp3 => TemporalOps.StartsAfterEnd(dtp2, dtp3, TemporalUnit.Day, TemporalBound.Low, 1))));
 
             // starts during DateTimeInterval(start (Patient.birthDatetime + 0 days), 7 days)
-            var component2 = hepatitisBVaccine.Any(dtp1 => TemporalOps.StartsDuring(dtp1, covering7days));
+            // followed by two later doses, each > 1 day apart
+            var component2 = hepatitisBVaccine.Any(dtp1 => TemporalOps.StartsDuring(dtp1, covering7days)
+                    && hepatitisBVaccine.Any(dtp2 => TemporalOps.StartsAfterEnd(dtp2, dtp1, TemporalUnit.Day, TemporalBound.Low, 1)
+                        && hepatitisBVaccine.Any(dtp3 => TemporalOps.StartsAfterEnd(dtp3, dtp2, TemporalUnit.Day, TemporalBound.Low, 1))));
 
             // COMPONENT4 Diagnosis: "Hepatitis B" or "Anaphylaxis due to Hepatitis B vaccine disorder" starts during during the first 2 years of life
             var component4 = patient.Diagnosis.Any(pa => TemporalOps.StartsDuring(pa, first2Years) && (
