@@ -678,7 +678,7 @@ namespace Cqm.Measures.EP
 							range: FirstBirthdayToSecondBirthday,
 							immunizationVsOrCode: ImmunizationAdministered_MeaslesMumpsRubellaMMRVaccine,
 							procedureValueSet: ProcedurePerformed_MeaslesMumpsRubellaVaccineAdministered
-						).Count == 1;
+						).Count > 0;
 				}
 			}
 
