@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
@@ -159,7 +160,7 @@ namespace Cqm.Measures.EP
             if (mostRecentLab?.Result != null
                 && !mostRecentLab.Result.IsTypeST
                 && !string.IsNullOrEmpty(mostRecentLab.Result.Value)
-                && double.TryParse(mostRecentLab.Result.Value.Trim(), out double resultValue))
+                && double.TryParse(mostRecentLab.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double resultValue))
             {
                 // The comparison is strict: 9.0 is not counted, while 9.1 is.
                 result_D = resultValue > 9;
