@@ -1,6 +1,7 @@
 using CQMObjectModel = Cqm.Models;
 using System.Linq;
 using System;
+using System.Globalization;
 using Cqm.Measures.Utils;
 
 namespace Cqm.Measures.EP
@@ -196,12 +197,12 @@ namespace Cqm.Measures.EP
 
       bool HbA1cValueGT9percent = false;
       // A result typed as ST is never parsed. A value that double.TryParse rejects leaves the flag
-      // false. Parsing uses the current culture's number format, so the decimal separator depends
-      // on the machine's culture.
+      // false. Parsing uses the invariant culture's number format, so the decimal separator is a
+      // point whatever the machine's culture.
       if (MostRecentHbA1c?.Result != null && 
         !MostRecentHbA1c.Result.IsTypeST &&
         !string.IsNullOrEmpty(MostRecentHbA1c.Result.Value) && 
-        double.TryParse(MostRecentHbA1c.Result.Value.Trim(), out double HbA1cValue))
+        double.TryParse(MostRecentHbA1c.Result.Value.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double HbA1cValue))
       {
         // The comparison is strictly greater than. For example, "9" or "9.0" gives false and "9.1"
         // gives true.
