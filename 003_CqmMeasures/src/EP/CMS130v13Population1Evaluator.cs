@@ -126,6 +126,7 @@ namespace Cqm.Measures.EP
             public bool FecalOccultBloodTestPerformed => _patient.LaboratoryTestPerformed.Any(ltp =>
                 !ltp.Negation &&
                 ltp.HasActivity(LaboratoryTestPerformed_FecalOccultBloodTestFOBT) &&
+                ltp.Result != null &&
                 ltp.During(_period));
 
             public bool FlexibleSigmoidoscopyPerformed => _patient.ProceduresPerformed.Any(pp =>
