@@ -29,7 +29,7 @@ namespace Cqm.Measures.EP
             // Define: validEncounter
             var validEncounter = patient.EncountersPerformed.Where(enc => enc.During(period) && (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EmergencyDepartmentVisit) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_DetoxificationVisit) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_HospitalInpatientVisitInitial) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_HospitalObservationCareInitial) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_DischargeServicesHospitalInpatientSameDayDischarge) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_DischargeServicesHospitalInpatient) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OnlineAssessments) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits))).ToList();
             // Define: firstDiagnosis
-            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_AlcoholDrugDependence) && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, true))).OrderBy(x => x.EffectiveTime.Low).First();
+            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_AlcoholDrugDependence) && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, true))).OrderBy(x => x.EffectiveTime.Low).FirstOrDefault();
             // The patient enters the population only when the age floor holds and a qualifying
             // first diagnosis exists. That diagnosis must start during a valid encounter and no
             // later than 47 days before the period end.
@@ -43,13 +43,13 @@ namespace Cqm.Measures.EP
             {
                 result.SetPatientPopulation(1);
             }
-            // Strata are set on age alone, without firstDiagnosis, so a stratum can be recorded
-            // even when SetPatientPopulation is not called.
-            if (initialPopulationerror0 && initialPopulationStratum1)
+            // Strata are set only for patients in the population, so a stratum is recorded
+            // only when SetPatientPopulation is called.
+            if (initialPopulationerror1 && initialPopulationStratum1)
             {
                 result.SetStratum(Stratum1);
             }
-            if (initialPopulationerror0 && initialPopulationStratum2)
+            if (initialPopulationerror1 && initialPopulationStratum2)
             {
                 result.SetStratum(Stratum2);
             }
