@@ -55,7 +55,7 @@ namespace Cqm.Measures.EP
         {
             // The base age test. Birth starts at least 13 years before the low bound of the
             // period. The stratum tests below add upper limits on top of this one.
-            var ageStart1864 = TemporalOps.StartsBeforeEnd(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 13, true);
+            var ageStart1864 = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 13, true);
             // Qualifying encounters must fall during the period. This list includes emergency
             // department and detoxification visits, which the prior-treatment check below leaves
             // out.
@@ -72,7 +72,7 @@ namespace Cqm.Measures.EP
             // A qualifying diagnosis must start during one of those encounters. It must also pass
             // the 47-day test against the period's low bound. The same expression is repeated in
             // Numerator, and the two must stay identical so both methods pick the same diagnosis.
-            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) && validEncounter.Any(ve => TemporalOps.StartsDuring(d, ve) && TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Day, TemporalBound.Low, 47, true))).OrderBy(x => x.EffectiveTime.Low).First();
+            var firstDiagnosis = patient.Diagnosis.Where(d => d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) && validEncounter.Any(ve => TemporalOps.StartsDuring(d, ve) && TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Day, TemporalBound.Low, 47, true))).OrderBy(x => x.EffectiveTime.Low).FirstOrDefault();
             // This starts as false, so a patient without a qualifying diagnosis is never counted
             // as having prior treatment. The population test then fails only on the firstDiagnosis
             // check.
