@@ -69,7 +69,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
     {
         // The age test is measured against the low bound of the period, so a birthday later in the
         // period does not count toward the 13-year minimum.
-        var validAge1 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year,
+        var validAge1 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year,
             TemporalBound.Low, 13, allowAbutting: true);
         // This encounter filter is repeated in Numerator. Both copies must list the same value
         // sets, or the two methods will pick a different first diagnosis for the same patient.
@@ -99,7 +99,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
                         && validEncounter.Any(ve =>
                             d.StartsDuring(ve)
                             && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low,
-                                47, allowAbutting: true))).OrderBy(x => x.EffectiveTime.Low).First();
+                                47, allowAbutting: true))).OrderBy(x => x.EffectiveTime.Low).FirstOrDefault();
         // Stays false when there is no first diagnosis. The null check on the next line then keeps
         // the patient out of the initial population anyway.
         var hasSUDMH = false;
@@ -335,7 +335,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         // values computed earlier are no longer needed, because dtiCCondition has already been
         // taken from them.
         dtiCList1 = patient.InterventionPerformed.Where(enc => (enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy)
-                || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy))
+                || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_SUDTreatment))
             && timoList.Any(d =>
                 enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true))).ToList();
 
@@ -351,7 +351,7 @@ public class CMS137v11Population2Evaluator : LogicEvaluator
         // days after an early one, satisfies this final path.
         var holder = patient.InterventionPerformed.Any(enc => (enc.ActivityCode.ValueSets
                              .Contains(InterventionPerformed_PsychVisitPsychotherapy)
-                         || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_PsychVisitPsychotherapy))
+                         || enc.ActivityCode.ValueSets.Contains(InterventionPerformed_SUDTreatment))
                          && procList.Any(
                              d => enc.StartsAfterStart(d, TemporalUnit.Day, TemporalBound.High, 34, allowAbutting: true))) ||
                      ctList.Any(ct => timoList.Any(d =>
