@@ -39,7 +39,7 @@ public class CMS137v12Population2Evaluator : LogicEvaluator
 	{
 		// The patient must reach age 13 in relation to the start of the measurement period to
 		// enter the population.
-		var age = TemporalOps.StartsBeforeEnd(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 13, true);
+		var age = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 13, true);
 
 		var validEncounter = patient.EncountersPerformed.Where(enc => enc.During(period)
 																		&& ( enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit)
@@ -60,7 +60,7 @@ public class CMS137v12Population2Evaluator : LogicEvaluator
 							  where d.ActivityCode.ValueSets.Contains(Diagnosis_SUD)
 								  && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))
 							  select d)
-								  .OrderBy(x => x.EffectiveTime.Low).First();
+								  .OrderBy(x => x.EffectiveTime.Low).FirstOrDefault();
 
 		var psychotherapyMedicationTreatment = false;
 
