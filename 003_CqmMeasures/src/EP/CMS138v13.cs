@@ -81,7 +81,9 @@ namespace Cqm.Measures.EP
             /// An active medication counts if it overlaps the extended window, not only the
             /// measurement period.
             /// </summary>
-            public bool HasActivePharmacotherapyForTobaccoCessation => _patient.MedicationsActive.Any(ma => ma.During(MeasurementPeriodAndSixMonthsPrior) && ma.HasActivity(Medication_TobaccoUseCessationPharmacotherapy));
+            public bool HasActivePharmacotherapyForTobaccoCessation => _patient.MedicationsActive.Any(ma => ma.EffectiveTime.Low <= MeasurementPeriodAndSixMonthsPrior.High
+                                                                        && (ma.EffectiveTime.High == null || ma.EffectiveTime.High >= MeasurementPeriodAndSixMonthsPrior.Low)
+                                                                        && ma.HasActivity(Medication_TobaccoUseCessationPharmacotherapy));
 
             public DateRangeRef MeasurementPeriodAndSixMonthsPrior { get; }
 
