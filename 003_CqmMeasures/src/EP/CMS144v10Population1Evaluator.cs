@@ -176,8 +176,8 @@ namespace Cqm.Measures.EP
                 denominatorException_Denominator_2_DenominatorException = encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>(mostrecentPriorHeartRate.During(msd) && mostrecentPriorHeartRate.Result != null && !mostrecentPriorHeartRate.Result.IsTypeST && !string.IsNullOrEmpty(mostrecentPriorHeartRate.Result.Value) && mostrecentPriorHeartRate.Result.Value.ToDouble() < 50.0));
             }
             // The heart-rate exception needs both the latest and the prior reading to be below 50
-            // and each to fall within a qualifying encounter.
-            bool denominatorException = denominatorException_DenominatorExceptionRule && denominatorException_Denominator_2_DenominatorException;
+            // and both to fall within the same qualifying encounter.
+            bool denominatorException = denominatorException_DenominatorExceptionRule && denominatorException_Denominator_2_DenominatorException && encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>(mostrecentHeartRate.During(msd) && mostrecentPriorHeartRate.During(msd)));
             // A negated beta-blocker order qualifies only with a reason code in the patient,
             // system or medical reason value sets; a null reason or reason code excludes it.
             bool denominatorException_2=encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>( patient.MedicationsOrdered.Any(med=>( med.StartsDuring(msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && med.Negation && med.NegationReason != null && med.NegationReason.ReasonCode != null && (med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))))));
@@ -190,10 +190,10 @@ namespace Cqm.Measures.EP
             // Allergies come from two collections; the second also accepts a single substance code
             // in place of the value set.
             bool denominatorException_2_8=encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>( patient.MedicationAllergies.Any(diag=>( diag.Overlaps(msd) && diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient)))) || encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>( patient.AllergyIntolerance.Any(diag=>( diag.Overlaps(msd) && (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) || diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction))))));
-            // Atrioventricular block counts only when the same diagnosis code is not in the
-            // cardiac pacer in situ value set.
-            bool denominatorException_2_9=encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>( patient.Diagnosis.Any(diag=>( diag.Overlaps(msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock) && !diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)))));
-            bool denominatorException_2_10=encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>( patient.DeviceApplied.Any(diag=>( diag.OverlapsAfter(msd) && !diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)))));
+            // Atrioventricular block counts only when the patient has no cardiac pacer in situ
+            // diagnosis and no applied cardiac pacer device for that encounter.
+            bool denominatorException_2_9=encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>( patient.Diagnosis.Any(diag=>( diag.Overlaps(msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock))) && !patient.Diagnosis.Any(pac=>( pac.Overlaps(msd) && pac.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu))) && !patient.DeviceApplied.Any(dev=>( dev.OverlapsAfter(msd) && dev.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)))));
+            bool denominatorException_2_10=encounterResult_ModerateOrSevereLVSDHFOutpatientEncounter.Any(msd=>( patient.Diagnosis.Any(diag=>( diag.Overlaps(msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock))) && !patient.DeviceApplied.Any(dev=>( dev.OverlapsAfter(msd) && dev.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer))) && !patient.Diagnosis.Any(pac=>( pac.Overlaps(msd) && pac.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)))));
             // Any one exception is enough to set the denominator exception.
             denominatorExceptionRule = denominatorException || denominatorException_2 || denominatorException_2_2 || denominatorException_2_3 || denominatorException_2_4 || denominatorException_2_5 || denominatorException_2_6 || denominatorException_2_7 || denominatorException_2_8 || denominatorException_2_9 || denominatorException_2_10;
 
