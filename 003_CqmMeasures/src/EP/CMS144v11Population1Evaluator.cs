@@ -178,11 +178,12 @@ namespace Cqm.Measures.EP
             }
 
             // Both the most recent heart rate and the one before it must be below 50 and fall
-            // during a qualifying encounter. One low reading alone does not meet this exception.
-            var denominatorException_1 = denominatorException_1_1 && denominatorException_1_2;
-            // A negated beta-blocker order counts as an exception only when it gives a patient or
-            // medical reason. System reasons and orders with no reason code do not count.
-            var denominatorException_2 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.MedicationsOrdered.Any(med => TemporalOps.StartsDuring(med, msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && med.Negation && med.NegationReason != null && med.NegationReason.ReasonCode != null && (med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
+            // during the same qualifying encounter. One low reading alone does not meet this
+            // exception.
+            var denominatorException_1 = denominatorException_1_1 && denominatorException_1_2 && moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => TemporalOps.During(mostrecentHeartRate, msd) && TemporalOps.During(mostrecentPriorHeartRate, msd));
+            // A negated beta-blocker order counts as an exception only when it gives a patient,
+            // medical or system reason. Orders with no reason code do not count.
+            var denominatorException_2 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.MedicationsOrdered.Any(med => TemporalOps.StartsDuring(med, msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && med.Negation && med.NegationReason != null && med.NegationReason.ReasonCode != null && (med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason) || med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason))));
             // Arrhythmia, hypotension, asthma, bradycardia and atrioventricular block diagnoses
             // qualify when they overlap any qualifying encounter.
             var denominatorException_3 = moderateORsevereLVSD_HF_OutpatientEncounterList.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_Arrhythmia)));
