@@ -215,7 +215,8 @@ define "Denominator Exclusion":
             // The heart-rate reason needs two readings below 50: the latest one and the one just
             // before it. A single low reading is not enough. For example, readings of 48 then 47
             // qualify, but 48 then 62 do not.
-            var numerator1 = numerator1Part1 && numerator1Part2;
+            var numerator1 = numerator1Part1 && numerator1Part2 &&
+                             msot.Any(msd => mostrecentHeartRate.During(msd) && mostrecentPriorHeartRate.During(msd));
 
             // A reason not to order must come from a negated order of the same drug class, placed
             // during an encounter, with a patient or medical reason code. A system reason is not
