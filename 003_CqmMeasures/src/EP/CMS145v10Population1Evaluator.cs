@@ -272,9 +272,9 @@ namespace Cqm.Measures.EP
             }
 
             // Low heart rate needs both the latest reading and the reading just before it to fall
-            // below 50 during a qualifying encounter. For example, readings of 48 then 45 qualify,
-            // but 48 then 52 do not.
-            lowRate = hrlow && nrlow;
+            // below 50 during the same qualifying encounter. For example, readings of 48 then 45
+            // qualify, but 48 then 52 do not.
+            lowRate = hrlow && nrlow && medstobeconsidered.Any(msd => TemporalOps.During(mostrecentHeartRate, msd) && TemporalOps.During(mostrecentPriorHeartRate, msd));
 
             // Allergy or intolerance is searched in three places: medication allergies, allergy
             // intolerances and diagnoses. A match in any one of them sets the exception.
@@ -301,9 +301,8 @@ namespace Cqm.Measures.EP
                                 (diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy) ||
                                  diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy))));
 
-            // A negated order needs a system, patient or medical reason to count. The reason is
-            // read without a null check, so every negated beta-blocker order starting in an
-            // encounter is expected to carry a NegationReason.
+            // A negated order needs a system, patient or medical reason to count. An order with
+            // no recorded reason does not count.
             var medNeg =
                 medstobeconsidered.Any(
                     msd =>
@@ -311,13 +310,15 @@ namespace Cqm.Measures.EP
                             med =>
                                 med.Negation && TemporalOps.StartsDuring(med, msd) &&
                                 med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) &&
+                                med.NegationReason != null && med.NegationReason.ReasonCode != null &&
                                 (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) ||
                                  med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) ||
                                  med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
 
-            // Heart block counts only when the diagnosis is not itself coded as pacer in situ and
+            // Heart block counts only when no pacer in situ diagnosis overlaps the encounter and
             // no cardiac pacer device overlaps the same encounter.
-            var pacer = medstobeconsidered.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock) && !diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu))
+            var pacer = medstobeconsidered.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock))
+                && !patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu))
                 && !patient.DeviceApplied.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
 
             if (asthma || lowRate || adverse || medNeg || pacer)
