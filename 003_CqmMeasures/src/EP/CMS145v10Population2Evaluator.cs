@@ -247,8 +247,8 @@ namespace Cqm.Measures.EP
                             && (mostrecentPriorHeartRate.Result.Value.ToDouble() < 50));
             }
             // The heart-rate exception needs both the latest and the prior reading below 50 during
-            // a qualifying encounter; one low reading is not enough.
-            pop2ElementBpart2 = pop2ElementBpart1 && pop2ElementBpart3;
+            // the same qualifying encounter; one low reading is not enough.
+            pop2ElementBpart2 = pop2ElementBpart1 && pop2ElementBpart3 && mostrecent.Any(msd => mostrecentHeartRate.During(msd) && mostrecentPriorHeartRate.During(msd));
 
             // Allergies to beta-blockers count from both the medication-allergy and the
             // allergy-intolerance lists, by value set or by the single code.
@@ -275,14 +275,16 @@ namespace Cqm.Measures.EP
             // A negated beta-blocker order counts only with a medical, patient or system reason,
             // and only if it starts during a qualifying encounter.
             var pop2particel4_2 =
-                mostrecent.Any(msd => patient.MedicationsOrdered.Any(med => med.Negation && med.StartsDuring(msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapy) && (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
+                mostrecent.Any(msd => patient.MedicationsOrdered.Any(med => med.Negation && med.StartsDuring(msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapy) && med.NegationReason != null && med.NegationReason.ReasonCode != null && (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
 
-            // AV block counts only when no cardiac pacer device is applied overlapping the
-            // encounter.
+            // AV block counts only when no cardiac pacer in situ diagnosis or cardiac pacer
+            // device overlaps the encounter.
             var pop2particel5 =
                 mostrecent.Any(
                     msd =>
-                    patient.Diagnosis.Any(diag => diag.Overlaps(msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock) && !diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu))
+                    patient.Diagnosis.Any(diag => diag.Overlaps(msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock))
+                    &&
+                    !patient.Diagnosis.Any(diag => diag.Overlaps(msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu))
                     &&
                     !patient.DeviceApplied.Any(diag => diag.OverlapsAfter(msd) && diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
 
