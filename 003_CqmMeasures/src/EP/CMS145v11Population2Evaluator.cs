@@ -216,9 +216,9 @@ namespace Cqm.Measures.EP
                             mostrecentPriorHeartRate.Result.Value.ToDouble() < 50);
             }
             // Bradycardia excuses the patient only when both the latest and the one before it read
-            // under 50 bpm and each falls during a qualifying encounter. A single low reading,
-            // such as 45 followed by 60, does not count.
-            Exceptionbradycardia = mostrecentHRodd && mostrecentpriorHRodd;
+            // under 50 bpm and both fall during the same qualifying encounter. A single low
+            // reading, such as 45 followed by 60, does not count.
+            Exceptionbradycardia = mostrecentHRodd && mostrecentpriorHRodd && betablockertherapytargetpriorMIorLVSD.Any(msd => mostrecentHeartRate.During(msd) && mostrecentPriorHeartRate.During(msd));
 
             // An allergy is checked in both the medication-allergy and the general
             // allergy-intolerance collections, matching either the ingredient value set or the
@@ -237,9 +237,10 @@ namespace Cqm.Measures.EP
                 diag.OverlapsAfter(msd) && (diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy) ||
                     diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy))));
             // A negated beta-blocker order is an exception only when it starts during an encounter
-            // and its reason is in the system, patient or medical reason value set. NegationReason
-            // is dereferenced without a null check.
+            // and its reason is in the system, patient or medical reason value set. An order with
+            // no recorded reason does not count.
             var ExceptionMedicationNegation = betablockertherapytargetpriorMIorLVSD.Any(msd => patient.MedicationsOrdered.Any(med => med.Negation && med.StartsDuring(msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapy) &&
+            med.NegationReason != null && med.NegationReason.ReasonCode != null &&
             (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) ||
             med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) ||
             med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
