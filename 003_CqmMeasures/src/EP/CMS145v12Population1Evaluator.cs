@@ -181,8 +181,8 @@ namespace Cqm.Measures.EP
                     && !string.IsNullOrEmpty(heartRateMostRecentBefore.Result.Value) && heartRateMostRecentBefore.Result.Value.ToDouble() < 50);
                 }
                 // Low heart rate is an exception only when both of the last two readings are below
-                // 50. A single low reading is not enough.
-                qualifyingHeartRateException = latestQualifyingHeartRateException && earliereQualifyingHeartRateException;
+                // 50 during the same encounter. A single low reading is not enough.
+                qualifyingHeartRateException = latestQualifyingHeartRateException && earliereQualifyingHeartRateException && qualifingCADLVSD.Any(msd => heartRateMostRecent.During(msd) && heartRateMostRecentBefore.During(msd));
                 var intoleranceOrAdverseEvenInteractionWithBetablocker =
                 qualifingCADLVSD.Any(enc => patient.AllergyIntolerance.Any(diag => (diag.OverlapsAfter(enc) &&
                 (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) ||
@@ -194,10 +194,10 @@ namespace Cqm.Measures.EP
                 diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy)))));
 
                 // A negated order needs a system, patient or medical reason. NegationReason is
-                // read without a null check.
+                // checked for null before it is read.
                 var medicationNotOrdered =
                 qualifingCADLVSD.Any(enc => patient.MedicationsOrdered.Any(med => med.Negation && med.StartsDuring(enc) &&
-                med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && (
+                med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && med.NegationReason != null && med.NegationReason.ReasonCode != null && (
                 med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) ||
                 med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) ||
                 med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
