@@ -94,7 +94,7 @@ public class CMS154v12Numerator1Evaluator : LogicEvaluator
 
         // The patient must be at least three months old at the start of the period; the visit list
         // is stored and the population set only when this holds and at least one visit remains.
-        var ipop1 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Month, TemporalBound.Low, 3, true);
+        var ipop1 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Month, TemporalBound.Low, 3, true) && initialPopulationEncounters.Any();
 
         if (ipop1 && initialPopulationEncounters.Any())
         {
@@ -115,7 +115,7 @@ public class CMS154v12Numerator1Evaluator : LogicEvaluator
         }
 
         // Calculate for stratum 2 outpatient visits
-        var stratum2 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, true) && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 64, false);
+        var stratum2 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, true) && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 65, false);
         if (ipop1 && stratum2)
         {
             result.Encounters.Add(Stratum2 + OutpatientVisits, initialPopulationEncounters);
