@@ -74,7 +74,7 @@ namespace Cqm.Measures.EP
 
             // Stratum 1 covers 3 to 11 years. Stratum 2 starts at 12, so there is no gap between
             // the two.
-            var outpatientStratum1 = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 3) && TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 11);
+            var outpatientStratum1 = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 3) && TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 12, false);
             if (patientAge && outpatientStratum1)
             {
                 result.SetStratum(Stratum1);
