@@ -64,14 +64,14 @@ public class CMS155v12Numerator1Evaluator : LogicEvaluator
         }
 
         // Calculate for stratum 1
-        var stratum1 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.Low, 3, true) && patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.High, 11, true);
+        var stratum1 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.Low, 3, true) && patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.High, 12, false);
         if (ipop1 && stratum1)
         {
             result.SetStratum(Stratum1);
         }
 
         // Calculate for stratum 2 outpatient visits
-        var stratum2 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 12, true) && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 17, false);
+        var stratum2 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.Low, 12, true) && patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.High, 17, true);
         if (ipop1 && stratum2)
         {
             result.SetStratum(Stratum2);
