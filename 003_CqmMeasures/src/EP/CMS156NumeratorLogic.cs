@@ -329,10 +329,13 @@ namespace Cqm.Measures.EP
                                                  return fills * s.DaysSupply.ToDouble();
 
                                              // When days are derived from Supply, Dosage and
-                                             // Period, the result is not multiplied by fills, so
-                                             // only one fill is counted on this path.
+                                             // Period, the result is also multiplied by fills.
                                              if (!string.IsNullOrEmpty(s.Supply) && !string.IsNullOrEmpty(s.Dosage) && s.Period != null)
-                                                 return s.Supply.ToDouble() / (s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period));
+                                             {
+                                                 double dosesPerDay = s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period);
+                                                 if (dosesPerDay != 0)
+                                                     return fills * s.Supply.ToDouble() / dosesPerDay;
+                                             }
 
                                              return 0d;
                                          }) > 90;
