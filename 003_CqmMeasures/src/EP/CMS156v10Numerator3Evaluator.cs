@@ -94,9 +94,9 @@ public class CMS156v10Numerator3Evaluator : LogicEvaluator
     public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
     {
         // The patient counts when a repeat antipsychotic or benzodiazepine order is not excused by
-        // a qualifying diagnosis, or when the general high-risk rule holds and no such repeat
-        // order exists, so a repeat that is excused never falls back to the general rule.
-        if (Numerator2(patient, period) && !NumeratorExclusion2(patient, period) || Numerator1(patient, period) && !Numerator2(patient, period))
+        // a qualifying diagnosis, or when the general high-risk rule holds, whether or not an
+        // excused repeat order exists.
+        if (Numerator2(patient, period) && !NumeratorExclusion2(patient, period) || Numerator1(patient, period))
         {
             result.SetNumerator(1u);
         }
@@ -169,9 +169,9 @@ public class CMS156v10Numerator3Evaluator : LogicEvaluator
     protected bool Numerator1(PatientRoot patient, MeasurementPeriod period)
     {
         bool flag = false;
-        // Two orders from the single-code list qualify only when their codes differ, so repeats of
-        // one drug are handled by the per-value-set loop below.
-        flag = patient.MedicationsOrdered.Any((MedicationRef mo) => mo.StartsDuring(period) && mo.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.464.1003.196.12.1272") && patient.MedicationsOrdered.Any((MedicationRef med) => mo.ActivityCode.Code != med.ActivityCode.Code && mo.StartsAfterEnd(med, TemporalUnit.Hour, TemporalBound.Low, 24) && med.During(period) && med.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.464.1003.196.12.1272")));
+        // Two orders from the single-code list qualify only when their codes match, so repeats of
+        // one drug on different days are handled here.
+        flag = patient.MedicationsOrdered.Any((MedicationRef mo) => mo.StartsDuring(period) && mo.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.464.1003.196.12.1272") && patient.MedicationsOrdered.Any((MedicationRef med) => mo.ActivityCode.Code == med.ActivityCode.Code && mo.StartsAfterEnd(med, TemporalUnit.Hour, TemporalBound.Low, 24) && med.During(period) && med.ActivityCode.ValueSets.Contains("2.16.840.1.113883.3.464.1003.196.12.1272")));
         if (!flag)
         {
             // Each value set is checked on its own, so two orders qualify only when both fall in
