@@ -190,8 +190,8 @@ namespace Cqm.Measures.EP
                     sum += s.RepeatNumber.ToDouble();
                 if (!string.IsNullOrEmpty(s.DaysSupply))
                     return sum * s.DaysSupply.ToDouble();
-                else if (!string.IsNullOrEmpty(s.Supply) && !string.IsNullOrEmpty(s.Dosage) && s.Period != null)
-                    return s.Supply.ToDouble() / (s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period));
+                else if (!string.IsNullOrEmpty(s.Supply) && !string.IsNullOrEmpty(s.Dosage) && s.Period != null && s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period) != 0)
+                    return sum * (s.Supply.ToDouble() / (s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period)));
                 else
                     return 0;
             });
@@ -256,7 +256,8 @@ namespace Cqm.Measures.EP
             && med.During(period) && med.ActivityCode.ValueSets.Contains(MedicationOrder_Antipsychotic)));
             // A schizophrenia or bipolar diagnosis overlapping the window cancels this criterion.
             r2 &= !patient.Diagnosis.Any(d => (d.ActivityCode.ValueSets.Contains(Diagnosis_Schizophrenia) 
-                || d.ActivityCode.ValueSets.Contains(Diagnosis_BipolarDisorder)) 
+                || d.ActivityCode.ValueSets.Contains(Diagnosis_BipolarDisorder)
+                || d.ActivityCode.ValueSets.Contains(Diagnosis_OtherBipolarDisorder)) 
                 && d.Overlaps(antipsychoticInterval));
 
             // Numerator 3
