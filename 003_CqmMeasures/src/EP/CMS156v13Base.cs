@@ -143,6 +143,7 @@ namespace Cqm.Measures.EP
             ,MedicationOrder_PotentiallyHarmfulGastrointestinalAntispasmodicsForOlderAdults
             ,MedicationOrder_DipyridamoleMedications
             ,MedicationOrder_GuanfacineMedications
+            ,MedicationOrder_CardiovascularAlphaAgonistsCentral
             ,MedicationOrder_NifedipineMedications
             ,MedicationOrder_PotentiallyHarmfulAntidepressantsForOlderAdults
             ,MedicationOrder_PotentiallyHarmfulBarbituratesForOlderAdults
@@ -427,8 +428,8 @@ namespace Cqm.Measures.EP
                         actualnumbers = actualnumbers + s.RepeatNumber.ToDouble();
                     if (!string.IsNullOrEmpty(s.DaysSupply))
                         return actualnumbers * s.DaysSupply.ToDouble();
-                    else if (!string.IsNullOrEmpty(s.Supply) && !string.IsNullOrEmpty(s.Dosage) && s.Period != null)
-                        return s.Supply.ToDouble() / (s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period));
+                    else if (!string.IsNullOrEmpty(s.Supply) && !string.IsNullOrEmpty(s.Dosage) && s.Period != null && s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period) != 0)
+                        return actualnumbers * (s.Supply.ToDouble() / (s.Dosage.ToDouble() * CMDQuantityToDaily(s.Period)));
                     else
                         return 0;
                 }) > 90;
@@ -475,7 +476,7 @@ namespace Cqm.Measures.EP
             mo.StartsAfterEnd(med)
             && med.During(period)
             && med.HasActivity(MedicationOrder_Antipsychotic))) && !patient.Diagnosis.Any(d =>
-            d.HasActivity(new[] { Diagnosis_Schizophrenia, Diagnosis_BipolarDisorder }) &&
+            d.HasActivity(new[] { Diagnosis_Schizophrenia, Diagnosis_BipolarDisorder, Diagnosis_OtherBipolarDisorder }) &&
             d.Overlaps(antipsychoticInterval));
 
 
