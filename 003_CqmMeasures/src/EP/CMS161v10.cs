@@ -113,8 +113,8 @@ namespace Cqm.Measures.EP
                                        EncounterPerformed_TelehealthServices))
                                {
                                    return newMddEncounterRefs.Any(ny => ny.SourceId != enc.SourceId && 
-                                                                        TemporalOps.EndsBeforeStart(enc,
-                                                                                                    ny, 
+                                                                        TemporalOps.EndsBeforeStart(ny,
+                                                                                                    enc, 
                                                                                                     TemporalUnit.Day, 
                                                                                                     TemporalBound.High, 
                                                                                                     104,
