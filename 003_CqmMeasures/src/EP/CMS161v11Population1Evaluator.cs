@@ -54,8 +54,8 @@ public class CMS161v11Population1Evaluator : LogicEvaluator
                 )
              ).ToList();
 
-        // Repeats the qualifying filter, then keeps encounters that end within 104 days before
-        // another qualifying encounter with a different SourceId; those are dropped from the list
+        // Repeats the qualifying filter, then keeps encounters that start within 104 days after
+        // another qualifying encounter with a different SourceId ends; those are dropped from the list
         // below.
         var remove = patient.EncountersPerformed.Where((enc) => (TemporalOps.During(enc, period) && enc.Diagnosis.Any((dia) => dia.ActivityCode.ValueSets.Contains(Diagnosis_MajorDepressiveDisorderActive))) &&
                 (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit)
@@ -65,7 +65,7 @@ public class CMS161v11Population1Evaluator : LogicEvaluator
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PsychVisitPsychotherapy)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_Psychoanalysis)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelehealthServices)
-                ) && newMddEncounterRefs.Any(ny => (ny.SourceId != enc.SourceId) &&  TemporalOps.EndsBeforeStart(enc, ny, TemporalUnit.Day, TemporalBound.High, 104, true)) 
+                ) && newMddEncounterRefs.Any(ny => (ny.SourceId != enc.SourceId) &&  TemporalOps.EndsBeforeStart(ny, enc, TemporalUnit.Day, TemporalBound.High, 104, true)) 
              ).ToList();
 
             // Remove the encounters that follow an earlier one within 104 days
