@@ -11,8 +11,8 @@ public class CMS161v12Evaluator : MeasureEvaluator
     {
         MeasureId = "CMS161v12";
         Subject = MeasureSubject.Patient;
-        // Continuous-variable scoring, evaluated through the single population logic added below.
-        Scoring = MeasureScoring.Cv;
+        // Proportion scoring, evaluated through the single population logic added below.
+        Scoring = MeasureScoring.Proportion;
         
         // Add population logic
         AddLogic(new CMS161v12Population1Evaluator());
