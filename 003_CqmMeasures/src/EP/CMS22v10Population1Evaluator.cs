@@ -117,7 +117,7 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
         var encWithElBP =
             EncounterWithElevatedBPReadingSBP120to129AndDBPlessthan80(patient, result).Where(qe =>
                 patient.InterventionOrdersRefusals.Any(io =>
-                    io.Negation && io.NegationReason != null &&
+                    io.Negation && io.NegationReason != null && io.NegationReason.ReasonCode != null &&
                     io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                     TemporalOps.StartsSameDay(io, qe) && (io.ActivityCode.Code ==
                                                           InterventionOrder_Followup2to3monthsfinding ||
@@ -142,7 +142,7 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
             EncounterWithFirstHypertensiveReadingSBPGreaterthanorEqualto130ORDBPGreaterthanorEqualto80(patient,
                 result).Where(qe =>
                 patient.InterventionOrdersRefusals.Any(io =>
-                    io.Negation && io.NegationReason != null &&
+                    io.Negation && io.NegationReason != null && io.NegationReason.ReasonCode != null &&
                     io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                     TemporalOps.StartsSameDay(io, qe) &&
                     (io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferraltoPrimaryCareorAlternateProvider) ||
@@ -159,23 +159,23 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
         var encWith2Hyp =
             EncounterwithSecondHypertensiveReadingSBP130to139ORDBP80to89(patient, result).Where(qe =>
             (patient.DiagnosticStudyOrders.Any(dso =>
-                 dso.Negation && dso.NegationReason != null &&
+                 dso.Negation && dso.NegationReason != null && dso.NegationReason.ReasonCode != null &&
                  dso.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(dso, qe) && (dso.ActivityCode.Code == DiagnosticStudyOrder_EKGstudy ||
                                                         dso.ActivityCode.Code ==
                                                         DiagnosticStudyOrder_EKG12ChannelPanel)) ||
              patient.LaboratoryTestOrders.Any(lto =>
-                 lto.Negation && lto.NegationReason != null &&
+                 lto.Negation && lto.NegationReason != null && lto.NegationReason.ReasonCode != null &&
                  lto.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(lto, qe) &&
                  lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension)) ||
              patient.MedicationsOrdered.Any(mo =>
-                 mo.Negation && mo.NegationReason != null &&
+                 mo.Negation && mo.NegationReason != null && mo.NegationReason.ReasonCode != null &&
                  mo.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(mo, qe) &&
                  mo.ActivityCode.ValueSets.Contains(MedicationOrder_PharmacologicTherapyforHypertension))) ||
             (patient.InterventionOrdersRefusals.Any(io =>
-                 io.Negation && io.NegationReason != null &&
+                 io.Negation && io.NegationReason != null && io.NegationReason.ReasonCode != null &&
                  io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(io, qe) && (io.ActivityCode.Code ==
                                                        InterventionOrder_Followup2to3monthsfinding ||
@@ -198,23 +198,23 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
             EncounterwithSecondHypertensiveReadingSBPGreaterthanorEqualto140ORDBPGreaterthanorEqualto90(patient,
                 result).Where(qe =>
             (patient.DiagnosticStudyOrders.Any(dso =>
-                 dso.Negation && dso.NegationReason != null &&
+                 dso.Negation && dso.NegationReason != null && dso.NegationReason.ReasonCode != null &&
                  dso.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(dso, qe) && (dso.ActivityCode.Code == DiagnosticStudyOrder_EKGstudy ||
                                                         dso.ActivityCode.Code ==
                                                         DiagnosticStudyOrder_EKG12ChannelPanel)) ||
              patient.LaboratoryTestOrders.Any(lto =>
-                 lto.Negation && lto.NegationReason != null &&
+                 lto.Negation && lto.NegationReason != null && lto.NegationReason.ReasonCode != null &&
                  lto.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(lto, qe) &&
                  lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension)) ||
              patient.MedicationsOrdered.Any(mo =>
-                 mo.Negation && mo.NegationReason != null &&
+                 mo.Negation && mo.NegationReason != null && mo.NegationReason.ReasonCode != null &&
                  mo.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(mo, qe) &&
                  mo.ActivityCode.ValueSets.Contains(MedicationOrder_PharmacologicTherapyforHypertension))) ||
             (patient.InterventionOrdersRefusals.Any(io =>
-                 io.Negation && io.NegationReason != null &&
+                 io.Negation && io.NegationReason != null && io.NegationReason.ReasonCode != null &&
                  io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) &&
                  TemporalOps.StartsSameDay(io, qe) && (io.ActivityCode.Code ==
                                                        InterventionOrder_Followup2to3monthsfinding ||
@@ -424,14 +424,16 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
             if (diastolSysBP != null && diastolSysBP.Result?.Value != null && diastolDiaBP != null &&
                 diastolDiaBP.Result?.Value != null && !diastolDiaBP.Result.IsTypeST && !diastolSysBP.Result.IsTypeST)
             {
-                // Both ranges must hold together. Systolic must be in [130,140) and diastolic in
-                // [80,90), so 135/85 qualifies but 135/75 does not.
+                // Either range is enough, as long as neither reading reaches 140 systolic or 90
+                // diastolic. So 135/85, 135/75 and 125/85 qualify but 135/95 does not.
                 if ((diastolSysBP != null && diastolSysBP.Result.Value.ToDouble() >= 130 &&
-                     diastolSysBP != null && diastolSysBP.Result.Value.ToDouble() < 140))
+                     diastolSysBP != null && diastolSysBP.Result.Value.ToDouble() < 140) ||
+                    (diastolDiaBP != null && diastolDiaBP.Result.Value.ToDouble() >= 80 &&
+                     diastolDiaBP != null && diastolDiaBP.Result.Value.ToDouble() < 90))
                 {
                     if (
-                        (diastolDiaBP != null && diastolDiaBP.Result.Value.ToDouble() >= 80 &&
-                         diastolDiaBP != null && diastolDiaBP.Result.Value.ToDouble() < 90))
+                        (diastolSysBP.Result.Value.ToDouble() < 140 &&
+                         diastolDiaBP.Result.Value.ToDouble() < 90))
                     {
                         {
                             // The reading range alone is not enough. The visit must also have a
@@ -569,14 +571,14 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
                 pep.ActivityCode.Code == PhysicalExamPerformed_DiastolicBP &&
                 pep.Result != null).OrderBy(o => o.EffectiveTime.Low).LastOrDefault();
 
-            // A normal reading is systolic 1 to 120 and diastolic 1 to 80, both inclusive. For
-            // example, 120/80 counts, 121/80 does not, and 0/70 does not.
+            // A normal reading is systolic at least 1 and below 120, and diastolic at least 1 and
+            // below 80. For example, 119/79 counts, 120/79 does not, and 0/70 does not.
             if (diastolSysBP?.Result.Value != null && diastolSysBP != null &&
                 diastolSysBP.Result.Value.ToDouble() >= 1 && diastolSysBP != null &&
-                diastolSysBP.Result.Value.ToDouble() <= 120 && diastolDiaBP?.Result.Value != null)
+                diastolSysBP.Result.Value.ToDouble() < 120 && diastolDiaBP?.Result.Value != null)
             {
                 if ((diastolDiaBP != null && diastolDiaBP.Result.Value.ToDouble() >= 1 &&
-                     diastolDiaBP != null && diastolDiaBP.Result.Value.ToDouble() <= 80))
+                     diastolDiaBP != null && diastolDiaBP.Result.Value.ToDouble() < 80))
                 {
                     {
                         return true;
@@ -682,13 +684,13 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
                 patient.InterventionOrders.Any(io =>
                     TemporalOps.StartsSameDay(io, qe) &&
                     io.ActivityCode.ValueSets.Contains(InterventionOrder_FollowUpWithin4Weeks)) &&
-                (patient.DiagnosticStudyOrders.Any(dso =>
+                ((patient.DiagnosticStudyOrders.Any(dso =>
                      TemporalOps.StartsSameDay(dso, qe) && (dso.ActivityCode.Code == DiagnosticStudyOrder_EKGstudy ||
                                                             dso.ActivityCode.Code ==
                                                             DiagnosticStudyOrder_EKG12ChannelPanel)) ||
                  patient.LaboratoryTestOrders.Any(lto =>
                      TemporalOps.StartsSameDay(lto, qe) &&
-                     lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension)) &&
+                     lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension))) &&
                  patient.MedicationsOrdered.Any(lto =>
                      TemporalOps.StartsSameDay(lto, qe) &&
                      lto.ActivityCode.ValueSets.Contains(MedicationOrder_PharmacologicTherapyforHypertension))) &&
