@@ -118,7 +118,7 @@ namespace Cqm.Measures.EP
             // patient-declined reason counts here, unlike the exam refusal above, which also
             // accepts a medical reason.
             var denExpWithOutFollowupWithin4WeeksOrder = EncounterWithElevatedBPReadingSBP120to129AndDBPlessthan80(patient, result).Where(qe => patient.InterventionOrdersRefusals.Any(io => io.Negation &&
-            io.NegationReason != null &&
+            io.NegationReason != null && io.NegationReason.ReasonCode != null &&
             io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(io, qe)
                 && (io.ActivityCode.Code == InterventionOrder_Followup2to3monthsfinding
                     || io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferraltoPrimaryCareorAlternateProvider)
@@ -134,7 +134,7 @@ namespace Cqm.Measures.EP
             // becomes an exception when the patient declined a referral, a 4-week follow-up or a
             // lifestyle order that day.
             var denExpWithOutLifestyleRecommendationOrder = EncounterWithFirstHypertensiveReadingSBPGreaterthanorEqualto130ORDBPGreaterthanorEqualto80(patient, result).Where(qe => patient.InterventionOrdersRefusals.Any(io => io.Negation &&
-            io.NegationReason != null &&
+            io.NegationReason != null && io.NegationReason.ReasonCode != null &&
             io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(io, qe)
                 && (io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferraltoPrimaryCareorAlternateProvider)
                     || io.ActivityCode.ValueSets.Contains(InterventionOrder_FollowUpWithin4Weeks)
@@ -149,20 +149,20 @@ namespace Cqm.Measures.EP
             // one of these that day: a hypertension lab test, a hypertension medication, an EKG,
             // or a follow-up, referral or lifestyle order.
             var denExpWithOutFollow1to4Weeks = EncounterwithSecondHypertensiveReadingSBP130to139ORDBP80to89(patient, result).Where(qe => (patient.LaboratoryTestOrders.Any(lto => lto.Negation &&
-            lto.NegationReason != null &&
+            lto.NegationReason != null && lto.NegationReason.ReasonCode != null &&
             lto.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(lto, qe)
                 && lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension))
                 || patient.MedicationsOrdered.Any(mo => mo.Negation &&
-                mo.NegationReason != null &&
+                mo.NegationReason != null && mo.NegationReason.ReasonCode != null &&
                 mo.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(mo, qe)
                 && mo.ActivityCode.ValueSets.Contains(MedicationOrder_PharmacologicTherapyforHypertension))
                 || patient.DiagnosticStudyOrders.Any(dso => dso.Negation &&
-                dso.NegationReason != null &&
+                dso.NegationReason != null && dso.NegationReason.ReasonCode != null &&
                 dso.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(dso, qe)
                 && (dso.ActivityCode.Code == DiagnosticStudyOrder_EKGstudy ||
                 dso.ActivityCode.Code == DiagnosticStudyOrder_EKG12ChannelPanel))
                 || patient.InterventionOrdersRefusals.Any(io => io.Negation &&
-                io.NegationReason != null &&
+                io.NegationReason != null && io.NegationReason.ReasonCode != null &&
                 io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(io, qe)
                     && (io.ActivityCode.Code == InterventionOrder_Followup2to3monthsfinding
                         || io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferraltoPrimaryCareorAlternateProvider)
@@ -178,20 +178,20 @@ namespace Cqm.Measures.EP
             // 130-139 branch.
             var denExpWithOutFollow1Week = EncounterwithSecondHypertensiveReadingSBPGreaterthanorEqualto140ORDBPGreaterthanorEqualto90(patient, result).Where(qe => 
             (patient.LaboratoryTestOrders.Any(lto => lto.Negation &&
-            lto.NegationReason != null &&
+            lto.NegationReason != null && lto.NegationReason.ReasonCode != null &&
             lto.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(lto, qe)
                 && lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension))
                 || patient.MedicationsOrdered.Any(mo => mo.Negation &&
-                mo.NegationReason != null &&
+                mo.NegationReason != null && mo.NegationReason.ReasonCode != null &&
                 mo.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(mo, qe)
                 && mo.ActivityCode.ValueSets.Contains(MedicationOrder_PharmacologicTherapyforHypertension))
                 || patient.DiagnosticStudyOrders.Any(dso => dso.Negation &&
-                dso.NegationReason != null &&
+                dso.NegationReason != null && dso.NegationReason.ReasonCode != null &&
                 dso.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(dso, qe)
                 && (dso.ActivityCode.Code == DiagnosticStudyOrder_EKGstudy ||
                 dso.ActivityCode.Code == DiagnosticStudyOrder_EKG12ChannelPanel))
                 || patient.InterventionOrdersRefusals.Any(io => io.Negation &&
-                io.NegationReason != null &&
+                io.NegationReason != null && io.NegationReason.ReasonCode != null &&
                 io.NegationReason.ReasonCode.ValueSets.Contains(Reason_PatientDeclined) && TemporalOps.StartsSameDay(io, qe)
                     && (io.ActivityCode.Code == InterventionOrder_Followup2to3monthsfinding
                         || io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferraltoPrimaryCareorAlternateProvider)
@@ -237,8 +237,8 @@ namespace Cqm.Measures.EP
             //A SBP greater than or equal to 140 or DBp greater than or equal to 90 and EKG or LTO,MO,for hypertension then follow up within 4 weeks, or referral
             var numEncounterWithSecondBPReadingGTE140Hypertensive = NUM0050(patient, period, result);
 
-            // The five numerator rules overlap. For example, 120/78 is both normal (systolic at
-            // most 120, diastolic at most 80) and elevated (120-129, under 80). Union keeps such a
+            // The five numerator rules overlap. For example, 145/85 can meet both the 130-139 or
+            // 80-89 rule and the 140/90 rule. Union keeps such a
             // visit once, so the numerator never exceeds the remaining visits.
             var numerator = numEncounterWithOrderForIntervention.Union(numEncounterLifestyleModificationFollowUpHighBP)
                 .Union(numEncounterFollowUpWithIn4Weeks)
@@ -460,13 +460,13 @@ namespace Cqm.Measures.EP
                 var diastolic = patient.PhysicalExamsPerformed.Where(pep => TemporalOps.During(pep, qe) && pep.ActivityCode.Code == PhysicalExamPerformed_DiastolicBP && pep.Result != null)
                     .OrderBy(o => o.EffectiveTime.Low).LastOrDefault();
 
-                // The lower bound of 1 keeps zero or missing values out of the normal group. Both
-                // bounds are inclusive, so 120/80 counts as normal.
-                if (systolic?.Result.Value != null && systolic != null && systolic.Result.Value.ToDouble() >= 1 && systolic != null && systolic.Result.Value.ToDouble() <= 120)
+                // The lower bound of 1 keeps zero or missing values out of the normal group. The
+                // upper bounds are exclusive, so 120/80 does not count as normal.
+                if (systolic?.Result.Value != null && systolic != null && systolic.Result.Value.ToDouble() >= 1 && systolic != null && systolic.Result.Value.ToDouble() < 120)
                 {
                     // The diastolic is checked only after the systolic is in range. Both must be
                     // normal for the visit to count.
-                    if (diastolic?.Result.Value != null && (diastolic != null && diastolic.Result.Value.ToDouble() >= 1 && diastolic != null && diastolic.Result.Value.ToDouble() <= 80))
+                    if (diastolic?.Result.Value != null && (diastolic != null && diastolic.Result.Value.ToDouble() >= 1 && diastolic != null && diastolic.Result.Value.ToDouble() < 80))
                     {
                         return true;
                     }
@@ -567,11 +567,11 @@ namespace Cqm.Measures.EP
             // rules. A referral with the elevated-pressure reason qualifies on its own.
             var numWithOrderForIntervention = encountersWithFirstIndication.Where(qe => patient.InterventionOrders.Any(io => TemporalOps.StartsSameDay(io, qe)
                         && io.ActivityCode.ValueSets.Contains(InterventionOrder_FollowUpWithin4Weeks))
-                        && (patient.DiagnosticStudyOrders.Any(dso => TemporalOps.StartsSameDay(dso, qe)
+                        && ((patient.DiagnosticStudyOrders.Any(dso => TemporalOps.StartsSameDay(dso, qe)
                             && (dso.ActivityCode.Code == DiagnosticStudyOrder_EKGstudy
                                 || dso.ActivityCode.Code == DiagnosticStudyOrder_EKG12ChannelPanel))
                             || patient.LaboratoryTestOrders.Any(lto => TemporalOps.StartsSameDay(lto, qe)
-                                && lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension))
+                                && lto.ActivityCode.ValueSets.Contains(LaboratoryTestOrder_LaboratoryTestsHypertension)))
                             && patient.MedicationsOrdered.Any(lto => TemporalOps.StartsSameDay(lto, qe)
                                 && lto.ActivityCode.ValueSets.Contains(MedicationOrder_PharmacologicTherapyforHypertension)))
                         && patient.InterventionOrders.Any(io => TemporalOps.StartsSameDay(io, qe)
