@@ -240,13 +240,11 @@ namespace Cqm.Measures.EP
                 get => GetEncounterWithOrderForHypertensionFollowUpDeclinedByPatient();
             }
 
-            private List<EncounterRef> _encounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89;
             public List<EncounterRef> EncounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89
             {
-                get => _encounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89 ??= this switch
-                {
-                    { } q => GetEncounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89()
-                };
+                get => GetOrBuild(
+                new QueryBuilder(GetEncounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89),
+                nameof(EncounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89));
             }
 
             public IEnumerable<EncounterRef> EncounterWithSecondHypertensiveReadingSbp130To139OrDbp80To89AndInterventions
@@ -414,8 +412,11 @@ namespace Cqm.Measures.EP
             private IEnumerable<EncounterRef> GetEncounterWithFirstHypertensiveReadingSbpGreaterThanOrEqualTo130OrDbpGreaterThanOrEqualTo80AndInterventions()
             {
                 return EncounterWithFirstHypertensiveReadingSbpGreaterThanOrEqualTo130OrDbpGreaterThanOrEqualTo80
-                    .Where(enc => FirstHypertensiveReadingInterventionsOrReferralsToAlternateProfessional
-                        .Any(io => io.StartsDuringDayOf(enc)));
+                    .Where(enc => (FirstHypertensiveReadingInterventionsOrReferralsToAlternateProfessional
+                        .Any(io => io.StartsDuringDayOf(enc)) &&
+                        NonPharmacologicalInterventions.Any(npi => npi.StartsDuringDayOf(enc))) ||
+                        ReferralToAlternateOrPrimaryHealthcareProfessionalForHypertensiveReading
+                            .Any(r => r.StartsDuringDayOf(enc)));
             }
 
             private List<EncounterRef> GetEncounterWithMedicalReasonForNotObtainingOrPatientDeclinedBloodPressureMeasurement()
@@ -495,7 +496,7 @@ namespace Cqm.Measures.EP
                         let sysBP = LastSystolicBP(enc)
                         let diasBP = LastDiastolicBP(enc)
                         where (sysBP.Between(130, 139, true, true) || diasBP.Between(80, 89, true, true))
-                              && sysBP < 140 && diasBP < 90
+                              && sysBP > 0 && diasBP > 0 && sysBP < 140 && diasBP < 90
                               && EncounterWithHypertensiveReadingWithinYearPrior.Contains(enc)
                         select enc
                     );
@@ -506,7 +507,9 @@ namespace Cqm.Measures.EP
             {
                 return EncounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89
                     .Where(enc => SecondHypertensiveReadingSbp130To139OrDbp80To89Interventions
-                        .Any(intervention => intervention.StartsDuringDayOf(enc)))
+                        .Any(intervention => intervention.StartsDuringDayOf(enc)) &&
+                        LaboratoryTestOrEcgForHypertension.Any(lto => lto.StartsDuringDayOf(enc)) &&
+                        NonPharmacologicalInterventions.Any(npi => npi.StartsDuringDayOf(enc)))
                     .Union(EncounterwithSecondHypertensiveReadingSBP130to139OrDBP80to89
                         .Where(enc => ReferralToAlternateOrPrimaryHealthcareProfessionalForHypertensiveReading
                             .Any(io => io.StartsDuringDayOf(enc))));
@@ -516,7 +519,12 @@ namespace Cqm.Measures.EP
             {
                 return EncounterwithSecondHypertensiveReadingSBPGreaterthanorEqualto140ORDBPGreaterthanorEqualto90
                     .Where(enc => SecondHypertensiveReadingSbpGreaterThanOrEqualTo140OrDbpGreaterThanOrEqualTo90Interventions
-                        .Any(io => io.StartsDuringDayOf(enc)))
+                        .Any(io => io.StartsDuringDayOf(enc)) &&
+                        LaboratoryTestOrEcgForHypertension.Any(lto => lto.StartsDuringDayOf(enc)) &&
+                        NonPharmacologicalInterventions.Any(npi => npi.StartsDuringDayOf(enc)) &&
+                        _patient.MedicationsOrdered.Any(mo => !mo.Negation &&
+                            mo.HasActivity(MedicationOrder_PharmacologicTherapyforHypertension) &&
+                            mo.StartsDuringDayOf(enc)))
                     .Union(EncounterwithSecondHypertensiveReadingSBPGreaterthanorEqualto140ORDBPGreaterthanorEqualto90
                         .Where(enc => ReferralToAlternateOrPrimaryHealthcareProfessionalForHypertensiveReading
                             .Any(r => r.StartsDuringDayOf(enc))));
@@ -594,32 +602,32 @@ namespace Cqm.Measures.EP
             }
 
             /// <summary>
-            /// Despite the name, this returns the earliest diastolic reading on the day of the
-            /// encounter, because the readings are sorted ascending and FirstOrDefault takes the
-            /// head. It returns 0 when that day has no reading, and every range check treats 0 as
-            /// "no reading". For example, readings of 85 at 09:00 and 78 at 09:30 yield 85.
+            /// This returns the latest diastolic reading on the day of the encounter, because the
+            /// readings are sorted ascending and LastOrDefault takes the tail. It returns 0 when
+            /// that day has no reading, and every range check treats 0 as "no reading". For
+            /// example, readings of 85 at 09:00 and 78 at 09:30 yield 78.
             /// </summary>
             private double LastDiastolicBP(EncounterRef enc)
             {
                 var diasBP = DiastolicBpReadings
                         .Where(pep => pep.DuringDayOf(enc))
                         .OrderBy(pep => pep.EffectiveTime.Low)
-                        .FirstOrDefault();
+                        .LastOrDefault();
                 return diasBP?.Result?.Value.ToDouble() ?? 0;
             }
 
             /// <summary>
-            /// Despite the name, this returns the earliest systolic reading on the day of the
-            /// encounter, because of the ascending sort and FirstOrDefault. It returns 0 when there
-            /// is no reading. For example, 142 at 09:00 and 128 at 09:30 yield 142, so the
-            /// encounter falls in a hypertensive group, not the elevated one.
+            /// This returns the latest systolic reading on the day of the encounter, because of
+            /// the ascending sort and LastOrDefault. It returns 0 when there is no reading. For
+            /// example, 142 at 09:00 and 128 at 09:30 yield 128, so the encounter is grouped by
+            /// the later reading.
             /// </summary>
             private double LastSystolicBP(EncounterRef enc)
             {
                 var sysBP = SystolicBpReadings
                         .Where(pep => pep.DuringDayOf(enc))
                         .OrderBy(pep => pep.EffectiveTime.Low)
-                        .FirstOrDefault();
+                        .LastOrDefault();
                 return sysBP?.Result?.Value.ToDouble() ?? 0;
             }
 
@@ -727,13 +735,13 @@ namespace Cqm.Measures.EP
                 LaboratoryTestOrEcgForHypertension
                     .AddRange(
                         _patient.DiagnosticStudyOrders
-                            .Where(dso => dso.HasActivityCode(DiagnosticStudyOrder_EKG12ChannelPanelCode,
+                            .Where(dso => !dso.Negation && dso.HasActivityCode(DiagnosticStudyOrder_EKG12ChannelPanelCode,
                                 DiagnosticStudyOrder_EKGstudyCode))
                     );
                 LaboratoryTestOrEcgForHypertension
                     .AddRange(
                         _patient.LaboratoryTestOrders
-                            .Where(lto => lto.HasActivity(LaboratoryTestOrder_LaboratoryTestsHypertension))
+                            .Where(lto => !lto.Negation && lto.HasActivity(LaboratoryTestOrder_LaboratoryTestsHypertension))
                     );
                 return LaboratoryTestOrEcgForHypertension;
             }
@@ -779,7 +787,8 @@ namespace Cqm.Measures.EP
                 ReferralToAlternateOrPrimaryHealthcareProfessionalForHypertensiveReading
                     .AddRange(
                         _patient.InterventionOrders
-                            .Where(io => io.HasReason(Reason_FindingofElevatedBloodPressureOrHypertension))
+                            .Where(io => io.HasActivity(InterventionOrder_ReferraltoPrimaryCareOrAlternateProvider) &&
+                                         io.HasReason(Reason_FindingofElevatedBloodPressureOrHypertension))
                     );
                 return ReferralToAlternateOrPrimaryHealthcareProfessionalForHypertensiveReading;
             }
