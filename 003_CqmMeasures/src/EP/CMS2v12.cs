@@ -286,7 +286,7 @@ public class CMS2v12Population1Evaluator : LogicEvaluator
     if (mostRecentAdolescent != null && mostRecentAdolescent.Result.Code.Code == Result_PositiveDepressionScreening_Code &&
        patientElement2)
     {
-      return patient.InterventionPerformed.Any(ip =>
+      if (patient.InterventionPerformed.Any(ip =>
           ip.StartsSameDay(mostRecentAdolescent) &&
           ip.ActivityCode.ValueSets.Contains(
             InterventionPerformed_FollowUpAdolescentDepression)) ||
@@ -297,7 +297,10 @@ public class CMS2v12Population1Evaluator : LogicEvaluator
         patient.MedicationsOrdered.Any(mo =>
         mo.StartsSameDay(mostRecentAdolescent) &&
         mo.ActivityCode.ValueSets.Contains(
-          MedicationOrder_AdolescentDepressionMedications));
+          MedicationOrder_AdolescentDepressionMedications)))
+      {
+        return true;
+      }
     }
 
     
