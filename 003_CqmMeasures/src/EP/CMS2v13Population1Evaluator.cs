@@ -87,7 +87,7 @@ public class CMS2v13Population1Evaluator : LogicEvaluator
         // ValueSets reads after it.
         var patientDeclinedOrNotLeftAdolescentDepression = patient.AssessmentPerformed.Any(rka => rka.ActivityCode.Code == AssessmentPerformed_AdolescentDepressionScreening
                                                            && rka.NegationReason?.ReasonCode != null
-                                                           && (rka.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalrReason) || rka.NegationReason.ReasonCode.ValueSets.Contains(DepressionScreeningDeclinedSituation_Code))
+                                                           && (rka.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalrReason) || rka.NegationReason.ReasonCode.Code == DepressionScreeningDeclinedSituation_Code)
                                                            && epList.Any(ep => rka.StartsDuring(ep)));
         // A resulted screening that starts up to 14 days before a qualifying encounter cancels the
         // declined entry for the same screening type.
@@ -97,7 +97,7 @@ public class CMS2v13Population1Evaluator : LogicEvaluator
         
         var patientDeclinedOrNotLeftAdultDepression = patient.AssessmentPerformed.Any(rka => rka.ActivityCode.Code == AssessmentPerformed_AdultDepressionScreening
                                                            && rka.NegationReason?.ReasonCode != null
-                                                           && (rka.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalrReason) || rka.NegationReason.ReasonCode.ValueSets.Contains(DepressionScreeningDeclinedSituation_Code))
+                                                           && (rka.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalrReason) || rka.NegationReason.ReasonCode.Code == DepressionScreeningDeclinedSituation_Code)
                                                            && epList.Any(ep => rka.StartsDuring(ep)));
         var hasAdultDepressionResult =  patient.AssessmentPerformed.Any(rka=>epList.Any(ep => rka.StartsBeforeStart(ep,TemporalUnit.Day,TemporalBound.High,14,true))
                                               && rka.ActivityCode.Code == AssessmentPerformed_AdultDepressionScreening
@@ -145,8 +145,8 @@ public class CMS2v13Population1Evaluator : LogicEvaluator
     
     /// <summary>
     /// Patients aged 17 at the start and under 18 at the end of the period. Either screening type
-    /// can qualify. The adolescent result is checked first, so a positive adolescent screening
-    /// returns its follow-up outcome and the adult screening is never examined.
+    /// can qualify. The adolescent result is checked first; a positive adolescent screening
+    /// without follow-up falls through to the adult screening.
     /// </summary>
     private bool NUM002(PatientRoot patient, MeasurementPeriod period, LogicResult result){
         var qualifyingEcounter = result.Encounters[QualifyingEncounterforDepressionScreening];
@@ -181,12 +181,15 @@ public class CMS2v13Population1Evaluator : LogicEvaluator
 
         if (mostRecentAdolescent != null && mostRecentAdolescent.Result.Code.Code == Result_PositiveDepressionScreening_Code & consider2)
         {
-            return patient.InterventionPerformed.Any(ip => ip.StartsSameDay(mostRecentAdolescent) && ip.ActivityCode.ValueSets.Contains(InterventionPerformed_FollowUpAdolescentDepression))
+            if (patient.InterventionPerformed.Any(ip => ip.StartsSameDay(mostRecentAdolescent) && ip.ActivityCode.ValueSets.Contains(InterventionPerformed_FollowUpAdolescentDepression))
                    || patient.InterventionOrders.Any(io => io.StartsSameDay(mostRecentAdolescent) && io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferralForAdolescentDepression))
-                   || patient.MedicationsOrdered.Any(mo => mo.StartsSameDay(mostRecentAdolescent) && mo.ActivityCode.ValueSets.Contains(MedicationOrder_AdolescentDepressionMedications));
+                   || patient.MedicationsOrdered.Any(mo => mo.StartsSameDay(mostRecentAdolescent) && mo.ActivityCode.ValueSets.Contains(MedicationOrder_AdolescentDepressionMedications)))
+            {
+                return true;
+            }
         }
         // Only reached when there is no adolescent screening, or its result is neither negative
-        // nor positive, or the patient is outside the age band.
+        // nor positive, or a positive one has no follow-up, or the patient is outside the age band.
         if (mostRecentAdult != null && mostRecentAdult.Result.Code.Code == Result_NegativeDepressionScreening_Code & consider2)
         {
             return true;
