@@ -320,7 +320,7 @@ namespace Cqm.Measures.EP
             // and flags together.
             bool patientAgedBetween40And75Years = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 40, true) && TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 75, true);
 
-            bool cardiovascularRiskAssessment = patient.AssessmentPerformed.Any(d => TemporalOps.During(d, period) && (d.ActivityCode.Code == AssessmentPerformed_Cardiovasculardisease10Yrisk | (d.ActivityCode.Code == AssessmentPerformed_Cardiovasculardisease10YriskACCAHAPooledCohortbyGoff2013 && d.Result != null && d.Result.Value.ToDouble() >= 20.0)));
+            bool cardiovascularRiskAssessment = patient.AssessmentPerformed.Any(d => TemporalOps.During(d, period) && (d.ActivityCode.Code == AssessmentPerformed_Cardiovasculardisease10Yrisk | d.ActivityCode.Code == AssessmentPerformed_Cardiovasculardisease10YriskACCAHAPooledCohortbyGoff2013) && d.Result != null && d.Result.Value.ToDouble() >= 20.0);
             // Diabetes must overlap the period. A diagnosis that ended before the period starts
             // does not count.
             bool diagnosisdiabetes = patient.Diagnosis.Any(d => TemporalOps.Overlaps(d, period) && d.ActivityCode.ValueSets.Contains(Diagnosis_Diabetes));
