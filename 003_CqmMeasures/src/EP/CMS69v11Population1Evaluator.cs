@@ -132,9 +132,9 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
         return;
       }
 
-      // Unlike the performed check above, orders and the medication check below do not require an
-      // overweight BMI result. An overweight diagnosis alone ties them to the numerator.
-      if (patient.InterventionOrders.Any(io =>
+      // Like the performed check above, orders and the medication check below require an
+      // overweight BMI result.
+      if (overweightDocumented && patient.InterventionOrders.Any(io =>
             TemporalOps.StartsDuring((EventRef)io, (EventRef)period) &&
             (((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_AboveNormalFollowup) ||
              ((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_ReferralsWeightAssessment)) &&
@@ -149,7 +149,7 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
 
       // Only non-negated orders count, yet a negation reason coded as overweight still links the
       // order to the diagnosis.
-      if (patient.MedicationsOrdered.Any(mo =>
+      if (overweightDocumented && patient.MedicationsOrdered.Any(mo =>
             TemporalOps.StartsDuring((EventRef)mo, (EventRef)period) &&
             !((ResultActivityRef)mo).Negation &&
             ((ActivityRef)mo).ActivityCode.ValueSets.Contains(MedicationOrder_AboveNormalMedications) &&
