@@ -207,7 +207,7 @@ namespace Cqm.Measures.EP
                 {
                     // This matches on the negation reason alone. It counts only when the exam
                     // starts on the same day as a qualifying encounter.
-                    return _patient.PhysicalExamsPerformed.Where(pep => pep.HasActivityCode(PhysicalExamPerformed_BodyMassIndexRatio_Code) && pep.HasNegationReason(PatientDeclined) && QualifyingEncounterDuringDayOfMeasurementPeriod.Any(enc => pep.StartsSameDay(enc)))
+                    return _patient.PhysicalExamsPerformed.Where(pep => pep.HasActivityCode(PhysicalExamPerformed_BodyMassIndexRatio_Code) && (pep.HasNegationReason(MedicalReason) || pep.HasNegationReason(PatientDeclined)) && QualifyingEncounterDuringDayOfMeasurementPeriod.Any(enc => pep.StartsSameDay(enc)))
                         .Any();
                 }
             }
