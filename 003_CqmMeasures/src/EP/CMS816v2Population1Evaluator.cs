@@ -32,7 +32,7 @@ namespace Cqm.Measures.EP
             var encountersWithHospitalizationPeriods = patient.EncountersPerformed
                 .Where(enc => TemporalOps.EndsDuring(enc, period) &&
                               enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient) &&
-                              TemporalOps.StartsBeforeEnd(patient.Birth, patient.HospitalizationWithObservation(enc), TemporalUnit.Year, TemporalBound.Low, 18))
+                              TemporalOps.StartsBeforeStart(patient.Birth, patient.HospitalizationWithObservation(enc), TemporalUnit.Year, TemporalBound.Low, 18))
                 .Select(encPerfInp => (encPerfInp, patient.HospitalizationWithObservation(encPerfInp)))
                 .Where(enc => patient.MedicationsAdministered
                     .Any(pa => pa.ActivityCode.ValueSets.Contains(MedicationAdministered_HypoglycemicSevereHypoglycemia) &&
