@@ -148,6 +148,6 @@ public class Ep2MeasureTests
         var aggregate = await Aggregate("CMS871v2",
             Diabetic("severe", "350", admitted.AddDays(2).AddHours(4)), Diabetic("normal", "120", admitted.AddDays(2)), Diabetic("excluded", "1200", admitted.AddHours(1)));
         Assert.Equal((3u, 3u, 1u, 1u), (aggregate.PatientPopulation.Count, aggregate.Denominator.Count, aggregate.DenominatorExclusion.Count, aggregate.Numerator.Count));
-        Assert.Equal((8f, 1f), (aggregate.MeasureDenomObservationResult, aggregate.MeasureNumerObservationResult));
+        Assert.Equal((6f, 1f), (aggregate.MeasureDenomObservationResult, aggregate.MeasureNumerObservationResult));
     }
 }

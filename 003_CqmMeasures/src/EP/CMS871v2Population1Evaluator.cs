@@ -88,9 +88,8 @@ namespace Cqm.Measures.EP
                 // Stays are matched by SourceId, and removing excluded ones keeps them out of the
                 // day counts that the Numerator computes from this same list.
                 result.Encounters[EncounterWithHospitalizationPeriod].RemoveAll(enc => denex.Any(d => d.SourceId == enc.SourceId));
-                // When any stay is excluded, no denominator observation is recorded for this
-                // patient.
-                return;
+                // Excluded stays are dropped before the denominator observations below are
+                // recorded.
             }
 
             /* define "Patient Days in Hospital With HyperGlycemic Events":
@@ -103,7 +102,7 @@ namespace Cqm.Measures.EP
             {
                 // Each stay's day count is capped at 9 before it is stored as the denominator
                 // observation.
-                var medianEncounter = daysWithHyperglycemicEvents.Select(s => s.Item3.Count() > 9 ? 9 : s.Item3.Count());
+                var medianEncounter = daysWithHyperglycemicEvents.Select(s => s.Item3.Count(d => d.Item1 > 1) > 9 ? 9 : s.Item3.Count(d => d.Item1 > 1));
                 result.SetMeasureDenomObservationResult(medianEncounter.ToList().Select(f => (float) f).ToList());
             }
         }
