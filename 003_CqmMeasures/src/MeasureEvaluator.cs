@@ -760,7 +760,7 @@ namespace Cqm.Measures
 			else if (op == MeasureObservationOp.Count)
 			{
 				measureObs.AddRange(unit);
-				measureObsResult = 1f;
+				measureObsResult = measureObs.Count;
 			}
 
 			// Writes the recomputed value back to the field it was read from. The default case
