@@ -23,9 +23,9 @@ namespace Cqm.Measures.Utils
             {
                 // Gestational age in weeks is 280 days minus the distance between estimated due
                 // date and delivery, divided by 7. For a due date 14 days from delivery, (280 -
-                // 14) / 7 = 38. The distance is absolute, so an early and a late delivery by the
-                // same number of days give the same result.
-                return (280 - Math.Abs((lastEstimatedDeliveryDate.Value - lastDelivery.Value).TotalDays)) / 7;
+                // 14) / 7 = 38. The distance is signed, so a delivery after the due date gives
+                // more than 40 weeks.
+                return (280 - (lastEstimatedDeliveryDate.Value - lastDelivery.Value).TotalDays) / 7;
             }
             // 0 is returned when either date is missing. Callers cannot tell that case apart from
             // a computed age of zero.
@@ -39,7 +39,7 @@ namespace Cqm.Measures.Utils
             {
                 // The result date of the assessment that started latest is returned, not its start
                 // time. Ordering is by EffectiveTime.Low.
-                return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.ResultDateTime.Value;
+                return result.OrderBy(o => o.EffectiveTime.Low).Last().Result?.ResultDateTime;
 
             }
             return null;
@@ -57,10 +57,14 @@ namespace Cqm.Measures.Utils
         }
         public static DateTime? LastEstimatedDeliveryDate(this PatientRoot patient, EncounterRef encounter)
         {
-            // Only estimates starting no more than 294 days before the last delivery count. The
-            // call reads LastTimeOfDelivery(...).Value, so this requires a recorded delivery in
-            // the hospitalization.
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_DeliveryDateEstimatedCode && ap.Result?.ResultDateTime != null  && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(encounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            // Only estimates starting no more than 294 days before the last delivery count. With
+            // no recorded delivery in the hospitalization, null is returned.
+            var lastDelivery = patient.LastTimeOfDelivery(encounter);
+            if (!lastDelivery.HasValue)
+            {
+                return null;
+            }
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_DeliveryDateEstimatedCode && ap.Result?.ResultDateTime != null  && ap.StartsBeforeStart(new DateRangeRef(lastDelivery.Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.ResultDateTime.Value;
@@ -87,9 +91,9 @@ namespace Cqm.Measures.Utils
         }
         public static Double? LastGravida(this PatientRoot patient, EncounterRef enounter)
         {
-            // The same 294-day window as the estimated delivery date applies here. A delivery time
-            // must exist, because .Value is read inside the filter.
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfPregnancies && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            // The same 294-day window as the estimated delivery date applies here. With no
+            // recorded delivery time nothing matches and null is returned.
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfPregnancies && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 // With several matches, the count from the latest-starting assessment is used.
@@ -99,7 +103,7 @@ namespace Cqm.Measures.Utils
         }
         public static Double? LastHistoryPretermBirth(this PatientRoot patient, EncounterRef enounter)
         {
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsPreterm && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsPreterm && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.Value.ToDouble();
@@ -108,7 +112,7 @@ namespace Cqm.Measures.Utils
         }
         public static Double? LastHistoryTermBirth(this PatientRoot patient, EncounterRef enounter)
         {
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsTerm && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsTerm && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.Value.ToDouble();
@@ -117,7 +121,7 @@ namespace Cqm.Measures.Utils
         }
         public static Double? LastParity(this PatientRoot patient, EncounterRef enounter)
         {
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfParity && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfParity && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.Value.ToDouble();
@@ -127,7 +131,12 @@ namespace Cqm.Measures.Utils
 
         public static AssessmentPerformedRef LastAbnormalPresentation(this PatientRoot patient, EncounterRef encounter)
         {
-            var interval = new DateRangeRef(patient.LastTimeOfDelivery(encounter).Value);
+            var lastDelivery = patient.LastTimeOfDelivery(encounter);
+            if (!lastDelivery.HasValue)
+            {
+                return null;
+            }
+            var interval = new DateRangeRef(lastDelivery.Value);
             // An assessment counts if it starts before the delivery time or at the same time as
             // it. Both bounds are the delivery instant.
             var assessments = patient.AssessmentPerformed.Where(ap => ap.HasActivity(AssessmentPerformed_AbnormalPresentation) && (ap.StartsBeforeStart(interval, TemporalUnit.Minute, TemporalBound.Low, 0, false) || ap.StartsConcurrent(interval))).ToList();
