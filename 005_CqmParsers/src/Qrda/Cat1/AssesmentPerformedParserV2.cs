@@ -40,8 +40,8 @@ namespace Cqm.Parsers.Qrda.Cat1
             var timeElement = surveyElement.Element(Hl7V3Namespace + "effectiveTime");
             var authorElement = surveyElement.Element(Hl7V3Namespace + "author");
             var codeElement = surveyElement.Element(Hl7V3Namespace + "code");
-            var observationElement = surveyElement.Elements(Hl7V3Namespace + "entryRelationship").FirstOrDefault()?.Element(Hl7V3Namespace + "observation");
-            // A value nested in the first entryRelationship's observation wins over a value placed
+            var observationElement = surveyElement.Elements(Hl7V3Namespace + "entryRelationship").FirstOrDefault(x => x.Attribute("typeCode")?.Value != "RSON")?.Element(Hl7V3Namespace + "observation");
+            // A value nested in the first non-reason entryRelationship's observation wins over a value placed
             // directly on the assessment.
             var valueElement = observationElement != null ? observationElement.Element(Hl7V3Namespace + "value") : surveyElement.Element(Hl7V3Namespace + "value");
 
@@ -76,9 +76,9 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 // Throws when this entryRelationship has no observation child.
                 var negValueElement = negationElement.Element(Hl7V3Namespace + "observation").Element(Hl7V3Namespace + "code");
-                var negCodeSet = negationElement.Element(Hl7V3Namespace + "value");
+                var negCodeSet = negationElement.Element(Hl7V3Namespace + "observation").Element(Hl7V3Namespace + "value");
 
-                // Falls back to the entryRelationship's own value only when no result was found
+                // Falls back to the entryRelationship's observation value only when no result was found
                 // earlier; if both are missing the next assignment can fail on a null Result.
                 assessmentItem.Result ??= resultParser.Parse(negCodeSet);
                 var codeSet = valueParser.Parse(negValueElement);
