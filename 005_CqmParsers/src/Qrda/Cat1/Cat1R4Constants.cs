@@ -82,7 +82,9 @@ namespace Cqm.Parsers.Qrda.Cat1
 
         /// <summary>
         /// Accepted timestamp layouts, tried as a set, so a value must match one of them exactly,
-        /// from a date alone up to seconds with an offset suffix.
+        /// from a date alone up to seconds with an offset suffix of either sign. The offset is not
+        /// applied (its digits are read as a fraction of a second), so the clock time is kept as
+        /// written.
         /// </summary>
         public static readonly string[] DateTimeFormats =
         [
@@ -92,6 +94,8 @@ namespace Cqm.Parsers.Qrda.Cat1
             "yyyyMMddHHmms",
             "yyyyMMddHHmmss+ffff",
             "yyyyMMddHHmm+ffff",
+            "yyyyMMddHHmmss-ffff",
+            "yyyyMMddHHmm-ffff",
         ];
 
         /// <summary>
