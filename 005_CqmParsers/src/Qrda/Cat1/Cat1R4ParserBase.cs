@@ -46,7 +46,8 @@ namespace Cqm.Parsers.Qrda.Cat1
             if (dateXml.ElementNS("low") != null)
             {
                 var low = dateXml.ElementNS("low");
-                dateRange.Low = DateTime.ParseExact(low.Attribute("value").Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None);
+                if (low.Attribute("nullFlavor") == null)
+                    dateRange.Low = DateTime.ParseExact(low.Attribute("value").Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None);
             }
             if (dateXml.ElementNS("high") != null)
             {
