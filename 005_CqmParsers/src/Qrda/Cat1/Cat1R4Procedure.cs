@@ -28,7 +28,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var procedure = new ProcedureRef();
                 var actId = procedureXml.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                procedure.SourceId = actId.Attribute("extension").Value;
+                procedure.SourceId = actId?.Attribute("extension").Value;
                 // The kept template is the first one other than the generic procedure root; it
                 // decides below whether the code is read at all.
                 procedure.Template = procedureXml.ElementsNS("templateId").Where(t => t.Attribute("root").Value != VProcedureRootId).First().Attribute("root").Value;
