@@ -29,9 +29,9 @@ public class Cat1R4V5Encounter(ICodeSetService codeSetService) : Cat1R4ParserBas
         {
             var encounter = new EncounterRef { Diagnosis = new List<EncounterDiagnosisRef>() };
             // Only the id whose root is 1.3.6.1.4.1.115 supplies SourceId; an encounter without
-            // such an id throws on the next line.
+            // such an id gets a null SourceId.
             var idElement = encXml.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-            encounter.SourceId = idElement.Attribute("extension").Value;
+            encounter.SourceId = idElement?.Attribute("extension").Value;
             // The stored template is the first templateId other than the selector root, so each
             // encounter must carry at least one more template.
             encounter.Template = encXml.ElementsNS("templateId").Where(t => t.Attribute("root").Value != "2.16.840.1.113883.10.20.22.4.49").First().Attribute("root").Value;
@@ -76,9 +76,9 @@ public class Cat1R4V5Encounter(ICodeSetService codeSetService) : Cat1R4ParserBas
                     var principalDoc = encXml.DescendantsNS("observation")
                         .Where(e => e.ElementsNS("templateId").Any(t => t.Attribute("root").Value == Diagnosis)).FirstOrDefault();
 
-                    var principalEffectiveTime = principalDoc.ElementNS("effectiveTime");
+                    var principalEffectiveTime = principalDoc?.ElementNS("effectiveTime");
                     var principalValue = principalDiagnosis.ElementNS(EValue);
-                    var principalIdElement = principalDoc.ElementsNS("id").FirstOrDefault();
+                    var principalIdElement = principalDoc?.ElementsNS("id").FirstOrDefault();
                 }
 
                 // Unlike the selector above, this test reads only the first templateId of each
@@ -175,7 +175,7 @@ public class Cat1R4V5Encounter(ICodeSetService codeSetService) : Cat1R4ParserBas
             // defaults to.
             var encounterOrder = new EncounterRef();
             var idElement = encXml.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-            encounterOrder.SourceId = idElement.Attribute("extension").Value;
+            encounterOrder.SourceId = idElement?.Attribute("extension").Value;
             encounterOrder.Template = encXml.ElementsNS("templateId").Where(t => t.Attribute("root").Value != "2.16.840.1.113883.10.20.22.4.40").First().Attribute("root").Value;
             if (encXml.ElementNS("text") != null) encounterOrder.Text = encXml.ElementNS("text").Value;
             var codeElement = encXml.ElementNS("code");
