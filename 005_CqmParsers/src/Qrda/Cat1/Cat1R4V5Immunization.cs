@@ -23,7 +23,7 @@ public class Cat1R4V5Immunization(ICodeSetService codeSetService) : Cat1R4Parser
         {
             var immunizationAdministered = new ResultActivityRef();
             var idElement = immunizationAdministeredXml.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-            immunizationAdministered.SourceId = idElement.Attribute("extension").Value;
+            immunizationAdministered.SourceId = idElement?.Attribute("extension")?.Value;
             // Template is fixed to the selector root rather than taken from another templateId.
             immunizationAdministered.Template = VImmunizationAdministeredActivityRootId;
             if (immunizationAdministeredXml.ElementNS("text") != null) immunizationAdministered.Text = immunizationAdministeredXml.ElementNS("text").Value;
