@@ -33,10 +33,10 @@ namespace Cqm.Parsers.Qrda.Cat1
             foreach (var unit in observationPerformedRoots)
             {
                 var resultActivity = new ResultActivityRef();
-                // An entry without an id under this root makes actId null and the next line
-                // throws, stopping the whole section.
+                // An entry without an id under this root makes actId null and leaves SourceId
+                // null.
                 var actId = unit.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                resultActivity.SourceId = actId.Attribute("extension").Value;
+                resultActivity.SourceId = actId?.Attribute("extension").Value;
                 // The template kept is the first one that is not the generic performed root; it
                 // decides the category below and whether a diagnostic study is told apart from a
                 // physical exam.
@@ -59,12 +59,11 @@ namespace Cqm.Parsers.Qrda.Cat1
                     // earlier one, so the last one in document order wins.
                     foreach (var entryRelationship in unit.DescendantsNS("entryRelationship"))
                     {
-                        // An entryRelationship holding no observation throws here before its
-                        // typeCode is checked.
-                        var ur = entryRelationship.ElementNS("observation").ElementNS("value");
+                        // An entryRelationship holding no observation, or no value, is skipped.
+                        var ur = entryRelationship.ElementNS("observation")?.ElementNS("value");
 
                         var relType = entryRelationship.AttributeNS("typeCode");
-                        if (relType.Value == "REFR")
+                        if (relType.Value == "REFR" && ur != null)
                             resultActivity.Result = LoadValue(ur);
 
                     }
@@ -95,7 +94,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var resultActivity = new ResultActivityRef();
                 var actId = unit.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                resultActivity.SourceId = actId.Attribute("extension").Value;
+                resultActivity.SourceId = actId?.Attribute("extension").Value;
                 resultActivity.Template = VObservationPerformedLabRootId;
                 LoadNegation(unit, resultActivity);
                 if (unit.ElementNS("text") != null)
@@ -108,10 +107,10 @@ namespace Cqm.Parsers.Qrda.Cat1
                     resultActivity.EffectiveTime = LoadDateRange(start);
                     foreach (var entryRelationship in unit.DescendantsNS("entryRelationship"))
                     {
-                        var ur = entryRelationship.ElementNS("observation").ElementNS("value");
+                        var ur = entryRelationship.ElementNS("observation")?.ElementNS("value");
 
                         var relType = entryRelationship.AttributeNS("typeCode");
-                        if (relType.Value == "REFR")
+                        if (relType.Value == "REFR" && ur != null)
                             resultActivity.Result = LoadValue(ur);
 
                     }
@@ -146,7 +145,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var activity = new ActivityRef();
                 var actId = unit.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                activity.SourceId = actId.Attribute("extension").Value;
+                activity.SourceId = actId?.Attribute("extension").Value;
                 activity.Template = unit.ElementsNS("templateId").Where(t => t.Attribute("root").Value != VObservationOrderRootId).First().Attribute("root").Value;
                 if (unit.ElementNS("text") != null)
                     activity.Text = unit.ElementNS("text").Value;
@@ -172,7 +171,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var resultActivity = new ResultActivityRef();
                 var actId = unit.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                resultActivity.SourceId = actId.Attribute("extension").Value;
+                resultActivity.SourceId = actId?.Attribute("extension").Value;
                 resultActivity.Template = unit.ElementsNS("templateId").Where(t => t.Attribute("root").Value != VObservationResultRootId).First().Attribute("root").Value;
                 LoadNegation(unit, resultActivity);
                 if (unit.ElementNS("text") != null)
