@@ -163,9 +163,12 @@ namespace Cqm.Parsers.Qrda.Cat1
 
         private IEnumerable<EventRef> ParseQRDABody(XElement element)
         {
-            // Only the last section in the body is parsed; entries in any other section are
-            // ignored.
-            var section = element.Descendants(Hl7Namespace + ESection).Last();
+            // Only the patient data section (or, if none is marked, the last section) is parsed;
+            // entries in any other section are ignored.
+            var sections = element.Descendants(Hl7Namespace + ESection);
+            var section = sections.FirstOrDefault(s => s.Elements(Hl7Namespace + ETemplateId)
+                    .Any(t => t.Attribute(ARoot)?.Value == VPatientDataSection))
+                ?? sections.Last();
             return ParsePatientDataSection(section);
         }
 
