@@ -54,7 +54,7 @@ namespace Cqm.Parsers.Qrda.Cat1
                 IEN = ien,
                 FileId = fileId,
                 Template = EncounterRecommendedTemplate,
-                Text = encounterElement.Element(Hl7V3Namespace + "text").Value,
+                Text = encounterElement.Element(Hl7V3Namespace + "text")?.Value,
                 ActivityCode = valueElement == null ? null : valueParser.Parse(valueElement),
                 EffectiveTime = effectiveTimeElement == null ? authorParser.Parse(authorElement) : effectiveTimeParser.Parse(effectiveTimeElement),
                 ReasonCode = reasonElement == null ? null : reasonParser.Parse(reasonElement),
