@@ -48,7 +48,7 @@ namespace Cqm.Parsers.Vsac
                     continue;
                 // More than one matching group only pauses an attached debugger; parsing then
                 // carries on with the first match.
-                if (groups.Count() > 1)
+                if (groups.Count() > 1 && System.Diagnostics.Debugger.IsAttached)
                     System.Diagnostics.Debugger.Break();
                 selectedGroupId = groups.First().Attribute(AId).Value;
                 var item = new ValueSetRootRef
