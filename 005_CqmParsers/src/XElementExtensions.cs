@@ -52,11 +52,11 @@ namespace Cqm.Parsers
         }
 
         /// <summary>
-        /// Returns the text content of the first id, not its root or extension attribute.
+        /// Returns the root attribute of the first id.
         /// </summary>
         public static string GetRootId(this XElement source)
         {
-            return source.ElementsNS("id").FirstOrDefault()?.Value;
+            return source.ElementsNS("id").FirstOrDefault()?.Attribute("root")?.Value;
         }
 
         public static XAttribute AttributeIdRoot(this XElement source)
