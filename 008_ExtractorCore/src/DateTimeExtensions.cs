@@ -25,13 +25,14 @@ namespace Extractor.Core
                 time = time.PadRight(4, '0');
 
                 int h = Convert.ToInt32(time.Substring(1, 2));
-                string min = time.Substring(3);
-                int t = Convert.ToInt32(time.Substring(3));
+                string min = time.Length > 5 ? time.Substring(3, 2) : time.Substring(3);
+                int t = Convert.ToInt32(min);
+                int s = time.Length > 5 ? Convert.ToInt32(time.Substring(5).PadRight(2, '0')) : 0;
                 // ToInternal drops trailing zeros, so a lone minute digit from 1 to 5 is read as
                 // tens (".143" is 14:30).
                 if (min.Length == 1 && t < 6 && t != 0) t *= 10;
                  
-                return new DateTime(d, m, y, h, t, 0);
+                return new DateTime(d, m, y, h, t, s);
             }
             else
             {
