@@ -45,7 +45,7 @@ namespace Extractor.Core.Repositories
                                 patient.ZIP4 as ZipCode,patient.STATE_NAME as STATE, 
                                 (SELECT TOP(1) me.MEDICARE_NUMBER From BMW.MEDICARE_ELIGIBLE me where me.PATIENT_NAME = @PatientId) as MedicareNumber,
                                 (SELECT TOP(1) MEDICAID_ELIGIBLE FROM BMW.ELIGIBILITY_DATES_9000004C9000004_11 WHERE MEDICAID_ELIGIBLE->PATIENT_NAME=@PatientId AND (ELIG__END_DATE IS NULL OR ELIG__END_DATE>=@StartDate)) as MedicaidNumber,
-                                (SELECT TOP(1) MBI FROM bmw.MBI_9000001C9000001_44 WHERE PATIENT=@PatientId AND EFFECTIVE_DATE<=@EndDate) as MostRecentMbi,
+                                (SELECT TOP(1) MBI FROM bmw.MBI_9000001C9000001_44 WHERE PATIENT=@PatientId AND EFFECTIVE_DATE<=@EndDate ORDER BY EFFECTIVE_DATE DESC) as MostRecentMbi,
                                 (SELECT TOP(1) es.ELIGIBILITY_STATUS From BMW.PATIENT es where es.ROWID = @PatientId) as EligibilityStatus,     
                                 (SELECT TOP(1) bm.GESTATIONAL_AGE_WKS From BMW.BIRTH_MEASUREMENT bm where bm.PATIENT = @PatientId) as GestationalAgeWeeks,
                                 (SELECT TOP(1) bm.BW_GRAMS From BMW.BIRTH_MEASUREMENT bm where bm.PATIENT = @PatientId) as BirthWeightInGrams,
