@@ -39,7 +39,7 @@ public class PatientAdmissionTranslator
             var encounter = TranslateObservationUnit(admission);
 
             /* Discharge Code */
-            if (admission.IsDischarged && !string.IsNullOrEmpty(admission.DischargeCode)) {
+            if (encounter != null && admission.IsDischarged && !string.IsNullOrEmpty(admission.DischargeCode)) {
                 // The raw discharge code is first mapped to a SNOMED code, and is attached only
                 // when the resolved set is in the ATTRIBUTE or GENERAL category.
                 var code = _codeMapper.DischargeCodeMap(admission.DischargeCode);
@@ -55,14 +55,19 @@ public class PatientAdmissionTranslator
                 }
             }
 
-            yield return encounter;
+            if (encounter != null) {
+                yield return encounter;
+            }
         }
 
         /* Day Surgery */
         if (admission.IsDaySurgery && admission.IsDischarged && !string.IsNullOrEmpty(admission.DischargeCode)) {
-            // This path has the same non-null assumption, and returns null when code 110468005
-            // does not resolve.
+            // The builder returns null when code 110468005 does not resolve, and then no
+            // event is yielded.
             var encounter = TranslateDaysurgeryUnit(admission);
+            if (encounter == null) {
+                yield break;
+            }
 
             /* Discharge Code */
             if (admission.IsDischarged && !string.IsNullOrEmpty(admission.DischargeCode)) {
