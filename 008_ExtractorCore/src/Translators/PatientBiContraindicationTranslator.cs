@@ -30,10 +30,9 @@ namespace Extractor.Core.Translators
         /// </summary>
         public IEnumerable<EventRef> Translate(PatientBiContraindication contraindication)
         {
-            // ReasonText is lowered without a null check, so a null text throws here unless Reason
-            // is "4".
+            // A null ReasonText does not qualify unless Reason is "4".
             if (contraindication.Reason == "4" 
-                || contraindication.ReasonText.ToLower() == "anaphylaxis")
+                || contraindication.ReasonText?.ToLower() == "anaphylaxis")
             {
                 var snomeds = codeMapper.Map(new[] 
                 { 
