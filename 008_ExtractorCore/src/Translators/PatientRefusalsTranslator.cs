@@ -302,7 +302,7 @@ namespace Extractor.Core.Translators
                     var refusalSets = refusal.CodeSet.Split('~');
                     foreach (string set in refusalSets)
                     {
-                        if (refusalSets.Length > 1)
+                        if (refusalSets.Length > 1 && set.Contains('^'))
                         {
                             var code = set.Split('^')[1];
                             if (!string.IsNullOrEmpty(code)) codes.Add(code);
