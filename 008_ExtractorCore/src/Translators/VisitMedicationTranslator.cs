@@ -111,7 +111,7 @@ namespace Extractor.Core.Translators
                 if (med == null)
                 {
                     // Just a normal prescription, but not an outside one.
-                    return CodeSetHelpers.CreateMedicationOrder(vmed, code);
+                    med = CodeSetHelpers.CreateMedicationOrder(vmed, code);
                 }
             }
          
