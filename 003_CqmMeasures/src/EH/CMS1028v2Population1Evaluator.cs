@@ -185,14 +185,12 @@ namespace Cqm.Measures.EH
                 result.SetNumerator((uint)encsWithSMMDiagnosis.Count);
             }
 
-            // Uses the same four conditions as the numerator, so this list matches it and the
-            // stratum is set whenever the numerator is nonzero.
+            // Uses the numerator conditions except blood transfusion, so a stay in the numerator
+            // only because of a transfusion never sets the stratum.
             var encsStratification1 = encsWithSMMDiagnosis.Where(enc => enc
             .Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(ValueSet_SevereMaternalMorbidityDiagnoses) &&
                     PresentOnAdmission_NoUnableToDetermine.Contains(d.PresentOnAdmission))
                 || patient.ProceduresPerformed.Any(pp => pp.ActivityCode.ValueSets.Contains(ProcedurePerformed_SevereMaternalMorbidityProcedures) &&
-					pp.StartsDuring(patient.HospitalizationWithEDOBTriageObservation(enc)))
-                || patient.ProceduresPerformed.Any(pp => pp.ActivityCode.ValueSets.Contains(ValueSet_BloodTransfusion) &&
 					pp.StartsDuring(patient.HospitalizationWithEDOBTriageObservation(enc)))
                 || (enc.DischargeCode != null && enc.DischargeCode.ValueSets.Contains(ValueSet_PatientExpired))).ToList();
 
