@@ -241,6 +241,8 @@ namespace Cqm.Measures.EH
                     .Select(enct =>
                     {
                         var location = enct.Item2.Location;
+                        if (!location.EffectiveTime.High.HasValue)
+                            return float.NaN;
                         var departure = location.EffectiveTime.High.HasValue ? location.EffectiveTime.High.Value : DateTime.MinValue;
                         // The admit decision order takes precedence as the start time. The
                         // evaluation is used only when no order was found, and the tuple filter
@@ -248,9 +250,7 @@ namespace Cqm.Measures.EH
                         var start = enct.Item3 != null ? enct.Item3.EffectiveTime.Low : enct.Item4.EffectiveTime.Low;
                         // Whole minutes, truncated toward zero: an evaluation at 10:00 and
                         // departure at 14:59:30 give 299.9 minutes, reported as 299. A missing
-                        // departure time becomes DateTime.MinValue, which gives a large negative
-                        // value that is still kept, because the filter below drops only NaN and
-                        // infinities.
+                        // departure time gives NaN above, which the filter below drops.
                         return (float)Math.Truncate((departure - start).TotalMinutes);
                     })
                     .Where(x => !(float.IsNaN(x) || float.IsNegativeInfinity(x) || float.IsPositiveInfinity(x)))
