@@ -37,7 +37,7 @@ namespace Cqm.Measures.EH
 		    var tuples = patient.EncountersPerformed
 		        .Where(enc => TemporalOps.EndsDuring((EventRef)enc, (EventRef)period))                              // Ends Within Measurement Period
 		        .Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient))           // Encounter
-		        .Where(enc => TemporalOps.StartsBeforeEnd(patient.Birth, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc), TemporalUnit.Year, TemporalBound.Low, 18))  // Age
+		        .Where(enc => TemporalOps.StartsBeforeStart(patient.Birth, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc), TemporalUnit.Year, TemporalBound.Low, 18))  // Age
 		        .Select(encPerfInp => (encPerfInp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, encPerfInp))) // Tuple assignment "encounter with Hospitalization Period"
 		        .Where(enc => patient.MedicationsAdministered.Any(pa => pa.ActivityCode.ValueSets.Contains(MedicationAdministered_HypoglycemicSevereHypoglycemia) && TemporalOps.StartsDuring(pa, enc.Item2)))
 		        .Select(enc => enc.Item1);
