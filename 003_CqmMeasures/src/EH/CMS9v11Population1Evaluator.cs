@@ -66,6 +66,7 @@ public class CMS9v11Population1Evaluator : LogicEvaluator
                 .Any(pe => pe.ActivityCode.Code == "76516-4"
                     && TemporalOps.During(pe, enc)
                     && pe.Result != null
+                    && !pe.Result.IsTypeST
                     && !string.IsNullOrEmpty(pe.Result.Value)))
             .Where(enc => patient.AssessmentPerformed
                 .Any(pe => pe.ActivityCode.ValueSets.Contains("2.16.840.1.113762.1.4.1029.194") // BirthWeight
