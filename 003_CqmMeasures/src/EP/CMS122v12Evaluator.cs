@@ -1,6 +1,7 @@
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
+using System.Globalization;
 using System.Linq;
 
 namespace Cqm.Measures.EP
@@ -155,7 +156,7 @@ namespace Cqm.Measures.EP
                 double value;
                 // The value is trimmed before parsing; for example "9.1" is above the threshold
                 // while "9.0" is not, because the test is strictly greater than.
-                if (double.TryParse(mostRecentLab.Result.Value.Trim(), out value))
+                if (double.TryParse(mostRecentLab.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     glt9 = value > 9.0;
                 }
