@@ -90,9 +90,9 @@ public class CMS137v10Population1Evaluator : LogicEvaluator
         // three copies must change together.
         var firstDiagnosis = patient.Diagnosis.Where(d =>
             d.ActivityCode.ValueSets.Contains(Diagnosis_AlcoholDrugDependence)
-            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).OrderBy(x => x.EffectiveTime.Low).First();
-        // A null result means no qualifying diagnosis. The age test alone then still decides the
-        // strata below.
+            && validEncounter.Any(ve => d.StartsDuring(ve) && d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47))).OrderBy(x => x.EffectiveTime.Low).FirstOrDefault();
+        // A null result means no qualifying diagnosis. The patient then gets no stratum below
+        // either.
         var validDiagnosis = firstDiagnosis != null;
         
         if (inDemographic && validDiagnosis)
@@ -103,8 +103,8 @@ public class CMS137v10Population1Evaluator : LogicEvaluator
         // bound exclusive, so a patient of 17 falls here and one of 18 does not.
         var stratum1 = inDemographic && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 13) && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 18, false);
 
-        // Strata are set from age only and do not depend on the patient entering the population.
-        if (inDemographic && stratum1)
+        // Strata are set only for patients who enter the population.
+        if (inDemographic && validDiagnosis && stratum1)
         {
             result.SetStratum(Stratum1);
         }
@@ -113,7 +113,7 @@ public class CMS137v10Population1Evaluator : LogicEvaluator
         // apply to one patient.
         var stratum2 = inDemographic && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18);
 
-        if (inDemographic && stratum2)
+        if (inDemographic && validDiagnosis && stratum2)
         {
             result.SetStratum(Stratum2);
         }

@@ -54,7 +54,7 @@ namespace Cqm.Measures.EP
         {
             // Age is tested against the start of the period, so a patient must be 13 or older by
             // the first day of the period.
-            var isMemberOfInitialPopulationCondition1 = patient.Birth.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.Low, 13, allowAbutting: true);
+            var isMemberOfInitialPopulationCondition1 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 13, allowAbutting: true);
             var validEncounter = patient.EncountersPerformed
                 .Where(enc =>
                     enc.During(period) &&
@@ -78,7 +78,7 @@ namespace Cqm.Measures.EP
                 d.ActivityCode.ValueSets.Contains(Diagnosis_SUD) &&
                 validEncounter.Any(ve => d.StartsDuring(ve) &&
                                          d.StartsBeforeEnd(period, TemporalUnit.Day, TemporalBound.Low, 47, allowAbutting: true)))
-                .OrderBy(x => x.EffectiveTime.Low).First();
+                .OrderBy(x => x.EffectiveTime.Low).FirstOrDefault();
             var isExceptionCondition2 = false;
 
             if (isDiagnosisCondition1 is not null)
