@@ -137,9 +137,9 @@ public class CMS144v10Population2Evaluator : LogicEvaluator
        
 
 
-// Both the newest and the prior reading must fall inside a qualifying encounter and be under 50.
-// For example, readings of 48 and 45 qualify, but 48 and 52 do not.
-var htmdrmbirl =  hvermtv && hrub50;
+// Both the newest and the prior reading must fall inside the same qualifying encounter and be
+// under 50. For example, readings of 48 and 45 qualify, but 48 and 52 do not.
+var htmdrmbirl =  hvermtv && hrub50 && msot.Any(msd => TemporalOps.During(mostrecentHeartRate, msd) && TemporalOps.During(mostrecentPriorHeartRate, msd));
 
         // A negated beta-blocker order counts only when it carries a reason code in the patient,
         // system or medical reason sets; a negation with no reason is not an exception.
@@ -165,13 +165,12 @@ var htmdrmbirl =  hvermtv && hrub50;
         var airwbtiased = msot.Any(msd => patient.MedicationAllergies.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient))) ||
                                 msot.Any(msd => patient.AllergyIntolerance.Any(diag => TemporalOps.Overlaps(diag, msd) && (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) || diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction)));
 
-        // Atrioventricular block counts only when the same diagnosis code is not also in the
-        // pacer-in-situ set.
-        var avbhnpidi = msot.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock) && !diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)));
+        // Atrioventricular block counts only when the patient has no cardiac pacer in situ
+        // diagnosis and no applied cardiac pacer device for that encounter.
+        var avbhnpidi = msot.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock)) && !patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)) && !patient.DeviceApplied.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
 
-        // Uses OverlapsAfter rather than Overlaps, and matches devices that are not in the cardiac
-        // pacer set.
-        var dcpovistra = msot.Any(msd => patient.DeviceApplied.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && !diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)));
+        // The same atrioventricular block exception, with the pacer device checked first.
+        var dcpovistra = msot.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock)) && !patient.DeviceApplied.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(DeviceApplied_CardiacPacer)) && !patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)));
 
 
         // Any single condition is enough to set the exception; the checks do not depend on each

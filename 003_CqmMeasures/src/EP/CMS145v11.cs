@@ -168,17 +168,17 @@ namespace Cqm.Measures.EP
             {
                 heartRateInfoPrior = modOrSevereLVSDEncounters.Any(msd => TemporalOps.During(mostrecentPriorHeartRate, msd) && mostrecentPriorHeartRate.Result != null && !mostrecentPriorHeartRate.Result.IsTypeST && !string.IsNullOrEmpty(mostrecentPriorHeartRate.Result.Value) && mostrecentPriorHeartRate.Result.Value.ToDouble() < 50);
             }
-            // Both the latest heart-rate exam and the one just before it must fall during a
+            // Both the latest heart-rate exam and the one just before it must fall during the same
             // qualifying encounter and read under 50. One low reading alone does not make an
             // exception.
-            denominatorExceptionPhysicalExamPerformed = heartRateInfoAfter && heartRateInfoPrior;
+            denominatorExceptionPhysicalExamPerformed = heartRateInfoAfter && heartRateInfoPrior && modOrSevereLVSDEncounters.Any(msd => TemporalOps.During(mostrecentHeartRate, msd) && TemporalOps.During(mostrecentPriorHeartRate, msd));
 
             var denominatorExceptionAllergyIntolerance = modOrSevereLVSDEncounters.Any(msd => patient.AllergyIntolerance.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(AllergyIntolerance_BetaBlockerTherapyIngredient) || diag.ActivityCode.Code == AllergyIntolerance_SubstanceWithbetaadrenergicreceptorantagonistmechanismofaction_Code)));
             var denominatorExceptionAllergyIntoleranceDiagnosis = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && (diag.ActivityCode.ValueSets.Contains(Diagnosis_AllergytoBetaBlockerTherapy) || diag.ActivityCode.ValueSets.Contains(Diagnosis_IntolerancetoBetaBlockerTherapy))));
             // This only counts a beta-blocker order marked as not done during the encounter. The
-            // negation reason must be a system, patient or medical reason, and NegationReason is
-            // read without a null check.
-            var denominatorExceptionBetaBlockerTherapyMedsNotOrdered = modOrSevereLVSDEncounters.Any(msd => patient.MedicationsOrdered.Any(med => med.Negation && TemporalOps.StartsDuring(med, msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
+            // negation reason must be a system, patient or medical reason; an order with no
+            // recorded reason does not count.
+            var denominatorExceptionBetaBlockerTherapyMedsNotOrdered = modOrSevereLVSDEncounters.Any(msd => patient.MedicationsOrdered.Any(med => med.Negation && TemporalOps.StartsDuring(med, msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapyforLVSD) && med.NegationReason != null && med.NegationReason.ReasonCode != null && (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
             var denominatorExceptionAtrioventricularBlock = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => TemporalOps.Overlaps(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock)));
             var denominatorExceptionCardiacPacer = modOrSevereLVSDEncounters.Any(msd => patient.Diagnosis.Any(diag => OverlapsAfterExtensions.OverlapsAfter(diag, msd) && diag.ActivityCode.ValueSets.Contains(Diagnosis_CardiacPacerinSitu)));
             var denominatorExceptionProcedure = modOrSevereLVSDEncounters.Any(msd => patient.ProceduresPerformed.Any(diag => TemporalOps.StartsBeforeEnd(diag, msd, TemporalUnit.Minute, TemporalBound.Low, 0, false) && diag.ActivityCode.ValueSets.Contains(ProcedurePerformed_CardiacPacer)));

@@ -232,8 +232,9 @@ namespace Cqm.Measures.EP
                                                                                             && !string.IsNullOrEmpty(mostrecentPriorHeartRate.Result.Value) && mostrecentPriorHeartRate.Result.Value.ToDouble() < 50);
             }
             // Both the most recent heart rate and the one just before it must be below 50 and fall
-            // during a qualifying encounter. One low reading alone does not set hrLessThan50.
-            hrLessThan50 = ageGreaterThanOrEqual65HRLessThan50 && ageGreaterThanOrEqual50HRLessThan50;
+            // during the same qualifying encounter. One low reading alone does not set
+            // hrLessThan50.
+            hrLessThan50 = ageGreaterThanOrEqual65HRLessThan50 && ageGreaterThanOrEqual50HRLessThan50 && qualEnc.Any(msd => mostrecentHeartRate.During(msd) && mostrecentPriorHeartRate.During(msd));
 
             // Allergies are checked in both MedicationAllergies and AllergyIntolerance. Each is
             // matched by value set or by the single SNOMED code, and must overlap after the
@@ -256,7 +257,7 @@ namespace Cqm.Measures.EP
             // A negated beta-blocker order qualifies only if it starts during the encounter and
             // has a system, patient or medical reason.
             bool medorderedNegationPatientReasonduring = qualEnc.Any(msd => patient.MedicationsOrdered.Any(med => med.Negation && med.StartsDuring(msd) && med.ActivityCode.ValueSets.Contains(Medication_BetaBlockerTherapy) &&
-                                                                                                             (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
+                                                                                                             med.NegationReason != null && med.NegationReason.ReasonCode != null && (med.NegationReason.ReasonCode.ValueSets.Contains(SystemReason) || med.NegationReason.ReasonCode.ValueSets.Contains(PatientReason) || med.NegationReason.ReasonCode.ValueSets.Contains(MedicalReason))));
 
             // Heart block only contributes together with the pacemaker checks below.
             bool atriovantricularDuring = qualEnc.Any(msd => patient.Diagnosis.Any(d => d.Overlaps(msd) && d.ActivityCode.ValueSets.Contains(Diagnosis_AtrioventricularBlock)));
