@@ -118,9 +118,9 @@ namespace Cqm.Measures.EP
                 result.SetStratum(Stratum1);
             }
 
-            // Stratum 2 runs from 18 to 64 years. The trailing false changes how the 64-year upper
-            // bound is applied compared with the 17-year bound in Stratum 1.
-            var outpatientStratum2 = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 18) && TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 64, false);
+            // Stratum 2 runs from 18 to 64 years: the birth must fall less than 65 years before
+            // the period start, where Stratum 3 begins.
+            var outpatientStratum2 = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 18) && TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 65, false);
 
             if (patientAge && outpatientStratum2)
             {

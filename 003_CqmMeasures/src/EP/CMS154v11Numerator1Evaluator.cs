@@ -144,7 +144,7 @@ namespace Cqm.Measures.EP
 
             // Calculate Stratum 2
             var stratum2 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, true) &&
-                           patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 64, false);
+                           patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 65, false);
 
             if (initialPopulation && stratum2)
             {

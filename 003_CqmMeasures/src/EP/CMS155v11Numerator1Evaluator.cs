@@ -69,7 +69,7 @@ namespace Cqm.Measures.EP {
 				result.SetPatientPopulation(1);
 			}
 
-			var stratum2 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 3, true) && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 11, true);
+			var stratum2 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 3, true) && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 12, false);
 			var stratum3 = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 12, true) && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 17, false);
 
 			// Stratum1 key covers ages 3 to 11 inclusive, Stratum2 covers ages 12 up to the 17
