@@ -179,13 +179,13 @@ namespace Cqm.Measures.EP
       protected bool Numerator1(PatientRoot patient, MeasurementPeriod period)
       {
         var G2_Two_Or_More_High_Risk_Medications = false;
-        // Two orders from the single-concept high-risk list are matched when the second has a
-        // different code and the first starts at least one day after it ends. The first must start
+        // Two orders from the single-concept high-risk list are matched when the second has the
+        // same code and the first starts at least one day after it ends. The first must start
         // in the period, but the second must lie wholly within it.
         G2_Two_Or_More_High_Risk_Medications = patient.MedicationsOrdered.Any(mo => TemporalOps.StartsDuring(mo, period) &&
                                                                                     mo.ActivityCode.ValueSets.Contains(
                                                                                       MedicationOrder_ListofSingleRxNormCodeConceptsforHighRiskDrugsfortheElderly) &&
-                                                                                    patient.MedicationsOrdered.Any(med => med.ActivityCode.Code != mo.ActivityCode.Code &&
+                                                                                    patient.MedicationsOrdered.Any(med => med.ActivityCode.Code == mo.ActivityCode.Code &&
                                                                                                                           TemporalOps
                                                                                                                              .StartsAfterEnd(
                                                                                                                                mo, med,

@@ -134,9 +134,8 @@ namespace Cqm.Measures.EP
       public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
       {
          // Counts a patient who meets rule 2 and is not excluded by exclusion 2, or who meets rule
-         // 1 but not rule 2. A patient meeting rule 2 but excluded by it is therefore not counted
-         // even if rule 1 holds. Rule 2 may be evaluated twice.
-         if ((CMS156NumeratorLogic.Numerator2(patient, period) && !CMS156NumeratorLogic.NumeratorExclusion2(patient, period)) || (CMS156NumeratorLogic.Numerator1(patient, period) && !CMS156NumeratorLogic.Numerator2(patient, period)))
+         // 1, whether or not an excluded rule 2 also holds.
+         if ((CMS156NumeratorLogic.Numerator2(patient, period) && !CMS156NumeratorLogic.NumeratorExclusion2(patient, period)) || CMS156NumeratorLogic.Numerator1(patient, period))
          {
             result.SetNumerator(1);
          }
