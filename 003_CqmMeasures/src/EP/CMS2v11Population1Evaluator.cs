@@ -190,22 +190,25 @@ namespace Cqm.Measures.EP
             var boolBirthDate1217 = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 17, true)
                 && TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 18, false);
 
-            // The adolescent tool is checked first; a positive adolescent result returns here
-            // without falling through to the adult tool.
+            // The adolescent tool is checked first; a positive adolescent result without
+            // follow-up falls through to the adult tool.
             if (mostRecentAdolescent != null && mostRecentAdolescent.Result.Code.Code == Result_NegativeDepressionScreening_Code && boolBirthDate1217)
             {
                 return true;
             }
             else if (mostRecentAdolescent != null && mostRecentAdolescent.Result.Code.Code == Result_PositiveDepressionScreening_Code && boolBirthDate1217)
             {
-                return patient.InterventionPerformed.Any(ip => TemporalOps.StartsSameDay(ip, mostRecentAdolescent)
+                if (patient.InterventionPerformed.Any(ip => TemporalOps.StartsSameDay(ip, mostRecentAdolescent)
                                     && ip.ActivityCode.ValueSets.Contains(InterventionPerformed_FollowUpAdolescentDepression))
                                     || patient.InterventionOrders.Any(io => TemporalOps.StartsSameDay(io, mostRecentAdolescent)
                                             && io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferralForAdolescentDepression))
                                     || patient.MedicationsOrdered.Any(mo => TemporalOps.StartsSameDay(mo, mostRecentAdolescent)
-                                            && mo.ActivityCode.ValueSets.Contains(MedicationOrder_AdolescentDepressionMedications));
+                                            && mo.ActivityCode.ValueSets.Contains(MedicationOrder_AdolescentDepressionMedications)))
+                {
+                    return true;
+                }
             }
-            // Reached only when the adolescent screening is missing or did not decide the outcome.
+            // Reached only when the adolescent screening is missing or did not meet the numerator.
             if (mostRecentAdult != null && mostRecentAdult.Result.Code.Code == Result_NegativeDepressionScreening_Code && boolBirthDate1217)
             {
                 return true;
