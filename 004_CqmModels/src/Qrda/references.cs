@@ -100,7 +100,7 @@ namespace Cqm.Models.Qrda
         /// minutes like "202401051230" both parse; a value matching none of them throws
         /// FormatException.
         /// </summary>
-        public static readonly string[] DateTimeFormats = { "yyyyMMdd", "yyyyMMddHHmm", "yyyyMMddHHmmss", "yyyyMMddHHmms", "yyyyMMddHHmmss+ffff", "yyyyMMddHHmm+ffff" };
+        public static readonly string[] DateTimeFormats = { "yyyyMMdd", "yyyyMMddHHmm", "yyyyMMddHHmmss", "yyyyMMddHHmms", "yyyyMMddHHmmss+ffff", "yyyyMMddHHmm+ffff", "yyyyMMddHHmmss-ffff", "yyyyMMddHHmm-ffff" };
 
         public ResultRef()
         {
