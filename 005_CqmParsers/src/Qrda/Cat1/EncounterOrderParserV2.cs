@@ -50,15 +50,14 @@ namespace Cqm.Parsers.Qrda.Cat1
             if (idElement is not null) (source, ien, fileId) = idParser.Parse(idElement);
             else (source, ien, fileId) = (string.Empty, string.Empty, string.Empty);
 
-            // The text element is required, and a missing one throws. The diagnostic study parsers
-            // treat text as optional.
+            // The text element is optional, as in the diagnostic study parsers.
             var result = new EncounterRef
             {
                 SourceId = source,
                 IEN = ien,
                 FileId = fileId,
                 Template = EncounterOrderTemplate,
-                Text = encounterElement.Element(Hl7V3Namespace + "text").Value,
+                Text = encounterElement.Element(Hl7V3Namespace + "text")?.Value,
                 ActivityCode = valueElement == null ? null : valueParser.Parse(valueElement),
                 EffectiveTime = authorElement == null ? null : authorParser.Parse(authorElement),
                 ReasonCode = reasonElement == null ? null : reasonParser.Parse(reasonElement),

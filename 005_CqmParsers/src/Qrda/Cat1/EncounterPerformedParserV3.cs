@@ -129,7 +129,7 @@ namespace Cqm.Parsers.Qrda.Cat1
                 IEN = ien,
                 FileId = fileId,
                 Template = EncounterPerformedTemplate,
-                Text = encounterElement.Element(Hl7V3Namespace + "text").Value,
+                Text = encounterElement.Element(Hl7V3Namespace + "text")?.Value,
                 ActivityCode = valueElement == null ? null : valueParser.Parse(valueElement),
                 Modifier = modifierElement == null ? null : valueParser.Parse(modifierElement),
                 EffectiveTime = effectiveTimeElement == null ? null : effectiveTimeParser.Parse(effectiveTimeElement),
