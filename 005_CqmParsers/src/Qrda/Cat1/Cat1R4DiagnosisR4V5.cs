@@ -29,7 +29,7 @@ namespace Cqm.Parsers.Qrda.Cat1
                 var item = new DiagnosisRef()
                 {
                     Template = act.AttributeTemplate(VObservationProblemRootId).Value,
-                    SourceId = observationElement.AttributeIdRoot().Value,
+                    SourceId = observationElement.AttributeIdRoot()?.Value,
                     Text = valueElement?.ElementOriginalText()?.Value,
                     ActivityCode = LoadCodeSet(valueElement),
                     EffectiveTime = LoadDateRange(observationElement.ElementEffectiveTime()),

@@ -25,7 +25,7 @@ namespace Cqm.Parsers.Qrda.Cat1
                 // Each act is expected to carry an id with this root. The extension becomes the
                 // source id.
                 var id = act.DescendantsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                transfer.SourceId = id.Attribute("extension").Value;
+                transfer.SourceId = id?.Attribute("extension").Value;
                 transfer.Template = VTransferFromRootId;
 
                 // The time comes from the first participant. effectiveTime is tried first, then

@@ -26,7 +26,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var observationAllergyIntolerance = new AllergyIntoleranceRef();
                 var id = obs.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                observationAllergyIntolerance.SourceId = id.Attribute("extension").Value;
+                observationAllergyIntolerance.SourceId = id?.Attribute("extension").Value;
                 // The stored template is the first templateId other than the intolerance root, so
                 // each observation must carry a second templateId.
                 observationAllergyIntolerance.Template = obs.ElementsNS("templateId").Where(t => t.Attribute("root").Value != VObservationIntoleranceRootId).First().Attribute("root").Value;
@@ -70,7 +70,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var observationAdverseEvent = new AdverseEventRef();
                 var id = obs.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                observationAdverseEvent.SourceId = id.Attribute("extension").Value;
+                observationAdverseEvent.SourceId = id?.Attribute("extension").Value;
                 observationAdverseEvent.Template = VObservationAdversEventRootId;
 
                 if (obs.ElementNS("text") != null)

@@ -27,7 +27,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var observation = new CommunicationRef();
                 var id = act.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                observation.SourceId = id.Attribute("extension").Value;
+                observation.SourceId = id?.Attribute("extension").Value;
                 // Negation is loaded before the code. A negated result found later in
                 // entryRelationship also sets Negation.
                 LoadNegation(act, observation);
@@ -89,7 +89,7 @@ namespace Cqm.Parsers.Qrda.Cat1
             {
                 var observation = new CommunicationRef();
                 var id = act.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                observation.SourceId = id.Attribute("extension").Value;
+                observation.SourceId = id?.Attribute("extension").Value;
                 LoadNegation(act, observation);
                 observation.Template = VProviderToProviderRootId;
                 if (act.ElementNS("text") != null)

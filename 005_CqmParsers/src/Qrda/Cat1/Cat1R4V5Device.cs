@@ -34,11 +34,11 @@ namespace Cqm.Parsers.Qrda.Cat1
                     continue;
 
                 var resultItem = new ResultActivityRef();
-                // Requires an id with the IdRoot root; when none exists, id is null and the next
-                // line throws, as does an id with no root attribute.
+                // Takes the id with the IdRoot root; when none exists, SourceId is null. An id with
+                // no root attribute throws.
                 var id = item.ElementsNS(EId).Where(e => e.Attribute(ARoot).Value == IdRoot).FirstOrDefault();
 
-                resultItem.SourceId = id.Attribute(AExtension).Value;
+                resultItem.SourceId = id?.Attribute(AExtension).Value;
                 // Stored under the device-ordered template even though matching used the order-act
                 // template.
                 resultItem.Template = _vDeviceOrderedActivityRootId;

@@ -25,7 +25,7 @@ public class Cat1R4V5Intervention(ICodeSetService codeSetService) : Cat1R4Parser
         {
             var interventionOrdered = new ResultActivityRef();
             var idElement = interventionOrderedXml.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-            interventionOrdered.SourceId = idElement.Attribute("extension").Value;
+            interventionOrdered.SourceId = idElement?.Attribute("extension").Value;
             interventionOrdered.Template = interventionOrderedXml.ElementsNS("templateId").Where(t => t.Attribute("root").Value != VPlanOfCareActivityRootId).First().Attribute("root").Value;
             if (interventionOrderedXml.ElementNS("text") != null) interventionOrdered.Text = interventionOrderedXml.ElementNS("text").Value;
             var codeElement = interventionOrderedXml.ElementNS("code");
@@ -61,7 +61,7 @@ public class Cat1R4V5Intervention(ICodeSetService codeSetService) : Cat1R4Parser
         {
             var interventionPerformed = new ResultActivityRef();
             var idElement = interventionPerformedXml.ElementsNS("id").Where(e => e.Attribute("root").Value == "1.3.6.1.4.1.115").FirstOrDefault();
-            interventionPerformed.SourceId = idElement.Attribute("extension").Value;
+            interventionPerformed.SourceId = idElement?.Attribute("extension").Value;
             interventionPerformed.Template = interventionPerformedXml.ElementsNS("templateId").Where(t => t.Attribute("root").Value != VInterventionsPerformedId).First().Attribute("root").Value;
             if (interventionPerformedXml.ElementNS("text") != null) interventionPerformed.Text = interventionPerformedXml.ElementNS("text").Value;
             var codeElement = interventionPerformedXml.ElementNS("code");

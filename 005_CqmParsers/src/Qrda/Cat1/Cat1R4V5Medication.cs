@@ -29,8 +29,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
 
         /// <summary>
         /// Handles substanceAdministration entries directly under section entries that carry the
-        /// order template id. If one has no id with the matched root, idXml is null and the
-        /// SourceId line throws, which ends the whole loop.
+        /// order template id. If one has no id with the matched root, SourceId stays null.
         /// </summary>
         public void LoadMedicationOrders(Cat1RootRef doc, XElement section) {
             foreach (XElement entryXml in section.ElementsNS(EEntry).ElementsNS(ESubstanceAdministration)
@@ -42,7 +41,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                 var idXml = entryXml.ElementsNS(Cat1R4Constants.EId)
                     .Where(e => e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
                 resultMedication.SourceId =
-                    idXml.Attribute(Cat1R4Constants.AExtension).Value;
+                    idXml?.Attribute(Cat1R4Constants.AExtension).Value;
                 // Template is the first templateId whose root differs from the order root. If no
                 // such templateId exists, First throws.
                 resultMedication.Template =

@@ -19,7 +19,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
 
         /// <summary>
         /// Tobacco use is coded in the observation's value, not its code. If there is no id with
-        /// the matched root, idXml is null and the SourceId line throws.
+        /// the matched root, SourceId is null.
         /// </summary>
         public void LoadPatientCharacteristicTobaccos(Cat1RootRef doc, XElement section) {
             foreach (var entryXml in section.DescendantsNS(Cat1R4Constants.EObservation)
@@ -31,7 +31,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                 var idXml = entryXml.ElementsNS(Cat1R4Constants.EId)
                     .Where(e => e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
                 resultCharacteristic.SourceId =
-                    idXml.Attribute(Cat1R4Constants.AExtension).Value;
+                    idXml?.Attribute(Cat1R4Constants.AExtension).Value;
                 resultCharacteristic.Template = VPatientCharacteristicTobaccoRootId;
 
                 var textXml = entryXml.ElementNS(Cat1R4Constants.EText);
@@ -94,7 +94,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                 var resultCharacteristic = new ActivityRef();
                 var idXml = entryXml.ElementsNS(Cat1R4Constants.EId)
                     .Where(e => e.Attribute(Cat1R4Constants.ARoot).Value == "1.3.6.1.4.1.115").FirstOrDefault();
-                resultCharacteristic.SourceId = idXml.Attribute(Cat1R4Constants.AExtension).Value;
+                resultCharacteristic.SourceId = idXml?.Attribute(Cat1R4Constants.AExtension).Value;
                 resultCharacteristic.Template = VPatientCharacteristicExpiredRootId;
                 var effectiveTimeXml = entryXml.ElementNS(Cat1R4Constants.EEffectiveTime);
                 resultCharacteristic.EffectiveTime = LoadDateRange(effectiveTimeXml);
