@@ -65,6 +65,8 @@ public class Ep131MeasureTests
         // A long-acting administration before the initiation is no engagement.
         var initiated = Episode("initiated").Procedure("2.16.840.1.113883.3.464.1003.1156", Visit.AddDays(-70));
         Assert.Equal(new[] { (2u, 2u, 0u, 2u, 0u), (2u, 2u, 0u, 1u, 0u) }, await Populations("CMS137v13", engaged, initiated));
+        // A patient with no SUD diagnosis is outside the population and does not stop the run.
+        Assert.Equal((1u, 1u, 0u, 1u, 0u), (await Populations("CMS137v12", engaged, Patient("no-diagnosis", new DateTime(1990, 1, 1))))[0]);
     }
 
     [Fact]
@@ -121,6 +123,10 @@ public class Ep131MeasureTests
         // A myocardial infarction more than three years before is no prior MI.
         var oldMi = Cad("old-mi").Diagnosis(mi, new DateTime(2020, 6, 1));
         Assert.Equal(new[] { (5u, 1u, 0u, 1u, 0u), (5u, 3u, 0u, 1u, 1u) }, await Populations("CMS145v13", lvsd, treated, slow, paced, oldMi));
+        // A beta-blocker not ordered, with no reason recorded, is no exception and does not stop the run.
+        var unexplained = Cad("unexplained").Diagnosis("2.16.840.1.113883.3.526.3.1090", new DateTime(2023, 1, 1));
+        unexplained.Add(unexplained.Root.Medications, "2.16.840.1.113883.10.20.24.3.47", "2.16.840.1.113883.3.526.3.1184", Visit.AddMinutes(5), null, m => { m.AuthorDate = Visit.AddMinutes(5); m.Negation = true; });
+        Assert.Equal((1u, 1u, 0u, 0u, 0u), (await Populations("CMS145v11", unexplained))[0]);
     }
 
     [Fact]

@@ -122,6 +122,16 @@ public class ParsersTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Cat1EncounterWithoutTextAndWithAWesternOffsetIsReadFromThePatientDataSectionBeforeAnother()
+    {
+        var xml = Cat1.Replace("<text>Office visit</text>", "").Replace("20250301100000", "20250301100000-0500")
+            .Replace("</section></component></structuredBody>", "</section></component><component><section><templateId root=\"2.16.840.1.113883.10.20.24.2.2\"/></section></component></structuredBody>");
+
+        var encounter = Assert.Single(host.Services.GetRequiredService<Cat1R4V8Parser>().Parse(Write(xml)).Encounters);
+        Assert.Equal((10, 0), (encounter.EffectiveTime.High!.Value.Hour, encounter.EffectiveTime.High.Value.Minute));
+    }
+
+    [Fact]
     public void ParsedCat1EntriesShowInTheViewTheirTemplateSelects()
     {
         var patient = new PatientRoot(host.Services.GetRequiredService<Cat1R4V8Parser>().Parse(Write(Cat1)));
