@@ -10,7 +10,7 @@ namespace Cqm.Measures.Utils
     /// <summary>
     /// Patient, medication and value helpers of the EP measures CMS156 to CMS871.
     /// </summary>
-    public static class EPQueries2
+    public static class EPQueriesCMS156To871
     {
         /// <summary>
         /// low &lt;= age at the start of the event &lt;= high.

@@ -9,7 +9,7 @@ namespace Cqm.Measures.Utils
     /// <summary>
     /// Helpers of the EP measures CMS131 to CMS155.
     /// </summary>
-    public static class EPQueries1
+    public static class EPQueriesCMS131To155
     {
         /// <summary>
         /// a overlaps b and starts before b starts (QDM "overlaps before").
