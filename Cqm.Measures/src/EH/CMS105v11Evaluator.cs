@@ -150,7 +150,7 @@ namespace Cqm.Measures.EH
             var numerator = results_Encounter
                 .Where(enc => patient.MedicationsDischarge.Any(md => md.Negation == false
                         && md.NegationReason == null
-                        && md.StartsDuring((EventRef)enc)
+                        && md.StartsDuring(enc)
                         && md.ActivityCode.ValueSets.Contains(MedicationDischarge_StatinGrouper))).ToList();
 
             // Numerator stays are removed so that the exception count covers only stays left after
@@ -192,19 +192,19 @@ namespace Cqm.Measures.EH
             //       or LabResult.relevantPeriod ends 30 days or less before start of EncounterInpatient.relevantPeriod )
             var exceptions = results_Encounter
                 .Where(enc => patient.MedicationAllergies.Any(ma => ma.ActivityCode.ValueSets.Contains(AllergyIntolerance_StatinAllergen)
-                            && (ma.StartsBeforeEnd((EventRef)enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)
+                            && (ma.StartsBeforeEnd(enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)
                             || ma.ConcurrentWithEnd(enc)))
                         || patient.AllergyIntolerance.Any(ma => ma.ActivityCode.ValueSets.Contains(AllergyIntolerance_StatinAllergen)
-                            && (ma.StartsBeforeEnd((EventRef)enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)
+                            && (ma.StartsBeforeEnd(enc, TemporalUnit.Minute, TemporalBound.Low, 0, false)
                             || ma.ConcurrentWithEnd(enc)))
                         || patient.MedicationsDischarge.Any(md => md.Negation
-                            && md.StartsDuring((EventRef)enc)
+                            && md.StartsDuring(enc)
                             && md.ActivityCode.ValueSets.Contains(MedicationDischarge_StatinGrouper)
                             && md.NegationReason?.ReasonCode != null
                             && (md.NegationReason.ReasonCode.ValueSets.Contains(Notdone_MedicalReason)
                                 || md.NegationReason.ReasonCode.ValueSets.Contains(Notdone_PatientRefusal)))
                         || patient.LaboratoryTestPerformed.Any(ltr => ltr.ActivityCode.ValueSets.Contains(LaboratoryTestResult_LDLcTest)
-                            && (ltr.StartsDuring((EventRef)enc) || ltr.EndsBeforeStart(enc, TemporalUnit.Day, TemporalBound.High, 30, true))
+                            && (ltr.StartsDuring(enc) || ltr.EndsBeforeStart(enc, TemporalUnit.Day, TemporalBound.High, 30, true))
                             && ltr.Result != null && !ltr.Result.IsTypeST && !String.IsNullOrEmpty(ltr.Result.Value)
                             && Double.TryParse(ltr.Result.Value.Trim(), out double d) && d < 70)
                     ).ToList();

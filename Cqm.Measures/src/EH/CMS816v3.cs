@@ -35,7 +35,7 @@ namespace Cqm.Measures.EH
 		    // so the rescue-medication check uses that wider period rather than the encounter
 		    // dates.
 		    var tuples = patient.EncountersPerformed
-		        .Where(enc => TemporalOps.EndsDuring((EventRef)enc, (EventRef)period))                              // Ends Within Measurement Period
+		        .Where(enc => TemporalOps.EndsDuring(enc, period))                              // Ends Within Measurement Period
 		        .Where(enc => enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterInpatient))           // Encounter
 		        .Where(enc => TemporalOps.StartsBeforeStart(patient.Birth, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc), TemporalUnit.Year, TemporalBound.Low, 18))  // Age
 		        .Select(encPerfInp => (encPerfInp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, encPerfInp))) // Tuple assignment "encounter with Hospitalization Period"

@@ -55,19 +55,19 @@ namespace Cqm.Measures.EP
             // before the period starts does not qualify.
             bool initialPopulation = patient.Diagnosis.Any(pa =>
                     pa.ActivityCode.ValueSets.Contains(Diagnosis_Diabetes)
-                    && pa.Overlaps((EventRef)period)
+                    && pa.Overlaps(period)
             );
 
             // This is the age window. 18 is checked against the period's low bound and 75 against
             // its high bound. The flags passed differ (true, then false), so the two ends are not
             // handled the same way.
-            bool age = patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.Low, 18, true)
-                && patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.High, 75, false);
+            bool age = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, true)
+                && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 75, false);
 
             // The qualifying visit must lie wholly within the period. Inpatient, ED and frailty
             // encounter sets are not listed here, so they do not qualify a patient.
             bool encounter = patient.EncountersPerformed.Any(enc =>
-                enc.During((EventRef)period)
+                enc.During(period)
                 && (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_AnnualWellnessVisit)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServices_EstablishedOfficeVisit18up)
@@ -87,21 +87,21 @@ namespace Cqm.Measures.EP
         {
             bool frailtyDevice = true;
             if (!patient.DeviceOrderd.Any(dor => dor.ActivityCode.ValueSets.Contains(Device_FrailtyDevice)
-                && dor.During((EventRef)period))
+                && dor.During(period))
                 && !patient.DeviceApplied.Any(da => da.ActivityCode.ValueSets.Contains(Device_FrailtyDevice)
-                    && da.Overlaps((EventRef)period))
+                    && da.Overlaps(period))
                 && !patient.Diagnosis.Any(diag => diag.ActivityCode.ValueSets.Contains(Diagnosis_FrailtyDiagnosis)
-                    && diag.Overlaps((EventRef)period))
+                    && diag.Overlaps(period))
                 && !patient.EncountersPerformed.Any(diag => diag.ActivityCode.ValueSets.Contains(EncounterPerformed_FrailtyEncounter)
-                    && diag.Overlaps((EventRef)period))
+                    && diag.Overlaps(period))
             )
             {
                 frailtyDevice = patient.Symptoms.Any(diag => diag.ActivityCode.ValueSets.Contains(Symptom_FrailtySymptom)
-                    && diag.Overlaps((EventRef)period));
+                    && diag.Overlaps(period));
             }
             // The lookback reaches two years before the period end, and the encounter must carry
             // an advanced illness diagnosis on the encounter itself.
-            int encounter_Count = patient.EncountersPerformed.Count(enc => enc.StartsBeforeEnd((EventRef)period, TemporalUnit.Year, TemporalBound.High, 2, true)
+            int encounter_Count = patient.EncountersPerformed.Count(enc => enc.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.High, 2, true)
                 && (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_Outpatient)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_Observation)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_ED)
@@ -109,7 +109,7 @@ namespace Cqm.Measures.EP
                     )
                 && enc.Diagnosis.Any(encd => encd.ActivityCode.ValueSets.Contains(Diagnosis_AdvancedIllness))
             );
-            bool encounter = patient.EncountersPerformed.Any(enc => enc.StartsBeforeEnd((EventRef)period, TemporalUnit.Year, TemporalBound.High, 2, true)
+            bool encounter = patient.EncountersPerformed.Any(enc => enc.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.High, 2, true)
                 && enc.ActivityCode.ValueSets.Contains(EncounterPerformed_AcuteInpatient)
                 && enc.Diagnosis.Any(encd => encd.ActivityCode.ValueSets.Contains(Diagnosis_AdvancedIllness))
             );
@@ -147,7 +147,7 @@ namespace Cqm.Measures.EP
             // October gives 7.5, so the patient is not in the numerator even though an earlier
             // value was high.
             var mostRecentLab = patient.LaboratoryTestPerformed.Where(ltr => ltr.ActivityCode.ValueSets.Contains(LaboratoryTest_HbA1c)
-                && ltr.During((EventRef)period))
+                && ltr.During(period))
             .MostRecent(ob => ob.EffectiveTime.Low);
 
             // A latest test with no result or an empty value counts toward the numerator, because
@@ -170,7 +170,7 @@ namespace Cqm.Measures.EP
             // is true, mostRecentLab is null and the two checks above are both false.
             bool woResult = !patient.LaboratoryTestPerformed.Any(ltp =>
                     ltp.ActivityCode.ValueSets.Contains(LaboratoryTest_HbA1c)
-                    && ltp.During((EventRef)period));
+                    && ltp.During(period));
 
             // Any one of the three conditions is enough. The numerator is "poor control or not
             // tested", so a higher rate is worse.

@@ -37,13 +37,13 @@ namespace Cqm.Measures.EP
 
             // Age is checked at the period bounds: 23 against the low bound and 64 against the
             // high bound, with both flags true.
-            bool age = patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.Low, 23, true)
-                && patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.High, 64, true);
+            bool age = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 23, true)
+                && patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.High, 64, true);
             // The gender code must equal "F" exactly. Any other code, or null, keeps the patient
             // out of the population.
             bool sex = patient.PatientRef.AdministrativeGenderCode == "F";
             bool encounter = patient.EncountersPerformed.Any(enc =>
-                enc.During((EventRef)period)
+                enc.During(period)
                 && (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_HomeHealthcareServices)
                     || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServicesEstablishedOfficeVisit18andUp)
@@ -64,12 +64,12 @@ namespace Cqm.Measures.EP
             // date, so there is no lower limit on the lookback.
             bool procedurePerformed = patient.ProceduresPerformed.Any(pp =>
                 pp.ActivityCode.ValueSets.Contains(ProcedurePerformed_HysterectomyWithNoResidualCervix)
-                && pp.EndsBeforeEnd((EventRef)period, TemporalUnit.Minute, TemporalBound.Low, 0, false)
+                && pp.EndsBeforeEnd(period, TemporalUnit.Minute, TemporalBound.Low, 0, false)
             );
             // An absence-of-cervix diagnosis qualifies if it started before the period end,
             // whenever that was.
             bool diagnosis = patient.Diagnosis.Any(pa =>
-                pa.StartsBeforeEnd((EventRef)period, TemporalUnit.Minute, TemporalBound.Low, 0, false)
+                pa.StartsBeforeEnd(period, TemporalUnit.Minute, TemporalBound.Low, 0, false)
                 && pa.ActivityCode.ValueSets.Contains(Diagnosis_CongenitalAcquiredAbsenceofCervix)
             );
             // Any one exclusion is enough. Hospice and palliative care are judged for the period
@@ -90,7 +90,7 @@ namespace Cqm.Measures.EP
                 ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_PapTest)
                 && ltp.Result != null
                 && !string.IsNullOrEmpty(ltp.Result.Value)
-                && ltp.StartsBeforeEnd((EventRef)period, TemporalUnit.Year, TemporalBound.High, 3, true)
+                && ltp.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.High, 3, true)
             );
             // An HPV test uses a five-year lookback, but only if the patient was at least 30 at
             // the test date. A 28-year-old's HPV test never satisfies the numerator.
@@ -98,7 +98,7 @@ namespace Cqm.Measures.EP
                 ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_HPVTest)
                 && ltp.Result != null
                 && !string.IsNullOrEmpty(ltp.Result.Value)
-                && ltp.StartsBeforeEnd((EventRef)period, TemporalUnit.Year, TemporalBound.High, 5, true)
+                && ltp.StartsBeforeEnd(period, TemporalUnit.Year, TemporalBound.High, 5, true)
                 && patient.Birth.StartsBeforeStart(ltp, TemporalUnit.Year, TemporalBound.Low, 30, true)
             );
             // Either test satisfies the numerator, so a patient with both is still counted once.

@@ -174,7 +174,7 @@ namespace Cqm.Measures.EP
             {
                 // Inclusive at 18 years at the start of the measurement period, identical to
                 // Population1.
-                return patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.Low, 18, true);
+                return patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, true);
             }
 
             // Two or more of these encounters within the period are needed.

@@ -57,9 +57,9 @@ namespace Cqm.Measures.EP
             // more from the preventive group, all during the period. For example, one office visit
             // plus one telephone visit qualifies, and a single office visit alone does not.
             var initialPatientPopulation =
-                (patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.Low, 12, true)
+                (patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 12, true)
                     && ((patient.EncountersPerformed.Count(enc =>
-                        (enc.During((EventRef)period)
+                        (enc.During(period)
                         && (enc.ActivityCode.Code == EncounterPerformed_HealthBehavioralAssessmentInterventionIndividual
                             || enc.ActivityCode.Code == EncounterPerformed_HealthBehavioralAssessmentReassessment
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_HomeHealthcareServices)
@@ -74,7 +74,7 @@ namespace Cqm.Measures.EP
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OnlineAssessments)
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits)))) >= 2)
                         || (patient.EncountersPerformed.Count(enc =>
-                        (enc.During((EventRef)period)
+                        (enc.During(period)
                         && (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_AnnualWellnessVisit)
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServices_EstablishedOfficeVisit18up)
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServices_GroupCounseling)

@@ -56,9 +56,9 @@ namespace Cqm.Measures.EP
             // Same initial population rule as Population1: age 12 or over and either two or more
             // general visits or one or more preventive visits in the period.
             var initialPatientPopulation =
-                (patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.Low, 12, true)
+                (patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 12, true)
                     && ((patient.EncountersPerformed.Count(enc =>
-                        (enc.During((EventRef)period)
+                        (enc.During(period)
                         && (enc.ActivityCode.Code == EncounterPerformed_HealthBehavioralAssessmentInterventionIndividual
                             || enc.ActivityCode.Code == EncounterPerformed_HealthBehavioralAssessmentReassessment
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_HomeHealthcareServices)
@@ -73,7 +73,7 @@ namespace Cqm.Measures.EP
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OnlineAssessments)
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_TelephoneVisits)))) >= 2)
                         || (patient.EncountersPerformed.Count(enc =>
-                        (enc.During((EventRef)period)
+                        (enc.During(period)
                         && (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_AnnualWellnessVisit)
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServices_EstablishedOfficeVisit18up)
                             || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServices_GroupCounseling)

@@ -51,7 +51,7 @@ namespace Cqm.Measures.EP
         public override void PatientPopulation(MeasureSubject subject, MeasureScoring calculation, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
             // The patient must be at least 18 at the start of the measurement period.
-            var a = patient.Birth.StartsBeforeStart((EventRef) period, TemporalUnit.Year, TemporalBound.Low, 18, true); //((day of"Measurement Period".start) - ("Patient".Birth)) >= 18
+            var a = patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, true); //((day of"Measurement Period".start) - ("Patient".Birth)) >= 18
             // Counts qualifying visits of any of the six kinds during the period. At least two are
             // needed, and they do not have to be heart-failure visits.
             var b = patient.EncountersPerformed.Count(

@@ -50,13 +50,13 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
         // Age is measured from birth to the start of the measurement period. The final true
         // argument is passed through to StartsBeforeStart as shown.
         var isPatient18OrOlderDuringMeasurementPeriet =
-            TemporalOps.StartsBeforeStart(patient.Birth, (EventRef) period, TemporalUnit.Year, TemporalBound.Low, 18,
+            TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 18,
                 true);
 
         // Only blood pressure screening visits that fall fully within the period are kept. Each
         // kept visit is scored on its own, so one patient can add several to the population.
         var encounterBPPerformed = patient.EncountersPerformed.Where(enc =>
-            TemporalOps.During((EventRef) enc, (EventRef) period) &&
+            TemporalOps.During(enc, period) &&
             enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncountertoScreenforBloodPressure)).ToList();
 
         if (isPatient18OrOlderDuringMeasurementPeriet)
@@ -80,9 +80,9 @@ public class CMS22v10Population1Evaluator : LogicEvaluator
         var encounterWithDiagHypertensionDiag = result.Encounters[HypertensionEncounters].Where(ep =>
             patient.Diagnosis.Any(d =>
                 d.ActivityCode.ValueSets.Contains(Diagnosis_DiagnosisofHypertension) &&
-                TemporalOps.StartsBeforeStart((EventRef) d, (EventRef) ep, TemporalUnit.Minute, TemporalBound.Low, 0,
+                TemporalOps.StartsBeforeStart(d, ep, TemporalUnit.Minute, TemporalBound.Low, 0,
                     false) &&
-                TemporalOps.Overlaps((EventRef) d, (EventRef) ep))).ToList();
+                TemporalOps.Overlaps(d, ep))).ToList();
 
         if (encounterWithDiagHypertensionDiag.Count > 0)
         {

@@ -44,7 +44,7 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
     {
       // Keeps in-person BMI encounters that fall inside the period for patients who are at least
       // 18 when the encounter starts. Virtual encounters never count.
-      var list = patient.EncountersPerformed.Where(enc => !((ActivityRef) enc).Virtual && TemporalOps.During((EventRef) enc, (EventRef) period) && ((ActivityRef) enc).ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterToEvaluateBMI) && TemporalOps.StartsBeforeStart(patient.Birth, (EventRef) enc, TemporalUnit.Year, TemporalBound.Low, 18, true)).ToList<EncounterRef>();
+      var list = patient.EncountersPerformed.Where(enc => !enc.Virtual && TemporalOps.During(enc, period) && enc.ActivityCode.ValueSets.Contains(EncounterPerformed_EncounterToEvaluateBMI) && TemporalOps.StartsBeforeStart(patient.Birth, enc, TemporalUnit.Year, TemporalBound.Low, 18, true)).ToList<EncounterRef>();
       // With no qualifying encounter the patient stays out of the population, and no encounter
       // list is stored under the key that later steps read.
       if (!list.Any())
@@ -65,7 +65,7 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       // The patient is excluded for hospice or palliative care in the period, or for any
       // pregnancy-related diagnosis that overlaps the period. Exclusion is decided per patient and
       // does not depend on the stored encounters.
-      if (((patient.HasHospice(period) || patient.PalliativeCareInPeriod(period)) | patient.Diagnosis.Any(enc => enc.ActivityCode.ValueSets.Contains(Diagnosis_PregnancyOrOtherRelatedDiagnoses) && TemporalOps.Overlaps((EventRef) enc, (EventRef) period))))
+      if (((patient.HasHospice(period) || patient.PalliativeCareInPeriod(period)) | patient.Diagnosis.Any(enc => enc.ActivityCode.ValueSets.Contains(Diagnosis_PregnancyOrOtherRelatedDiagnoses) && TemporalOps.Overlaps(enc, period))))
         result.SetDenominatorExclusion(1U);
     }
 
@@ -93,7 +93,7 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       {
         // Rejects the exam if it is not negated, has no reason or reason code, has a reason that
         // is neither a medical reason nor a patient refusal, or is not the BMI code.
-        if (!((ResultActivityRef) pep).Negation || ((ResultActivityRef) pep).NegationReason == null || ((ResultActivityRef) pep).NegationReason.ReasonCode == null || ((((ResultActivityRef) pep).NegationReason.ReasonCode.ValueSets.Contains(MedicalReason) ? 0 : (!((ResultActivityRef) pep).NegationReason.ReasonCode.ValueSets.Contains(PatientDeclined) ? 1 : 0)) != 0 || ((ActivityRef) pep).ActivityCode.Code != PhysicalExamPerformed_BodyMassIndexRatio_Code))
+        if (!((ResultActivityRef) pep).Negation || ((ResultActivityRef) pep).NegationReason == null || ((ResultActivityRef) pep).NegationReason.ReasonCode == null || ((((ResultActivityRef) pep).NegationReason.ReasonCode.ValueSets.Contains(MedicalReason) ? 0 : (!((ResultActivityRef) pep).NegationReason.ReasonCode.ValueSets.Contains(PatientDeclined) ? 1 : 0)) != 0 || pep.ActivityCode.Code != PhysicalExamPerformed_BodyMassIndexRatio_Code))
           return false;
         return occurrenceAofEncounterBmi.Any(oeb => TemporalOps.StartsSameDay(pep, oeb));
       });
@@ -110,8 +110,8 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
     {
       // Check if any physical exam shows overweight (BMI >= 25)
       var overweightDocumented = patient.PhysicalExamsPerformed.Any(pef =>
-        ((ActivityRef)pef).ActivityCode.Code == PhysicalExamPerformed_BodyMassIndexRatio_Code &&
-        TemporalOps.During((EventRef)pef, (EventRef)period) &&
+        pef.ActivityCode.Code == PhysicalExamPerformed_BodyMassIndexRatio_Code &&
+        TemporalOps.During(pef, period) &&
         ((ResultActivityRef)pef).Result != null &&
         !string.IsNullOrEmpty(((ResultActivityRef)pef).Result!.Value) &&
         ((ResultActivityRef)pef).Result!.Value.ToDouble() >= 25.0);
@@ -120,11 +120,11 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       // performed in the period and tied to an overweight diagnosis. The tie is either a negation
       // reason or a diagnosis that starts no later than the intervention or on the same day.
       if (overweightDocumented && patient.InterventionPerformed.Any(io =>
-            TemporalOps.StartsDuring((EventRef)io, (EventRef)period) &&
-            ((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_AboveNormalFollowup) &&
+            TemporalOps.StartsDuring(io, period) &&
+            io.ActivityCode.ValueSets.Contains(InterventionOrder_AboveNormalFollowup) &&
             (io.NegationReason != null && io.NegationReason.ReasonCode.ValueSets.Contains(Diagnosis_OverweightOrObese) ||
              patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_OverweightOrObese) &&
-                 (TemporalOps.StartsBeforeStart((EventRef)d, (EventRef)io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
+                 (TemporalOps.StartsBeforeStart(d, io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
                   TemporalOps.StartsSameDay(d, io))))))
       {
         // Returns right away, so once one path meets the numerator no later check runs.
@@ -135,12 +135,12 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       // Like the performed check above, orders and the medication check below require an
       // overweight BMI result.
       if (overweightDocumented && patient.InterventionOrders.Any(io =>
-            TemporalOps.StartsDuring((EventRef)io, (EventRef)period) &&
-            (((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_AboveNormalFollowup) ||
-             ((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_ReferralsWeightAssessment)) &&
+            TemporalOps.StartsDuring(io, period) &&
+            (io.ActivityCode.ValueSets.Contains(InterventionOrder_AboveNormalFollowup) ||
+             io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferralsWeightAssessment)) &&
             (io.NegationReason != null && io.NegationReason.ReasonCode.ValueSets.Contains(Diagnosis_OverweightOrObese) ||
              patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_OverweightOrObese) &&
-                 (TemporalOps.StartsBeforeStart((EventRef)d, (EventRef)io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
+                 (TemporalOps.StartsBeforeStart(d, io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
                   TemporalOps.StartsSameDay(d, io))))))
       {
         result.SetNumerator(1u);
@@ -150,12 +150,12 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       // Only non-negated orders count, yet a negation reason coded as overweight still links the
       // order to the diagnosis.
       if (overweightDocumented && patient.MedicationsOrdered.Any(mo =>
-            TemporalOps.StartsDuring((EventRef)mo, (EventRef)period) &&
+            TemporalOps.StartsDuring(mo, period) &&
             !((ResultActivityRef)mo).Negation &&
-            ((ActivityRef)mo).ActivityCode.ValueSets.Contains(MedicationOrder_AboveNormalMedications) &&
+            mo.ActivityCode.ValueSets.Contains(MedicationOrder_AboveNormalMedications) &&
             (((ResultActivityRef)mo).NegationReason != null && ((ResultActivityRef)mo).NegationReason!.ReasonCode.ValueSets.Contains(Diagnosis_OverweightOrObese) ||
              patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_OverweightOrObese) &&
-                 (TemporalOps.StartsBeforeStart((EventRef)d, (EventRef)mo, TemporalUnit.Minute, TemporalBound.Low, 0) ||
+                 (TemporalOps.StartsBeforeStart(d, mo, TemporalUnit.Minute, TemporalBound.Low, 0) ||
                   TemporalOps.StartsSameDay(d, mo))))))
       {
         result.SetNumerator(1u);
@@ -164,8 +164,8 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
 
       // Now check for underweight
       var underweightDocumented = patient.PhysicalExamsPerformed.Any(pef =>
-        ((ActivityRef)pef).ActivityCode.Code == PhysicalExamPerformed_BodyMassIndexRatio_Code &&
-        TemporalOps.During((EventRef)pef, (EventRef)period) &&
+        pef.ActivityCode.Code == PhysicalExamPerformed_BodyMassIndexRatio_Code &&
+        TemporalOps.During(pef, period) &&
         ((ResultActivityRef)pef).Result != null &&
         !string.IsNullOrEmpty(((ResultActivityRef)pef).Result!.Value) &&
         ((ResultActivityRef)pef).Result!.Value.ToDouble() < 18.5);
@@ -173,11 +173,11 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       // Underweight path mirrors the overweight one with a BMI below 18.5, and here every branch
       // requires that result.
       if (underweightDocumented && patient.InterventionPerformed.Any(io =>
-            TemporalOps.StartsDuring((EventRef)io, (EventRef)period) &&
-            ((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_BelowNormalFollowup) &&
+            TemporalOps.StartsDuring(io, period) &&
+            io.ActivityCode.ValueSets.Contains(InterventionOrder_BelowNormalFollowup) &&
             (io.NegationReason != null && io.NegationReason.ReasonCode.ValueSets.Contains(Diagnosis_Underweight) ||
              patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_Underweight) &&
-                 (TemporalOps.StartsBeforeStart((EventRef)d, (EventRef)io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
+                 (TemporalOps.StartsBeforeStart(d, io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
                   TemporalOps.StartsSameDay(d, io))))))
       {
         result.SetNumerator(1u);
@@ -185,12 +185,12 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       }
 
       if (underweightDocumented && patient.InterventionOrders.Any(io =>
-            TemporalOps.StartsDuring((EventRef)io, (EventRef)period) &&
-            (((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_BelowNormalFollowup) ||
-             ((ActivityRef)io).ActivityCode.ValueSets.Contains(InterventionOrder_ReferralsWeightAssessment)) &&
+            TemporalOps.StartsDuring(io, period) &&
+            (io.ActivityCode.ValueSets.Contains(InterventionOrder_BelowNormalFollowup) ||
+             io.ActivityCode.ValueSets.Contains(InterventionOrder_ReferralsWeightAssessment)) &&
             (io.NegationReason != null && io.NegationReason.ReasonCode.ValueSets.Contains(Diagnosis_Underweight) ||
              patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_Underweight) &&
-                 (TemporalOps.StartsBeforeStart((EventRef)d, (EventRef)io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
+                 (TemporalOps.StartsBeforeStart(d, io, TemporalUnit.Minute, TemporalBound.Low, 0) ||
                   TemporalOps.StartsSameDay(d, io))))))
       {
         result.SetNumerator(1u);
@@ -198,12 +198,12 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       }
 
       if (underweightDocumented && patient.MedicationsOrdered.Any(mo =>
-            TemporalOps.StartsDuring((EventRef)mo, (EventRef)period) &&
+            TemporalOps.StartsDuring(mo, period) &&
             !((ResultActivityRef)mo).Negation &&
-            ((ActivityRef)mo).ActivityCode.ValueSets.Contains(MedicationOrder_BelowNormalMedications) &&
+            mo.ActivityCode.ValueSets.Contains(MedicationOrder_BelowNormalMedications) &&
             (((ResultActivityRef)mo).NegationReason != null && ((ResultActivityRef)mo).NegationReason!.ReasonCode.ValueSets.Contains(Diagnosis_Underweight) ||
              patient.Diagnosis.Any(d => d.ActivityCode.ValueSets.Contains(Diagnosis_Underweight) &&
-                 (TemporalOps.StartsBeforeStart((EventRef)d, (EventRef)mo, TemporalUnit.Minute, TemporalBound.Low, 0) ||
+                 (TemporalOps.StartsBeforeStart(d, mo, TemporalUnit.Minute, TemporalBound.Low, 0) ||
                   TemporalOps.StartsSameDay(d, mo))))))
       {
         result.SetNumerator(1u);
@@ -216,11 +216,11 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
       // Takes the latest non-empty BMI result in the period, ordered by the start of its effective
       // time, for the normal-range check.
       var physicalExamPerformedRef = patient.PhysicalExamsPerformed
-          .Where(pef => ((ActivityRef)pef).ActivityCode.Code == PhysicalExamPerformed_BodyMassIndexRatio_Code &&
-              TemporalOps.During((EventRef)pef, (EventRef)period) &&
+          .Where(pef => pef.ActivityCode.Code == PhysicalExamPerformed_BodyMassIndexRatio_Code &&
+              TemporalOps.During(pef, period) &&
               ((ResultActivityRef)pef).Result != null &&
               !string.IsNullOrEmpty(((ResultActivityRef)pef).Result!.Value))
-          .MostRecent(ob => ((EventRef)ob).EffectiveTime.Low);
+          .MostRecent(ob => ob.EffectiveTime.Low);
 
       // Normal range is 18.5 inclusive up to 25 exclusive. For example, 18.5 and 24.9 are credited
       // and 25.0 is not. A value that fails to parse leaves the numerator unset.

@@ -204,7 +204,7 @@ namespace Cqm.Measures.EP
                 // True when the patient turns 18 on or before the start of the measurement period.
                 // The trailing true makes the bound inclusive, so a patient whose 18th birthday
                 // falls on the start date qualifies.
-                return patient.Birth.StartsBeforeStart((EventRef)period, TemporalUnit.Year, TemporalBound.Low, 18, true);
+                return patient.Birth.StartsBeforeStart(period, TemporalUnit.Year, TemporalBound.Low, 18, true);
             }
 
             // Counts encounters rather than testing for any, because this group needs two or more
