@@ -1,6 +1,7 @@
 using Cqm.Models.Core;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Mail;
 using System.Security.Principal;
@@ -186,7 +187,7 @@ namespace Cqm.Measures.EH
 						!string.IsNullOrEmpty(ltr.Result.Value) && ltr.ActivityCode.ValueSets.Contains(LaboratoryTestResult_LDLcTest) 
 						&& (TemporalOps.StartsDuring(ltr, enc) ||
 						   TemporalOps.EndsBeforeStart(ltr, enc, TemporalUnit.Day, TemporalBound.High, 30, true)) &&
-						double.TryParse(ltr.Result.Value.Trim(), out var ltrValue) &&
+						double.TryParse(ltr.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var ltrValue) &&
 						ltrValue < 70)
 				)
 				.ToList();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
@@ -277,13 +278,13 @@ namespace Cqm.Measures.EH
 
             // The INR must have a numeric result greater than 3, for example "3.4". Empty results,
             // results flagged as text and values that fail to parse are skipped. Parsing uses the
-            // current culture.
+            // invariant culture.
             var ResultINR = patient.LaboratoryTestPerformed.Where(
                 ap => ap.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_INR)
                     && ap.Result != null
                     && !string.IsNullOrEmpty(ap.Result.Value)
                     && !ap.Result.IsTypeST
-                    && double.TryParse(ap.Result.Value.Trim(), out var value)
+                    && double.TryParse(ap.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
                     && value > 3
                 )
             .ToList();

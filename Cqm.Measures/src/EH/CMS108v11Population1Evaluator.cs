@@ -3,6 +3,7 @@ using Cqm.Models.Qrda;
 using Cqm.Measures.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Cqm.Measures.EH  // Cms108
@@ -183,9 +184,9 @@ namespace Cqm.Measures.EH  // Cms108
             var AssessmentPerformedRiskOfVTE=(patient.AssessmentPerformed).Where(ap => ((ap.ActivityCode.Code == AssessmentPerformed_RiskForVenousThromboembolism_Code) && ((((ap.Result?.Code != null) && ap.Result.Code.ValueSets.Contains(Result_LowRisk))) == true))).ToList();
 
             // The INR must be a non-empty, non-ST result that parses as a number greater than 3.
-            // Example: "3.5" counts, while "3" and "abc" do not. double.TryParse uses the current
-            // culture, so the decimal separator follows it.
-            var INRResults=(patient.LaboratoryTestPerformed).Where(ap => ((((ap.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_INR) && ap.Result != null) && !string.IsNullOrEmpty(ap.Result.Value)) && !ap.Result.IsTypeST) && (double.TryParse(ap.Result.Value.Trim(), out var inr) && inr > 3))).ToList();
+            // Example: "3.5" counts, while "3" and "abc" do not. The value is read with the invariant
+            // culture, so the decimal separator is a point.
+            var INRResults=(patient.LaboratoryTestPerformed).Where(ap => ((((ap.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_INR) && ap.Result != null) && !string.IsNullOrEmpty(ap.Result.Value)) && !ap.Result.IsTypeST) && (double.TryParse(ap.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var inr) && inr > 3))).ToList();
 
             // Unfractionated heparin counts here only when given by the intravenous route. Direct
             // thrombin and glycoprotein IIb/IIIa inhibitors count with any route.

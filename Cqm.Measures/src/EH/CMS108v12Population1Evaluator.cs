@@ -1,6 +1,7 @@
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Cqm.Measures.EH
@@ -246,7 +247,7 @@ namespace Cqm.Measures.EH
                 ap.Result != null &&
                 !string.IsNullOrEmpty(ap.Result.Value) &&
                 !ap.Result.IsTypeST &&
-                double.TryParse(ap.Result.Value.Trim(), out double value) &&
+                double.TryParse(ap.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double value) &&
                 value > 3).ToList();
             activities.AddRange(Laboratory);
 

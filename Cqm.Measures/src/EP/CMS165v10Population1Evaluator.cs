@@ -1,3 +1,4 @@
+using System.Globalization;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
@@ -325,7 +326,7 @@ public class CMS165v10Population1Evaluator : LogicEvaluator
                         && !string.IsNullOrEmpty(latestDbp.Result.Value)
                     )
                     {
-                        if (double.TryParse(latestDbp.Result.Value.Trim(), out var value))
+                        if (double.TryParse(latestDbp.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                         {
                             // Strictly below: 89 passes, 90 fails.
                             dbpBelow90 = value < 90;
@@ -339,7 +340,7 @@ public class CMS165v10Population1Evaluator : LogicEvaluator
                         && !string.IsNullOrEmpty(latestSbp.Result.Value)
                     )
                     {
-                        if (double.TryParse(latestSbp.Result.Value.Trim(), out var value))
+                        if (double.TryParse(latestSbp.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                         {
                             // Strictly below: 139 passes, 140 fails.
                             sbpBelow140 = value < 140;

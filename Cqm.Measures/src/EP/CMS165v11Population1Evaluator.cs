@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
@@ -112,7 +113,7 @@ namespace Cqm.Measures.EP
                     if (TemporalOps.StartsSameDay(lowestDbpLAEncounter, lowestDbpAll))
                     {
                         if (lowestDbpLAEncounter != null && lowestDbpLAEncounter.Result != null && !string.IsNullOrEmpty(lowestDbpLAEncounter.Result.Value) &&
-                            double.TryParse(lowestDbpLAEncounter.Result.Value.Trim(), out temp))
+                            double.TryParse(lowestDbpLAEncounter.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out temp))
                         {
                             // Controlled diastolic is strictly below 90, so exactly 90 fails.
                             value1 = temp < 90;
@@ -123,7 +124,7 @@ namespace Cqm.Measures.EP
                     if (TemporalOps.StartsSameDay(lowestSPLAEcnounter, lowestSbpAll))
                     {
                         if (lowestSPLAEcnounter != null && lowestSPLAEcnounter.Result != null && !string.IsNullOrEmpty(lowestSPLAEcnounter.Result.Value) &&
-                            double.TryParse(lowestSPLAEcnounter.Result.Value.Trim(), out temp))
+                            double.TryParse(lowestSPLAEcnounter.Result.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out temp))
                         {
                             // Controlled systolic is strictly below 140, so exactly 140 fails.
                             value2 = temp < 140;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Cqm.Models.Qrda;
 using Cqm.Models.Core;
@@ -78,7 +79,7 @@ namespace Cqm.Measures.EP
             // period. An encounter that only overlaps a period boundary does not count here.
             bool CQMCommon_i_PrimCareOrCardList = patient.EncountersPerformed.Any(enc => (enc.ActivityCode.ValueSets.Contains(EncounterPerformed_AnnualWellnessVisit) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OfficeVisit) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OutpatientConsultation) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_OutpatientEncountersforPreventiveCare) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServicesEstablishedOfficeVisit18andUp) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServicesOther) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServicesIndividualCounseling) || enc.ActivityCode.ValueSets.Contains(EncounterPerformed_PreventiveCareServicesInitialOfficeVisit18andUp)) && Utils.TemporalOps.During(enc, period));
 
-            bool CQMCommon_e_LDLCholesterolElevatedList = patient.LaboratoryTestPerformed.Any(ltp => ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) && ltp.Result is not null && !string.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value) >= 190 && Utils.TemporalOps.StartsBeforeEnd(ltp, period, Utils.TemporalUnit.Minute, Utils.TemporalBound.Low, 0, false));
+            bool CQMCommon_e_LDLCholesterolElevatedList = patient.LaboratoryTestPerformed.Any(ltp => ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) && ltp.Result is not null && !string.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value, CultureInfo.InvariantCulture) >= 190 && Utils.TemporalOps.StartsBeforeEnd(ltp, period, Utils.TemporalUnit.Minute, Utils.TemporalBound.Low, 0, false));
 
             // There is no lower bound here, so a hypercholesterolemia diagnosis recorded years
             // before the period still counts if it starts before the period ends.

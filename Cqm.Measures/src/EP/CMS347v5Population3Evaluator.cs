@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
@@ -93,7 +94,7 @@ namespace Cqm.Measures.EP
 
             var boolean3 = patient.LaboratoryTestPerformed.Any(ltp => ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) &&
                                                                 ltp.Result != null && !string.IsNullOrEmpty(ltp.Result.Value) &&
-                                                                !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value) >= 190 &&
+                                                                !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value, CultureInfo.InvariantCulture) >= 190 &&
                                                                 Utils.TemporalOps.StartsBeforeEnd(ltp, period, Utils.TemporalUnit.Minute, Utils.TemporalBound.Low, 0, false));
 
             var boolean4 = patient.Diagnosis.Any(d => Utils.TemporalOps.StartsBeforeEnd(d, period, Utils.TemporalUnit.Minute, Utils.TemporalBound.Low, 0, false) &&

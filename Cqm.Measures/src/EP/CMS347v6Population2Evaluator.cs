@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 
@@ -71,7 +72,7 @@ namespace Cqm.Measures.EP
             // period, so the patient is 20 or older when the period begins.
             bool A = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.Low, 20, true);
 
-            bool B = patient.LaboratoryTestPerformed.Any(ltp => ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) && ltp.Result != null && !String.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value) >= 190 && TemporalOps.StartsBeforeEnd(ltp, period, TemporalUnit.Minute, TemporalBound.Low, 0, false));
+            bool B = patient.LaboratoryTestPerformed.Any(ltp => ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) && ltp.Result != null && !String.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value, CultureInfo.InvariantCulture) >= 190 && TemporalOps.StartsBeforeEnd(ltp, period, TemporalUnit.Minute, TemporalBound.Low, 0, false));
 
             bool C = patient.Diagnosis.Any(d => TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Minute, TemporalBound.Low, 0, false) && d.ActivityCode.ValueSets.Contains(Diagnosis_Hypercholesterolemia));
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
@@ -103,7 +104,7 @@ namespace Cqm.Measures.EP
                      d.ActivityCode.ValueSets.Contains(ProcedurePerformed_CarotidIntervention))) &&
                 !patient.LaboratoryTestPerformed.Any(ltp =>
                         ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) &&
-                        ltp.Result != null && !string.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value) >= 190 &&
+                        ltp.Result != null && !string.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value, CultureInfo.InvariantCulture) >= 190 &&
                         ltp.StartsBeforeEnd(period, TemporalUnit.Minute, TemporalBound.Low, 0, false)) &&
                 !patient.Diagnosis.Any(d =>
                     d.StartsBeforeEnd(period, TemporalUnit.Minute, TemporalBound.Low, 0, false) &&

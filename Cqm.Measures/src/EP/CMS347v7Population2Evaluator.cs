@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
@@ -140,7 +141,7 @@ namespace Cqm.Measures.EP
                     && ltp.Result is not null
                     && !string.IsNullOrEmpty(ltp.Result.Value)
                     && !ltp.Result.IsTypeST
-                    && System.Convert.ToDouble(ltp.Result.Value) >= 190
+                    && System.Convert.ToDouble(ltp.Result.Value, CultureInfo.InvariantCulture) >= 190
                     && TemporalOps.StartsBeforeEnd(ltp, period)
                 )
                 || patient.Diagnosis.Any(

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
@@ -151,7 +152,7 @@ namespace Cqm.Measures.EP
 				&& ltp.Result != null
 				&& !string.IsNullOrEmpty(ltp.Result.Value) 
 				&& !ltp.Result.IsTypeST
-				&& Convert.ToDouble(ltp.Result.Value) >= 190.0
+				&& Convert.ToDouble(ltp.Result.Value, CultureInfo.InvariantCulture) >= 190.0
 				&& ltp.StartsBeforeEnd(period, TemporalUnit.Minute, TemporalBound.Low, 0, false)
 			);
 			

@@ -2,6 +2,7 @@ using Cqm.Measures.Utils;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace Cqm.Measures.EP
@@ -331,7 +332,7 @@ namespace Cqm.Measures.EP
             // Procedures use the same start-before-end test as the diagnoses, so a procedure done
             // any time before the period ends rules the patient out.
             bool hasCardiovascularProcedure = patient.ProceduresPerformed.Any(d => TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Minute, TemporalBound.Low, 0, false) && (d.ActivityCode.ValueSets.Contains(ProcedurePerformed_PCI) | d.ActivityCode.ValueSets.Contains(ProcedurePerformed_CABGSurgeries) | d.ActivityCode.ValueSets.Contains(ProcedurePerformed_CABGPCIProcedure) | d.ActivityCode.ValueSets.Contains(ProcedurePerformed_CarotidIntervention)));
-            bool ldlCholesterol190OrMore = patient.LaboratoryTestPerformed.Any(ltp => ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) && ltp.Result != null && !string.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value) >= 190.0 && TemporalOps.StartsBeforeEnd(ltp, period, TemporalUnit.Minute, TemporalBound.Low, 0, false));
+            bool ldlCholesterol190OrMore = patient.LaboratoryTestPerformed.Any(ltp => ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_LDLCholesterol) && ltp.Result != null && !string.IsNullOrEmpty(ltp.Result.Value) && !ltp.Result.IsTypeST && Convert.ToDouble(ltp.Result.Value, CultureInfo.InvariantCulture) >= 190.0 && TemporalOps.StartsBeforeEnd(ltp, period, TemporalUnit.Minute, TemporalBound.Low, 0, false));
             // An earlier hypercholesterolemia diagnosis also removes the patient. Together with
             // the LDL check, this keeps people with known high cholesterol out of this population.
             bool diagnosisHypercholesterolemia = patient.Diagnosis.Any(d => TemporalOps.StartsBeforeEnd(d, period, TemporalUnit.Minute, TemporalBound.Low, 0, false) && d.ActivityCode.ValueSets.Contains(Diagnosis_Hypercholesterolemia));

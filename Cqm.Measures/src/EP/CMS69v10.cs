@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Cqm.Measures.Utils;
 using Core = Cqm.Models.Core;
@@ -218,10 +219,10 @@ namespace Cqm.Measures.EP
                     io.NegationReason != null && io.NegationReason.ReasonCode.Code == Reason_Underweight)
                     );
 
-                // double.TryParse uses the current culture, so the decimal separator expected
-                // depends on it. A result that does not parse leaves the numerator unset even when
-                // follow-up exists.
-                if (double.TryParse(mostRecentDocumentedBMI.Result?.Value?.Trim(), out double value))
+                // The value is read with the invariant culture, so the decimal separator is a point.
+                // A result that does not parse leaves the numerator unset even when follow-up
+                // exists.
+                if (double.TryParse(mostRecentDocumentedBMI.Result?.Value?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     // Normal range is 18.5 inclusive to 25 exclusive. For example, 24.9 passes
                     // alone, while 25.0 needs above-normal follow-up and 18.4 needs below-normal

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Cqm.Measures.Utils;
 using Cqm.Models.Core;
@@ -224,7 +225,7 @@ public class CMS69v11Population1Evaluator : LogicEvaluator
 
       // Normal range is 18.5 inclusive up to 25 exclusive. For example, 18.5 and 24.9 are credited
       // and 25.0 is not. A value that fails to parse leaves the numerator unset.
-      if (physicalExamPerformedRef != null && double.TryParse(physicalExamPerformedRef.Result?.Value?.Trim(), out double result1) && result1 < 25.0 && result1 >= 18.5)
+      if (physicalExamPerformedRef != null && double.TryParse(physicalExamPerformedRef.Result?.Value?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double result1) && result1 < 25.0 && result1 >= 18.5)
         result.SetNumerator(1U);
     }
 }

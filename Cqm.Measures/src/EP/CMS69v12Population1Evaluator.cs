@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Cqm.Models.Core;
 using Cqm.Models.Qrda;
@@ -198,7 +199,7 @@ namespace Cqm.Measures.EP
                                                 !string.IsNullOrEmpty(pef.Result.Value)).MostRecent(ob => ob.EffectiveTime.Low);
             if (latestBmiValue != null)
             {
-                if (double.TryParse(latestBmiValue.Result?.Value?.Trim(), out var value))
+                if (double.TryParse(latestBmiValue.Result?.Value?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                 {
                     // Normal range is 18.5 inclusive up to 25 exclusive, so 18.5 counts here and
                     // 25.0 is left to the above-normal path.
