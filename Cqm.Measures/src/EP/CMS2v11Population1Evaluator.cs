@@ -138,8 +138,8 @@ namespace Cqm.Measures.EP
             {
                 return false;
             }
-            // Age test on the high bound, so the patient must be 17 or younger at the end of the
-            // period.
+            // Age test on the high bound: the patient was born within 17 years before the start of
+            // the period.
             var boolBirthDate17 = TemporalOps.StartsBeforeStart(patient.Birth, period, TemporalUnit.Year, TemporalBound.High, 17, true);
             // A negative result meets the numerator on its own; a positive one needs same-day
             // follow-up.
