@@ -173,10 +173,12 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
         EdThenStay(3, 9);                          // 240 minutes
         EdThenStay(6, 12);                         // 60 minutes
         EdThenStay(9, 10, transferredIn: true);    // came from another hospital: excluded
+        EdThenStay(11, 10);                        // the ED location has no end: no observation
+        patient.Root.Encounters.First(e => e.EffectiveTime.Low == D(11, 1, 8)).Participants[0].EffectiveTime.High = null;
 
         var aggregate = Run("CMS111v11", patient.Build());
 
-        Assert.Equal((3u, 3u, 1u), (aggregate.PatientPopulation.Count, aggregate.MeasurePopulation.Count, aggregate.MeasurePopulationExclusion.Count));
+        Assert.Equal((4u, 4u, 1u), (aggregate.PatientPopulation.Count, aggregate.MeasurePopulation.Count, aggregate.MeasurePopulationExclusion.Count));
         Assert.Equal(150f, aggregate.MeasureObservationResult);   // the median of 240 and 60
     }
     [Fact]
@@ -198,7 +200,11 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
         Delivery(D(9, 1), cesarean: true, Herpes);                       // excluded
         Delivery(new DateTime(2023, 11, 1, 10, 0, 0), cesarean: true);   // ends before the period
 
-        Assert.Equal((3u, 3u, 1u, 1u, 0u), Counts(Run("CMS334v6", mother.Build())));
+        // A delivery coded at term with its parity but no recorded delivery time.
+        var untimed = Stay(new CatBuilder(new DateTime(1994, 5, 5), "F", "untimed"), Inpatient, D(4, 1), D(4, 4), null, "2.16.840.1.113762.1.4.1045.99", "2.16.840.1.113762.1.4.1110.68")
+            .Procedure("2.16.840.1.113762.1.4.1045.59", D(4, 2)).Assessment("11977-6", D(4, 1), CatBuilder.Value("0"));
+
+        Assert.Equal((4u, 3u, 1u, 1u, 0u), Counts(Run("CMS334v6", mother.Build(), untimed.Build())));
     }
 
     [Fact]
@@ -306,6 +312,7 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
         }
         StayWithGlucose(3, 4, "150", "350", "150", "150");   // days 2-4 eligible, day 2 an event
         StayWithGlucose(6, 2, "150", "150");                 // day 2 eligible, no event
+        patient.Lab(Glucose, D(6, 2, 14));                   // a glucose test with no result
         StayWithGlucose(9, 3, "150", "350", "150");
         patient.InterventionOrder("1.3.6.1.4.1.33895.1.3.0.45", D(9, 2));   // comfort measures: excluded
 
@@ -330,6 +337,7 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
 
         Assert.Equal((2u, 2u), (populations[0].PatientPopulation.Count, populations[0].MeasurePopulation.Count));
         Assert.Equal(1f, populations[0].MeasureObservationResult);    // screened in at least one stay
+        Assert.Equal(2f, populations[4].MeasureObservationResult);    // both stays counted
         Assert.Equal(50f, populations[5].MeasureObservationResult);   // (100 + 0) / 2
     }
 
