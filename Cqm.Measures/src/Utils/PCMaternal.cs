@@ -92,8 +92,13 @@ namespace Cqm.Measures.Utils
         public static Double? LastGravida(this PatientRoot patient, EncounterRef enounter)
         {
             // The same 294-day window as the estimated delivery date applies here. With no
-            // recorded delivery time nothing matches and null is returned.
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfPregnancies && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            // recorded delivery time null is returned.
+            var lastDelivery = patient.LastTimeOfDelivery(enounter);
+            if (!lastDelivery.HasValue)
+            {
+                return null;
+            }
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfPregnancies && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(lastDelivery.Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 // With several matches, the count from the latest-starting assessment is used.
@@ -103,7 +108,12 @@ namespace Cqm.Measures.Utils
         }
         public static Double? LastHistoryPretermBirth(this PatientRoot patient, EncounterRef enounter)
         {
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsPreterm && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            var lastDelivery = patient.LastTimeOfDelivery(enounter);
+            if (!lastDelivery.HasValue)
+            {
+                return null;
+            }
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsPreterm && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(lastDelivery.Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.Value.ToDouble();
@@ -112,7 +122,12 @@ namespace Cqm.Measures.Utils
         }
         public static Double? LastHistoryTermBirth(this PatientRoot patient, EncounterRef enounter)
         {
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsTerm && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            var lastDelivery = patient.LastTimeOfDelivery(enounter);
+            if (!lastDelivery.HasValue)
+            {
+                return null;
+            }
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfBrithsTerm && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(lastDelivery.Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.Value.ToDouble();
@@ -121,7 +136,12 @@ namespace Cqm.Measures.Utils
         }
         public static Double? LastParity(this PatientRoot patient, EncounterRef enounter)
         {
-            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfParity && ap.Result?.Value != null && patient.LastTimeOfDelivery(enounter).HasValue && ap.StartsBeforeStart(new DateRangeRef(patient.LastTimeOfDelivery(enounter).Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
+            var lastDelivery = patient.LastTimeOfDelivery(enounter);
+            if (!lastDelivery.HasValue)
+            {
+                return null;
+            }
+            var result = patient.AssessmentPerformed.Where(ap => ap.ActivityCode.Code == AssessmentPerformed_NoOfParity && ap.Result?.Value != null && ap.StartsBeforeStart(new DateRangeRef(lastDelivery.Value), TemporalUnit.Day, TemporalBound.High, 294, true)).ToList();
             if (result.Count > 0)
             {
                 return result.OrderBy(o => o.EffectiveTime.Low).Last().Result.Value.ToDouble();
