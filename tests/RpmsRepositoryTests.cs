@@ -83,6 +83,16 @@ public class RpmsRepositoryTests : IAsyncLifetime
     }
 
     [Fact]
+    public void EachVisitKeepsItsDentalCodeWhenVisitsShareIt()
+    {
+        var tenant = LoadRpms(host.ContentRoot);
+
+        var visits = host.Services.GetRequiredService<IVisitRepository>().GetVisitsByPatientandDateRange(tenant, "1", new DateTime(2024, 1, 1), End);
+
+        Assert.Equal(new[] { ("10", "800"), ("11", "801") }, visits.OrderBy(v => v.Id).Select(v => (v.Id, Assert.Single(v.VDentalCodes).Id)));
+    }
+
+    [Fact]
     public async Task UnknownPatientFailsAsQuerySingleDoes()
     {
         var tenant = LoadRpms(host.ContentRoot);

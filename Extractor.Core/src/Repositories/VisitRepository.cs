@@ -446,12 +446,12 @@ FROM BMW.USED_FOR_INPATIENT_9000011C9000011_15 as inpp where USED_FOR_INPATIENT 
         }
         private IEnumerable<VDental> GetDentalCodesByVisit(IDbConnection connection, IList<string> visits)
         {
-            // Rows are grouped by SERVICE_CODE_CODE, which is meant to give one row per service
-            // code across the requested visits.
+            // Rows are grouped by visit and SERVICE_CODE_CODE, which gives one row per service
+            // code in each requested visit.
             var sql = @"SELECT RowId as Id,  VISIT as VisitId, VISIT->SERVICE_CATEGORY as VisitServiceCategory,
                             VISIT_VISITADMIT_DATETIME as VisitAdmitDateTime, SERVICE_CODE_CODE as ServiceCode
 	                        FROM BMW.V_DENTAL 
-	                        WHERE VISIT IN @VisitIds GROUP BY SERVICE_CODE_CODE";
+	                        WHERE VISIT IN @VisitIds GROUP BY VISIT, SERVICE_CODE_CODE";
 
 
             return connection.Query<VDental>(sql, new { VisitIds = visits });
