@@ -43,6 +43,8 @@ public class ExtractionTests : IAsyncLifetime
         AddCode("47625008", "2.16.840.1.113883.6.96", "Attribute", IntravenousRoute);
         AddCode("110468005", "2.16.840.1.113883.6.96", "Encounter", OutpatientSurgery);
         AddCode("9999", "2.16.840.1.113883.3.221.5", "Patient Characteristic Payer", "2.16.840.1.114222.4.11.3591");
+        AddCode("11977-6", "2.16.840.1.113883.6.1", "Assessment", "parity");
+        AddCode("11996-6", "2.16.840.1.113883.6.1", "Assessment", "gravida");
         var extraction = host.Services.GetRequiredService<IExtractionService>();
 
         Assert.Equal(2, (await extraction.GetPatientsAsync(tenant, new DateTime(2025, 1, 1), new DateTime(2025, 12, 31))).Count());
@@ -61,6 +63,10 @@ public class ExtractionTests : IAsyncLifetime
         var medication = Assert.Single(cat1.Medications);
         Assert.Equal(("860975", Metformin, "47625008", IntravenousRoute),
             (medication.ActivityCode.Code, medication.ActivityCode.ValueSets.Single(), medication.RouteCode.Code, medication.RouteCode.ValueSets.Single()));
+
+        // Gravida is dated by the pregnancy count's update, parity by the day the history was taken.
+        Assert.Equal(new[] { ("11977-6", "1", new DateTime(2025, 4, 1)), ("11996-6", "2", new DateTime(2025, 5, 1)) },
+            cat1.AssessmentPerformed.Select(a => (a.ActivityCode.Code, a.Result.Value, a.EffectiveTime.Low)).OrderBy(a => a.Code));
 
         var patient = new PatientRoot(cat1);
         Assert.Equal(2, patient.EncountersPerformed.Count());

@@ -70,10 +70,8 @@ public class PatientReproductiveFactorsTranslator
         if (!string.IsNullOrEmpty(factor.TotalBirthParityLoinc)) {
             var code = codes.FirstOrDefault(c => c.Code == factor.TotalBirthParityLoinc);
             if (code != null) {
-                // Parity is dated by TotalPregUpdated, not by a parity-specific timestamp.
-                var time = factor.TotalPregUpdated.HasValue
-                    ? factor.TotalPregUpdated.Value
-                    : factor.ObtainedDate;
+                // Parity has no update time of its own, so it is always dated by ObtainedDate.
+                var time = factor.ObtainedDate;
                 if (time != default(DateTime)) {
                     var value = new ResultRef { ResultType = "INT", Value = factor.TotalParity.ToString() };
                     yield return CodeSetHelpers.CreateAssessmentPerformedRef(factor, code, time, value);
@@ -84,8 +82,10 @@ public class PatientReproductiveFactorsTranslator
         if (!string.IsNullOrEmpty(factor.TotalPregGravidaLoinc)) {
             var code = codes.FirstOrDefault(c => c.Code == factor.TotalPregGravidaLoinc);
             if (code != null) {
-                // Gravida is always dated by ObtainedDate.
-                var time = factor.ObtainedDate;
+                // Gravida is dated by TotalPregUpdated, the update time of the pregnancy count.
+                var time = factor.TotalPregUpdated.HasValue
+                    ? factor.TotalPregUpdated.Value
+                    : factor.ObtainedDate;
                 if (time != default(DateTime)) {
                     var value = new ResultRef { ResultType = "INT", Value = factor.TotalPregnancies.ToString() };
                     yield return CodeSetHelpers.CreateAssessmentPerformedRef(factor, code, time, value);
