@@ -6,12 +6,12 @@ using System.IO;
 namespace Extractor.Core
 {
     /// <summary>
-    /// Wraps Encryption with a key fixed in this assembly. AES needs its UTF-8 bytes to be 16, 24
-    /// or 32 long.
+    /// Wraps Encryption with the key named by the EXTRACTOR_PASSWORD_KEY setting, else the one
+    /// this assembly has always used. AES needs its UTF-8 bytes to be 16, 24 or 32 long.
     /// </summary>
     static public class PasswordEncryption
     {
-        private const string Key = "PLACEHOLDER_KEY_32_CHARACTERS___";
+        private static readonly string Key = Environment.GetEnvironmentVariable("EXTRACTOR_PASSWORD_KEY") ?? "PLACEHOLDER_KEY_32_CHARACTERS___";
 
         public static string DecryptPassword(string password)
         {
