@@ -86,7 +86,10 @@ public class Ep131MeasureTests
     public async Task CMS139v13_fall_screening_in_the_period_meets_the_numerator()
     {
         var screened = Patient("screened", new DateTime(1950, 1, 1)).Assessment("2.16.840.1.113883.3.464.1003.118.12.1028", Visit.AddMinutes(5));
-        Assert.Equal((2u, 2u, 0u, 1u, 0u), (await Populations("CMS139v13", screened, Patient("unscreened", new DateTime(1950, 1, 1))))[0]);
+        // A screening recorded as not done does not meet the numerator.
+        var notDone = Patient("not-done", new DateTime(1950, 1, 1));
+        notDone.Add(notDone.Root.AssessmentPerformed, "2.16.840.1.113883.10.20.24.3.144", "2.16.840.1.113883.3.464.1003.118.12.1028", Visit.AddMinutes(5), null, a => a.Negation = true);
+        Assert.Equal((3u, 3u, 0u, 1u, 0u), (await Populations("CMS139v13", screened, Patient("unscreened", new DateTime(1950, 1, 1)), notDone))[0]);
     }
 
     [Fact]

@@ -72,9 +72,10 @@ namespace Cqm.Measures.EP
 
     public override void Numerator(MeasureSubject subject, PatientRoot patient, Models.Core.MeasurementPeriod period, Models.Core.LogicResult result)
     {
-      // Any fall screening in the period counts; unlike the tobacco screening, negation and the
-      // result are not checked, so a negated screening also satisfies the numerator.
+      // Any fall screening done in the period counts; unlike the tobacco screening, the result
+      // is not checked.
       var nfCare = patient.AssessmentPerformed.Any(rca =>
+                                                      !rca.Negation &&
                                                       rca.During(period) &&
                                                       rca.ActivityCode.ValueSets.Contains(AssessmentPerformed_FallScreening));
       if (nfCare)

@@ -64,10 +64,9 @@ namespace Cqm.Measures.EP
 
         public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
-            // Any fall screening in the period meets the measure; unlike the tobacco screening,
-            // its result and negation flag are not checked, so a record marked not done still
-            // counts.
-            if (patient.AssessmentPerformed.Any(rca => (TemporalOps.During(rca, period) && rca.ActivityCode.ValueSets.Contains(AssessmentPerformed_FallScreening))))
+            // Any fall screening done in the period meets the measure; unlike the tobacco
+            // screening, its result is not checked.
+            if (patient.AssessmentPerformed.Any(rca => (!rca.Negation && TemporalOps.During(rca, period) && rca.ActivityCode.ValueSets.Contains(AssessmentPerformed_FallScreening))))
             {
                 result.SetNumerator(1);
             }

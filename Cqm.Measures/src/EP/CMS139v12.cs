@@ -97,11 +97,10 @@ namespace Cqm.Measures.EP
 
         public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
-            // Any fall screening in the period meets the goal; its result and negation are not
-            // checked.
+            // Any fall screening done in the period meets the goal; its result is not checked.
             var hasScreening = patient
                                 .AssessmentPerformed
-                                .Any(rca => rca.During(period) && rca.ActivityCode.ValueSets.Contains(AssessmentPerformed_FallScreening));
+                                .Any(rca => !rca.Negation && rca.During(period) && rca.ActivityCode.ValueSets.Contains(AssessmentPerformed_FallScreening));
 
             if (hasScreening)
             {

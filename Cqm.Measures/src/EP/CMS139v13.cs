@@ -57,9 +57,9 @@ namespace Cqm.Measures.EP
 
         public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
-            // Any fall screening within the measurement period is enough to meet the numerator.
+            // Any fall screening done within the measurement period is enough to meet the numerator.
             // Neither the result value nor which screening came last matters.
-            if (patient.AssessmentPerformed.Any(ap => ap.During(period) && ap.HasActivity(AssessmentPerformed_FallScreening)))
+            if (patient.AssessmentPerformed.Any(ap => !ap.Negation && ap.During(period) && ap.HasActivity(AssessmentPerformed_FallScreening)))
                 result.SetNumerator(1);
         }
 
