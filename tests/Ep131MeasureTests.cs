@@ -165,5 +165,8 @@ public class Ep131MeasureTests
             .InterventionPerformed("2.16.840.1.113883.3.464.1003.195.12.1003", Visit.AddMinutes(10));
         Assert.Equal(new[] { (2u, 2u, 0u, 1u, 0u), (2u, 2u, 0u, 1u, 0u), (2u, 2u, 0u, 0u, 0u) },
             await Populations("CMS155v13", measured, Patient("unmeasured", new DateTime(2014, 1, 1))));
+        // A weight alone, with no height or BMI percentile, does not meet the first numerator.
+        var weighed = Patient("weighed", new DateTime(2014, 1, 1)).PhysicalExam("2.16.840.1.113883.3.464.1003.121.12.1015", Visit.AddMinutes(5), CatBuilder.Value("35"));
+        Assert.Equal((2u, 2u, 0u, 1u, 0u), (await Populations("CMS155v10", measured, weighed))[0]);
     }
 }

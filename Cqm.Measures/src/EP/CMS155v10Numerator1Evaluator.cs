@@ -102,18 +102,17 @@ namespace Cqm.Measures.EP
         }
 
         /// <summary>
-        /// Met when any BMI percentile, height or weight finding falls within the period and has a
-        /// result. The result needs a code or a value. A finding with a null result does not count.
+        /// Met when a BMI percentile, a height and a weight finding each fall within the period and
+        /// have a result. The result needs a code or a value. A finding with a null result does not
+        /// count.
         /// </summary>
         public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
         {
-            if (patient
+            if (new[] { PhysicalExamFinding_BMIPercentile, PhysicalExamFinding_Height, PhysicalExamFinding_Weight }.All(finding => patient
                 .PhysicalExamsPerformed
                 .Any(pef => TemporalOps.During(pef, period) &&
-                    (pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_BMIPercentile) ||
-                    pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_Height) ||
-                    pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_Weight)) &&
-                    pef.Result != null && (pef.Result.Code != null || pef.Result.Value != null)))
+                    pef.ActivityCode.ValueSets.Contains(finding) &&
+                    pef.Result != null && (pef.Result.Code != null || pef.Result.Value != null))))
             {
                 result.SetNumerator(1);
             }

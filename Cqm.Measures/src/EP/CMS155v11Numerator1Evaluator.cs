@@ -94,12 +94,11 @@ namespace Cqm.Measures.EP {
 		}
 
 		public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result) {
-			// A finding counts only when it carries a coded or numeric result; a bare order of the
-			// exam does not.
-			if (patient.PhysicalExamsPerformed.Any(pef => pef.During(period) &&
-				(pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_BMIPercentile) ||
-				 pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_Height) ||
-				 pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_Weight)) && (pef.Result != null && (pef.Result.Code != null || pef.Result.Value != null)))) {
+			// A BMI percentile, a height and a weight finding are each needed, and a finding counts
+			// only when it carries a coded or numeric result; a bare order of the exam does not.
+			if (new[] { PhysicalExamFinding_BMIPercentile, PhysicalExamFinding_Height, PhysicalExamFinding_Weight }.All(finding =>
+				patient.PhysicalExamsPerformed.Any(pef => pef.During(period) &&
+				 pef.ActivityCode.ValueSets.Contains(finding) && (pef.Result != null && (pef.Result.Code != null || pef.Result.Value != null))))) {
 				result.SetNumerator(1);
 			}
 		}

@@ -92,13 +92,12 @@ public class CMS155v12Numerator1Evaluator : LogicEvaluator
 
     public override void Numerator(MeasureSubject subject, PatientRoot patient, MeasurementPeriod period, LogicResult result)
     {
-        // A finding without a coded or numeric result does not count, even if the exam itself was
-        // recorded.
-        if (patient.PhysicalExamsPerformed.Any(pef => pef.During(period) &&
-                                 (pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_BMIPercentile) ||
-                                  pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_Height) ||
-                                  pef.ActivityCode.ValueSets.Contains(PhysicalExamFinding_Weight)) &&
-                                 (pef.Result != null && (pef.Result.Code != null || pef .Result.Value != null)))
+        // A BMI percentile, a height and a weight finding are each needed. A finding without a
+        // coded or numeric result does not count, even if the exam itself was recorded.
+        if (new[] { PhysicalExamFinding_BMIPercentile, PhysicalExamFinding_Height, PhysicalExamFinding_Weight }.All(finding =>
+            patient.PhysicalExamsPerformed.Any(pef => pef.During(period) &&
+                                 pef.ActivityCode.ValueSets.Contains(finding) &&
+                                 (pef.Result != null && (pef.Result.Code != null || pef .Result.Value != null))))
         )
         {
             result.SetNumerator(1);
