@@ -91,6 +91,17 @@ public class Ep2MeasureTests
             .Encounter(Inpatient, new DateTime(2024, 7, 1), new DateTime(2024, 7, 3));
         Reading(Reading(Reading(uncontrolled, Visit.AddMinutes(10), "130", "80"), later.AddMinutes(10), "150", "95"), new DateTime(2024, 7, 2), "120", "70");
         Assert.Equal((2u, 2u, 0u, 1u, 0u), Counts(await Aggregate("CMS165v13", controlled, uncontrolled)));
+
+        // v11 reads authored readings in mm[Hg]: the last day's lowest decides, not a lower reading of an earlier day.
+        CatBuilder Authored(CatBuilder b, DateTime at, string systolic, string diastolic)
+        {
+            foreach (var (code, value) in new[] { ("8480-6", systolic), ("8462-4", diastolic) })
+                b.Add<PhysicalExamPerformedRef>(b.Root.PhysicalExamsPerformed, "2.16.840.1.113883.10.20.24.3.59", code, at, null, p => { p.AuthorDate = at; p.Result = new ResultRef { ResultType = "PQ", Value = value, Unit = "mm[Hg]" }; });
+            return b;
+        }
+        var lowerBefore = Authored(Authored(Patient("lower-before", new DateTime(1970, 1, 1)).Diagnosis(hypertension, new DateTime(2020, 1, 1))
+            .Encounter(OfficeVisit, later, later.AddMinutes(30)), Visit.AddMinutes(10), "110", "70"), later.AddMinutes(10), "130", "80");
+        Assert.Equal((1u, 1u, 0u, 1u, 0u), Counts(await Aggregate("CMS165v11", lowerBefore)));
     }
 
     [Fact]

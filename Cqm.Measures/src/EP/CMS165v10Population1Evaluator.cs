@@ -261,13 +261,17 @@ public class CMS165v10Population1Evaluator : LogicEvaluator
         // With no usable readings the numerator stays unset, which counts as not controlled.
         if (bloodPressuresInPeriod.Count() > 0)
         {
+            // The lowest of each kind is taken among the readings on the day of the latest
+            // reading of that kind.
             var lowestDbp = bloodPressuresInPeriod
-                .Where(e => e.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure)
+                .Where(e => e.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure
+                    && e.StartsSameDay(bloodPressuresInPeriod.Where(l => l.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure).OrderBy(o => o.AuthorDate).LastOrDefault()))
                 .OrderBy(o => o.Result.Value.ToDouble())
                 .FirstOrDefault();
 
             var lowestSbp = bloodPressuresInPeriod
-                .Where(e => e.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure)
+                .Where(e => e.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure
+                    && e.StartsSameDay(bloodPressuresInPeriod.Where(l => l.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure).OrderBy(o => o.AuthorDate).LastOrDefault()))
                 .OrderBy(o => o.Result.Value.ToDouble())
                 .FirstOrDefault();
 
@@ -313,8 +317,8 @@ public class CMS165v10Population1Evaluator : LogicEvaluator
                 // the numerator stays unset.
                 if (latestDbp.StartsSameDay(latestSbp))
                 {
-                    // Both flags start false, so an unparsable or missing value, or a lowest
-                    // reading that is not on the last reading day, counts as not controlled.
+                    // Both flags start false, so an unparsable or missing value counts as not
+                    // controlled.
                     bool? dbpBelow90 = false;
 
                     bool? sbpBelow140 = false;

@@ -81,9 +81,13 @@ namespace Cqm.Measures.EP
             // numerator.
             if (vitalsInCalPeriod.Count() > 0)
             {
-                PhysicalExamPerformedRef lowestDbp = vitalsInCalPeriod.Where(e => e.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure)
+                // The lowest of each kind is taken among the readings on the day of the latest
+                // reading of that kind.
+                PhysicalExamPerformedRef lowestDbp = vitalsInCalPeriod.Where(e => e.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure
+                    && TemporalOps.StartsSameDay(e, vitalsInCalPeriod.Where(l => l.ActivityCode.Code == PhysicalExamFinding_DiastolicBloodPressure).OrderBy(o => (DateTime)o.AuthorDate).LastOrDefault()))
                     .OrderBy(o => PatientEvaluatorExtension.ToDouble(o.Result.Value)).FirstOrDefault();
-                PhysicalExamPerformedRef lowestSbp = vitalsInCalPeriod.Where(e => e.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure)
+                PhysicalExamPerformedRef lowestSbp = vitalsInCalPeriod.Where(e => e.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure
+                    && TemporalOps.StartsSameDay(e, vitalsInCalPeriod.Where(l => l.ActivityCode.Code == PhysicalExamFinding_SystolicBloodPressure).OrderBy(o => (DateTime)o.AuthorDate).LastOrDefault()))
                     .OrderBy(o => PatientEvaluatorExtension.ToDouble(o.Result.Value)).FirstOrDefault();
                 // Both a diastolic and a systolic reading are required; with only one kind there
                 // is no numerator result.
@@ -107,9 +111,9 @@ namespace Cqm.Measures.EP
                     if (!TemporalOps.StartsSameDay(lowestDbpLAEncounter, lowestSPLAEcnounter)) return;
                     bool value1 = false, value2 = false;
                     double temp;
-                    // A diastolic reading counts only when the latest lowest one starts on the
-                    // same day as the latest diastolic reading overall. Example: lowest 80 on one
-                    // day but a later reading of 95 on another day leaves value1 false.
+                    // The latest lowest diastolic reading starts on the day of the latest
+                    // diastolic reading overall, so that day's lowest decides. Example: 80 on one
+                    // day and a later reading of 95 on another day give 95, so value1 is false.
                     if (TemporalOps.StartsSameDay(lowestDbpLAEncounter, lowestDbpAll))
                     {
                         if (lowestDbpLAEncounter != null && lowestDbpLAEncounter.Result != null && !string.IsNullOrEmpty(lowestDbpLAEncounter.Result.Value) &&
