@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Cqm.Models.Core;
 using Cqm.Models.Onc;
@@ -33,6 +34,8 @@ public class ExtractionTests : IAsyncLifetime
     [Fact]
     public async Task RpmsPatientBecomesACat1RecordThatTheMeasuresRead()
     {
+        // Run on a machine whose culture writes decimals with a comma.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var tenant = RpmsRepositoryTests.LoadRpms(host.ContentRoot);
         Assert.True(host.Services.GetRequiredService<ITenantService>().UpdateTenant(tenant, out _));
         AddCode("99213", "2.16.840.1.113883.6.12", "Encounter", OfficeVisit);
@@ -45,6 +48,10 @@ public class ExtractionTests : IAsyncLifetime
         AddCode("9999", "2.16.840.1.113883.3.221.5", "Patient Characteristic Payer", "2.16.840.1.114222.4.11.3591");
         AddCode("11977-6", "2.16.840.1.113883.6.1", "Assessment", "parity");
         AddCode("11996-6", "2.16.840.1.113883.6.1", "Assessment", "gravida");
+        AddCode("8462-4", "2.16.840.1.113883.6.1", "Physical Exam", "diastolic");
+        AddCode("8302-2", "2.16.840.1.113883.6.1", "Physical Exam", "height");
+        AddCode("29463-7", "2.16.840.1.113883.6.1", "Physical Exam", "weight");
+        AddCode("49051-6", "2.16.840.1.113883.6.1", "Assessment", "2.16.840.1.113762.1.4.1045.26");
         var extraction = host.Services.GetRequiredService<IExtractionService>();
 
         Assert.Equal(2, (await extraction.GetPatientsAsync(tenant, new DateTime(2025, 1, 1), new DateTime(2025, 12, 31))).Count());
@@ -65,8 +72,11 @@ public class ExtractionTests : IAsyncLifetime
             (medication.ActivityCode.Code, medication.ActivityCode.ValueSets.Single(), medication.RouteCode.Code, medication.RouteCode.ValueSets.Single()));
 
         // Gravida is dated by the pregnancy count's update, parity by the day the history was taken.
-        Assert.Equal(new[] { ("11977-6", "1", new DateTime(2025, 4, 1)), ("11996-6", "2", new DateTime(2025, 5, 1)) },
+        Assert.Equal(new[] { ("11977-6", "1", new DateTime(2025, 4, 1)), ("11996-6", "2", new DateTime(2025, 5, 1)), ("49051-6", "38.5", new DateTime(2025, 3, 1, 10, 0, 0)) },
             cat1.AssessmentPerformed.Select(a => (a.ActivityCode.Code, a.Result.Value, a.EffectiveTime.Low)).OrderBy(a => a.Code));
+
+        // A blood pressure with no "/" gives no diastolic result; decimals keep their point, and pounds become grams.
+        Assert.Equal(new[] { ("8462-4", null), ("8302-2", "64.5"), ("29463-7", "68265.65") }, cat1.PhysicalExamsPerformed.Select(p => (p.ActivityCode.Code, p.Result?.Value)));
 
         var patient = new PatientRoot(cat1);
         Assert.Equal(2, patient.EncountersPerformed.Count());

@@ -130,7 +130,7 @@ namespace Extractor.Core.Translators
 					var mUnits = measurementTypeService.GetMeasurementTypeUnit(measurement.TypeCode);
 					if (mUnits != null && mUnits.Equals("lb", StringComparison.InvariantCultureIgnoreCase))
 					{
-						if (double.TryParse(measurement.Value, out var weight))
+						if (double.TryParse(measurement.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var weight))
 						{
 							// ReSharper disable once PossibleInvalidOperationException
 							weight *= 453.59237;
@@ -152,7 +152,7 @@ namespace Extractor.Core.Translators
 					{
 						// The "##.####" format keeps up to four decimals and drops trailing zeros,
 						// for example 38.5 becomes "38.5".
-						result = CodeSetHelpers.CreateResultRef("PQ", ((double)result2).ToString("##.####"), "weeks");
+						result = CodeSetHelpers.CreateResultRef("PQ", ((double)result2).ToString("##.####", System.Globalization.CultureInfo.InvariantCulture), "weeks");
 					}
 				}
 
@@ -192,8 +192,12 @@ namespace Extractor.Core.Translators
 						result.ResultType = "PQ";
 						break;
 					case CodeSets.DiastolicBloodPressure:
-						// A value with no "/" leaves bpMeasurements with a single element, so
-						// indexing [1] throws.
+						// A value with no "/" holds no diastolic reading, so the exam gets no result.
+						if (bpMeasurements.Length < 2)
+						{
+							result = null;
+							break;
+						}
 						result.Value = bpMeasurements[1];
 						result.ResultType = "PQ";
 						break;
@@ -206,7 +210,7 @@ namespace Extractor.Core.Translators
 				units != null &&
 				units.Equals("lb", StringComparison.InvariantCultureIgnoreCase))
 			{
-				if (double.TryParse(msr.Value, out var weight))
+				if (double.TryParse(msr.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var weight))
 				{
 					// ReSharper disable once PossibleInvalidOperationException
 					weight *= 453.59237;
@@ -240,9 +244,9 @@ namespace Extractor.Core.Translators
 			{
 				result = CodeSetHelpers.CreateResultRef("PQ", val, units);
 			}
-			else if (decimal.TryParse(val, out var number))
+			else if (decimal.TryParse(val, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var number))
 			{
-				result = CodeSetHelpers.CreateResultRef("PQ", number.ToString(), units);
+				result = CodeSetHelpers.CreateResultRef("PQ", number.ToString(System.Globalization.CultureInfo.InvariantCulture), units);
 			}
 			else
 			{

@@ -36,7 +36,7 @@ internal static class TranslatorExtensions
         else
         {
             // it is already a double just return it
-            if (double.TryParse(input, out var doubleValue))
+            if (double.TryParse(input, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var doubleValue))
             {
                 // Plain numbers such as "2" or "38.5" are returned as they are.
                 return doubleValue;

@@ -165,9 +165,9 @@ namespace Extractor.Core.Translators
             {
                 vals.Result = CodeSetHelpers.CreateResultRef("PQ", results, unitMapper.Map(lab.Units));
             }
-            else if (decimal.TryParse(results, out decimal number))
+            else if (decimal.TryParse(results, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal number))
             {
-                vals.Result = CodeSetHelpers.CreateResultRef("PQ", number.ToString(), unitMapper.Map(lab.Units));
+                vals.Result = CodeSetHelpers.CreateResultRef("PQ", number.ToString(System.Globalization.CultureInfo.InvariantCulture), unitMapper.Map(lab.Units));
             }
             else 
             {
