@@ -220,8 +220,15 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
         Stay(patient, Inpatient, D(9, 1), D(9, 5), "2.16.840.1.113883.3.117.1.7.1.309");
         Discharge(patient, Opioid, D(9, 5, 9));
         Stay(patient, Inpatient, D(11, 1), D(11, 5));   // nothing at discharge: not in the population
+        // A stay admitted before the period counts by its discharge; one of more than 120 days does not.
+        var edges = new CatBuilder(Adult, "F", "edges");
+        Stay(edges, Inpatient, new DateTime(2023, 12, 28), D(1, 3));
+        Discharge(edges, Opioid, D(1, 3, 9));
+        Discharge(edges, Benzodiazepine, D(1, 3, 9));
+        Stay(edges, Inpatient, D(7, 1), D(11, 20));
+        Discharge(edges, Opioid, D(11, 20, 9));
 
-        Assert.Equal((3u, 3u, 1u, 1u, 0u), Counts(Run("CMS506v7", patient.Build())));
+        Assert.Equal((4u, 4u, 1u, 2u, 0u), Counts(Run("CMS506v7", patient.Build(), edges.Build())));
     }
 
     const string Insulin = "2.16.840.1.113762.1.4.1196.393", Glucose = "2.16.840.1.113762.1.4.1248.34";
@@ -241,6 +248,15 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
         Stay(patient, Inpatient, D(9, 1), D(9, 5));                                 // no insulin: not in the population
 
         Assert.Equal((2u, 2u, 0u, 1u, 0u), Counts(Run("CMS816v4", patient.Build())));
+
+        // v3 looks at every low result of the stay, not only the first one listed.
+        var second = new CatBuilder(Adult, "F", "second");
+        Stay(second, Inpatient, D(3, 1), D(3, 5));
+        Administered(second, Insulin, D(3, 2, 8));
+        second.Lab(Glucose, D(3, 2, 10), CatBuilder.Value("35"));
+        second.Lab(Glucose, D(3, 2, 10).AddMinutes(4), CatBuilder.Value("90"));
+        second.Lab(Glucose, D(3, 2, 14), CatBuilder.Value("35"));
+        Assert.Equal((1u, 1u, 0u, 1u, 0u), Counts(Run("CMS816v3", second.Build())));
     }
 
     [Fact]
@@ -298,6 +314,14 @@ public class EhMeasureTests(EhHostFixture fixture) : IClassFixture<EhHostFixture
         StayWithCreatinine(9, (1, "1.0"), (5, "2.5"));   // one result in the first 48 hours: excluded
 
         Assert.Equal((3u, 3u, 1u, 1u, 0u), Counts(Run("CMS832v3", patient.Build())));
+
+        // Each stay is checked by the 24-hour rule, and by the 48-hour rule when that fails.
+        var rises = new CatBuilder(Adult, "M", "rises");
+        Stay(rises, Inpatient, D(3, 1), D(3, 10));
+        foreach (var (day, hour, value) in new[] { (1, 12, "1.0"), (2, 8, "1.4"), (5, 12, "1.5") }) rises.Lab(Creatinine, D(3, day, hour), CatBuilder.Value(value));
+        Stay(rises, Inpatient, D(6, 1), D(6, 10));
+        foreach (var (day, hour, value) in new[] { (2, 12, "1.0"), (3, 9, "1.4"), (5, 12, "1.5") }) rises.Lab(Creatinine, D(6, day, hour), CatBuilder.Value(value));
+        Assert.Equal((2u, 2u, 2u, 0u, 0u), Counts(Run("CMS832v3", rises.Build())));
     }
 
     [Fact]

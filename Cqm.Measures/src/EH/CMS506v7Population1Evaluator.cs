@@ -234,10 +234,10 @@ public class CMS506v7Population1Evaluator : LogicEvaluator
         {
             var encs = new List<EncounterRef>();
 
-            // Only inpatient stays within the measurement period are kept, for patients aged 18 or
-            // older at the start of the stay.
+            // Only inpatient stays of 120 days or less that end within the measurement period are
+            // kept, for patients aged 18 or older at the start of the stay.
             encs.AddRange(_encounters.Where(enc =>
-                enc.During(_period) &&
+                enc.LengthOfStay(120, TemporalBound.Low, true) && enc.EndsDuring(_period) &&
                 enc.HasActivity(EncounterPerformed_EncounterInpatient) &&
                 _patient.AgeAtStart(enc) >= 18
             ));

@@ -58,22 +58,21 @@ namespace Cqm.Measures.EH
             var terr = result.Encounters[EncounterWithHospitalizationPeriod];
 			var numerators = terr
                 .Where(enc => {
-                    // FirstOrDefault takes the first match in list order, which is not necessarily
-                    // the earliest in time.
-                    var firstLab = patient.LaboratoryTestPerformed
-                        .FirstOrDefault(ltp => TemporalOps.During(ltp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)) 
+                    // Every low result of the stay is checked, not only the first one listed.
+                    return patient.LaboratoryTestPerformed
+                        .Where(ltp => TemporalOps.During(ltp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc)) 
                             && ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_GlucoseLabTestMassPerVolume)
                             && ltp.Result != null && !ltp.Result.IsTypeST
                             && PatientEvaluatorExtension.ToDouble((ltp.Result.Value)) < 40.0
                             && patient.MedicationsAdministered.Any(ma => (TemporalOps.StartsConcurrent(ma, ltp) || TemporalOps.StartsBeforeStart(ma, ltp, TemporalUnit.Hour, TemporalBound.High, 24)) && ma.ActivityCode.ValueSets.Contains(MedicationAdministered_HypoglycemicSevereHypoglycemia))
-                        );
+                        )
                     // The event does not count when another glucose result over 80 follows within
                     // 5 minutes after the low result ends, during the same hospitalization.
-                    return firstLab != null &&
-                           !patient.LaboratoryTestPerformed.Any(ltp => ltp.SourceId != firstLab.SourceId && ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_GlucoseLabTestMassPerVolume)
-                                                               && TemporalOps.StartsAfterEnd(ltp, firstLab, TemporalUnit.Minute, TemporalBound.High, 5)
+                        .Any(lowLab =>
+                           !patient.LaboratoryTestPerformed.Any(ltp => ltp.SourceId != lowLab.SourceId && ltp.ActivityCode.ValueSets.Contains(LaboratoryTestPerformed_GlucoseLabTestMassPerVolume)
+                                                               && TemporalOps.StartsAfterEnd(ltp, lowLab, TemporalUnit.Minute, TemporalBound.High, 5)
                                                                && TemporalOps.During(ltp, HospitalizationWithObservationExtensions.HospitalizationWithObservation(patient, enc))
-                                                               && ltp.Result != null && !ltp.Result.IsTypeST && PatientEvaluatorExtension.ToDouble(ltp.Result.Value) > 80.0);
+                                                               && ltp.Result != null && !ltp.Result.IsTypeST && PatientEvaluatorExtension.ToDouble(ltp.Result.Value) > 80.0));
                 });
 			if(numerators.Any())
 			{

@@ -105,14 +105,12 @@ public class CMS832v3Population1Evaluator : LogicEvaluator
         }
 
         /// <summary>
-        /// The lowest-in-first-24-hours check is used whenever it finds any stay for this patient.
-        /// The first-in-48-hours check is used only when that list is empty. The choice is made for
-        /// the whole patient, not for each stay.
+        /// A stay qualifies by the lowest-in-first-24-hours check, or else by the
+        /// first-in-48-hours check. The choice is made for each stay.
         /// </summary>
         public IEnumerable<EncounterRef> EncounterWith0_3mgdLOrMoreIncreaseInCreatinineWithinFirst48Hours =>
-            (IncreaseOf0_3OrMoreUsingLowestCreatinineWithin24Hours.Count != 0)
-                ? IncreaseOf0_3OrMoreUsingLowestCreatinineWithin24Hours
-                : IncreaseOf0_3OrMoreUsingFirstCreatinineWithinFirst48Hours;
+            IncreaseOf0_3OrMoreUsingLowestCreatinineWithin24Hours
+                .Union(IncreaseOf0_3OrMoreUsingFirstCreatinineWithinFirst48Hours);
 
         public List<EncounterRef> EncounterWith1_5TimesSerumCreatinineIncrease => GetOrBuild(new QueryBuilder(_buildEncounterWith1_5TimesSerumCreatinineIncrease), nameof(EncounterWith1_5TimesSerumCreatinineIncrease));
 
