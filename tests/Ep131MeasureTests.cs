@@ -64,7 +64,14 @@ public class Ep131MeasureTests
             e => e.Diagnosis.Add(new EncounterDiagnosisRef { ActivityCode = CatBuilder.Code("2.16.840.1.113883.3.464.1003.106.12.1001"), EffectiveTime = new DateRangeRef(Visit.AddDays(30)) }));
         // A long-acting administration before the initiation is no engagement.
         var initiated = Episode("initiated").Procedure("2.16.840.1.113883.3.464.1003.1156", Visit.AddDays(-70));
-        Assert.Equal(new[] { (2u, 2u, 0u, 2u, 0u), (2u, 2u, 0u, 1u, 0u) }, await Populations("CMS137v13", engaged, initiated));
+        // The same administration 30 days before the episode is SUD history: not a new episode.
+        var history = Episode("history").Procedure("2.16.840.1.113883.3.464.1003.1156", Visit.AddDays(-30));
+        // An order initiates on the day it is authored, not on the day it takes effect.
+        var ordered = Patient("ordered", new DateTime(1990, 1, 1))
+            .Diagnosis("2.16.840.1.113883.3.464.1003.106.12.1001", Visit.AddMinutes(10), Visit.AddMinutes(20))
+            .Procedure("2.16.840.1.113883.3.464.1003.1156", Visit.AddDays(20));
+        ordered.Add(ordered.Root.Medications, "2.16.840.1.113883.10.20.24.3.47", "2.16.840.1.113883.3.464.1003.1150", Visit.AddDays(40), null, m => m.AuthorDate = Visit.AddDays(1));
+        Assert.Equal(new[] { (3u, 3u, 0u, 3u, 0u), (3u, 3u, 0u, 2u, 0u) }, await Populations("CMS137v13", engaged, initiated, history, ordered));
         // A patient with no SUD diagnosis is outside the population and does not stop the run.
         Assert.Equal((1u, 1u, 0u, 1u, 0u), (await Populations("CMS137v12", engaged, Patient("no-diagnosis", new DateTime(1990, 1, 1))))[0]);
     }

@@ -227,10 +227,12 @@ namespace Cqm.Measures.EP
 
                     return _patient.InterventionPerformed.Any(ip =>
                                ip.HasActivity(InterventionPerformed_SUDTreatment,
-                                   InterventionPerformed_PsychVisitPsychotherapy,
-                                   ProcedurePerformed_SUDLongActingMedicationAdministration,
-                                   ProcedurePerformed_SUDShortActingMedicationAdministration) &&
+                                   InterventionPerformed_PsychVisitPsychotherapy) &&
                                ip.StartsDuring(sixtyDaysOrLessBeforeFirstSudEpisode)) ||
+                           _patient.ProceduresPerformed.Any(pp =>
+                               pp.HasActivity(ProcedurePerformed_SUDLongActingMedicationAdministration,
+                                   ProcedurePerformed_SUDShortActingMedicationAdministration) &&
+                               pp.StartsDuring(sixtyDaysOrLessBeforeFirstSudEpisode)) ||
                            QualifyingEncounters.Except(EmergencyDepartmentOrDetoxificationVisit).Any(enc =>
                                enc.Diagnosis.Any(d => d.HasActivity(Diagnosis_SUD)) &&
                                enc.StartsDuring(sixtyDaysOrLessBeforeFirstSudEpisode)) ||
@@ -352,14 +354,13 @@ namespace Cqm.Measures.EP
                         new DateRangeRef(firstSudEpisodeDuringMeasurementPeriod.Low.Date,
                             firstSudEpisodeDuringMeasurementPeriod.Low.Date.AddDays(14).EndOfDay());
 
-                    // Orders are filtered by AuthorDate, but the value recorded is the order's
-                    // EffectiveTime.Low.
+                    // Orders are filtered and dated by their AuthorDate.
                     return _treatmentInitiationWithMedicationOrderDates ?? (_treatmentInitiationWithMedicationOrderDates =
                     [
                         .._patient.MedicationsOrdered.Where(mo =>
                             mo.HasActivity(MedicationOrder_SUDShortActingMedication,
                                 MedicationOrder_SUDLongActingMedication) &&
-                            mo.AuthorDate.During(firstSudStartPlus14Days)).Select(mo => mo.EffectiveTime.Low),
+                            mo.AuthorDate.During(firstSudStartPlus14Days)).Select(mo => mo.AuthorDate.Value),
                         .._patient.ProceduresPerformed.Where(pp =>
                             pp.HasActivity(ProcedurePerformed_SUDShortActingMedicationAdministration,
                                 ProcedurePerformed_SUDLongActingMedicationAdministration) && pp.During(
