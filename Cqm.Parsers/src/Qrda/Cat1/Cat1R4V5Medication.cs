@@ -78,13 +78,11 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                     if (repeatNumberXml != null) {
                         resultMedication.RepeatNumber = repeatNumberXml.Attribute(Cat1R4Constants.AValue).Value;
                     }
-                    // This is the fallback for a single point-in-time effectiveTime. The guard
-                    // checks that any effectiveTime has a value attribute, but the date is parsed
-                    // from the first effectiveTime. If the first one has no value attribute,
-                    // Attribute returns null and parsing throws.
+                    // This is the fallback for a single point-in-time effectiveTime. The date is
+                    // parsed from the first effectiveTime that has a value attribute.
                     if (resultMedication.EffectiveTime == null && entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime) != null) {
                         if(entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null) != null) {
-                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault();
+                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null);
                             resultMedication.EffectiveTime = new DateRangeRef
                             {
                                 Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.AValue).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
@@ -113,9 +111,8 @@ namespace Cqm.Parsers.Qrda.Cat1 {
 
                 var templatesXml = entryXml.ElementsNS(Cat1R4Constants.ETemplateId);
 
-                // If every templateId equals the active root, FirstOrDefault returns null and
-                // reading its Attribute throws.
-                resultMedication.Template = templatesXml.Where(x => x.Attribute(Cat1R4Constants.ARoot).Value != VMedicationActiveRootId).FirstOrDefault().Attribute(Cat1R4Constants.ARoot).Value;
+                // If every templateId equals the active root, Template stays null.
+                resultMedication.Template = templatesXml.Where(x => x.Attribute(Cat1R4Constants.ARoot).Value != VMedicationActiveRootId).FirstOrDefault()?.Attribute(Cat1R4Constants.ARoot).Value;
                 if (idXml != null) {
                     resultMedication.SourceId =
                         idXml.Attribute(Cat1R4Constants.AExtension).Value;
@@ -156,7 +153,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                     // effectiveTime.
                     if (resultMedication.EffectiveTime == null && entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime) != null) {
                         if(entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null) != null) {
-                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault();
+                            var dateSplit = entryXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null);
                             resultMedication.EffectiveTime = new DateRangeRef
                             {
                                 Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.AValue).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
@@ -213,7 +210,7 @@ namespace Cqm.Parsers.Qrda.Cat1 {
                     }
                     if (dischargeMedicationXml.EffectiveTime == null && substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime) != null) {
                         if(substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null) != null) {
-                            var dateSplit = substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault();
+                            var dateSplit = substanceAdminXml.ElementsNS(Cat1R4Constants.EEffectiveTime).FirstOrDefault(x => x.AttributeNS(Cat1R4Constants.AValue) != null);
                             dischargeMedicationXml.EffectiveTime = new DateRangeRef
                             {
                                 Low = DateTime.ParseExact(dateSplit.Attribute(Cat1R4Constants.AValue).Value, Cat1R4Constants.DateTimeFormats, null, DateTimeStyles.None)
