@@ -87,5 +87,12 @@ public class ReferenceStoreTests : IAsyncLifetime
         Assert.Equal(new[] { "2", "1" }, merged.Providers.Select(p => p.NPI));
         Assert.Equal("New", merged.Providers[0].LastName);
         Assert.Equal("new", merged.SourceId);
+
+        // Merging into the old record keeps the newer interventions, allergies and orders too.
+        newRecord.InterventionPerformed.Add(new InterventionPerformedRef { SourceId = "i" });
+        newRecord.AllergyIntoleranceActivities.Add(new AllergyIntoleranceRef { SourceId = "a" });
+        newRecord.OrderActivities.Add(new OrderActivityRef { SourceId = "o" });
+        var mergedOld = new Cat1RootRefMergeService().MergeWithOld(oldRecord, newRecord);
+        Assert.Equal(new[] { "i", "a", "o" }, new[] { mergedOld.InterventionPerformed.Single().SourceId, mergedOld.AllergyIntoleranceActivities.Single().SourceId, mergedOld.OrderActivities.Single().SourceId });
     }
 }

@@ -62,6 +62,9 @@ namespace Cqm.Services
             oldQrda.Communications = newQrda.Communications.Union(oldQrda.Communications.Except(newQrda.Communications)).ToList();
             oldQrda.PhysicalExamsPerformed = newQrda.PhysicalExamsPerformed.Union(oldQrda.PhysicalExamsPerformed.Except(newQrda.PhysicalExamsPerformed)).ToList();
             oldQrda.AssessmentPerformed = newQrda.AssessmentPerformed.Union(oldQrda.AssessmentPerformed.Except(newQrda.AssessmentPerformed)).ToList();
+            oldQrda.AllergyIntoleranceActivities = newQrda.AllergyIntoleranceActivities.Union(oldQrda.AllergyIntoleranceActivities.Except(newQrda.AllergyIntoleranceActivities)).ToList();
+            oldQrda.InterventionPerformed = newQrda.InterventionPerformed.Union(oldQrda.InterventionPerformed.Except(newQrda.InterventionPerformed)).ToList();
+            oldQrda.OrderActivities = newQrda.OrderActivities.Union(oldQrda.OrderActivities.Except(newQrda.OrderActivities)).ToList();
             oldQrda.Activities = newQrda.Activities.Union(oldQrda.Activities.Except(newQrda.Activities)).ToList();
             oldQrda.ResultActivities = newQrda.ResultActivities.Union(oldQrda.ResultActivities.Except(newQrda.ResultActivities)).ToList();
             oldQrda.Providers = newQrda.Providers.Union(oldQrda.Providers.Except(newQrda.Providers)).ToList();
